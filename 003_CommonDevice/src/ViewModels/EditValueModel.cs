@@ -1,0 +1,259 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using Xamarin.Forms;
+using Compliance.Interfaces;
+using Compliance.Service;
+
+using ComplianceDevice.Services;
+using ComplianceDebug;
+using CommonComms;
+
+namespace CommonDevice.ViewModels
+{
+    /// <summary>
+    /// Edits one sensor-linked number as a double within Minimum..Maximum and stores it as a raw
+    /// ushort through the two delegates.
+    /// </summary>
+    public class EditValueModel : BaseViewModel
+    {
+        /// <summary>
+        /// callbacks when value is changed by UI
+        /// Get returns value in bytes
+        /// Set returns any overrange or rounding adjusted value in bytes
+        /// </summary>
+        public Func<ushort> GetBackingStore;
+        public Func<ushort, ushort> SetBackingStore;
+
+        private SensorConfig _sensor;
+
+        public EditValueModel(SensorConfig sensor)
+        {
+            Visible = true;
+            _sensor = sensor;
+            DefaultValue = 0;
+        }
+
+        public string ValueLabel { get; set; }
+
+        public SensorConfig sensor
+        {
+            get { return _sensor; }
+            set { _sensor = value; }
+        }
+
+        private bool _ValueEnabled;
+
+        public bool ValueEnabled
+        {
+            get { return _ValueEnabled; }
+            set
+            {
+                Log.Debug(ValueLabel + " enable: " + value.ToString());
+                if (SetProperty(ref _ValueEnabled, value))
+                {
+                    // on enable, push our value to the backing store so we get back an adjusted value 
+                    if (value)
+                    {
+                        // Setting Value outside the range would push through UpdateToStore, so it
+                        // is clamped here and the clamp does the push.
+                        if(Value < Minimum)
+                        {
+                            this.Value = Minimum;
+                        }
+                        else if(Value > Maximum)
+                        {
+                            this.Value = Maximum;
+                        }
+                        else
+                        {
+                            UpdateToStore();
+                        }
+                    }
+                }
+            }
+        }
+
+        private bool _Visible;
+
+        public bool Visible
+        {
+            get { return _Visible; }
+            set { SetProperty(ref _Visible, value); }
+        }
+
+        private bool _inhibit_update;
+
+        public void UpdateFromStore()
+        {
+            // Stops the Value, Minimum and Maximum setters from writing back to the store while it
+            // is being read.
+            _inhibit_update = true;
+            ushort value = 0;
+            if (GetBackingStore != null)
+            {
+                value = GetBackingStore();
+                Log.Debug(ValueLabel + " UpdateFromStore  " + value.ToString());
+            }
+            if (_sensor != null)
+            {
+                // Minimum and Maximum are set before Value, and their setters may move _value into
+                // the new range.
+                Minimum = _sensor.AlarmMinimum;
+                Maximum = _sensor.Maximum;
+                Decimals = _sensor.DisplayDecimals;
+                RoundingDecimals = _sensor.ConversionDecimals;
+
+                string units2;
+                // 0xffff marks an unset raw value, which is shown as DefaultValue converted
+                // through the sensor instead.
+                if (value == 0xffff)
+                {
+                    Value = _sensor.ValueToDouble(DefaultValue, out units2);
+                    if (Value < Minimum)
+                    {
+                        // Sets the field directly so the adjustment is not sent back to the store.
+                        _value = Minimum;
+                    }
+                }
+                else
+                {
+                    Value = _sensor.ValueToDouble(value, out units2);
+                }
+                Log.Debug(ValueLabel + " UpdateFromStore  Value " + Value.ToString());
+                Units = units2;
+
+                // Set again after Value, because the Decimals setter also resets RoundingDecimals.
+                Decimals = _sensor.DisplayDecimals;
+                RoundingDecimals = _sensor.ConversionDecimals;
+                Maximum = _sensor.Maximum;
+            }
+            _inhibit_update = false;
+        }
+
+        public ushort DefaultValue { get; set; }
+
+        public void UpdateToStore()
+        {
+            if (_inhibit_update)
+            {
+                return;
+            }
+
+            if (_sensor != null)
+            {
+                // Out-of-range values are never converted or stored; the displayed value stays
+                // unsaved until it is in range.
+                if ((Value < Minimum) || (Value > Maximum))
+                {
+                    // dodge exception generated by converting out-of-bounds values
+                    return;
+                }
+
+                _inhibit_update = true;
+                ushort value = _sensor.DoubleToValue(Value);
+                Log.Debug(ValueLabel + " UpdateToStore being set to " + Value.ToString() + " storing as " + value.ToString());
+                if (SetBackingStore != null)
+                {
+                    SetBackingStore(value);
+                }
+                string units2;
+                // Converts the stored raw value back only to refresh Units; the returned double is
+                // dropped.
+                _sensor.ValueToDouble(value, out units2);
+                Units = units2;
+                Decimals = _sensor.DisplayDecimals;
+                RoundingDecimals = _sensor.ConversionDecimals;
+                _inhibit_update = false;
+            }
+        }
+
+        private double _value;
+
+        public double Value
+        {
+            get { return _value; }
+            set
+            {
+                Log.Debug(ValueLabel + " Value being set to " + value.ToString());
+                if (SetProperty(ref _value, value))
+                {
+                    UpdateToStore();
+                }
+            }
+        }
+
+        private string _units;
+
+        public string Units
+        {
+            get { return _units; }
+            set { SetProperty(ref _units, value); }
+        }
+
+
+        private int _decimals;
+
+        public int Decimals
+        {
+            get { return _decimals; }
+            set
+            {
+                SetProperty(ref _decimals, value);
+                // Any change to display decimals also overwrites RoundingDecimals, so
+                // ConversionDecimals has to be assigned after it.
+                RoundingDecimals = value;
+            }
+        }
+
+        private int _rounding_decimals;
+
+        public int RoundingDecimals
+        {
+            get { return _rounding_decimals; }
+            set
+            {
+                SetProperty(ref _rounding_decimals, value);
+            }
+        }
+
+        private double _Minimum;
+
+        public double Minimum
+        {
+            get { return _Minimum; }
+            set
+            {
+                // A raised minimum first pulls the current value up to it. With _value 2 and a new
+                // minimum 5, Value becomes 5 before the bound is stored.
+                if (_value < value)
+                {
+                    // yet another exception helper
+                    Log.Debug(ValueLabel + " new minimum is resetting value");
+                    Value = value;
+                }
+                Log.Debug(ValueLabel + " Minimum  " + value.ToString());
+                SetProperty(ref _Minimum, value);
+            }
+        }
+
+        private double _Maximum;
+
+        public double Maximum
+        {
+            get { return _Maximum; }
+            set
+            {
+                // A lowered maximum pulls the current value down to it first, the same way.
+                if (_value > value)
+                {
+                    //exception helper yet again
+                    Log.Debug(ValueLabel + " new maximum is resetting value");
+                    Value = value;
+                }
+                Log.Debug(ValueLabel + " Maximum  " + value.ToString());
+                SetProperty(ref _Maximum, value);
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+/*
+ * Placeholder class with only an empty parameterless constructor.
+ */
+namespace ComplianceInterfaces
+{
+    public class Class1
+    {
+        public Class1()
+        {
+        }
+    }
+}

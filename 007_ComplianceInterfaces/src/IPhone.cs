@@ -1,0 +1,10 @@
+/*
+ * Platform hook returning an identifier string for the phone.
+ */
+namespace ComplianceInterfaces
+{
+    public interface IPhone
+    {
+        string GetIdentifier();
+    }
+}

@@ -1,0 +1,13 @@
+using Compliance.Classes;
+
+#nullable enable
+
+namespace ComplianceLib
+{
+    public class Globals
+    {
+        public Globals()
+        {
+        }
+    }
+}

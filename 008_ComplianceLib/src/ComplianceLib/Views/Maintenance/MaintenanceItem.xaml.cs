@@ -1,0 +1,22 @@
+/*
+ * Code-behind for the maintenance item view; its constructor only builds the controls declared in
+ * its XAML.
+ */
+using System;
+using Xamarin.Forms;
+using Compliance.UIBits.DataGrid;
+using Language.ResX;
+using UIBits.CustomControls;
+using Compliance.Interfaces;
+using Uri = System.Uri;
+
+namespace ComplianceLib.Views.Maintenance
+{
+	public partial class MaintenanceItem : ContentView
+	{
+		public MaintenanceItem()
+		{
+			InitializeComponent();
+		}
+	}
+}

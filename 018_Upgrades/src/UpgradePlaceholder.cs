@@ -1,0 +1,6 @@
+namespace Upgrades
+{
+    public class UpgradePlaceholder
+    {
+    }
+}
