@@ -248,8 +248,7 @@ namespace CommonComms
             _rawData = new byte[resp.Length];
             Array.Copy(resp, _rawData, resp.Length);
             Log.Debug("RawData: " + BitConverter.ToString(_rawData));
-            // A length or checksum failure also returns false from CheckErrorResponse, so
-            // processing continues and ProcessResponse then fails on its own checks.
+            // Error frames and length or checksum failures stop here, each with one MessageFail.
             if (CheckErrorResponse())
             {
                 return false;
@@ -272,11 +271,9 @@ namespace CommonComms
 			// check if it is an error response
 			if (!CheckLength())
 			{
-				// Here CheckErrorResponse returns false and fires MessageFail. SetResponse then
-				// calls ProcessResponse, which raises a second failure notice.
 				_ErrorCode = 101; // length
 				NotifyMessageFail("Length fail");
-				return false;
+				return true;
 			}
 
 			if (VerifyCsum(_rawData))
@@ -294,6 +291,8 @@ namespace CommonComms
 					{
 						Data = null;
 					}
+					if (this is CommsMessageError)
+						ProcessResponse();
 					NotifyMessageFail("Error response code: " + ErrorCode);
 					return true;
 				}
@@ -301,6 +300,7 @@ namespace CommonComms
 			else {
 				_ErrorCode = 100; //csum fail
 				NotifyMessageFail("Checksum fail");
+				return true;
 			}
             return false;
         }

@@ -588,9 +588,9 @@ namespace CommonComms
 				NumChanged++;
 			}
 
-			// Strings are compared by value here. A null old value only equals the current value
-			// if that value is also null.
-			if (_old_Description == _Description) 
+			// Strings are compared by value here. A null old value means no edit, as with
+			// GetValueOrDefault above.
+			if (_old_Description == null || _old_Description == _Description) 
 			{
 				_old_Description = null;
 			}
@@ -599,7 +599,7 @@ namespace CommonComms
 				NumChanged++;
 			}
 
-			if (_old_FileName == _FileName) 
+			if (_old_FileName == null || _old_FileName == _FileName) 
 			{
 				_old_FileName = null;
 			}

@@ -81,7 +81,7 @@ namespace CommonComms
 		/// <summary>
 		/// Number of sensors on this device.
 		/// </summary>
-		public int NumberSensors { get; private set; }	 
+		public int NumberSensors { get; set; }	 
 
 		/// <summary>
 		/// Packed filter test enables, one bit per sensor.
@@ -426,6 +426,7 @@ namespace CommonComms
 				XmlSerializer serializer = new XmlSerializer(typeof(FilterConfig));
 
 				FilterConfig o = (FilterConfig)serializer.Deserialize(reader);
+				o.ValueAsString = new string[o.NumberSensors];
 				o.ClearChanges();
 				return o;
 			}

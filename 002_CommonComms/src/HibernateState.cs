@@ -14,6 +14,11 @@ namespace CommonComms
 			Length = 1;										// State variable							
         }
 
+        public static class HibernateStates
+        {
+            public const byte INVOKE = 1;
+        }
+
         public byte State { get; set; }
 
         public List<string> NewValue

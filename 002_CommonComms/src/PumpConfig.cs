@@ -36,9 +36,9 @@ namespace CommonComms
         public PumpConfig()
         {
             Command = 21; // 0x15
-            // Payload size is 27 bytes: 1 enables byte, six ushorts (12 bytes), 6 bytes skipped,
+            // Payload size is 29 bytes: 1 enables byte, six ushorts (12 bytes), 6 bytes skipped,
             // then 10 serial bytes. GetBytes and ProcessResponse both depend on this layout.
-            Length = 27;
+            Length = 29;
         }
 
         /// <summary>
@@ -203,9 +203,9 @@ namespace CommonComms
 
         #region ISettingChanged
         /// <summary>
-        /// The defaults are written to the backing fields directly, skipping the setters. _Enables
-        /// is therefore left unchanged and no baselines are recorded. ClearChanges then drops any
-        /// baselines left from earlier edits.
+        /// The defaults are written to the backing fields directly, skipping the setters, so
+        /// _Enables gets the matching bits here and no baselines are recorded. ClearChanges then
+        /// drops any baselines left from earlier edits.
         /// </summary>
         public void CreateDefault(ComplianceInterfaces.IDevice device, Object data)
         {
@@ -221,6 +221,8 @@ namespace CommonComms
             _InertMode = false;
             _VacuumAlarm = 0;
             _LackBlockReadingVacuum = 0;
+            _Enables = 0x01 | 0x04 | 0x10;
+            _SerialNumber = String.Empty;
             ClearChanges();
         }
 
@@ -267,7 +269,7 @@ namespace CommonComms
             // In raw mode, or when not sending, the base class builds the frame.
             if (Sending && !SendRaw)
             {
-                Data = new byte[27];
+                Data = new byte[29];
                 int at = 0;
                 // This initial 4 is overwritten before use; each field sets len itself.
                 int len = 4;
@@ -322,10 +324,8 @@ namespace CommonComms
                     _change.Add(Language.ResX.AppResources.PumpMinCurrent + " " + _LackBlockReadingVacuum.ToString());
                 if (_old_VacuumAlarm.HasValue)
                     _change.Add(Language.ResX.AppResources.PumpMaxCurrent + " " + _VacuumAlarm.ToString());
-                // This entry uses the PumpSpeed label, the same label as the FastPumpSpeed entry
-                // above.
                 if (_old_PumpStallCurrent.HasValue)
-                    _change.Add(Language.ResX.AppResources.PumpSpeed + " " + _PumpStallCurrent.ToString());
+                    _change.Add(Language.ResX.AppResources.PumpStallCurrent + " " + _PumpStallCurrent.ToString());
                 if (!String.IsNullOrEmpty(_old_SerialNumber))
                     _change.Add(Language.ResX.AppResources.PumpSerialNumber + " " + _SerialNumber);
                 return _change;
@@ -361,7 +361,7 @@ namespace CommonComms
                 if (_old_VacuumAlarm.HasValue)
                     _change.Add(Language.ResX.AppResources.PumpMaxCurrent + " " + _old_VacuumAlarm.Value.ToString());
                 if (_old_PumpStallCurrent.HasValue)
-                    _change.Add(Language.ResX.AppResources.PumpSpeed + " " + _old_PumpStallCurrent.Value.ToString());
+                    _change.Add(Language.ResX.AppResources.PumpStallCurrent + " " + _old_PumpStallCurrent.Value.ToString());
                 if (!String.IsNullOrEmpty(_old_SerialNumber))
                     _change.Add(Language.ResX.AppResources.PumpSerialNumber + " " + _old_SerialNumber);
                 return _change;

@@ -120,10 +120,11 @@ namespace CommonComms
             ClearChanges();
             SensorConfig evr = reference_setting as SensorConfig;
 
-            // SetResetMode keeps the top three bits, so the ack bit 0x80 is copied separately. A
-            // clear 0x80 bit means acknowledge is on.
-            SetResetMode(evr.AlarmResetMode);
+            // SetResetMode keeps the top three bits, so the ack bits 0x80 and 0x40 are copied
+            // separately. A clear ack bit means acknowledge is on.
+            SetResetMode((byte)(evr.AlarmResetMode & 0x1f));
             SetAlarmAckMode((evr.AlarmResetMode & 0x80) == 0);
+            SetLowAlarmAckMode((evr.AlarmResetMode & 0x40) == 0);
 
             for (int i = 0; i < 5; i++)
             {
@@ -339,14 +340,14 @@ namespace CommonComms
         }
 
         /// <summary>
-        /// For PPM the definition's value is scaled by MolecularWeight/24.45, the molar volume at
+        /// For mg/m³ the definition's value is scaled by MolecularWeight/24.45, the molar volume at
         /// 25 C. For example, with weight 48.9 a value of 10 becomes 20.
         /// </summary>
         public double ValueToDouble(ushort value, out string units)
         {
             double Value = SensorDefinition.ValueToDouble(value, out units);
 
-            if (Units == SensorUnits.PPM)
+            if (Units == SensorUnits.mg)
             {
                 Value = Value * (MolecularWeight / 24.45);
                 units = Units.GetDescription<SensorUnits>();
@@ -359,7 +360,7 @@ namespace CommonComms
         /// </summary>
         public ushort DoubleToValue(double d)
         {
-            if (Units == SensorUnits.PPM)
+            if (Units == SensorUnits.mg)
             {
                 d = d / (MolecularWeight / 24.45);
             }
@@ -579,7 +580,7 @@ namespace CommonComms
             if (!string.IsNullOrEmpty(_sensor_original))
             {
                 if (_sensor_original == _sensor_change)
-                    _sensor_original = null;
+                    _sensor_original = _sensor_change = null;
                 else changed++;
             }
 
@@ -693,6 +694,7 @@ namespace CommonComms
          {
             _oldAlarmResetMode = null;
             _sensor_original = null;
+            _sensor_change = null;
             _alarm_changes = new List<AlarmChangeDetail>();
             _alarm_original = new List<AlarmChangeDetail>();
             _old_Units = null;
@@ -726,7 +728,7 @@ namespace CommonComms
                 SensorDefinition = device.SensorSlots[0].OptionalSensors[0];
                 SensorType = 0;
                 AlarmTypes = 0;
-                _Units = SensorUnits.MGM3;
+                _Units = SensorUnits.mg;
                 for (int i = 0; i < 5; i++)
                 {
                     Alarms[i] = 0xffff;
@@ -744,7 +746,9 @@ namespace CommonComms
         /// </summary>
         public void ResetSensor(IDevice device, ISensorDefinition previous, ISensorDefinition sensor)
         {
+            string original = _sensor_original;
             ClearChanges();
+            _sensor_original = original;
             if (string.IsNullOrEmpty(_sensor_original))
                 _sensor_original = AppResources.Sensor + " " + (SensorNumber + 1).ToString() + " " + previous.Label;
 

@@ -27,7 +27,7 @@ namespace CommonComms
             }
             set
             {
-                if (!_old_AllowedActivationTime.HasValue || (_old_AllowedActivationTime.Value != value))
+                if (!_old_AllowedActivationTime.HasValue)
                 {
                     _old_AllowedActivationTime = _AllowedActivationTime;
                 }
@@ -125,7 +125,7 @@ namespace CommonComms
             }
             set
             {
-                if (!_oldServiceDue.HasValue || (_oldServiceDue.Value != value))
+                if (!_oldServiceDue.HasValue)
                 {
                     _oldServiceDue = _ServiceDue;
                 }
@@ -143,7 +143,7 @@ namespace CommonComms
             }
             set
             {
-                if (String.IsNullOrEmpty(_old_BatterySerialNumber) || (_BatterySerialNumber != value))
+                if (String.IsNullOrEmpty(_old_BatterySerialNumber))
                 {
                     _old_BatterySerialNumber = _BatterySerialNumber;
                 }
@@ -161,7 +161,7 @@ namespace CommonComms
             }
             set
             {
-                if (String.IsNullOrEmpty(_old_PCBSerialNumber) || (_PCBSerialNumber != value))
+                if (String.IsNullOrEmpty(_old_PCBSerialNumber))
                 {
                     _old_PCBSerialNumber = _PCBSerialNumber;
                 }

@@ -10,7 +10,7 @@ namespace CommonComms
         /// Returns empty on null, zero length or a range past the end. Trailing NUL and whitespace
         /// padding is stripped.
         /// </summary>
-        public static string ByteToString(byte[] b, int offset, int length)
+        public static string ByteToString(this byte[] b, int offset, int length)
         {
             if (b == null || length == 0 || b.Length < offset + length)
             {
@@ -19,7 +19,7 @@ namespace CommonComms
             return Encoding.ASCII.GetString(b, offset, length).Trim('\0').TrimEnd().Trim('\0');
         }
 
-        public static string UntrimmedByteToString(byte[] b, int offset, int length)
+        public static string UntrimmedByteToString(this byte[] b, int offset, int length)
         {
             if (b == null || length == 0 || b.Length < offset + length)
             {

@@ -36,7 +36,7 @@ namespace CommonDevice
                 ID = 0,
                 FreshAirConcentration = 0,
                 MolecularWeight = 1,
-                UnitsOptions = new[] {SensorUnits.Percent},
+                UnitsOptions = new[] {SensorUnits.percent},
                 Label = AppResources.NotFitted,
                 Gas = "",
                 AlarmType = 0x0000,
@@ -56,7 +56,7 @@ namespace CommonDevice
                 ComplianceType = ComplianceType.LEL,
                 FreshAirConcentration = 0,
                 MolecularWeight = 1.0,
-                UnitsOptions = new[] {SensorUnits.Percent},
+                UnitsOptions = new[] {SensorUnits.percent},
                 Label="LEL",
                 Gas = "LEL",
                 AlarmType = 0xFFA3,
@@ -76,7 +76,7 @@ namespace CommonDevice
                 ID = 2,
                 FreshAirConcentration = 20.9,
                 MolecularWeight = 31.9988,
-                UnitsOptions = new[] {SensorUnits.PercentV},
+                UnitsOptions = new[] {SensorUnits.percentvol},
                 CanCalibrateWithN2 = true,
                 Label = "O₂",
                 Gas = "O₂",
@@ -95,7 +95,7 @@ namespace CommonDevice
                 ID = 3,
                 FreshAirConcentration = 0,
                 MolecularWeight = 28.011,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "CO",
                 Gas = "CO",
                 AlarmType = 0xA3A3,
@@ -107,13 +107,13 @@ namespace CommonDevice
                 Maximum = 2000
             });
             
-            // IDs 4, 12, 33 and 47 share ComplianceType.H2S_Model_All_Gas and Gas "H₂S". They
+            // IDs 4, 12, 33 and 47 share ComplianceType.H2S and Gas "H₂S". They
             // differ in range (100, 200, 2000 and 500 ppm) and in decimals.
-            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.H2S_Model_All_Gas,
+            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.H2S,
                 ID = 4,
                 FreshAirConcentration = 0,
                 MolecularWeight = 34.076,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "H₂S",
                 Gas = "H₂S",
                 AlarmType = 0xA3A3,
@@ -132,7 +132,7 @@ namespace CommonDevice
                 ID = 5,
                 FreshAirConcentration = 0,
                 MolecularWeight = 44.01,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 NeedsZeroGas = true,
                 Label = "CO₂",
                 Gas = "CO₂",
@@ -151,7 +151,7 @@ namespace CommonDevice
                 ComplianceType = ComplianceType.LEL,
                 FreshAirConcentration = 0,
                 MolecularWeight = 1.0,
-                UnitsOptions = new[] {SensorUnits.Percent},
+                UnitsOptions = new[] {SensorUnits.percent},
                 Label="LEL-IR",
                 Gas = "LEL",
                 AlarmType = 0xFFA3,
@@ -169,7 +169,7 @@ namespace CommonDevice
                 ComplianceType = ComplianceType.LEL,
                 FreshAirConcentration = 0,
                 MolecularWeight = 1.0,
-                UnitsOptions = new[] {SensorUnits.Percent},
+                UnitsOptions = new[] {SensorUnits.percent},
                 Label="LPC",
                 Gas = "LEL",
                 AlarmType = 0xFFA3,
@@ -185,7 +185,7 @@ namespace CommonDevice
                 ID = 9,
                 FreshAirConcentration = 0,
                 MolecularWeight = 64.06,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "SO₂",
                 Gas = "SO₂",
                 AlarmType = 0xA3A3,
@@ -201,7 +201,7 @@ namespace CommonDevice
                 ID = 10,
                 FreshAirConcentration = 0,
                 MolecularWeight = 46.0055,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "NO₂",
                 Gas = "NO₂",
                 AlarmType = 0xA3A3,
@@ -217,7 +217,7 @@ namespace CommonDevice
                 ID = 11,
                 FreshAirConcentration = 0,
                 MolecularWeight = 17.02,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "NH₃",
                 Gas = "NH₃",
                 AlarmType = 0xA3A3,
@@ -229,11 +229,11 @@ namespace CommonDevice
                 Maximum = 100
             });
             
-            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.H2S_Model_All_Gas,
+            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.H2S,
                 ID = 12,
                 FreshAirConcentration = 0,
                 MolecularWeight = 34.076,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "H₂S",
                 Gas = "H₂S",
                 AlarmType = 0xA3A3,
@@ -249,7 +249,7 @@ namespace CommonDevice
                 ID = 13,
                 FreshAirConcentration = 0,
                 MolecularWeight = 28.011,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label="CO",
                 Gas = "CO",
                 AlarmType = 0xA3A3,
@@ -264,11 +264,11 @@ namespace CommonDevice
             // VOC entries use the base SensorDefinition rather than SensorWithErrorDefinition.
             // They differ among themselves only in decimals and Maximum (6000, 650, 20, 1000 and
             // 10000 ppm).
-            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.VOC_T5S,
+            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.VOC,
                 ID = 14,
                 FreshAirConcentration = 0,
                 MolecularWeight = 1,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "VOC",
                 Gas = "VOC",
                 AlarmType = 0xA3A3,
@@ -284,7 +284,7 @@ namespace CommonDevice
                 ID = 15,
                 FreshAirConcentration = 0,
                 MolecularWeight = 33.99758,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "PH₃",
                 Gas = "PH₃",
                 AlarmType = 0xA3A3,
@@ -296,11 +296,11 @@ namespace CommonDevice
                 Maximum = 10
             });
             
-            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.Cl2,
+            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.CL2,
                 ID = 16,
                 FreshAirConcentration = 0,
                 MolecularWeight = 70.906,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "Cl₂",
                 Gas = "Cl₂",
                 AlarmType = 0xA3A3,
@@ -318,7 +318,7 @@ namespace CommonDevice
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.HCN,
                 ID = 17,
                 MolecularWeight = 27.0253,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "HCN",
                 Gas = "HCN",
                 AlarmType = 0xA3A3,
@@ -330,10 +330,10 @@ namespace CommonDevice
                 Maximum = 100
             });
             
-            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.H2_5e_gen1,
+            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.H2,
                 ID = 18,
                 MolecularWeight = 2.016,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "H₂",
                 Gas = "H₂",
                 AlarmType = 0xFFA3,
@@ -348,7 +348,7 @@ namespace CommonDevice
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.CO,
                 ID = 19,
                 MolecularWeight = 31.9988,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "CO",
                 Gas = "CO",
                 AlarmType = 0xA3A3,
@@ -360,10 +360,10 @@ namespace CommonDevice
                 Maximum = 10000
             });
             
-            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.H2S_Model_All_Gas,
+            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.H2S,
                 ID = 33,
                 MolecularWeight = 34.076,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "H₂S",
                 Gas = "H₂S",
                 AlarmType = 0xA3A3,
@@ -378,7 +378,7 @@ namespace CommonDevice
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.NO,
                 ID = 21,
                 MolecularWeight = 30.01,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "NO",
                 Gas = "NO",
                 AlarmType = 0xA3A3,
@@ -392,10 +392,10 @@ namespace CommonDevice
             
             // Minimum is 10 here, the only non-zero Minimum in the list, so the range runs from 10
             // to 100 ppm.
-            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.HCl,
+            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.HCL,
                 ID = 22,
                 MolecularWeight = 36.458,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "HCl",
                 Gas = "HCl",
                 AlarmType = 0xA3A3,
@@ -410,7 +410,7 @@ namespace CommonDevice
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.ETO,
                 ID = 23,
                 MolecularWeight = 1,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "ETO",
                 Gas = "ETO",
                 AlarmType = 0xA3A3,
@@ -425,7 +425,7 @@ namespace CommonDevice
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.ACN,
                 ID = 24,
                 MolecularWeight = 41.05,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "ACN",
                 Gas = "ACN",
                 AlarmType = 0xA3A3,
@@ -437,10 +437,10 @@ namespace CommonDevice
                 Maximum = 100
             });
             
-            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.VOC_T5S,
+            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.VOC,
                 ID = 25,
                 MolecularWeight = 1,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "VOC",
                 Gas = "VOC",
                 AlarmType = 0xA3A3,
@@ -457,7 +457,7 @@ namespace CommonDevice
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.CO2,
                 ID = 26,
                 MolecularWeight = 44.01,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 NeedsZeroGas = true,
                 Label = "CO₂",
                 Gas = "CO₂",
@@ -473,7 +473,7 @@ namespace CommonDevice
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.HCHO,
                 ID = 27,
                 MolecularWeight = 30.01,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "HCHO",
                 Gas = "HCHO",
                 AlarmType = 0xA3A3,
@@ -488,7 +488,7 @@ namespace CommonDevice
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.CO,
                 ID = 32,
                 MolecularWeight = 28.011,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label="CO",
                 Gas = "CO",
                 AlarmType = 0xA3A3,
@@ -505,7 +505,7 @@ namespace CommonDevice
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.CO2,
                 ID = 39,
                 MolecularWeight = 44.01,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 NeedsZeroGas = true,
                 Label = "CO₂",
                 Gas = "CO₂",
@@ -523,7 +523,7 @@ namespace CommonDevice
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.CO,
                 ID = 34,
                 MolecularWeight = 28.011,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label="CO",
                 Gas = "CO",
                 AlarmType = 0xA3A3,
@@ -535,10 +535,10 @@ namespace CommonDevice
                 Maximum = 500
             });
             
-            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.VOC_T5S,
+            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.VOC,
                 ID = 40,
                 MolecularWeight = 1,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "VOC",
                 Gas = "VOC",
                 AlarmType = 0xA3A3,
@@ -553,7 +553,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.SO2,
                 ID = 35,
                 MolecularWeight = 64.06,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "SO₂",
                 Gas = "SO₂",
                 AlarmType = 0xA3A3,
@@ -568,7 +568,7 @@ namespace CommonDevice
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.PH3,
                 ID = 41,
                 MolecularWeight = 33.99758,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "PH₃",
                 Gas = "PH₃",
                 AlarmType = 0xA3A3,
@@ -580,12 +580,12 @@ namespace CommonDevice
                 Maximum = 2000
             });
             
-            // Units is "mg/m³" while UnitsOptions still lists PartsPerMillion and PercentLEL, so
+            // Units is "mg/m³" while UnitsOptions still lists ppm and mg, so
             // Units and UnitsOptions are set independently.
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.THT,
                 ID = 42,
                 MolecularWeight = 88.1,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "THT",
                 Gas = "THT",
                 AlarmType = 0xA3A3,
@@ -597,14 +597,14 @@ namespace CommonDevice
                 Maximum = 50
             });
             
-            // Only PartsPerMillion is offered here, unlike IDs 5, 26 and 39, which also list
-            // PercentLEL. A units chooser built from UnitsOptions gets a single choice for this
+            // Only ppm is offered here, unlike IDs 5, 26 and 39, which also list
+            // mg. A units chooser built from UnitsOptions gets a single choice for this
             // sensor.
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.CO2,
                 ID = 43,
                 MolecularWeight = 44.01,
                 FreshAirConcentration = 0,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion},
+                UnitsOptions = new[] {SensorUnits.ppm},
                 NeedsZeroGas = true,
                 Label = "CO₂",
                 Gas = "CO₂",
@@ -625,7 +625,7 @@ namespace CommonDevice
                 ID = 44,
                 FreshAirConcentration = 20.9,
                 MolecularWeight = 31.9988,
-                UnitsOptions = new[] {SensorUnits.PercentV},
+                UnitsOptions = new[] {SensorUnits.percentvol},
                 CanCalibrateWithN2 = true,
                 Label = "O₂",
                 Gas = "O₂",
@@ -645,10 +645,10 @@ namespace CommonDevice
                 }
             });
             
-            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.VOC_T5S,
+            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.VOC,
                 ID = 45,
                 MolecularWeight = 1,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "VOC",
                 Gas = "VOC",
                 AlarmType = 0xA3A3,
@@ -660,10 +660,10 @@ namespace CommonDevice
                 Maximum = 1000
             });
             
-            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.VOC_T5S,
+            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.VOC,
                 ID = 46,
                 MolecularWeight = 1,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "VOC",
                 Gas = "VOC",
                 AlarmType = 0xA3A3,
@@ -678,10 +678,10 @@ namespace CommonDevice
             // DefaultAlarms has five values here too, matching ID 44. Keep the same length and
             // position order as the other entries with defaults, because the positions are read as
             // the same slots for every sensor.
-            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.H2S_Model_All_Gas,
+            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.H2S,
                 ID = 47,
                 MolecularWeight = 34.076,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "H₂S",
                 Gas = "H₂S",
                 AlarmType = 0xA3A3,
@@ -705,7 +705,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.SO2,
                 ID = 48,
                 MolecularWeight = 64.06,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "SO₂",
                 Gas = "SO₂",
                 AlarmType = 0xA3A3,
@@ -728,7 +728,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.CO,
                 ID = 49,
                 MolecularWeight = 28.011,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "CO",
                 Gas = "CO",
                 AlarmType = 0xA3A3,
@@ -749,10 +749,10 @@ namespace CommonDevice
             
             // The Xs entries use AllGasSensorDefinition with Gas "All" rather than a single gas.
             // MolecularWeight is 1 here, as on the VOC and ETO entries.
-            Sensors.Add(new AllGasSensorDefinition{ ComplianceType = ComplianceType.Xs,
+            Sensors.Add(new AllGasSensorDefinition{ ComplianceType = ComplianceType.ALL,
                 ID = 50,
                 MolecularWeight = 1,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "Xs (low)",
                 Gas = "All",
                 AlarmType = 0xA3A3,
@@ -764,12 +764,12 @@ namespace CommonDevice
                 Maximum = 10
             });
             
-            // This shares ComplianceType.Xs and Gas "All" with ID 50. The Label, decimals and
+            // This shares ComplianceType.ALL and Gas "All" with ID 50. The Label, decimals and
             // range (0 to 1000 with 1 decimal, against 0 to 10 with 2) are what separate the two.
-            Sensors.Add(new AllGasSensorDefinition{ ComplianceType = ComplianceType.Xs,
+            Sensors.Add(new AllGasSensorDefinition{ ComplianceType = ComplianceType.ALL,
                 ID = 51,
                 MolecularWeight = 1,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "Xs",
                 Gas = "All",
                 AlarmType = 0xA3A3,
@@ -781,10 +781,10 @@ namespace CommonDevice
                 Maximum = 1000
             });
             
-            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.H2_5e_gen1,
+            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.H2,
                 ID = 52,
                 MolecularWeight = 2.016,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "H₂",
                 Gas = "H₂",
                 AlarmType = 0xA3A3,
@@ -799,7 +799,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.CH4S,
                 ID = 53,
                 MolecularWeight = 48.11,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "CH₄S",
                 Gas = "CH₄S",
                 AlarmType = 0xA3A3,
@@ -814,7 +814,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.NO2,
                 ID = 54,
                 MolecularWeight = 46.0055,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "NO₂",
                 Gas = "NO₂",
                 AlarmType = 0xA3A3,
@@ -829,7 +829,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.HCHO,
                 ID = 55,
                 MolecularWeight = 30.01,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "HCHO",
                 Gas = "HCHO",
                 AlarmType = 0xA3A3,
@@ -844,7 +844,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.HCN,
                 ID = 56,
                 MolecularWeight = 27.0253,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "HCN",
                 Gas = "HCN",
                 AlarmType = 0xA3A3,
@@ -859,7 +859,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.PH3,
                 ID = 57,
                 MolecularWeight = 33.99758,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "PH₃",
                 Gas = "PH₃",
                 AlarmType = 0xA3A3,
@@ -873,10 +873,10 @@ namespace CommonDevice
             
             // ConversionDecimals is -2 here while DisplayDecimals stays 0. A negative conversion
             // precision is paired with whole-number display, as in IDs 5, 34, 39 and 43.
-            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.H2_5e_gen1,
+            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.H2,
                 ID = 58,
                 MolecularWeight = 2.016,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "H₂",
                 Gas = "H₂",
                 AlarmType = 0xA3A3,
@@ -891,7 +891,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.HF,
                 ID = 59,
                 MolecularWeight = 20.01,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "HF",
                 Gas = "HF",
                 AlarmType = 0xA3A3,
@@ -906,7 +906,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.HCHO,
                 ID = 60,
                 MolecularWeight = 30.01,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "HCHO",
                 Gas = "HCHO",
                 AlarmType = 0xA3A3,
@@ -918,12 +918,12 @@ namespace CommonDevice
                 Maximum = 100
             });
             
-            // Only PartsPerMillion is offered for O₃, with a 0 to 5 ppm range shown to 2 decimals,
+            // Only ppm is offered for O₃, with a 0 to 5 ppm range shown to 2 decimals,
             // so the smallest shown step is 0.01 ppm.
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.O3,
                 ID = 61,
                 MolecularWeight = 47.998,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion},
+                UnitsOptions = new[] {SensorUnits.ppm},
                 Label = "O₃",
                 Gas = "O₃",
                 AlarmType = 0xA3A3,
@@ -935,11 +935,11 @@ namespace CommonDevice
                 Maximum = 5
             });
             
-            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.Cl2,
+            Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.CL2,
                 ID = 62,
                 FreshAirConcentration = 0,
                 MolecularWeight = 70.906,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "Cl₂",
                 Gas = "Cl₂",
                 AlarmType = 0xA3A3,
@@ -955,7 +955,7 @@ namespace CommonDevice
                 ID = 63,
                 FreshAirConcentration = 0,
                 MolecularWeight = 17.02,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion, SensorUnits.PercentLEL},
+                UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "NH₃",
                 Gas = "NH₃",
                 AlarmType = 0xA3A3,
@@ -973,7 +973,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.ETO,
                 ID = 64,
                 MolecularWeight = 1,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion},
+                UnitsOptions = new[] {SensorUnits.ppm},
                 Label = "ETO A",
                 Gas = "C₂H₄O",
                 AlarmType = 0xA3A3,
@@ -988,7 +988,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.ETO,
                 ID = 65,
                 MolecularWeight = 1,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion},
+                UnitsOptions = new[] {SensorUnits.ppm},
                 Label = "ETO B",
                 Gas = "C₂H₄O",
                 AlarmType = 0xA3A3,
@@ -1003,7 +1003,7 @@ namespace CommonDevice
             Sensors.Add(new SensorDefinition{ ComplianceType = ComplianceType.ETO,
                 ID = 66,
                 MolecularWeight = 1,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion},
+                UnitsOptions = new[] {SensorUnits.ppm},
                 Label = "ETO C",
                 Gas = "C₂H₄O",
                 AlarmType = 0xA3A3,
@@ -1017,11 +1017,11 @@ namespace CommonDevice
             
             // IDs 67 and 68 share Gas "ClO₂" but use different ComplianceType values and ranges (1
             // against 100 ppm).
-            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.ClO2_Gen1,
+            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.ClO2,
                 ID = 67,
                 FreshAirConcentration = 0,
                 MolecularWeight = 67.45,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion},
+                UnitsOptions = new[] {SensorUnits.ppm},
                 Label = "ClO₂",
                 Gas = "ClO₂",
                 AlarmType = 0xA3A3,
@@ -1033,11 +1033,11 @@ namespace CommonDevice
                 Maximum = 1
             });
             
-            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.ClO2_1,
+            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.ClO2,
                 ID = 68,
                 FreshAirConcentration = 0,
                 MolecularWeight = 67.45,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion},
+                UnitsOptions = new[] {SensorUnits.ppm},
                 Label = "ClO₂",
                 Gas = "ClO₂",
                 AlarmType = 0xA3A3,
@@ -1049,11 +1049,11 @@ namespace CommonDevice
                 Maximum = 100
             });
             
-            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.ClO2_Gen1,
+            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.ClO2,
                 ID = 69,
                 FreshAirConcentration = 0,
                 MolecularWeight = 77.95,
-                UnitsOptions = new[] {SensorUnits.PartsPerMillion},
+                UnitsOptions = new[] {SensorUnits.ppm},
                 Label = "AsH₃",
                 Gas = "AsH₃",
                 AlarmType = 0xA3A3,
@@ -1069,7 +1069,7 @@ namespace CommonDevice
                 ComplianceType = ComplianceType.LEL,
                 FreshAirConcentration = 0,
                 MolecularWeight = 1.0,
-                UnitsOptions = new[] {SensorUnits.Percent},
+                UnitsOptions = new[] {SensorUnits.percent},
                 Label="LEL",
                 Gas = "LEL",
                 AlarmType = 0xFFA3,
@@ -1085,7 +1085,7 @@ namespace CommonDevice
                 ComplianceType = ComplianceType.LEL,
                 FreshAirConcentration = 0,
                 MolecularWeight = 1.0,
-                UnitsOptions = new[] {SensorUnits.Percent},
+                UnitsOptions = new[] {SensorUnits.percent},
                 Label="LEL",
                 Gas = "LEL",
                 AlarmType = 0xFFA3,
@@ -1101,7 +1101,7 @@ namespace CommonDevice
                 ComplianceType = ComplianceType.LEL,
                 FreshAirConcentration = 0,
                 MolecularWeight = 1.0,
-                UnitsOptions = new[] {SensorUnits.Percent},
+                UnitsOptions = new[] {SensorUnits.percent},
                 Label="LEL",
                 Gas = "LEL",
                 AlarmType = 0xFFA3,
@@ -1121,7 +1121,7 @@ namespace CommonDevice
                 ID = 70,
                 FreshAirConcentration = 20.9,
                 MolecularWeight = 31.9988,
-                UnitsOptions = new[] {SensorUnits.PercentV},
+                UnitsOptions = new[] {SensorUnits.percentvol},
                 Label = "O₂",
                 Gas = "O₂",
                 CanCalibrateWithN2 = true,

@@ -17,13 +17,11 @@ namespace ComplianceInterfaces
         /// <returns>The to date timestamp.</returns>
         /// <param name="time">Time.</param>
 
-        public static DateTime TimeStampToDateTime(uint time)
+        public static DateTime TimeStampToDateTime(this uint time)
         {
             var converted = new DateTime(2010, 1, 1); 
 
-            // A TimeSpan tick is 100 nanoseconds, so multiplying by 10000000 turns seconds into
-            // ticks.
-            return converted.Add (new TimeSpan(time * 10000000));
+            return converted.Add (TimeSpan.FromSeconds(time));
 
         }
 

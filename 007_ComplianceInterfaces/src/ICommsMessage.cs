@@ -11,7 +11,8 @@ namespace ComplianceInterfaces
     {
         BLE,
         NFC,
-        USB
+        USB,
+        WEB
     }
 
     public delegate void HandleMessageResponse(ICommsMessage m);

@@ -1853,6 +1853,12 @@ namespace Language.ResX {
             }
         }
         
+        public static string Greencompliance {
+            get {
+                return ResourceManager.GetString("Greencompliance", resourceCulture);
+            }
+        }
+        
         public static string Ixnonix {
             get {
                 return ResourceManager.GetString("Ixnonix", resourceCulture);

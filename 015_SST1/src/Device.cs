@@ -77,13 +77,13 @@ namespace SST1
                 case 1: return 0xffff;
                 case 2: return 0xffff;
                 case 3:
-                    // Nr compliance sensors use the fixed levels 18.0 and 22.0; others use a
+                    // O2 sensors use the fixed levels 18.0 and 22.0; others use a
                     // quarter and half of the maximum, e.g. 25 and 50 for a maximum of 100.
-                    if (sensor.ComplianceType == ComplianceType.Nr)
+                    if (sensor.ComplianceType == ComplianceType.O2)
                         return sensor.DoubleToValue(18.0);
                     return sensor.DoubleToValue(sensor.Maximum / 4);
                 case 4:
-                    if (sensor.ComplianceType == ComplianceType.Nr)
+                    if (sensor.ComplianceType == ComplianceType.O2)
                         return sensor.DoubleToValue(22.0);
                     return sensor.DoubleToValue(sensor.Maximum / 2);
                 case 5: return 0xffff;

@@ -56,7 +56,7 @@ namespace PDMPRO.Upgrade
         {
             // Only Wireless selects Bluetooth; every other method goes to the NFC upgrader, which
             // fails at once.
-            if (method == UpgradeMethods.Wireless)
+            if (method == UpgradeMethods.BLE)
             {
                 _upgrader = new BLEUpgrader();
             }

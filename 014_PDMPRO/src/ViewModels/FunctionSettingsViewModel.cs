@@ -237,9 +237,9 @@ namespace PDMPRO.ViewModels
 
                 if (c != null)
                 {
-                    // Only BlockOverwrite counts as true; every other FullMode value reads as
+                    // Only Stop counts as true; every other FullMode value reads as
                     // false.
-                    _DatalogFullMode = c.LogFullMode == FullMode.BlockOverwrite;
+                    _DatalogFullMode = c.LogFullMode == FullMode.Stop;
                 }
 
                 return _DatalogFullMode;
@@ -252,9 +252,9 @@ namespace PDMPRO.ViewModels
 
                     if (c != null)
                     {
-                        // False always writes CircularOverwrite, so a device in some third mode is
-                        // switched to circular once the setting is changed.
-                        c.LogFullMode = value == true ? FullMode.BlockOverwrite : FullMode.CircularOverwrite;
+                        // False always writes Wrap, so a device in some third mode is
+                        // switched to Wrap once the setting is changed.
+                        c.LogFullMode = value == true ? FullMode.Stop : FullMode.Wrap;
                         c.HasSettingChanged(_device);
                     }
                 });

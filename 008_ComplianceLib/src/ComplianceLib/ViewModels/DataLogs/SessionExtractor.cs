@@ -571,7 +571,7 @@ namespace ComplianceLib.ViewModels.DataLogs
         {
             IsBusy = true;
             Summaries.Clear();
-            _extractor = _device.LogExtractor.ExtractSessions(Snapshot0, UpgradeMethods.NFC).Subscribe(
+            _extractor = _device.LogExtractor.ExtractSessions(Snapshot0, UpgradeMethods.Dock).Subscribe(
                 new Observer<ISessionProgress>
                     (
                        session => // OnNext
@@ -611,7 +611,7 @@ namespace ComplianceLib.ViewModels.DataLogs
         /// </summary>
         void StartDownloadNFC(ICommsMessage m)
         {
-            _extractor = _device.LogExtractor.ExtractLogSession(_device, m, ComplianceInterfaces.UpgradeMethods.NFC, _sessionsToDownload, Snapshot0).Subscribe(
+            _extractor = _device.LogExtractor.ExtractLogSession(_device, m, ComplianceInterfaces.UpgradeMethods.Dock, _sessionsToDownload, Snapshot0).Subscribe(
                 new Observer<ILogProgress>
                     (
                        session => // OnNext

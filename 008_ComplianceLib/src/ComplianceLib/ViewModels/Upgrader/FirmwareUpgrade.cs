@@ -72,7 +72,7 @@ namespace ComplianceLib.ViewModels.Upgrader
                     Result = "";
                     // The Start command always passes USB as the method. The method chosen from
                     // the BLE flag is passed in PrepareUpgrade.
-                    _upgrader.StartUpgrade(_upgrade.Info, UpgradeMethods.USB, this,BLEComms.Communicator.Instance);
+                    _upgrader.StartUpgrade(_upgrade.Info, UpgradeMethods.Dock, this,BLEComms.Communicator.Instance);
                 }
                 catch (System.Exception ex)
                 {
@@ -140,7 +140,7 @@ namespace ComplianceLib.ViewModels.Upgrader
             // opens.
             try
             {
-                _upgrader.PrepareUpgrade(_upgrade.Info, _upgrade.UpgradeViaBLE?UpgradeMethods.BLE:UpgradeMethods.USB, this, Communicator.Instance);
+                _upgrader.PrepareUpgrade(_upgrade.Info, _upgrade.UpgradeViaBLE?UpgradeMethods.BLE:UpgradeMethods.Dock, this, Communicator.Instance);
             }
             catch (System.Exception ex)
             {

@@ -1,0 +1,9 @@
+/*
+ * Marks a message that only the Enforcer dock answers.
+ */
+namespace ComplianceInterfaces
+{
+    public interface IEnforcerMessage
+    {
+    }
+}
