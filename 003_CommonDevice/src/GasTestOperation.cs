@@ -7,7 +7,6 @@ namespace CommonDevice
 	using ComplianceDebug;
 	using ComplianceInterfaces;
 	using Compliance.Data;
-	using CommonComms.CommonPump.v1;
 	using Language;
 
 	/// <summary>
@@ -84,13 +83,9 @@ namespace CommonDevice
 		public byte ZeroMap { get; set; }
 		public byte SpanMap { get; set; }
 		public bool IsBump { get; set; }
-		/// <summary>
-		/// The getter always returns false, so messages built here never mark a factory calibration
-		/// whatever was assigned.
-		/// </summary>
 		public bool IsFactory
 		{
-			get { return false; }
+			get { return _IsFactory; }
 			set { _IsFactory = value; }
 		}
 		public bool IsEnforcer { get; set; }
@@ -402,7 +397,7 @@ namespace CommonDevice
 					{
 						ushort value = sensorConfig.DoubleToValue(gas.Concentration);
 						ctrl.SetSensorConcentration(sensor, value);
-						ctrl.SetSensorResponseFactor(sensor, (ushort)(sensorConfig.Gas.ResponseFactor * 100));
+						ctrl.SetSensorResponseFactor(sensor, (ushort)(sensorConfig.ResponseFactor));
 						found = true;
 					}
 				}
@@ -473,7 +468,7 @@ namespace CommonDevice
 					{
 						ushort value = sensorConfig.DoubleToValue(gas.Concentration);
 						ctrl.SpanConcentrations[sensor] = value;
-						ctrl.ResponseFactor[sensor] = (ushort)(sensorConfig.Gas.ResponseFactor * 100);
+						ctrl.ResponseFactor[sensor] = (ushort)(sensorConfig.ResponseFactor);
 						found = true;
 					}
 				}
@@ -492,7 +487,7 @@ namespace CommonDevice
 						{
 							ushort value = sensorConfig.DoubleToValue(gas.Concentration);
 							ctrl.SpanConcentrations[sensor] = value;
-							ctrl.ResponseFactor[sensor] = (ushort)(sensorConfig.Gas.ResponseFactor * 100);
+							ctrl.ResponseFactor[sensor] = (ushort)(sel.ResponseFactor * 100);
 							found = true;
 							break;
 						}

@@ -1,6 +1,5 @@
 namespace CommonDevice
 {
-	using CommonComms.CommonPump.v1;
 	using System;
 	using System.Threading.Tasks;
 	using CommonComms;

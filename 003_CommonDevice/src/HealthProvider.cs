@@ -162,7 +162,7 @@ namespace CommonDevice
         public virtual int GetSensorHealth(int sensor_number)
         {
             // A slot number past the end of the slot list adds -1.
-            if (sensor_number >=Globals.CurrentDevice.SensorSlots.Count )
+            if (sensor_number >=Device.SensorSlots.Count )
             {
                 return -1;
             }

@@ -54,10 +54,10 @@ namespace CommonDevice
 		public virtual ushort DoubleToValue(double v)
 		{
 			v += Offset;
-			// With Offset 0 and ConversionDecimals 1, 20.5 becomes 205; the cast to ushort
-			// truncates any remaining fraction.
+			// With Offset 0 and ConversionDecimals 1, 20.5 becomes 205; rounded, so that 2.05
+			// (204.99999...) with two decimals is stored as 205.
 			v *= Math.Pow(10, ConversionDecimals);
-			return (ushort)v;
+			return (ushort)Math.Round(v);
 		}
 
 		public virtual double ValueToDouble(ushort v, out string units)

@@ -1015,8 +1015,7 @@ namespace CommonDevice
                 Maximum = 1000
             });
             
-            // IDs 67 and 68 share Gas "ClO₂" but use different ComplianceType values and ranges (1
-            // against 100 ppm).
+            // IDs 67 and 68 share Gas "ClO₂" and differ in range (1 against 100 ppm).
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.ClO2,
                 ID = 67,
                 FreshAirConcentration = 0,
@@ -1049,7 +1048,7 @@ namespace CommonDevice
                 Maximum = 100
             });
             
-            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.ClO2,
+            Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.AsH3,
                 ID = 69,
                 FreshAirConcentration = 0,
                 MolecularWeight = 77.95,
@@ -1063,54 +1062,6 @@ namespace CommonDevice
                 Units = "ppm",
                 Minimum = 0,
                 Maximum = 1
-            });
-            
-            Sensors.Add(new LELIRSensorDefinition{ ID = 67,
-                ComplianceType = ComplianceType.LEL,
-                FreshAirConcentration = 0,
-                MolecularWeight = 1.0,
-                UnitsOptions = new[] {SensorUnits.percent},
-                Label="LEL",
-                Gas = "LEL",
-                AlarmType = 0xFFA3,
-                ConversionDecimals = 0,
-                DisplayDecimals = 0,
-                Offset = 0,
-                Units = "%",
-                Minimum = 0,
-                Maximum = 100
-            });
-            
-            Sensors.Add(new LELIRSensorDefinition{ ID = 68,
-                ComplianceType = ComplianceType.LEL,
-                FreshAirConcentration = 0,
-                MolecularWeight = 1.0,
-                UnitsOptions = new[] {SensorUnits.percent},
-                Label="LEL",
-                Gas = "LEL",
-                AlarmType = 0xFFA3,
-                ConversionDecimals = 0,
-                DisplayDecimals = 0,
-                Offset = 0,
-                Units = "%",
-                Minimum = 0,
-                Maximum = 100
-            });
-            
-            Sensors.Add(new LELIRSensorDefinition{ ID = 69,
-                ComplianceType = ComplianceType.LEL,
-                FreshAirConcentration = 0,
-                MolecularWeight = 1.0,
-                UnitsOptions = new[] {SensorUnits.percent},
-                Label="LEL",
-                Gas = "LEL",
-                AlarmType = 0xFFA3,
-                ConversionDecimals = 0,
-                DisplayDecimals = 0,
-                Offset = 0,
-                Units = "%",
-                Minimum = 0,
-                Maximum = 100
             });
             
             // This is the only entry whose ConversionDecimals (2) is larger than its

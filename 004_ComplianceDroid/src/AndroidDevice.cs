@@ -8,6 +8,7 @@ using Compliance.Droid;
 using ComplianceInterfaces;
 using System.Text;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Compliance.Droid.AndroidDevice))]
 namespace Compliance.Droid
 {
     public class AndroidDevice : IPhone

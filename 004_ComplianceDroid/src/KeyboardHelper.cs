@@ -4,6 +4,7 @@ using Compliance.Droid;
 using ComplianceInterfaces;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Compliance.Droid.KeyboardHelper))]
 namespace Compliance.Droid
 {
     public class KeyboardHelper : IKeyboardHelper

@@ -5,14 +5,13 @@ using Android.Views;
 using ComplianceDebug;
 using System;
 using System.Text;
-using Debug = ComplianceDebug.Log;
+using Debug = ComplianceDebug;
 using AndHUD;
 using Application = Android.App.Application;
 using Xamarin.Forms;
 using Compliance;
 using Compliance.Droid;
 using AlertDialog = Android.App.AlertDialog;
-using ComplianceLib;
 using System.Security.Cryptography;
 using Org.Apache.Http.Authentication;
 using Language.ResX;
@@ -844,9 +843,7 @@ namespace Compliance.Droid
             {
                 byte[] request = new byte[4];
 
-                // This first byte differs from the 0x02 used in NFCTranscieve's NfcV requests, so
-                // the two classes do not send identical status frames.
-                request[0] = 0x22;
+                request[0] = 0x02;
                 request[1] = 0xad; //Status
                 request[2] = 0x02;
                 request[3] = 0x0d;

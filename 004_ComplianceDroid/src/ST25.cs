@@ -33,9 +33,12 @@ namespace Compliance.Droid
         public bool LockAbort { get; set; }
         /// <summary>
         /// Closes the tag and clears it, raising ST25Departed, then tears down any open session.
+        /// While LockAbort is set only a forced abort does this.
         /// </summary>
         public void Abort(bool force=false)
         {
+            if (LockAbort && !force)
+                return;
             Log.Debug("Abort called and actioned");
             TryCloseTag();
             TagInfo = null;
@@ -45,7 +48,7 @@ namespace Compliance.Droid
             }
         }
         /// <summary>
-        /// Detaches every subscriber except ProgressUpdate, which is left attached.
+        /// Detaches every subscriber.
         /// </summary>
         public void RemoveAllMessageResponseHandlers()
         {
@@ -90,6 +93,13 @@ namespace Compliance.Droid
                 foreach (var d in ScanTimeout.GetInvocationList())
                 {
                     ScanTimeout -= (HandleScanTimeout)d;
+                }
+            }
+            if (ProgressUpdate != null)
+            {
+                foreach (var d in ProgressUpdate.GetInvocationList())
+                {
+                    ProgressUpdate -= (HandleProgressUpdate)d;
                 }
             }
         }

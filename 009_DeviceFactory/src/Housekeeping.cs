@@ -50,7 +50,7 @@ namespace DeviceFactory
         {
             var config = new Configuration();
 
-            if (await config.GetSettingAsBool (Configuration.SettingTypes.AutoData))
+            if (await config.GetSettingAsBool (Configuration.SettingTypes.CACHE_DATA))
             {
                 var cut_off_date = DateTime.Now.Subtract (new TimeSpan (30, 0, 0, 0));
 

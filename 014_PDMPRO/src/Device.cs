@@ -7,7 +7,6 @@ using CommonComms;
 using Compliance.Interfaces;
 using ComplianceDebug;
 using Compliance.Data;
-using Compliance.Data.Devices;
 
 namespace PDMPRO
 {
@@ -170,7 +169,7 @@ namespace PDMPRO
             this.Setup = new List<IDeviceSetupGroup>();
             Changes = new List<ISettingChanged>();
             // The order added here is the order the setup pages are kept in.
-            this.Setup.Add(new FileFunction());
+            this.Setup.Add(new FileFunctionSetup());
             this.Setup.Add(new DeviceIdentification());
             this.Setup.Add(new FunctionSettings());
             this.Setup.Add(new SensorSetup());
@@ -204,7 +203,7 @@ namespace PDMPRO
             _dm.Add(bc);
             ExpiryConfig ec = new ExpiryConfig();
             _dm.Add(ec);
-            ComplianceConfig id = new ComplianceConfig();
+            CommonComms.ComplianceConfig id = new CommonComms.ComplianceConfig();
             _dm.Add(id);
 
             _em = new List<ICommsMessage> ();

@@ -324,7 +324,7 @@ namespace SST1
             _pm = new List<ICommsMessage>();
 
             // Setup groups are added in the order the setup pages appear.
-            Setup.Add(new FileFunction());
+            Setup.Add(new FileFunctionSetup());
             Setup.Add(new DeviceIdentification());
             Setup.Add(new FunctionSettings());
             Setup.Add(new SensorSetup());
@@ -440,7 +440,7 @@ namespace SST1
             }
             // processing the events can calculate dose/getmax895 before the records are sorted and full set of calibration data 
             //have been processed
-            CommonComms.SensorConfig st = SensorHelper.GetSlotCurrentSensor(this);
+            CommonComms.SensorConfig st = SensorHelper.GetSlotCurrentSensor(this, 0);
             // Raw entries are ordered by time before processing, because Process can derive values
             // from earlier entries.
             all = all.OrderBy(f => f.TimeStamp).ToList();

@@ -6,6 +6,7 @@ using Xamarin.Forms;
 using Language;
 using ComplianceDebug;
 using Compliance.Interfaces;
+using ComplianceInterfaces;
 
 namespace SST1 
 {

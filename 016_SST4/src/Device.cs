@@ -321,7 +321,7 @@ namespace SST4
             Changes = new List<ISettingChanged>();
             _dm = new List<ICommsMessage>();
             _em = new List<ICommsMessage>();
-            Setup.Add(new FileFunction());
+            Setup.Add(new FileFunctionSetup());
             Setup.Add(new DeviceIdentification());
             Setup.Add(new FunctionSettings());
             Setup.Add(new SensorSetup());
@@ -347,7 +347,7 @@ namespace SST4
             _dm.Add(bump);
             ExpiryConfig exp = new ExpiryConfig();
             _dm.Add(exp);
-            ComplianceConfig comp = new ComplianceConfig();
+            CommonComms.ComplianceConfig comp = new CommonComms.ComplianceConfig();
             _dm.Add(comp);
             Snapshot1 snap1 = new Snapshot1();
             _dm.Add(snap1);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Xml;
-using System.Diagnostics;
 using System.Threading.Tasks;
 
 using Compliance.Data;
@@ -109,7 +108,7 @@ namespace Upgrades
                                     case "pcb":
                                         xmlReader.Read();
                                         info.PCB = xmlReader.ReadContentAsString();
-                                        hashList.Add(info.RequiresApp);
+                                        hashList.Add(info.PCB);
                                         break;
                                     case "requiresapp":
                                         xmlReader.Read();
@@ -193,7 +192,7 @@ namespace Upgrades
 
             foreach (var x in input)
             {
-                sb.Append(input.ToString());
+                sb.Append(x.ToString());
             }
             string sourceString = sb.ToString();
 
@@ -319,12 +318,12 @@ namespace Upgrades
                 {
                     byte[] bs = new byte[256];
 
-                    for (int i = 0; i < (reader.Length); i++)
+                    int n;
+                    while ((n = reader.Read(bs, 0, bs.Length)) > 0)
                     {
-                        reader.Read(bs, 0, bs.Length);
-                        foreach (var b in bs)
+                        for (int i = 0; i < n; i++)
                         {
-                            total += b;
+                            total += bs[i];
                         }
                     }
                 }

@@ -9,9 +9,13 @@ namespace USBComms
         valve,
         pumpfault,
 		/// <summary>
-		/// The last two are communication faults: a timeout and a lost link.
+		/// The next two are communication faults: a timeout and a lost link.
 		/// </summary>
 		commstimeout,
-		commsgone
+		commsgone,
+		/// <summary>
+		/// Any other fault the unit reports in its fault bits.
+		/// </summary>
+		generic
     }
 }

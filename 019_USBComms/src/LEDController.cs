@@ -300,7 +300,7 @@ namespace USBComms
             SetLED((LEDS)(1 + bottle), colour, state);
         }
 
-        public void SetAllBottleLED(LEDColours colour, LEDStates state)
+        public void SetAllBottleLED(LEDColours colour, LEDStates state = LEDStates.Normal)
         {
             // If the lock is not obtained within 500 ms, the change is dropped without a retry.
             if (mutex.WaitOne(500) == false) return;

@@ -58,6 +58,8 @@ namespace USBComms
             LEDController = USBComms.LEDController.Instance;
             FaultMonitor.Instance.Fault += Instance_PumpFault;
 
+            // Set before the poll loop starts, as the loop reaches Instance through LEDController.
+            _instance = this;
             Start();
         }
 

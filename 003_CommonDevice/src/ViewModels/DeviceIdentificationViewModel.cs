@@ -2,9 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Compliance.Interfaces;
-using Compliance.Service;
-
-using ComplianceDevice.Services;
+using Compliance.ViewModels;
 using ComplianceInterfaces;
 using CommonComms;
 

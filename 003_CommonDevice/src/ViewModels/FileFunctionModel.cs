@@ -3,9 +3,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Compliance.Interfaces;
-using Compliance.Service;
-
-using ComplianceDevice.Services;
+using Compliance.ViewModels;
 using ComplianceInterfaces;
 using ComplianceData;
 using CommonComms;

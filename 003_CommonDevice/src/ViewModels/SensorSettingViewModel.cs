@@ -47,6 +47,11 @@ namespace CommonDevice.ViewModels
 				// SlotNumber counts from 1 but GetSlotCurrentSensor takes an index from 0, so slot
 				// 1 reads index 0.
 				_sensor = SensorHelper.GetSlotCurrentSensor (_device, _slot.SlotNumber - 1);
+				if (_sensor != null)
+				{
+					// Stored in hundredths, so 125 shows as 1.25.
+					_ResponseFactor = _sensor.ResponseFactor / 100.0;
+				}
 			}
 			else
 			{
@@ -281,7 +286,7 @@ namespace CommonDevice.ViewModels
 
                 // Devices with a fixed sensor and users below Admin level get a read-only sensor
                 // picker. A missing slot or device also locks it.
-                return _device.IsFixedSensor || (Globals.AccessLevel < AccessLevels.Admin);
+                return _device.IsFixedSensor || (ComplianceData.Globals.AccessLevel < ComplianceData.Password.PasswordUses.Admin);
 			}
 		}
 
@@ -504,8 +509,18 @@ namespace CommonDevice.ViewModels
 			}
 		}
 
+		/// <summary>
+		/// A new sensor or units brings new alarm types and limits, so the alarm models are made
+		/// again.
+		/// </summary>
 		void UpdateAlarmContent()
 		{
+			CreateAlarmContent();
+			OnPropertyChanged("Alarm1");
+			OnPropertyChanged("Alarm2");
+			OnPropertyChanged("Alarm3");
+			OnPropertyChanged("Alarm4");
+			OnPropertyChanged("Alarm5");
 		}
 
 		private void CreateEmptyAlarmModels()
@@ -705,7 +720,7 @@ namespace CommonDevice.ViewModels
 		/// </summary>
 		ContentView CreateAlarmView(int alarm, int alarm_type, SensorConfig sensorConfig)
 		{
-			return new AlarmSetting(alarm, alarm_type, sensorConfig, _device);
+			return new AlarmSettingView(alarm, alarm_type, sensorConfig, _device);
 		}
 
 	}

@@ -161,9 +161,7 @@ namespace ComplianceData
 
             foreach (DatalogAlarms alarms in Header.Alarms)
             {
-                // Alarms.Channel is used as an index into Channels, so it only lines up when no
-                // channel before it was skipped in AddHeader.
-                wr.Write(Language.ResX.AppResources.Sensor); wr.Write(lineSeparator); wr.WriteLine('\u0022' + Header.Channels[alarms.Channel].Label + '\u0022');
+                wr.Write(Language.ResX.AppResources.Sensor); wr.Write(lineSeparator); wr.WriteLine('\u0022' + Header.Channels.Find(c => c.Channel == alarms.Channel).Label + '\u0022');
                 foreach (DatalogAlarmValue alarm in alarms.Alarm)
                 {
                     wr.Write(alarm.AlarmType); wr.Write(lineSeparator); wr.Write(alarm.Value); wr.Write(lineSeparator); wr.WriteLine(alarm.Units);
@@ -379,9 +377,8 @@ namespace ComplianceData
         {
             for (int i = 0; i < provider.NumberOfEvents; i++)
             {
-                // An entry that is not an EventLog is added as null, and WriteCSV would fail on
-                // it.
-                Events.Add(provider.GetLogEntry(i) as EventLog);
+                if (provider.GetLogEntry(i) is EventLog entry)
+                    Events.Add(entry);
             }
         }
         /// <summary>

@@ -71,7 +71,7 @@ namespace ComplianceData
                 case 0:
                     Config = await Compliance.Data.DeviceLinkConfig.Load();
                     CommonComms.Globals.EnforceNFCPin = true;
-                    CommonComms.Globals.CurrentNFCPIN = await (new Compliance.Data.Configuration()).GetSettingAsInt(Compliance.Data.Configuration.SettingTypes.NFCPIN);
+                    CommonComms.Globals.CurrentNFCPIN = await (new Compliance.Data.Configuration()).GetSettingAsInt(Compliance.Data.Configuration.SettingTypes.NFC_PIN);
                     break;
                 case 1:
                     Config = await Compliance.Data.ComplianceConfig.Load();

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Serilog;
 using Serilog.Events;
 
@@ -30,6 +31,13 @@ namespace ComplianceDebug
             ILogger old = Logger;
             Logger = CreateLogger(setting);
             (old as IDisposable)?.Dispose();
+        }
+
+        /// <summary>Asks for the storage permission that the log file needs.</summary>
+        public static async Task GetPermissions()
+        {
+            if (await Xamarin.Essentials.Permissions.CheckStatusAsync<Xamarin.Essentials.Permissions.StorageWrite>() != Xamarin.Essentials.PermissionStatus.Granted)
+                await Xamarin.Essentials.Permissions.RequestAsync<Xamarin.Essentials.Permissions.StorageWrite>();
         }
 
         public static void WriteLine(string message)

@@ -47,7 +47,7 @@ namespace NFCUI
 			{
 				if (Globals.IsEnforcer)
 				{
-					PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Internal);
+					PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Device);
 				}
 
 				if (tagEvent.WaitOne(2000))
@@ -68,7 +68,7 @@ namespace NFCUI
 						if (Globals.IsEnforcer)
 						{
 							Log.Debug("No tag in time - toggle coil");
-							PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.External);
+							PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Tag);
 							Thread.Sleep(500);
 						}
 					}

@@ -56,6 +56,11 @@ namespace PDMPRO.Comms
             Compliance.Data.EventLog entry = new Compliance.Data.EventLog();
             entry.Source = 1;
             offset = offset * 8;
+            // A record past the end of a short reply counts as an empty slot.
+            if ((Data == null) || (offset + 8 > Data.Length))
+            {
+                return null;
+            }
             // Bytes 1 to 4 of a record hold its timestamp. A value of 0 or all ones marks an empty
             // slot and returns null, which is how callers can tell where the entries end.
             entry.TimeStamp = BitConverter.ToUInt32(Data, offset + 1);

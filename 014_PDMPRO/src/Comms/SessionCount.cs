@@ -24,7 +24,7 @@ namespace PDMPRO.Comms
                 // Both are little-endian UInt16, so each is in 0 to 65535.
                 First = BitConverter.ToUInt16(Data, 0);
                 Last = BitConverter.ToUInt16(Data, 2);
-                ComplianceDebug.Log.Debug("Got session count " + First + " to Last");
+                ComplianceDebug.Log.Debug("Got session count " + First + " to " + Last);
                 return true;
             }
             return false;

@@ -76,7 +76,7 @@ namespace PDMPRO.Comms
 
         public ushort GetReading(int channel, int offset)
         {
-            if (offset > NumberReadings)
+            if (offset >= NumberReadings)
             {
                 throw new Exception("Invalid offset");
             }

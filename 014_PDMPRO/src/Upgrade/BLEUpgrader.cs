@@ -126,13 +126,12 @@ namespace PDMPRO.Upgrade
                         Finish(Language.ResX.AppResources.UpgradeComplete, false);
                         return;
                     }
-                    // States above 100 are failures. This path reports directly rather than
-                    // through Finish, so the handlers stay attached.
+                    // States above 100 are failures.
                     if (state > 100)
                     {
                         _upgrading_bootloader = false;
                         Log.Error($"Upgrade failed state {state}");
-                        _progress.Progress(new UpgradeProgress() { Abortable = false, HasFailed = true, IsFinished = true, Stage = Language.ResX.AppResources.UpgradeFailed });
+                        Finish(Language.ResX.AppResources.UpgradeFailed, true);
                         return;
                     }
                     else

@@ -10,6 +10,7 @@ namespace PDMPRO.Upgrade
     public class Upgrader : IDeviceUpgrader
     {
         IDeviceUpgrader _upgrader;
+        UpgradeMethods _method = UpgradeMethods.Dock;
 
         public Upgrader()
         {
@@ -48,15 +49,19 @@ namespace PDMPRO.Upgrade
             }
         }
 
+        /// <summary>
+        /// Keeps the method chosen here; callers pass their own method to StartUpgrade.
+        /// </summary>
         public void PrepareUpgrade(IUpgradeInfo info, UpgradeMethods method, IUpgradeProgressListener progress, IDeviceCommunicator communicator)
         {
+            _method = method;
         }
 
         public void StartUpgrade(IUpgradeInfo info, UpgradeMethods method, IUpgradeProgressListener progress, IDeviceCommunicator communicator)
         {
-            // Only Wireless selects Bluetooth; every other method goes to the NFC upgrader, which
-            // fails at once.
-            if (method == UpgradeMethods.BLE)
+            // BLE, given here or in PrepareUpgrade, selects Bluetooth; every other method goes to
+            // the NFC upgrader, which fails at once.
+            if (method == UpgradeMethods.BLE || _method == UpgradeMethods.BLE)
             {
                 _upgrader = new BLEUpgrader();
             }

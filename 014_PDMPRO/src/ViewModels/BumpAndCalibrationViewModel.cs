@@ -5,6 +5,7 @@ using CommonComms;
 using CommonDevice;
 using CommonDevice.ViewModels;
 using Compliance.Interfaces;
+using Compliance.ViewModels;
 using ComplianceInterfaces;
 using Language.ResX;
 using Xamarin.Forms;
@@ -384,6 +385,7 @@ namespace PDMPRO.ViewModels
 		/// </summary>
 		void Sensor1_config_SensorReset(SensorConfig c)
 		{
+			Sensor1Value.sensor = c;
 			CreateSensorEditor(1, c, Sensor1Value);
 			
 			OnPropertyChanged("Sensor1Label");
@@ -395,6 +397,7 @@ namespace PDMPRO.ViewModels
 		/// </summary>
 		void Sensor0_config_SensorReset(SensorConfig c)
 		{
+			Sensor0Value.sensor = c;
 			CreateSensorEditor(0, c, Sensor0Value);
 			
 			OnPropertyChanged("Sensor0Label");

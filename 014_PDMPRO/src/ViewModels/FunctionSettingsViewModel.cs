@@ -3,11 +3,11 @@ using System.Reactive;
 using ComplianceDebug;
 using ComplianceInterfaces;
 using CommonDevice.ViewModels;
+using Compliance.ViewModels;
 using CommonComms;
 using CommonDevice;
 
 using Xamarin.Forms;
-using static CommonComms.StatusRegister;
 using ComplianceData;
 
 

@@ -14,7 +14,6 @@ using Language;
 
 namespace PDMPRO.Views
 {
-    [XamlFilePath("Views/FunctionSettingsView.xaml")]
     public partial class FunctionSettingsView : ContentView, IPage
     {
         public FunctionSettingsViewModel Model { get; set; }

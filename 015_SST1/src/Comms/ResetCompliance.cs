@@ -4,6 +4,15 @@ using CommonComms;
 namespace SST1.Comms
 {
     /// <summary>
+    /// The reset page's modes; the number is sent as the ResetCompliance mode.
+    /// </summary>
+    public enum ResetMessageType
+    {
+        Fault = 2,
+        Unlock = 3
+    }
+
+    /// <summary>
     /// Sends the reset or unlock command; Mode is the single payload byte.
     /// </summary>
     public class ResetCompliance : SendableCommsMessage

@@ -173,9 +173,7 @@ namespace SST1.Upgrade
             {
                 Log.Debug("Error in upgrade file: " + e.Message);
                 _response = Language.ResX.AppResources.CorruptUpgradeFile;
-                // On a bad file the upgrade finishes with HasFailed false, so the listener sees a
-                // finished state with a corruption message.
-                Finish(_response, false);
+                Finish(_response, true);
 
             }
         }
@@ -185,12 +183,10 @@ namespace SST1.Upgrade
             m.MessageResponse -= End_MessageResponse;
             _count_responses++;
 
-            // The device's finish result picks the message, but both outcomes are reported with
-            // HasFailed false.
             if ((m as SST1.Comms.FinishUpgrade).Result)
                 Finish(Language.ResX.AppResources.UpgradeComplete,false);
             else
-                Finish(Language.ResX.AppResources.UpgradeFailed,false);
+                Finish(Language.ResX.AppResources.UpgradeFailed,true);
         }
 
         private void Data_MessageResponse(ICommsMessage m)
@@ -228,7 +224,7 @@ namespace SST1.Upgrade
         private void Versions_MessageResponse(ICommsMessage m)
         {
             _count_responses++;
-            m.MessageResponse -= Snapshot0_MessageResponse;
+            m.MessageResponse -= Versions_MessageResponse;
             _received.Add(m);
             if (m is SST1.Comms.Versions)
             {

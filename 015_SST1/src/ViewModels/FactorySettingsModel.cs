@@ -3,11 +3,11 @@ using System.ComponentModel.Design;
 using System.Linq;
 using CommonDevice;
 using CommonDevice.ViewModels;
+using Compliance.ViewModels;
 using CommonComms;
 using ComplianceDebug;
 using ComplianceData;
 using ComplianceInterfaces;
-using Compliance.Constants;
 
 namespace SST1.ViewModels
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using CommonComms;
 using CommonDevice;
 using CommonDevice.ViewModels;
+using Compliance.ViewModels;
 using ComplianceData;
 using ComplianceInterfaces;
 using Language.ResX;

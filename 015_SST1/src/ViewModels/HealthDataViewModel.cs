@@ -1,6 +1,7 @@
 using CommonDevice;
 using CommonComms;
 using CommonDevice.ViewModels;
+using Compliance.ViewModels;
 using ComplianceInterfaces;
 
 namespace SST1.ViewModels

@@ -126,7 +126,7 @@ namespace SST1.ViewModels
             {
                 // The serial number is only asked for once the type matches the current device, so
                 // a different model never reaches the reset step.
-                if ((m as DeviceType).Device == Globals.CurrentDevice.DeviceType)
+                if ((m as DeviceType).Device == CommonDevice.Globals.CurrentDevice.DeviceType)
                 {
                     SerialNumber sn = new SerialNumber();
                     // The serial number is read, not written, so it is sent as a query.
@@ -149,7 +149,7 @@ namespace SST1.ViewModels
             {
                 // The reset is queued only when the serial number matches the selected device, so
                 // a different unit of the same type is left untouched.
-                if ((m as SerialNumber).Setting == Globals.CurrentDevice.SerialNumber)
+                if ((m as SerialNumber).Setting == CommonDevice.Globals.CurrentDevice.SerialNumber)
                 {
                     SST1.Comms.ResetCompliance reset_command = new SST1.Comms.ResetCompliance();
                     // The page mode goes to the device unchanged, so the firmware receives 2 or 3.

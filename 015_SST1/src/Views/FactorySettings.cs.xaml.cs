@@ -3,13 +3,10 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Syncfusion.XForms.ComboBox;
 
-using UIBits.Helpers;
-
 using Language.ResX;
 
 using SST1.ViewModels;
 
-using ComplianceData.Constants;
 using ComplianceInterfaces;
 
 namespace SST1.Views

@@ -5,10 +5,7 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Compliance.PageFactoryLib;
 using Compliance.Interfaces;
-
-using UIBits.UIModels;
 
 using SST1.ViewModels;
 

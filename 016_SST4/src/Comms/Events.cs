@@ -9,7 +9,7 @@ using ComplianceDebug;
 namespace SST4.Comms
 {
     /// <summary>
-    /// Each event record is 8 bytes, so the count is the response length divided by 8.
+    /// Each event record is 8 bytes; blank records are not counted as events.
     /// </summary>
     public class SST4AllEvents : SendableCommsMessage, IEventReadingProvider, IEventLogMessage
     {
@@ -18,6 +18,9 @@ namespace SST4.Comms
             Command = 0x62;
             Length = 0;
         }
+
+        // The byte offset of the record each entry of Events came from.
+        List<int> _record_offsets = new List<int>();
 
         public List<IEventLog> Events
         {
@@ -30,20 +33,21 @@ namespace SST4.Comms
             if (base.ProcessResponse() )
             {
                 // A trailing partial record is dropped by the integer division. For example, a
-                // length of 20 gives 2 events.
-                NumberOfEvents = Length / 8;
+                // length of 20 gives 2 records.
+                int records = Length / 8;
                 Events = new List<IEventLog>();
-                for(var i = 0; i < NumberOfEvents; i++)
+                _record_offsets = new List<int>();
+                for(var i = 0; i < records; i++)
                 {
                     var evt = PreProcessEntry(i);
-                    // Blank slots are skipped, so Events can be shorter than NumberOfEvents.
-                    // Because of that, an index into Events does not always match the record
-                    // index.
+                    // Blank slots are skipped.
                     if (evt != null)
                     {
                         Events.Add(evt);
+                        _record_offsets.Add(i * 8);
                     }
                 }
+                NumberOfEvents = Events.Count;
                 return true;
             }
 
@@ -83,15 +87,11 @@ namespace SST4.Comms
 
         public void ProcessEvents(List<SensorConfig> sensorConfigs)
         {
-            int offset = 0;
             var factory = new DataLog.EventReadingFactory();
             factory.SensorConfigs = sensorConfigs;
-            foreach (var entry in Events)
+            for (int i = 0; i < Events.Count; i++)
             {
-                // The offset advances once per kept entry. When a blank slot was skipped earlier,
-                // later entries are read from the wrong records.
-                factory.ProcessEvent(Data, offset, entry);
-                offset += 8;
+                factory.ProcessEvent(Data, _record_offsets[i], Events[i]);
             }
         }
 
@@ -151,8 +151,6 @@ namespace SST4.Comms
                 return false;
             }
 
-            // Throws if every record on the page was a blank slot, because Events is then empty
-            // while NumberOfEvents is above 0.
             if (Events[Events.Count - 1].TimeStamp < dev.LastDeviceEventTime)
             {
                 Log.Debug("Finished fetching events as now older than last stored");

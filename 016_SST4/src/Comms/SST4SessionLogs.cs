@@ -23,9 +23,9 @@ namespace SST4.Comms
         {
             if (base.ProcessResponse())
             {
-                // NumberReadings is updated only when more than 22 bytes arrive; otherwise it
+                // NumberReadings is updated only when at least one reading arrives; otherwise it
                 // keeps its earlier value. Leftover bytes are ignored.
-                if (Length > 22)
+                if (Length >= 22)
                 {
                     NumberReadings = Length / 22;
                 }
@@ -94,8 +94,7 @@ namespace SST4.Comms
 
         public UInt16 GetReading(int channel, int offset)
         {
-            // offset == NumberReadings passes this check but lies past the last full record.
-            if (offset > NumberReadings)
+            if (offset >= NumberReadings)
             {
                 throw new Exception("Invalid offset");
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using CommonComms;
 
 namespace SST4.DataLog
 {
@@ -341,8 +342,8 @@ namespace SST4.DataLog
         /// </summary>
         static int[,] channel_to_column = { {1,1,1,1,1,1 },
                                             {2,2,2,2,2,2 },
-                                            {6,8,3,3,3,3 },
-                                            {7,9,4,4,4,4 } };
+                                            {6,7,3,3,3,3 },
+                                            {8,9,4,4,4,4 } };
     }
 
     public class EventReadingOff : EventReading

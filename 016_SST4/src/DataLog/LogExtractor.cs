@@ -234,9 +234,7 @@ namespace SST4.DataLog
 
         void Evt_data_MessageResponse(ICommsMessage m)
         {
-            // Detaches Data_MessageResponse even though this handler was attached as
-            // Evt_data_MessageResponse.
-            m.MessageResponse -= Data_MessageResponse;
+            m.MessageResponse -= Evt_data_MessageResponse;
 
             Log.Debug("Got event data at offset " + _download_offset.ToString());
 
@@ -469,6 +467,32 @@ namespace SST4.DataLog
             Log.Debug("LogExtractor confirmed all deleted");
             m.MessageResponse -= Del_MessageResponse;
         }
+
+        // Not available over a communicator (no BLE), and single sessions cannot be deleted.
+        public IObservable<ISessionProgress> ExtractSessions(IDeviceCommunicator communicator, UpgradeMethods method)
+        {
+            throw new NotSupportedException();
+        }
+
+        public IObservable<ILogProgress> ExtractLogSession(IDevice device, IDeviceCommunicator communicator, UpgradeMethods method, ILogSession session)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void DeleteSession(IDevice device, IDeviceCommunicator communicator, ILogSession session)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void DeleteSession(IDevice device, ICommsMessage basemessage, ILogSession session)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void DeleteAllLogs(IDevice device, IDeviceCommunicator communicator)
+        {
+            throw new NotSupportedException();
+        }
     }
     public class SessionProgress : ISessionProgress
     {
@@ -499,8 +523,8 @@ namespace SST4.DataLog
     }
 
     /// <summary>
-    /// Describes the 10 log channels: 0 to 3 are sensors, 4 is temperature, 5 and 6 are the STEL
-    /// and TWA of sensor 2, 7 and 8 are the STEL and TWA of sensor 3, and 9 is status.
+    /// Describes the 9 log channels the readings carry: 0 to 3 are sensors, 4 is temperature, 5 and
+    /// 6 are the STEL and TWA of sensor 2, 7 and 8 are the STEL and TWA of sensor 3.
     /// </summary>
     public class LogHeader : ILogHeaderProvider
     {
@@ -516,7 +540,7 @@ namespace SST4.DataLog
         {
             get
             {
-                return 10;
+                return 9;
             }
         }
 

@@ -1,6 +1,7 @@
 using System.Linq;
 using Compliance.Interfaces;
 using CommonDevice.ViewModels;
+using Compliance.ViewModels;
 using CommonComms;
 using ComplianceInterfaces;
 using ComplianceDebug;
@@ -54,7 +55,7 @@ namespace SST4.ViewModels
         {
             get
             {
-                return Globals.IsFactoryAccess;
+                return ComplianceData.Globals.IsFactoryAccess;
             }
         }
 

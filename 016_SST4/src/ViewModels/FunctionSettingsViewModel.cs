@@ -3,6 +3,7 @@ using System.Linq;
 using Compliance.Interfaces;
 using CommonDevice;
 using CommonDevice.ViewModels;
+using Compliance.ViewModels;
 using ComplianceInterfaces;
 using CommonComms;
 using SST4.Comms;
@@ -466,7 +467,7 @@ namespace SST4.ViewModels
         {
             get
             {
-                FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<FunctionSettings>(_device);
+                Comms.FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<Comms.FunctionSettings>(_device);
 
                 if (functionSettings != null)
                 {
@@ -479,7 +480,7 @@ namespace SST4.ViewModels
             {
                 SetProperty(ref _MonitorAlwaysOn, value, "MonitorAlwaysOn", () =>
                 {
-                    FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<FunctionSettings>(_device);
+                    Comms.FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<Comms.FunctionSettings>(_device);
                     if (functionSettings != null)
                     {
                         functionSettings.MonitorAlwaysOn = value;
@@ -495,7 +496,7 @@ namespace SST4.ViewModels
         {
             get
             {
-                FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<FunctionSettings>(_device);
+                Comms.FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<Comms.FunctionSettings>(_device);
 
                 if (functionSettings != null)
                 {
@@ -508,7 +509,7 @@ namespace SST4.ViewModels
             {
                 SetProperty(ref _ZeroCalOnStart, value, "ZeroCalOnStart", () =>
                 {
-                    FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<FunctionSettings>(_device);
+                    Comms.FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<Comms.FunctionSettings>(_device);
                     if (functionSettings != null)
                     {
                         functionSettings.ZeroCalOnStart = value;
@@ -534,7 +535,7 @@ namespace SST4.ViewModels
         {
             get
             {
-                FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<FunctionSettings>(_device);
+                Comms.FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<Comms.FunctionSettings>(_device);
 
                 if (functionSettings != null)
                 {
@@ -547,7 +548,7 @@ namespace SST4.ViewModels
             {
                 SetProperty(ref _SafeMode, value, "SafeMode", () =>
                 {
-                    FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<FunctionSettings>(_device);
+                    Comms.FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<Comms.FunctionSettings>(_device);
                     if (functionSettings != null)
                     {
                         functionSettings.SafeMode = value;
@@ -564,7 +565,7 @@ namespace SST4.ViewModels
         {
             get
             {
-                FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<FunctionSettings>(_device);
+                Comms.FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<Comms.FunctionSettings>(_device);
 
                 if (functionSettings != null)
                 {
@@ -577,7 +578,7 @@ namespace SST4.ViewModels
             {
                 SetProperty(ref _InertMode, value, "InertMode", () =>
                 {
-                    FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<FunctionSettings>(_device);
+                    Comms.FunctionSettings functionSettings = DeviceIdentification.GetDeviceMessage<Comms.FunctionSettings>(_device);
                     if (functionSettings != null)
                     {
                         functionSettings.InertMode = value;

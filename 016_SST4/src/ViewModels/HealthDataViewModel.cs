@@ -1,6 +1,7 @@
 using Compliance.Interfaces;
 using CommonDevice;
 using CommonDevice.ViewModels;
+using Compliance.ViewModels;
 using ComplianceInterfaces;
 using CommonComms;
 using SST4.Comms;

@@ -1,6 +1,7 @@
 using CommonComms;
 using CommonDevice;
 using CommonDevice.ViewModels;
+using Compliance.ViewModels;
 using ComplianceData;
 using ComplianceInterfaces;
 
@@ -127,9 +128,18 @@ namespace SST4.ViewModels
         {
 
             _device = device;
-            // May yield null; every setter checks for that before touching the config. The backing
-            // fields are not seeded from the config, so they start at zero or false.
+            // May yield null; every setter checks for that before touching the config.
             _pumpConfig = DeviceIdentification.GetDeviceMessage<PumpConfig>(_device);
+            if (_pumpConfig != null)
+            {
+                _VacuumAlarm = _pumpConfig.VacuumAlarm;
+                _LastBlockReading = _pumpConfig.LackBlockReadingVacuum;
+                _PumpBlockPass = _pumpConfig.PumpBlockPass;
+                _IdealCurrent = _pumpConfig.IdealCurrent;
+                _PumpStallCurrent = _pumpConfig.PumpStallCurrent;
+                _LastBlockCurrent = _pumpConfig.LastBlockedCurrent;
+                _InertMode = _pumpConfig.InertMode;
+            }
         }
 
     }

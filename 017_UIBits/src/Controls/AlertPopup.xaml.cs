@@ -57,7 +57,7 @@ namespace UIBits.Controls
         }
 
         // Nur ein Info Dialog
-        public static void ShowAlert(string title, string message, int autoclose)
+        public static void ShowAlert(string title, string message, int autoclose = 0)
         {
             var alert = new AlertPopup();
             alert.Title = title;
@@ -115,6 +115,12 @@ namespace UIBits.Controls
             alert._NoAction = NoAction;
             alert._YesAction = YesAction;
             alert.Show();
+        }
+
+        // Ja Nein aktion: a NORMAL alert stays until it is answered
+        public static void ShowAlertYesNo(string title, string message, ALERT_TYPE type, System.Action NoAction, System.Action YesAction)
+        {
+            ShowAlertYesNo(title, message, 0, NoAction, YesAction);
         }
 
         protected override void OnAppearing()
@@ -177,5 +183,10 @@ namespace UIBits.Controls
         {
             ClosePopup(this, _YesAction);
         }
+    }
+
+    public enum ALERT_TYPE
+    {
+        NORMAL
     }
 }

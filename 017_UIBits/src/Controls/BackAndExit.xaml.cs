@@ -1,5 +1,5 @@
 /*
- * An empty content view that only loads its XAML layout.
+ * A back and an exit button, bound to the page view model's BackImage/Back and ExitImage/Exit.
  */
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

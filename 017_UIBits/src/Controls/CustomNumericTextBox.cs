@@ -4,8 +4,7 @@
  * parses the text, clamps it to Minimum and Maximum, rounds it, and writes both Value and the
  * formatted Text. Value binds two-way by default. Setting Value, or changing either digit count,
  * rewrites Text with the "F" format for MaximumNumberDecimalDigits in the current culture. Setting
- * MaximumNumberDecimalDigits through its property also sets RoundingDecimalDigits to the same
- * number.
+ * MaximumNumberDecimalDigits also sets RoundingDecimalDigits to the same number.
  */
 using System;
 using System.Windows.Input;
@@ -229,6 +228,7 @@ namespace UIBits.Controls
         static void MaximumNumberDecimalDigitsPropertyChanged(BindableObject bindable, object oldValue, object newValue)
         {
             CustomNumericTextBox customizedNumericTextBox = bindable as CustomNumericTextBox;
+            customizedNumericTextBox.RoundingDecimalDigits = (int)newValue;
             customizedNumericTextBox.Text = customizedNumericTextBox.Value.ToString("F" + customizedNumericTextBox.MaximumNumberDecimalDigits);
         }
 
@@ -244,10 +244,6 @@ namespace UIBits.Controls
             set
             {
                 SetValue(MaximumNumberDecimalDigitsProperty, value);
-                // The copy happens only through this setter. A binding or style that calls
-                // SetValue on MaximumNumberDecimalDigitsProperty leaves RoundingDecimalDigits
-                // unchanged.
-                this.RoundingDecimalDigits = value;
             }
         }
 

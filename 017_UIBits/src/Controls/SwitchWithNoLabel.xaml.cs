@@ -70,7 +70,8 @@ namespace UIBits.Controls
         /// </summary>
         public string OnText
         {
-            get; set;
+            get { return (string)GetValue(OnTextProperty); }
+            set { SetValue(OnTextProperty, value); }
         }
 
         /// <summary>
@@ -79,9 +80,6 @@ namespace UIBits.Controls
         static void OnTextPropertyChanged(BindableObject bindable, object oldValue, object newValue)
         {
             var MyView = (SwitchWithNoLabel)bindable;
-            // The label follows the bindable value only through this callback, because the OnText
-            // accessor keeps its own separate copy.
-            MyView.OnText = newValue.ToString();
             MyView.lblOnText.Text = newValue.ToString();
         }
 
@@ -97,7 +95,8 @@ namespace UIBits.Controls
         /// </summary>
         public string OffText
         {
-            get; set;
+            get { return (string)GetValue(OffTextProperty); }
+            set { SetValue(OffTextProperty, value); }
         }
 
         /// <summary>
@@ -106,8 +105,6 @@ namespace UIBits.Controls
         static void OffTextPropertyChanged(BindableObject bindable, object oldValue, object newValue)
         {
             var MyView = (SwitchWithNoLabel)bindable;
-            // Same pattern as OnText: the label text is updated here, not by the OffText accessor.
-            MyView.OffText = newValue.ToString();
             MyView.lblOffText.Text = newValue.ToString();
         }
 

@@ -26,8 +26,8 @@ namespace USBComms.Comms
 
         public override bool ProcessResponse()
         {
-            // At least 5 bytes are read, but only a length above 0 is checked.
-            if (base.ProcessResponse() && Length > 0)
+            // At least 5 bytes are read: the 24-bit vacuum, then the 16-bit flow.
+            if (base.ProcessResponse() && Length > 4)
             {
                 if (Communicator.Instance.IsBigEndian)
                 {

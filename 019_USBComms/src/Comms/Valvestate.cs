@@ -125,7 +125,7 @@ namespace USBComms.Comms
             if(base.ProcessResponse())
             {
                 // Byte 0 holds the inlet state and byte 1 the outlet state.
-                if (Length > 0)
+                if (Length > 1)
                 {
                     InletValvesState = Data[0];
                     OutletValvesState = Data[1];

@@ -160,12 +160,12 @@ namespace Compliance.Data
 		private static void PostEvent(IDevice device, EventLog log)
 		{
 			// Nothing is sent when no configuration is loaded or cloud use is off.
-			if (Globals.Config != null && Globals.Config.UseCloud)
+			if (ComplianceData.Globals.Config != null && ComplianceData.Globals.Config.UseCloud)
 			{
 				var request = new EventLogData();
 				request.DeviceType = device.DeviceType;
 				request.DeviceModel = device.DeviceModel;
-				request.ReaderUID = Globals.Config.DeviceUID;
+				request.ReaderUID = ComplianceData.Globals.Config.DeviceUID;
 				request.SerialNumber = device.SerialNumber;
 				request.Detail = log.Detail;
 				request.Event = log.Event;

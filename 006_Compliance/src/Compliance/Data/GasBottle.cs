@@ -308,7 +308,7 @@ namespace Compliance.Data
             }
             // The first four hash characters of the 130-character body must match the trailing
             // four, or the packet is rejected with null.
-            if (!ComplianceCloud.Hasher.GenerateHash(p.Substring(0, 130)).Substring(0, 4).Equals(p.Substring(130, 4)))
+            if (!ComplianceCloud.Hasher.GenerateHash(new object[] { p.Substring(0, 130) }).Substring(0, 4).Equals(p.Substring(130, 4)))
             {
                 ComplianceDebug.Log.Debug("Bad hash");
                 return null;
@@ -452,7 +452,7 @@ namespace Compliance.Data
             r.Append(PressureWarning.ToString("000").PadLeft(2).Substring(0, 3));
 
             // Hash at the end
-            string hash = ComplianceCloud.Hasher.GenerateHash(r.ToString());
+            string hash = ComplianceCloud.Hasher.GenerateHash(new object[] { r.ToString() });
             // Only the first four hash characters are appended, making the packet 134 characters,
             // the length FromPacked requires.
             r.Append(hash.PadRight(4).Substring(0, 4));

@@ -54,7 +54,7 @@ namespace Compliance.ViewModels
                 {
                     _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<ComplianceLib.Views.Common.PasswordSetting>());
                 },
-                () => { return Globals.AccessLevel == PasswordUses.FACTORY || Globals.AccessLevel == PasswordUses.SERVICE; });
+                () => { return Globals.AccessLevel == PasswordUses.Factory || Globals.AccessLevel == PasswordUses.Service; });
 
             Back = new Command(
                 () =>
@@ -89,7 +89,7 @@ namespace Compliance.ViewModels
             // NFC pin defaults to 0 when no value is stored.
             _NFCPin = await c.GetSettingAsInt(Configuration.SettingTypes.NFC_PIN, 0);
 
-            NFCPinVisible = Globals.DeviceType == ComplianceData.DeviceTypes.WGNFC;
+            NFCPinVisible = Globals.DeviceType == 0;
 
             ChangePassword.ChangeCanExecute();
 

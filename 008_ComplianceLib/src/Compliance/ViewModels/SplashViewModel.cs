@@ -90,7 +90,7 @@ namespace Compliance.ViewModels
                     Configuration c = new Configuration();
                     // Debug level defaults to 255 when no setting is stored; it must be read after
                     // the database opens because it comes from configuration.
-                    int debug_setting = await c.GetSettingAsInt(Configuration.SettingTypes.DEBUG_SETTING, 255);
+                    int debug_setting = await c.GetSettingAsInt(Configuration.SettingTypes.Debugging, 255);
                     Debug.DebugSetting = debug_setting;
                     Debug.RestartLogger(debug_setting);
 
@@ -107,7 +107,7 @@ namespace Compliance.ViewModels
                     new UpgradeHelper().ProcessEmbeddedUpgrade();
 
                     // switch device to configured type
-                    int device_type = await new Configuration().GetSettingAsInt(Configuration.SettingTypes.DEVICE_TYPE, -1);
+                    int device_type = await new Configuration().GetSettingAsInt(Configuration.SettingTypes.OperatingMode, -1);
                     await Globals.SetDeviceType(device_type);
 
                     Log.Info($"Starting device type {device_type}");

@@ -99,7 +99,7 @@ namespace Compliance.ViewModels
             // leaving, so the home screen opens without elevated access.
             if (clear_access_level)
             {
-                ComplianceData.Globals.AccessLevel = ComplianceData.Password.PasswordUses.none;
+                ComplianceData.Globals.AccessLevel = ComplianceData.Password.PasswordUses.None;
                 Compliance.Data.Database.Instance.BackupDatabase();
             }
 
@@ -108,7 +108,7 @@ namespace Compliance.ViewModels
                 ContentView view;
                 // An undefined device type sends the user to the first install view instead of the
                 // home view.
-                if (ComplianceData.Globals.DeviceType == ComplianceData.Globals.DeviceTypeEnum.Undefined)
+                if (ComplianceData.Globals.DeviceType == -1)
                 {
                     view = (ContentView)PageFactory.Instance.GetView("Compliance.Views.InstallViews.EnforcerPage1");
                 }

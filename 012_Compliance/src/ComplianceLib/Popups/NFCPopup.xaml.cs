@@ -143,7 +143,7 @@ namespace ComplianceLib.Popups
 						_retries = 5;
 						_messages = messages;
 						PingEnforcer.Instance.CoilStatus += Instance_CoilStatus;
-						PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Internal);
+						PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Device);
 					}
 					else
 					{
@@ -202,7 +202,7 @@ namespace ComplianceLib.Popups
 
 						ComplianceDebug.Log.Debug("Timeout waiting for device - switching coil");
 						PingEnforcer.Instance.CoilStatus += Instance_CoilStatus;
-						PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.External);
+						PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Tag);
 						return;
 					}
 				}
@@ -217,13 +217,13 @@ namespace ComplianceLib.Popups
 			Task.Run(() =>
 			{
 				Thread.Sleep(2000);
-				PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Internal);
+				PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Device);
 			});
 		}
 
 		void Instance_CoilStatus(NFCCoilOptions status)
 		{
-			if (status == NFCCoilOptions.Internal)
+			if (status == NFCCoilOptions.Device)
 			{
 				PingEnforcer.Instance.CoilStatus -= Instance_CoilStatus;
 				WaitForDevice();
@@ -263,7 +263,7 @@ namespace ComplianceLib.Popups
             _isOpen = false;
 			if (Globals.IsEnforcer)
 			{
-				PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.External);
+				PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Tag);
 				PingEnforcer.Instance.EnforcerSensorUpdate -= Instance_EnforcerSensorUpdate;
 			}
 			Device.BeginInvokeOnMainThread(async () =>

@@ -225,8 +225,8 @@ namespace Compliance.ViewModels.ComplianceMode
 
         public Snapshot0 Snapshot0 { get; set; }
 
-        ComplianceConfig _Config;
-        public ComplianceConfig Config
+        Data.ComplianceConfig _Config;
+        public Data.ComplianceConfig Config
         {
             get { return _Config; }
             set
@@ -243,7 +243,7 @@ namespace Compliance.ViewModels.ComplianceMode
         {
             if (page_data == null)
             {
-                this.Config = await ComplianceConfig.Load();
+                this.Config = await Data.ComplianceConfig.Load();
             }
 
             // Config must be set here; if page_data was supplied, Config has to have been set
@@ -253,7 +253,7 @@ namespace Compliance.ViewModels.ComplianceMode
             ComplianceCloud.Globals.DeviceUID = this.Config.DeviceUID;
 
             base.Open(pageContainer, page_data);
-            _assign_check = await new Data.Configuration().GetSettingAsBool(Data.Configuration.SettingTypes.COMPLIANCE_ASSIGN_CHECK);
+            _assign_check = await new Data.Configuration().GetSettingAsBool(Data.Configuration.SettingTypes.ASSIGN_CHECK);
             base.Open(pageContainer, page_data);
         }
 

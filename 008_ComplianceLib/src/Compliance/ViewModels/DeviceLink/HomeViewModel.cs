@@ -341,7 +341,7 @@ namespace Compliance.ViewModels.DeviceLink
             ComplianceCloud.Globals.ServerURL = Config.ServerURL;
             ComplianceCloud.Globals.DeviceUID = Config.DeviceUID;
             // Read on every Open, so a changed setting applies to the next scan.
-            _assign_check = (await new Configuration().GetSettingAsBool(Configuration.SettingTypes.AssignAfterScan));
+            _assign_check = (await new Configuration().GetSettingAsBool(Configuration.SettingTypes.ASSIGN_CHECK));
             base.Open(pageContainer, page_data);
             OnPropertyChanged(nameof(IsBLEConnected));
             OnPropertyChanged(nameof(BLEDeviceSerialNumber));

@@ -54,7 +54,7 @@ namespace Compliance.ViewModels.DeviceLink
             base.Open(pageContainer, page_data);
             // Read before the first sensor response can arrive, because the handler decides from
             // it whether to attach a location to every log or only to alarming ones.
-            sendGPSOnAlarm = await new Data.Configuration().GetSettingAsBool(Data.Configuration.SettingTypes.SEND_GPS_ONLY_ON_ALARM);
+            sendGPSOnAlarm = await new Data.Configuration().GetSettingAsBool(Data.Configuration.SettingTypes.SEND_GPS_ON_ALARM);
             this.ConnectionStatus = BLEComms.Helper.IsConnected ? AppResources.Connected : AppResources.Disconnected;
             this.OnPropertyChanged("DeviceName");
             this.OnPropertyChanged("SerialNumber");

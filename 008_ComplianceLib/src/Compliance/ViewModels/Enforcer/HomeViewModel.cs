@@ -71,7 +71,7 @@ namespace Compliance.ViewModels.Enforcer
         }
 
         /// <summary>
-        /// Leaves the station on the ST25 coil and detaches the tag handlers, so a tag arriving
+        /// Leaves the station on the tag coil and detaches the tag handlers, so a tag arriving
         /// after the page closes does not change this view.
         /// </summary>
         public override void Close()
@@ -79,7 +79,7 @@ namespace Compliance.ViewModels.Enforcer
             _isOpen = false;
             _requesting_details = false;
             ComplianceDebug.Log.Debug("Closing HomeView");
-            PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.ST25);
+            PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Tag);
 
             IST25Communicator service = DependencyService.Get<NFCComms.IST25Communicator>();
             // A scan can only be in progress once the lid has closed, so the scanner is stopped
@@ -301,14 +301,14 @@ namespace Compliance.ViewModels.Enforcer
             _device = DeviceFactory.Factory.Instance.Devices.FirstOrDefault((f) => { return f.DeviceType == _snapshot0.DeviceType.Device; });
             if (_device == null)
             {
-                PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.ST25);
+                PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Tag);
                 EnforcerAlert(Language.ResX.AppResources.UnsupportedDeviceType);
                 return;
             }
             if(!_device.supportedOnEnforcer)
             {
                 ComplianceDebug.Log.Debug("Scanned unsupported device " + _device.Name);
-                PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.ST25);
+                PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Tag);
                 string msg = String.Format(Language.ResX.AppResources.EnforcerUnsupportedDevice, _device.Name);
                 EnforcerAlert(msg);
                 return;
@@ -551,7 +551,7 @@ namespace Compliance.ViewModels.Enforcer
                 IST25Communicator service = DependencyService.Get<NFCComms.IST25Communicator>();
                 service.TranscieveMessageResponse -= St_TranscieveMessageResponse;
                 service.ProgressUpdate -= St_ProgressUpdate;
-                PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.ST25);
+                PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Tag);
                 if (String.IsNullOrEmpty(error))
                 {
                     if (_device == null || !_device.supportedOnEnforcer)
@@ -584,7 +584,7 @@ namespace Compliance.ViewModels.Enforcer
                         CommonDevice.Globals.CurrentGasTest.Valid = true;
 
                         if(_device.hasPump)
-                            PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.GAS,true);
+                            PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.FreshAir,true);
                         _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<ComplianceLib.Views.CalAndBump.GasTest>(), _device, false);
                     }
                 }
@@ -610,7 +610,7 @@ namespace Compliance.ViewModels.Enforcer
             Device.BeginInvokeOnMainThread(async () =>
             {
                 ComplianceDebug.Log.Debug("Scan timeout ");
-                PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.ST25);
+                PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Tag);
                 EnforcerAlert(Language.ResX.AppResources.DeviceCommunicationFailedToStart);
             });
         }
@@ -652,7 +652,7 @@ namespace Compliance.ViewModels.Enforcer
                         ComplianceDebug.Log.Debug("Lid closed - switch to device coil");
                         // The device coil is selected before the tag check so the inserted
                         // detector can be seen.
-                        PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.DEVICE);
+                        PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Device);
                         if(isTagPresent)
                         {
                             Prompt = Language.ResX.AppResources.ReadingDevice;
@@ -679,7 +679,7 @@ namespace Compliance.ViewModels.Enforcer
                                 if (--_wait_timer == 0 && !isTagPresent && !_requesting_details)
                                 {
                                     _lid_state = 3;
-                                    PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.ST25);
+                                    PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Tag);
                                     Prompt = Language.ResX.AppResources.InsertDevice;
                                 }
                                 // The timer stops as soon as the state leaves 2, a read starts, a
@@ -715,7 +715,7 @@ namespace Compliance.ViewModels.Enforcer
 
                 if(!_menu_popped)
                 {
-                    PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.ST25);
+                    PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Tag);
                     // Pump, valves and LEDs are shut off only once per opening, because the state
                     // is reset to 0 right after.
                     if(_lid_state>0)
@@ -724,7 +724,7 @@ namespace Compliance.ViewModels.Enforcer
  
                         PingEnforcer.Instance.PumpSpeed(0);
                         PingEnforcer.Instance.CloseAllValves();
-                        LEDController.Instance.SetAllBottleLED(LEDController.LEDColours.DARK,LEDController.LEDStates.STATIC);
+                        LEDController.Instance.SetAllBottleLED(LEDController.LEDColours.Off,LEDController.LEDStates.Normal);
                          _lid_state = 0;
                         ComplianceDebug.Log.Debug("Lid open - terminate ST25 scanner");
                         IST25Communicator service = DependencyService.Get<NFCComms.IST25Communicator>();

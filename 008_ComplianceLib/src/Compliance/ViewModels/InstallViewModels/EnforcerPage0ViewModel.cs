@@ -23,7 +23,7 @@ namespace Compliance.ViewModels.InstallViewModels
 {
     /// <summary>
     /// Password gate before enforcer setup; Next is enabled only while the entered password passes
-    /// the ConfigEnforcer check.
+    /// the Setup check.
     /// </summary>
     public class EnforcerPage0ViewModel : BaseViewModel
     {
@@ -56,7 +56,7 @@ namespace Compliance.ViewModels.InstallViewModels
         {
             if (e.PropertyName == "Password")
             {
-                bool correct = await new PasswordManager().CheckPassword(Password.Password, ComplianceData.Password.PasswordUses.ConfigEnforcer);
+                bool correct = await new PasswordManager().CheckPassword(Password.Password, ComplianceData.Password.PasswordUses.Setup);
                 // Cursor position is saved and restored because updating EnableNext can move the
                 // cursor or focus; keeps typing uninterrupted.
                 int cursorPosition = Password.Entry.CursorPosition;

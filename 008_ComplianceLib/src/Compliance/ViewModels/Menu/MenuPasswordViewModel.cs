@@ -19,7 +19,7 @@ namespace Compliance.ViewModels.Menu
 {
     /// <summary>
     /// Password gate for the setup menu; the access level is only granted when Next is pressed, and
-    /// every other way out resets it to NONE.
+    /// every other way out resets it to None.
     /// </summary>
     public class MenuPasswordViewModel : BaseViewWithBackModel
     {
@@ -46,7 +46,7 @@ namespace Compliance.ViewModels.Menu
             {
                 Globals.IsFactoryAccess = false;
                 Globals.IsServiceAccess = false;
-                Globals.AccessLevel = PasswordUses.NONE;
+                Globals.AccessLevel = PasswordUses.None;
                 _pageContainer.PopdownContent();
             });
 
@@ -54,7 +54,7 @@ namespace Compliance.ViewModels.Menu
                 {
                     Globals.IsFactoryAccess = false;
                     Globals.IsServiceAccess = false;
-                    Globals.AccessLevel = PasswordUses.NONE;
+                    Globals.AccessLevel = PasswordUses.None;
                     _pageContainer.PopdownContent();
                 });
 
@@ -88,7 +88,7 @@ namespace Compliance.ViewModels.Menu
 
                 Globals.IsFactoryAccess = false;
                 Globals.IsServiceAccess = false;
-                Globals.AccessLevel = PasswordUses.NONE;
+                Globals.AccessLevel = PasswordUses.None;
 
                 _pageContainer.LoadContent(
                     Compliance.PageFactory.Instance.GetView<ComplianceLib.Views.AboutView>(),
@@ -106,7 +106,7 @@ namespace Compliance.ViewModels.Menu
                 // allow service reset
                 PasswordManager pm = new PasswordManager();
                 _usage = await pm.CheckPassword(
-                    Password.Password, PasswordUses.SERVICE, PasswordUses.INSTALLER, PasswordUses.USER
+                    Password.Password, PasswordUses.Service, PasswordUses.Setup, PasswordUses.User
                 );
                 _isFactory = await pm.CheckFactoryPassword(Password.Password);
                 _isService = await pm.CheckServicePassword(Password.Password);
@@ -114,7 +114,7 @@ namespace Compliance.ViewModels.Menu
                 // Setting EnableNext can move the cursor or focus, so both are restored afterwards
                 // to let typing go on.
                 int cursor_position = Password.Entry.CursorPosition;
-                EnableNext = _usage != PasswordUses.NONE;
+                EnableNext = _usage != PasswordUses.None;
                 Password.Entry.CursorPosition = cursor_position;
                 Password.Entry.Focus();
             }

@@ -60,7 +60,7 @@ namespace Compliance.ViewModels.Menu
             // Only when running as an enforcer is the coil switched to NFC for menu use.
             if (ComplianceData.Globals.IsEnforcer)
             {
-                USBComms.PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.COIL_NFC);
+                USBComms.PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Tag);
             }
         }
     }

@@ -146,37 +146,37 @@ namespace ComplianceLib.ViewModels.CalAndBump {
                             allok = false;
                             allperfect = false;
                             FreshAirState.BottleStatus = AppResources.NotConnected;
-                            LEDController.Instance.SetBottleLED(0, LEDController.LEDColours.LEDOff, LEDController.LEDStates.OFF);
+                            LEDController.Instance.SetBottleLED(0, LEDController.LEDColours.Off, LEDController.LEDStates.Normal);
                         }
                         else if (!(m as GasPressures).PressureValid[0])
                         {
                             allok = false;
                             allperfect = false;
                             FreshAirState.BottleStatus = AppResources.Fault;
-                            LEDController.Instance.SetBottleLED(0, LEDController.LEDColours.LEDOff, LEDController.LEDStates.OFF);
+                            LEDController.Instance.SetBottleLED(0, LEDController.LEDColours.Off, LEDController.LEDStates.Normal);
                         }
                         else if (pressure < 1.0)
                         {
                             allok = false;
                             allperfect = false;
                             FreshAirState.BottleStatus = AppResources.Empty;
-                            LEDController.Instance.SetBottleLED(0, LEDController.LEDColours.LEDOff, LEDController.LEDStates.OFF);
+                            LEDController.Instance.SetBottleLED(0, LEDController.LEDColours.Off, LEDController.LEDStates.Normal);
                         }
                         else if (pressure < _enforcer_setup.FreshAirPressureWarning)
                         {
                             allperfect = false;
                             FreshAirState.BottleStatus = AppResources.Low;
-                            LEDController.Instance.SetBottleLED(0, LEDController.LEDColours.LEDOff, LEDController.LEDStates.OFF);
+                            LEDController.Instance.SetBottleLED(0, LEDController.LEDColours.Off, LEDController.LEDStates.Normal);
                         }
                         else
                         {
-                            LEDController.Instance.SetBottleLED(0, LEDController.LEDColours.LEDGreen, LEDController.LEDStates.OFF);
+                            LEDController.Instance.SetBottleLED(0, LEDController.LEDColours.Green, LEDController.LEDStates.Normal);
                             FreshAirState.BottleStatus = AppResources.OK;
                         }
                     }
                     else
                     {
-                        LEDController.Instance.SetBottleLED(0, LEDController.LEDColours.LEDGreen, LEDController.LEDStates.OFF);
+                        LEDController.Instance.SetBottleLED(0, LEDController.LEDColours.Green, LEDController.LEDStates.Normal);
                         FreshAirState.BottleStatus = AppResources.OK;
                     }
 
@@ -228,7 +228,7 @@ namespace ComplianceLib.ViewModels.CalAndBump {
                                 allperfect = false;
                             }
                             BottleStates[i].BottleStatus = AppResources.NotConnected;
-                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.LEDOff, LEDController.LEDStates.OFF);
+                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.Off, LEDController.LEDStates.Normal);
                         }
                         else if (!(m as GasPressures).PressureValid[i+1])
                         {
@@ -238,7 +238,7 @@ namespace ComplianceLib.ViewModels.CalAndBump {
                                 allperfect = false;
                             }
                             BottleStates[i].BottleStatus = AppResources.Fault;
-                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.LEDOff, LEDController.LEDStates.OFF);
+                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.Off, LEDController.LEDStates.Normal);
                         }
                         else if (pressure< 1.0)
                         {
@@ -249,7 +249,7 @@ namespace ComplianceLib.ViewModels.CalAndBump {
                                 allperfect = false;
                             }
                             BottleStates[i].BottleStatus = AppResources.Empty;
-                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.LEDOff, LEDController.LEDStates.OFF);
+                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.Off, LEDController.LEDStates.Normal);
                         }
                         else if (bottle.ExpireDate <= DateTime.Now)
                         {
@@ -258,7 +258,7 @@ namespace ComplianceLib.ViewModels.CalAndBump {
                                 allperfect = false;
                             }
                             BottleStates[i].BottleStatus = AppResources.Expired;
-                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.LEDOff, LEDController.LEDStates.OFF);
+                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.Off, LEDController.LEDStates.Normal);
                         }
                         else if (pressure < bottle.PressureWarning)
                         {
@@ -267,7 +267,7 @@ namespace ComplianceLib.ViewModels.CalAndBump {
                                 allperfect = false;
                             }
                             BottleStates[i].BottleStatus = AppResources.Low;
-                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.LEDOff, LEDController.LEDStates.OFF);
+                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.Off, LEDController.LEDStates.Normal);
                         }
                         else if (bottle.ExpireDate < DateTime.Now.AddDays(7.0))
                         {
@@ -276,12 +276,12 @@ namespace ComplianceLib.ViewModels.CalAndBump {
                                 allperfect = false;
                             }
                             string soon = String.Format(AppResources.ExpiresSoon, bottle.ExpireDate.ToString("dd MMM"));
-                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.LEDGreen, LEDController.LEDStates.OFF);
+                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.Green, LEDController.LEDStates.Normal);
                             BottleStates[i].BottleStatus = soon;
                         }
                         else
                         {
-                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.LEDGreen, LEDController.LEDStates.OFF);
+                            LEDController.Instance.SetBottleLED(i + 1, LEDController.LEDColours.Green, LEDController.LEDStates.Normal);
                             BottleStates[i].BottleStatus = AppResources.OK;
                         }
 

@@ -243,7 +243,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 {
                     // The request is not awaited, so failures inside the task are not caught here;
                     // only exceptions thrown while starting the send are.
-                    System.Threading.Tasks.Task<UnitPingResponse> apiResponse = comms.Send<UnitPingResponse>("/Units/PingUnit", data);
+                    System.Threading.Tasks.Task<UnitPingResponse> apiResponse = comms.SendAsync<UnitPingResponse>("/Units/PingUnit", data);
                     // ignore response
                 }
                 catch (Exception)

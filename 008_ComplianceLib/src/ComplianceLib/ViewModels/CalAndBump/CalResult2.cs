@@ -604,7 +604,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                         Log.Debug("Closing all ports");
                         USBComms.PingEnforcer.Instance.PumpSpeed(0);
                         USBComms.PingEnforcer.Instance.CloseAllValves(false);
-                        USBComms.LEDController.Instance.SetAllBottleLED(USBComms.LEDController.LEDColours.LEDOff);
+                        USBComms.LEDController.Instance.SetAllBottleLED(USBComms.LEDController.LEDColours.Off);
                     }
 
                     // When the test is a bump test and it has finished, this page does not

@@ -105,8 +105,8 @@ namespace ComplianceLib.ViewModels.CalAndBump
 			// the bump station.
 			if(Globals.CurrentGasTest.IsEnforcer && bottle_index>=0){
 				Log.Debug("Opening port "+bottle_index.ToString());
-				PingEnforcer.Instance.SwitchValve((PingEnforcer.VALVES)((byte)PingEnforcer.VALVES.BOTTLESTART + bottle_index),true,true);
-				LEDController.Instance.SetBottleLED(bottle_index, LEDController.LEDColours.AMBER, LEDController.LEDStates.ON);
+				PingEnforcer.Instance.SwitchValve((PingEnforcer.VALVES)((byte)PingEnforcer.VALVES.FreshAir + bottle_index),true,true);
+				LEDController.Instance.SetBottleLED(bottle_index, LEDController.LEDColours.Yellow, LEDController.LEDStates.Normal);
 				PingEnforcer.Instance.PumpSpeed(ComplianceData.Globals.EnforcerSetup.PumpSpeed); 
 			}
 			OnPropertyChanged(string.Empty);

@@ -151,10 +151,10 @@ namespace ComplianceLib.ViewModels.CalAndBump
       _bottle_port = bottle_port;
       if (Globals.CurrentGasTest.IsEnforcer && bottle_port >= 0) {
         ComplianceDebug.Log.Debug("Opening port " + bottle_port.ToString(), "OpenPort", this);
-        // Valves are numbered from GAS1, so port n opens valve GAS1 + n. Ports below 0 open
+        // Valves are numbered from FreshAir, so port n opens valve FreshAir + n. Ports below 0 open
         // nothing.
-        USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.GAS1 + bottle_port, true, true);
-        USBComms.LEDController.Instance.SetBottleLED(bottle_port, USBComms.LEDController.LEDColours.green, USBComms.LEDController.LEDStates.On);
+        USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.FreshAir + bottle_port, true, true);
+        USBComms.LEDController.Instance.SetBottleLED(bottle_port, USBComms.LEDController.LEDColours.Green, USBComms.LEDController.LEDStates.Normal);
         USBComms.PingEnforcer.Instance.PumpSpeed(ComplianceData.Globals.EnforcerSetup.PumpSpeed);
       }
     }

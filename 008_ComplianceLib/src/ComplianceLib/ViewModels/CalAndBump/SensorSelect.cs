@@ -50,7 +50,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             {
                 // Valves and LEDs are numbered from 1, so bottle index 0 maps to valve and LED 1.
                 PingEnforcer.Instance.SwitchValve((PingEnforcer.VALVES)(1 + Globals.CurrentGasTest.BottleIndex), true, true);
-                LEDController.Instance.SetBottleLED((int)(Globals.CurrentGasTest.BottleIndex + 1), LEDController.LEDColours.Blue, LEDController.LEDStates.Solid);
+                LEDController.Instance.SetBottleLED((int)(Globals.CurrentGasTest.BottleIndex + 1), LEDController.LEDColours.Blue, LEDController.LEDStates.Normal);
             }
             NFC.StartNFC();
         }

@@ -131,26 +131,26 @@ namespace ComplianceLib.ViewModels.Common
 
             if(!String.IsNullOrEmpty(UserPassword.Password))
             {
-                await pm.UpdatePassword(Password.PasswordUses.USER, UserPassword.Password);
+                await pm.UpdatePassword(Password.PasswordUses.User, UserPassword.Password);
             }
             if (!String.IsNullOrEmpty(ServicePassword.Password))
             {
-                await pm.UpdatePassword(Password.PasswordUses.SERVICE, ServicePassword.Password);
+                await pm.UpdatePassword(Password.PasswordUses.Service, ServicePassword.Password);
             }
             if (!String.IsNullOrEmpty(SetupPassword.Password))
             {
-                await pm.UpdatePassword(Password.PasswordUses.SETUP, SetupPassword.Password);
+                await pm.UpdatePassword(Password.PasswordUses.Setup, SetupPassword.Password);
             }
             if (!String.IsNullOrEmpty(AdminPassword.Password))
             {
-                await pm.UpdatePassword(Password.PasswordUses.ADMIN, AdminPassword.Password);
+                await pm.UpdatePassword(Password.PasswordUses.Admin, AdminPassword.Password);
             }
             if (!String.IsNullOrEmpty(FactoryPassword.Password))
             {
-                await pm.UpdatePassword(Password.PasswordUses.FACTORY, FactoryPassword.Password);
+                await pm.UpdatePassword(Password.PasswordUses.Factory, FactoryPassword.Password);
             }
 
-            UIBits.Controls.AlertPopup.ShowAlert(AppResources.Change_Password, AppResources.Passwords_saved, 3000);
+            UIBits.Controls.AlertPopup.ShowAlert(AppResources.Change_Password, AppResources.Passwords_saved, 3);
         }
 
         /// <summary>
@@ -210,15 +210,15 @@ namespace ComplianceLib.ViewModels.Common
             if(e.PropertyName == nameof(CurrentPassword.Password))
             {
                 PasswordManager pm = new PasswordManager();
-                // Only admin or factory authority counts here; any other role returns NONE and
+                // Only admin or factory authority counts here; any other role returns None and
                 // keeps the fields locked.
                 Password.PasswordUses pw_uses = await pm.CheckPassword(CurrentPassword.Password,
-                        new Password.PasswordUses[] { Password.PasswordUses.ADMIN, Password.PasswordUses.FACTORY});
+                        new Password.PasswordUses[] { Password.PasswordUses.Admin, Password.PasswordUses.Factory});
                 int pos = CurrentPassword.Entry.CursorPosition;
 
-                EnableUserPassword = (pw_uses != Password.PasswordUses.NONE);
-                EnableAdminPassword = (pw_uses != Password.PasswordUses.NONE);
-                EnableServicePassword = (pw_uses != Password.PasswordUses.NONE);
+                EnableUserPassword = (pw_uses != Password.PasswordUses.None);
+                EnableAdminPassword = (pw_uses != Password.PasswordUses.None);
+                EnableServicePassword = (pw_uses != Password.PasswordUses.None);
 
                 // The factory check is separate from the role check above, so setup and factory
                 // stay locked unless the factory password itself was entered.

@@ -50,7 +50,7 @@ namespace ComplianceLib.ViewModels.Common
             IgnoreLid = true;
             // Read after the base open without awaiting before it, so a tap made very early could
             // run with the default of false and leave the site assigned.
-            UnassignSiteID = await new Configuration().GetSettingAsBool(Configuration.SettingTypes.UnassignSiteID);
+            UnassignSiteID = await new Configuration().GetSettingAsBool(Configuration.SettingTypes.UNASSIGN_SITEID);
         }
         /// <summary>
         /// Construct a message to send to the instrument.

@@ -503,7 +503,11 @@ namespace ComplianceLib.ViewModels.DataLogs
             _count_responses++;
             if ((m as SerialNumber).Setting.Equals(Snapshot0.SerialNumber.Setting))
             {
-                if(NFCAction == SessionAction.ExtractSession)
+                if (!_device.LogExtractor.AvailableViaDock)
+                {
+                    // A log that is not read over NFC is left alone; NFCClosed tells the user.
+                }
+                else if(NFCAction == SessionAction.ExtractSession)
                 {
                     _downloadSession = 0;
                     ComplianceDebug.Log.Debug("Start Download " + _downloadSession.ToString());

@@ -235,7 +235,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                 CompletedTests.Add(ct);
                 Tests.Add(new DiagnosticTest(() => {
                     SetCurrentTestStatus(string.Format(AppResources.OpeningValve, AppResources.FreshAir));
-                    PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.INLET_0, true);
+                    PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.FreshAir, true);
                     // The timeout covers the whole check, including the configured vacuum delay.
                     // For example, a delay of 2000 gives 12000 ms.
                     WaitTestDone(10000 + _setup.VacuumMeasureDelay);
@@ -263,7 +263,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                 CompletedTests.Add(ct);
                 Tests.Add(new DiagnosticTest(() => {
                     SetCurrentTestStatus(string.Format(AppResources.OpeningValve, string.Format(AppResources.Portn, 1)));
-                    PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.INLET_1, true);
+                    PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.Inlet1, true);
                     WaitTestDone(10000 + _setup.VacuumMeasureDelay);
                 },
                 400, ct
@@ -272,7 +272,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                 CompletedTests.Add(ct);
                 Tests.Add(new DiagnosticTest(() => {
                     SetCurrentTestStatus(string.Format(AppResources.OpeningValve, string.Format(AppResources.Portn, 2)));
-                    PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.INLET_2, true);
+                    PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.Inlet2, true);
                     WaitTestDone(10000 + _setup.VacuumMeasureDelay);
                 },
                 500, ct
@@ -292,7 +292,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                             {
                                 case 600:
                                     _test_sequence++;
-                                    PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.TemplateDetect);
+                                    PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Device);
                                     SetCurrentTestStatus(AppResources.WaitingForDevice);
                                     break;
                                 case 601:
@@ -393,7 +393,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                     {
                         _test_sequence++;
                         SetCurrentTestStatus(string.Format(AppResources.OpeningValve, AppResources.FreshAir));
-                        PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.INLET_0, true);
+                        PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.FreshAir, true);
                     }
                     else
                     {
@@ -409,7 +409,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                     CompletedTests[_test_index].VACPressure= flows.VACPressureSensorKPA;
                     _test_sequence++;
                     SetCurrentTestStatus(string.Format(AppResources.OpeningValve, AppResources.FreshAir));
-                    PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.INLET_0, true);
+                    PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.FreshAir, true);
                     break;
                 // A port passes when its vacuum is within VacuumLimitKPA of the low-speed blocked
                 // value. For example, 30.0 against 28.5 with a 2.0 limit passes.
@@ -435,7 +435,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                     {
                         // The last port check returns to fresh air and stops the pump before
                         // passing, so the unit is left idle.
-                        PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.INLET_0, true);
+                        PingEnforcer.Instance.SwitchValve(PingEnforcer.VALVES.FreshAir, true);
                         SetPumpSpeed(0, true);
 
                         PassCurrentTest(AppResources.OK, string.Format(AppResources.VacuumValue, flows.VACPressureSensorKPA.ToString("F1")), string.Format(AppResources.PumpStallMessage, _CompletedTests[_test_index].PumpCurrent));

@@ -313,7 +313,7 @@ namespace ComplianceLib.ViewModels.Enforcer
             // Marks this update as coming from the device, so the NFCCoil setter does not send a
             // SwitchCoil command back.
             _setting = true;
-            NFCCoil = (status == USBComms.Comms.NFCCoilOptions.Internal);
+            NFCCoil = (status == USBComms.Comms.NFCCoilOptions.Device);
         }
 
         void Gas_pressures_MessageResponse(ComplianceInterfaces.ICommsMessage m)
@@ -657,9 +657,9 @@ namespace ComplianceLib.ViewModels.Enforcer
                     {
                         // send a command to turn it on
                         if (_NFCCoil == true)
-                            USBComms.PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Internal);
+                            USBComms.PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Device);
                         else
-                            USBComms.PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.External);
+                            USBComms.PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Tag);
                     }
                 }
                 // Cleared after every assignment, whether or not the value changed. Only the one
@@ -682,10 +682,10 @@ namespace ComplianceLib.ViewModels.Enforcer
                 {
                     if (_FreshAirValve == false)
                     {
-                        CheckCanCloseValves((int) USBComms.PingEnforcer.VALVES.FRESHAIR);
+                        CheckCanCloseValves((int) USBComms.PingEnforcer.VALVES.FreshAir);
                     }
                     else
-                        USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.FRESHAIR, _FreshAirValve, true);
+                        USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.FreshAir, _FreshAirValve, true);
                 }
             }
             get { return _FreshAirValve; }
@@ -699,10 +699,10 @@ namespace ComplianceLib.ViewModels.Enforcer
                 {
                     if (_Inlet1Valve == false)
                     {
-                        CheckCanCloseValves((int)USBComms.PingEnforcer.VALVES.BOTTLE1);
+                        CheckCanCloseValves((int)USBComms.PingEnforcer.VALVES.Inlet1);
                     }
                     else
-                        USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.BOTTLE1, _Inlet1Valve, true);
+                        USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.Inlet1, _Inlet1Valve, true);
                 }
             }
             get { return _Inlet1Valve; }
@@ -716,10 +716,10 @@ namespace ComplianceLib.ViewModels.Enforcer
                 {
                     if (_Inlet2Valve == false)
                     {
-                        CheckCanCloseValves((int)USBComms.PingEnforcer.VALVES.BOTTLE2);
+                        CheckCanCloseValves((int)USBComms.PingEnforcer.VALVES.Inlet2);
                     }
                     else
-                        USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.BOTTLE2, _Inlet2Valve, true);
+                        USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.Inlet2, _Inlet2Valve, true);
                 }
             }
             get { return _Inlet2Valve; }
@@ -733,10 +733,10 @@ namespace ComplianceLib.ViewModels.Enforcer
                 {
                     if (_Inlet3Valve == false)
                     {
-                        CheckCanCloseValves((int)USBComms.PingEnforcer.VALVES.BOTTLE3);
+                        CheckCanCloseValves((int)USBComms.PingEnforcer.VALVES.Inlet3);
                     }
                     else
-                        USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.BOTTLE3, _Inlet3Valve, true);
+                        USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.Inlet3, _Inlet3Valve, true);
                 }
             }
             get { return _Inlet3Valve; }
@@ -750,10 +750,10 @@ namespace ComplianceLib.ViewModels.Enforcer
                 {
                     if (_Inlet4Valve == false)
                     {
-                        CheckCanCloseValves((int)USBComms.PingEnforcer.VALVES.BOTTLE4);
+                        CheckCanCloseValves((int)USBComms.PingEnforcer.VALVES.Inlet4);
                     }
                     else
-                        USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.BOTTLE4, _Inlet4Valve, true);
+                        USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.Inlet4, _Inlet4Valve, true);
 
                 }
             }
@@ -767,7 +767,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                 if (SetProperty(ref _OutletValve, value))
                 {
                     // The outlet is switched without the all-closed check.
-                    USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.OUTLET, _OutletValve, true);
+                    USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.Outlet, _OutletValve, true);
                 }
             }
             get { return _OutletValve; }
@@ -830,7 +830,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                 AlertPopup.ShowAlertYesNo(AppResources.ClosingValves, AppResources.CloseValveWhilePumpRunning,0,
                                () =>
                                {
-                                   // The cases assume (int)VALVES.FRESHAIR is 0 and BOTTLE1 to
+                                   // The cases assume (int)VALVES.FreshAir is 0 and BOTTLE1 to
                                    // BOTTLE4 are 1 to 4, matching the casts made by the callers.
                                    switch(valve)
                                    {
@@ -861,11 +861,11 @@ namespace ComplianceLib.ViewModels.Enforcer
                                    // FRESHAIR + valve turns the integer back into the enum value.
                                    // This depends on the valve enum values being consecutive from
                                    // FRESHAIR.
-                                   USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.FRESHAIR + valve, false, true);
+                                   USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.FreshAir + valve, false, true);
                                });
             }
             else
-                USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.FRESHAIR + valve, false, true);
+                USBComms.PingEnforcer.Instance.SwitchValve(USBComms.PingEnforcer.VALVES.FreshAir + valve, false, true);
         }
 
         public int PumpSpeed

@@ -104,7 +104,7 @@ namespace ComplianceLib.ViewModels.EventLogs
         {
             get
             {
-                return System.IO.Path.Combine(DependencyService.Get<IPathProvider>().WatchgasFolder, "EventLog.csv");
+                return System.IO.Path.Combine(DependencyService.Get<IPathProvider>().DortetiaFolder, "EventLog.csv");
             }
         }
         /// <summary>

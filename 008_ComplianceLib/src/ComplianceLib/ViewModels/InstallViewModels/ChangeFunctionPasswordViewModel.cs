@@ -72,14 +72,14 @@ namespace ComplianceLib.ViewModels.InstallViewModels
 
         /// <summary>
         /// The password is checked on every keystroke. Next is enabled only while the text passes
-        /// the ENGINEER check.
+        /// the Setup check.
         /// </summary>
         private async void Password_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "Password")
             {
                 var pm = new ComplianceData.PasswordManager();
-                var accesslevel = await pm.CheckPassword(Password.Password, ComplianceData.Password.PasswordUses.ENGINEER);
+                var accesslevel = await pm.CheckPassword(Password.Password, ComplianceData.Password.PasswordUses.Setup);
                 // Setting NextEnabled can update the bound entry and move the cursor, so the
                 // position is saved here and restored afterwards.
                 var cur_pos = Password.Entry.CursorPosition;

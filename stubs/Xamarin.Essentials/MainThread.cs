@@ -1,0 +1,13 @@
+// Stands in for Xamarin.Essentials.MainThread: hands the action to Xamarin.Forms' main loop.
+using System;
+
+namespace Xamarin.Essentials
+{
+    public static class MainThread
+    {
+        public static void BeginInvokeOnMainThread(Action action)
+        {
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(action);
+        }
+    }
+}
