@@ -3,7 +3,6 @@ using System.Reactive.Linq;
 using System.Reactive.Disposables;
 using Compliance.Data;
 using CD = Compliance.Data;
-using Compliance.Definition;
 using System.Reactive;
 
 namespace BLEComms

@@ -12,6 +12,7 @@ using Xamarin.Forms;
 using Compliance;
 using Compliance.Droid;
 using AlertDialog = Android.App.AlertDialog;
+using ComplianceLib;
 using System.Security.Cryptography;
 using Org.Apache.Http.Authentication;
 using Language.ResX;

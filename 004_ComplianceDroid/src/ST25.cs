@@ -176,6 +176,7 @@ namespace Compliance.Droid
         /// </summary>
         Mutex _session_mutex = new Mutex();
         private NFCActionRequest _request;
+        private NFCActionRequest _started;
         private NFCTagReaderSession _session;
         AutoResetEvent _connectEvent = new AutoResetEvent(false);
         NfcAdapter _nfcAdapter;
@@ -376,6 +377,9 @@ namespace Compliance.Droid
         private void _session_TagArrived(NFCTagReaderSession session)
         {
             Log.Debug("ST25: Tag arrived");
+            // The scan task and the tag's arrival can both hand over the same request; it runs once.
+            if (Interlocked.Exchange(ref _started, _request) == _request)
+                return;
             if (session.Tag.IsIsoDep)
             {
                 // NDEF requests open their own Ndef connection, so the raw IsoDep or NfcV
@@ -479,6 +483,7 @@ namespace Compliance.Droid
         /// </summary>
         public ST25MBStatus ReadStatus()
         {
+            _readNDEF = false;
             _request = new NFCReadStatus(DebugTxRx, true);
             _request.ActionResponse += _request_ActionResponse;
             StartScan(false);

@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Nfc;
@@ -13,13 +15,15 @@ using Compliance.Data;
 using Compliance.Droid;
 using ComplianceInterfaces;
 using GasDetector;
+using Language.ResX;
 using Xamarin.Forms;
 using Xunit;
 
 namespace Compliance.Tests
 {
     /// <summary>
-    /// The SST4 detector's jobs, on the detector stand-in reached through ST25 as the app reaches it.
+    /// The SST1 and SST4 detectors' jobs, on the detector stand-in reached through ST25 as the app
+    /// reaches it, and the device factory that lists every model.
     /// </summary>
     public class SSTTests
     {
@@ -42,20 +46,25 @@ namespace Compliance.Tests
         class Listener : IUpgradeProgressListener
         {
             public readonly List<IUpgradeProgress> Steps = new List<IUpgradeProgress>();
-            public bool StartNFC_ { get; private set; }
+            public bool NFCStarted { get; private set; }
             public bool Progress(IUpgradeProgress progress) { Steps.Add(progress); return true; }
-            public void StartNFC() => StartNFC_ = true;
+            public void StartNFC() => NFCStarted = true;
         }
 
-        /// <summary>A detector of the stand-in's data file, with more stored payloads and key lengths.</summary>
-        static Detector Load(string name, string commands = "", string keys = "")
+        /// <summary>A detector of the stand-in's data file, with payloads (command, or command/key) and key lengths set.</summary>
+        static Detector Load(string name, Dictionary<string, string> commands = null, Dictionary<string, int> keys = null)
         {
-            string text = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", name + ".json"))
-                .Replace("\"commands\": {", "\"commands\": {" + commands)
-                .Replace("\"keyBytes\": {", "\"keyBytes\": {" + keys);
+            var options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
+            var root = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", name + ".json")), null, options);
+            foreach (var c in commands ?? new Dictionary<string, string>())
+                root["commands"][c.Key] = c.Value;
+            foreach (var k in keys ?? new Dictionary<string, int>())
+                root["keyBytes"][k.Key] = k.Value;
             string path = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(path, text);
-            return Detector.Load(path);
+            File.WriteAllText(path, root.ToJsonString());
+            var detector = Detector.Load(path);
+            File.Delete(path);
+            return detector;
         }
 
         /// <summary>One NFC tap: ST25 sends the messages and their follow-ups; "" when all were answered.</summary>
@@ -67,6 +76,8 @@ namespace Compliance.Tests
             st25.TranscieveMessageResponse += (response, e) => error = e;
             Adapter.EnableReaderMode(null, new ReaderCallback(st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
             st25.Transcieve(messages.ToList(), false);
+            // The detector is held to the phone once the scan is open, as a user does.
+            Assert.True(SpinWait.SpinUntil(() => st25.Scanning, 5000));
             tag.Enter(Adapter);
             Assert.True(SpinWait.SpinUntil(() => error != null, 30000));
             st25.StopScan();
@@ -144,7 +155,7 @@ namespace Compliance.Tests
             await OpenDatabase();
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             var detector = Load("sst4");
-            var device = Scan(new SST4.Device { DeviceModel = 2, SerialNumber = "SST4EVT" }, detector);
+            var device = Scan(new SST4.Device { DeviceModel = 2 }, detector);
             device.SerialNumber = "SST4EVT";
             await Compliance.Data.Device.GetDeviceID(device);
 
@@ -220,7 +231,7 @@ namespace Compliance.Tests
         [Fact]
         public void SST4_pump_settings_page_starts_from_the_pump_values_read()
         {
-            var pump = "\"15\": \"20 9001 2C01 5802 F401 C800 6400 000000000000 50554D50303030303031\", \"30\": \"7D00 5000\",";
+            var pump = new Dictionary<string, string> { ["15"] = "20 9001 2C01 5802 F401 C800 6400 000000000000 50554D50303030303031", ["30"] = "7D00 5000" };
             var device = Scan(new SST4.Device { DeviceModel = 3 }, Load("sst4", pump));
             var page = new SST4.ViewModels.PumpSettingsViewModel(device, null);
             Assert.Equal(((ushort)400, (ushort)300, (ushort)100, (ushort)200, (ushort)600, (ushort)500, true),
@@ -232,7 +243,8 @@ namespace Compliance.Tests
             page.VacuumAlarm = 450;
             Assert.Equal((ushort)450, device.GetDeviceMessage<PumpConfig>().VacuumAlarm);
             Assert.Contains(device.GetDeviceMessage<PumpConfig>(), device.Changes);
-            Assert.Equal(("12.5", "8.0"), (new SST4.ViewModels.HealthDataViewModel(device, null).PumpFlow, new SST4.ViewModels.HealthDataViewModel(device, null).PumpCurrent));
+            var health = new SST4.ViewModels.HealthDataViewModel(device, null);
+            Assert.Equal(("12.5", "8.0"), (health.PumpFlow, health.PumpCurrent));
         }
 
         [Fact]
@@ -274,7 +286,7 @@ namespace Compliance.Tests
             var upgrader = new SST4.Upgrader();
             upgrader.PrepareUpgrade(info, UpgradeMethods.Dock, listener, null);
             upgrader.StartUpgrade(info, UpgradeMethods.Dock, listener, null);
-            Assert.True(listener.StartNFC_);
+            Assert.True(listener.NFCStarted);
 
             // The detector stand-in answers the snapshot; the upgrade commands are answered here.
             var detector = Load("sst4");
@@ -324,14 +336,18 @@ namespace Compliance.Tests
             BitConverter.GetBytes(start + 20).CopyTo(summary, 7);
             summary[11] = 10;
             summary[45] = 1;
+            summary[46] = 1;
             summary[88] = 1; summary[89] = 1;
             string Reading(int i) => Convert.ToHexString(BitConverter.GetBytes(start + 10 * (uint)i)) + "D200" + Convert.ToHexString(BitConverter.GetBytes((ushort)(10 + i))) + "0000000000000000000000000000";
             var device = Scan(new SST4.Device { DeviceModel = 2 }, Load("sst4"));
             string Config(int n) { var c = device.GetSlotCurrentSensor(n); c.Sending = true; var f = c.GetBytes(CommsChannel.NFC, true); return Convert.ToHexString(f, 3, f[2]); }
-            var detector = Load("sst4",
-                "\"60\": \"0100\", \"61/000000\": \"" + Convert.ToHexString(summary) + "\", \"61/000001\": \"" + Config(0) + Config(1) + "\", \"61/000002\": \"" + Config(2) + Config(3) + "\"," +
-                "\"64/00000000\": \"" + Reading(0) + Reading(1) + "\", \"64/00000200\": \"" + Reading(2) + "\", \"29\": \"00\",",
-                "\"61\": 3, \"64\": 4,");
+            var detector = Load("sst4", new Dictionary<string, string>
+            {
+                ["60"] = "0100", ["61/000000"] = Convert.ToHexString(summary), ["61/000001"] = Config(0) + Config(1), ["61/000002"] = Config(2) + Config(3),
+                ["64/00000000"] = Reading(0) + Reading(1), ["64/00000200"] = Reading(2), ["29"] = "00",
+                // Sensor 2's TWA alarm tripped (0x25: sensor 2, alarm type 2, tripped).
+                ["63/00000000"] = "07" + Convert.ToHexString(BitConverter.GetBytes(start + 15)) + "25 0A00",
+            }, new Dictionary<string, int> { ["61"] = 3, ["64"] = 4, ["63"] = 4 });
             var extractor = (SST4.DataLog.LogExtractor)device.LogExtractor;
 
             var listed = new List<ILogSession>();
@@ -351,6 +367,10 @@ namespace Compliance.Tests
             var log = ComplianceData.DataLog.Read(path);
             Assert.Equal(9, log.Header.Channels.Count);
             Assert.Equal(new[] { "10", "11", "12" }, log.Values.Select(v => v.Values[0].Value));
+            // The alarm's value goes in the column of its sensor's TWA channel (6), after the date and time.
+            var alarm = Assert.Single(log.Events);
+            Assert.Equal(("Alarm", 7), (alarm.Event, alarm.DetailColumn));
+            Assert.Equal("TWA", log.Header.Channels[alarm.DetailColumn - 1].Label.Split(' ').Last());
 
             var delete = new Snapshot0();
             extractor.DeleteAllLogs(device, delete);
@@ -374,6 +394,233 @@ namespace Compliance.Tests
             Assert.Equal(4, loaded.GetDeviceMessage<SST4.Comms.UserSettings>().SelectedLanguage);
             Assert.Empty(loaded.Changes);
             File.Delete(path);
+        }
+
+        [Fact]
+        public void SST1_scan_reads_its_unit_settings_and_versions()
+        {
+            var device = Scan(new SST1.Device { DeviceModel = 1 }, Load("sst1"));
+            var unit = device.GetDeviceMessage<SST1.Comms.UnitSetting>();
+            Assert.Equal((false, true, true, true, 30, true), (unit.DetectorMode, unit.EnableHibernation, unit.ShowClock, unit.GreenCompliance, unit.SelfTestInterval, unit.UseRTC));
+            var versions = device.GetDeviceMessage<SST1.Comms.Versions>();
+            Assert.Equal((1, 12, 20, false), (versions.ProductID, versions.FWVersion, versions.HWVersion, versions.IsBigEndian));
+            // Monitor mode keeps every alarm type; detector mode drops types 1 and 2.
+            Assert.Equal(0xf, device.AlarmFilter);
+            unit.DetectorMode = true;
+            Assert.Equal(0xc, device.AlarmFilter);
+        }
+
+        [Fact]
+        public void SST1_post_scan_message_resets_the_compliance_flag()
+        {
+            var detector = Load("sst1");
+            var device = Scan(new SST1.Device { DeviceModel = 1 }, detector);
+            Assert.Equal("", Tap(detector, device.PostScanMessages.ToArray()));
+            var mode = new SST1.Comms.ResetCompliance { Sending = false };
+            Assert.Equal("", Tap(detector, mode));
+            Assert.Equal(new byte[] { 1 }, mode.Data);
+        }
+
+        [Fact]
+        public async Task SST1_event_log_is_decoded_into_bump_calibration_and_alarm_rows_and_stored()
+        {
+            await OpenDatabase();
+            var detector = Load("sst1");
+            var device = Scan(new SST1.Device { DeviceModel = 1 }, detector);
+            device.SerialNumber = "SST1EVT";
+            // Firmware before 0.5 has 8 pages, which hold all 12 records.
+            Assert.Equal(9, device.EventLogMessages.Count);
+            Assert.Equal("", Tap(detector, device.EventLogMessages.ToArray()));
+            device.Messages.AddRange(device.EventLogMessages);
+            await Compliance.Data.Device.GetDeviceID(device);
+
+            device.ProcessEvents();
+            var events = await StoredEvents(device, 15);
+            Assert.Equal(15, events.Count);
+            var counts = events.GroupBy(e => e.Event).ToDictionary(g => g.Key, g => g.Count());
+            Assert.Equal((7, 2, 3, 3), (counts[AppResources.Bump], counts[AppResources.CAL], counts[AppResources.SetAlarm], counts[AppResources.ClearAlarm]));
+            // A reading of 0xFF00 shows no value.
+            Assert.Contains(events, e => e.Event == AppResources.Bump && e.Detail == "," + AppResources.Fail);
+            Assert.Equal(AppResources.ClearAlarm, events.Last(e => e.Detail.StartsWith(AppResources.LowAlarm)).Event);
+        }
+
+        [Fact]
+        public async Task SST1_setup_pages_show_and_edit_the_detector_settings()
+        {
+            FormsHost.Init();
+            await OpenDatabase();
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            var device = Scan(new SST1.Device { DeviceModel = 1 }, Load("sst1"));
+            Assert.Equal(new[] { "FileFunctionSetup", "DeviceIdentification", "FunctionSettings", "SensorSetup", "HealthData", "FactorySettings" }, device.Setup.Select(g => g.GetType().Name));
+            // The factory page's styles come with the app's resources; the other pages build here.
+            Assert.All(device.Setup.Take(5).Select(g => g.CreateView(device, null)), Assert.NotNull);
+
+            var function = new SST1.ViewModels.FunctionSettingsViewModel(device, null);
+            Assert.Equal((false, true, 30, "Slow", 1), (function.RealTimeReading, function.HibernateMode, function.SelfTestInterval, function.BumpSpeedLabel, function.ComplianceInterval));
+            function.RealTimeReading = true;
+            Assert.Contains(device.GetDeviceMessage<SST1.Comms.UnitSetting>(), device.Changes);
+
+            var health = new SST1.ViewModels.HealthDataViewModel(device, null);
+            Assert.Equal(("100", "BAT7654321", "S0123456"), (health.DaysOn, health.BatterySerialNumber, health.sensor1.SerialNumber));
+
+            await CommonDevice.Globals.SetCurrentDevice(device);
+            var factory = new SST1.ViewModels.FactorySettingsModel(device, null);
+            factory.Open(null, null);
+            Assert.Equal("24 " + AppResources.months, factory.SelectedTimeLabel);
+            Assert.DoesNotContain(device.GetDeviceMessage<Snapshot1>().ServiceInformation, device.Changes);
+            factory.SelectedTime = factory.Options[2];
+            Assert.Equal(36, device.GetDeviceMessage<Snapshot1>().ServiceInformation.AllowedActivationTimeMonths);
+            Assert.Contains(device.GetDeviceMessage<Snapshot1>().ServiceInformation, device.Changes);
+            await CommonDevice.Globals.SetCurrentDevice(null);
+        }
+
+        [Fact]
+        public async Task SST1_maintenance_shows_lock_and_fault_and_resets_a_fault_only_on_the_same_detector()
+        {
+            FormsHost.Init();
+            await OpenDatabase();
+            var detector = Load("sst1", new Dictionary<string, string> { ["47"] = "01 04 01" });
+            var device = Scan(new SST1.Device { DeviceModel = 1 }, detector);
+            Assert.Equal("", Tap(detector, device.MaintenanceMessages.ToArray()));
+            device.Messages.AddRange(device.MaintenanceMessages);
+            await CommonDevice.Globals.SetCurrentDevice(device);
+            var panel = new SST1.ViewModels.MaintenanceModel();
+            panel.Open(null, null);
+            Assert.Equal((AppResources.SST1ServiceEnded, AppResources.SST1FaultCalibration, AppResources.SST1WarningRemainingDays), (panel.LockState, panel.FaultState, panel.WarningState));
+
+            var reset = new SST1.ViewModels.ResetModel();
+            reset.Open(null, (int)SST1.Comms.ResetMessageType.Fault);
+            Assert.Equal(AppResources.ResetFault, reset.Title);
+            Assert.Equal("", Tap(detector, reset.PrepareNFCMessages().ToArray()));
+            var mode = new SST1.Comms.ResetCompliance { Sending = false };
+            Assert.Equal("", Tap(detector, mode));
+            Assert.Equal(new byte[] { 2 }, mode.Data);
+
+            // Another SST1 of the same model is not unlocked.
+            device.SerialNumber = "50700099";
+            reset.Open(null, (int)SST1.Comms.ResetMessageType.Unlock);
+            Assert.Equal("", Tap(detector, reset.PrepareNFCMessages().ToArray()));
+            Assert.Equal("", Tap(detector, mode));
+            Assert.Equal(new byte[] { 2 }, mode.Data);
+            await CommonDevice.Globals.SetCurrentDevice(null);
+        }
+
+        [Fact]
+        public void SST1_health_scores_battery_age_and_pcb()
+        {
+            var device = Scan(new SST1.Device { DeviceModel = 1 }, Load("sst1"));
+            var service = device.GetDeviceMessage<Snapshot1>().ServiceInformation;
+            device.Messages.Add(service);
+            service.FirstUse = DateTime.Now.AddDays(-800);
+            // 100 days activated uses the whole battery budget.
+            Assert.Equal((8, 1, 2), (device.HealthProvider.GetBatteryHealth(), device.HealthProvider.GetMonitorAgeHealth(), device.HealthProvider.GetPCBHealth()));
+            service.TimeSinceActivation = 0;
+            service.TotalAlarmTime = 0;
+            service.FirstUse = DateTime.Now.AddHours(-1);
+            Assert.Equal((0, 0), (device.HealthProvider.GetBatteryHealth(), device.HealthProvider.GetMonitorAgeHealth()));
+        }
+
+        static string HexRecord(int type, int address, byte[] data)
+        {
+            var record = new List<byte> { (byte)data.Length, (byte)(address >> 8), (byte)address, (byte)type };
+            record.AddRange(data);
+            record.Add((byte)(0x100 - record.Sum(b => b) & 0xFF));
+            return ":" + Convert.ToHexString(record.ToArray());
+        }
+
+        [Fact]
+        public void SST1_firmware_upgrade_sends_the_hex_image_in_blocks_and_reports_a_refused_finish_as_failed()
+        {
+            var firmware = Path.Combine(Path.GetTempPath(), "sst1-" + Guid.NewGuid().ToString("N") + ".hex");
+            var image = Enumerable.Range(0, 160).Select(i => (byte)i).ToArray();
+            File.WriteAllLines(firmware, Enumerable.Range(0, 10).Select(i => HexRecord(0, 0x8000 + 16 * i, image.Skip(16 * i).Take(16).ToArray())).Append(HexRecord(1, 0, new byte[0])));
+            var detector = Load("sst1", new Dictionary<string, string> { ["6A"] = "01", ["69"] = "00", ["6B"] = "00" });
+            var info = new UpgradeInfo { DeviceType = 4, PCB = "1*", FirmwarePath = firmware };
+            var listener = new Listener();
+            var upgrader = new SST1.Upgrade.Upgrader();
+            upgrader.PrepareUpgrade(info, UpgradeMethods.Dock, listener, null);
+            upgrader.StartUpgrade(info, UpgradeMethods.Dock, listener, null);
+            Assert.True(listener.NFCStarted);
+
+            var messages = upgrader.PrepareNFCMessages();
+            Assert.Equal("", Tap(detector, messages.ToArray()));
+            var chain = messages[0].FollowUpMessages.Single().FollowUpMessages;
+            Assert.IsType<SST1.Comms.StartUpgrade>(chain[0]);
+            var blocks = chain.OfType<SST1.Comms.UpgradeData>().ToList();
+            Assert.Equal((0x8000u, 0x8080u), (blocks[0].Address, blocks[1].Address));
+            Assert.Equal(image, blocks.SelectMany(b => b.BlockData));
+            Assert.IsType<SST1.Comms.FinishUpgrade>(chain.Last());
+
+            var last = listener.Steps.Last();
+            Assert.Equal((AppResources.UpgradeFailed, true, true), (last.Stage, last.IsFinished, last.HasFailed));
+            Assert.False(upgrader.NFCClosed(null, out string response));
+        }
+
+        [Fact]
+        public async Task SST1_settings_file_is_saved_loaded_back_and_matched_on_detector_mode()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "sst1-" + Guid.NewGuid().ToString("N") + ".xml");
+            var device = new SST1.Device { DeviceModel = 1 };
+            device.CreateDefaultSettings();
+            device.GetDeviceMessage<SST1.Comms.UnitSetting>().GreenCompliance = true;
+            device.GetDeviceMessage<SST1.Comms.UnitSetting>().DetectorMode = false;
+            Assert.True(await device.SaveSettings(path));
+
+            var loaded = new SST1.Device { DeviceModel = 1 };
+            Assert.True(await loaded.LoadSettings(new FileIndex { FullPath = path, Name = "site" }));
+            var unit = loaded.GetDeviceMessage<SST1.Comms.UnitSetting>();
+            Assert.Equal((true, false, 1), (unit.GreenCompliance, unit.DetectorMode, unit.SelfTestInterval));
+            Assert.Equal(ComplianceMatch.Exact_Match, loaded.MatchComplianceSettings(device).Response);
+
+            var other = new SST1.Device { DeviceModel = 1 };
+            other.CreateDefaultSettings();
+            var r = loaded.MatchComplianceSettings(other);
+            Assert.Equal((ComplianceMatchResponse.CompatibilityResult.INCOMPATIBLE, false), (r.Response, r.CanResolve));
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void Device_factory_lists_each_family_and_its_models()
+        {
+            var factory = DeviceFactory.Factory.Instance;
+            Assert.Equal(new[] { 2, 4, 5 }, factory.DeviceTypes.Select(d => d.DeviceType));
+            var sst1 = factory.GetDeviceModels(factory.DeviceTypes[1]);
+            Assert.Equal(24, sst1.Count);
+            Assert.Equal(("SST1-1001", 0x104, "SST1-1024"), (sst1[0].Name, sst1[0].DeviceType, sst1[23].Name));
+            Assert.Equal(new uint[] { 47 }, sst1[0].SensorSlots.Single().OptionalSensors.Select(s => (uint)s.ID));
+            var sst4 = factory.GetDeviceModels(factory.DeviceTypes[2]);
+            Assert.Equal(new[] { "SST4-Micro", "SST4-Mini", "SST4-Pump" }, sst4.Select(d => d.Name));
+            Assert.Equal(new[] { false, false, true }, sst4.Select(d => d.hasPump));
+        }
+
+        [Fact]
+        public async Task Housekeeping_deletes_certificates_sessions_and_events_older_than_thirty_days()
+        {
+            FormsHost.Init();
+            await OpenDatabase();
+            var save = DependencyService.Get<ISave>();
+            string Save(string name, string folder, string kind) => save.Save(name, folder, kind, new MemoryStream(new byte[] { 1 }));
+            var now = DateTime.Now.ToString("yyyy-MM-dd-HHmmss");
+            var oldCertificate = Save("507000422020-01-01-000000.pdf", "SST1-1001", "CalCertificates");
+            var newCertificate = Save("50700042" + now + ".pdf", "SST1-1001", "CalCertificates");
+            var oldSession = Save("508000422020-01-01-000000.sess", "SST4-02", "DataLogs");
+            var newSession = Save("50800042" + now + ".sess", "SST4-02", "DataLogs");
+            var device = new SST4.Device { DeviceModel = 2, SerialNumber = "SST4HK" };
+            await Compliance.Data.EventLog.AddEvent(device, new DateTime(2020, 1, 1).ToTimeStamp(), "Old", "", 1);
+            await Compliance.Data.EventLog.AddEvent(device, DateTime.Now.ToTimeStamp(), "New", "", 1);
+            await new Configuration().SetSetting(Configuration.SettingTypes.CACHE_DATA, true);
+
+            DeviceFactory.Housekeeping.Instance.RunHousekeeping();
+            var id = await Compliance.Data.Device.GetDeviceID(device);
+            List<Compliance.Data.EventLog> events = null;
+            for (int i = 0; i < 100 && (events == null || events.Count > 1 || File.Exists(oldSession)); i++)
+            {
+                await Task.Delay(50);
+                events = await Compliance.Data.EventLog.GetEvents(id);
+            }
+            Assert.Equal("New", Assert.Single(events).Event);
+            Assert.Equal((false, true, false, true), (File.Exists(oldCertificate), File.Exists(newCertificate), File.Exists(oldSession), File.Exists(newSession)));
+            await new Configuration().SetSetting(Configuration.SettingTypes.CACHE_DATA, false);
         }
     }
 }

@@ -24,9 +24,9 @@ namespace ComplianceDebug
             ComplianceDebug.Debug.Logger.Error("{Message}", message);
         }
 
-        public static void Error(string message, string caller)
+        public static void Error(string message, string caller, object source = null, int line = 0)
         {
-            ComplianceDebug.Debug.Logger.Error("{Where}{Message}", Where(caller, null, 0), message);
+            ComplianceDebug.Debug.Logger.Error("{Where}{Message}", Where(caller, source, line), message);
         }
 
         public static void Error(string message, Exception e, string caller = null)

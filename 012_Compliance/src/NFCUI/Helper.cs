@@ -42,34 +42,44 @@ namespace NFCUI
 			}
 
 			tagEvent = new AutoResetEvent(false);
-			DependencyService.Get<IST25Communicator>().ST25Arrived += St_ST25Arrived;
+			var st25 = DependencyService.Get<IST25Communicator>();
+			st25.ST25Arrived += St_ST25Arrived;
 			Task.Run(() =>
 			{
-				if (Globals.IsEnforcer)
+				// Waits 2 s at a time, toggling the Enforcer coil between waits, until a tag
+				// arrives or the timeout is used up.
+				while (true)
 				{
-					PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Device);
-				}
-
-				if (tagEvent.WaitOne(2000))
-				{
-					TagArrived?.Invoke(true);
-				}
-				else
-				{
-					timeout -= 2000;
-
-					if (timeout <= 0)
+					if (Globals.IsEnforcer)
 					{
-						Log.Debug("Timeout");
-						TagArrived?.Invoke(false);
+						PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Device);
+					}
+
+					if (tagEvent.WaitOne(2000))
+					{
+						st25.ST25Arrived -= St_ST25Arrived;
+						TagArrived?.Invoke(true);
+						return;
 					}
 					else
 					{
-						if (Globals.IsEnforcer)
+						timeout -= 2000;
+
+						if (timeout <= 0)
 						{
-							Log.Debug("No tag in time - toggle coil");
-							PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Tag);
-							Thread.Sleep(500);
+							Log.Debug("Timeout");
+							st25.ST25Arrived -= St_ST25Arrived;
+							TagArrived?.Invoke(false);
+							return;
+						}
+						else
+						{
+							if (Globals.IsEnforcer)
+							{
+								Log.Debug("No tag in time - toggle coil");
+								PingEnforcer.Instance.SwitchCoil(NFCCoilOptions.Tag);
+								Thread.Sleep(500);
+							}
 						}
 					}
 				}

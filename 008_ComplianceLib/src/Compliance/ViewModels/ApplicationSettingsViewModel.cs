@@ -12,7 +12,6 @@ using Compliance.Views.DeviceLink;
 using Compliance.Views.InstallViews;
 using Compliance.Views.ComplianceMode;
 using Compliance.Views.Enforcer;
-using Compliance.ViewModels.Device;
 using Compliance.Models.Device;
 using Xamarin.Essentials;
 using DeviceFactory;

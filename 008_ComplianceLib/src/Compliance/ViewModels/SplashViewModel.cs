@@ -11,7 +11,6 @@ using DeviceFactory;
 using Upgrades;
 using ComplianceDebug;
 using ComplianceInterfaces;
-using PageFactory;
 using ComplianceData;
 
 namespace Compliance.ViewModels

@@ -10,7 +10,6 @@ using Compliance.Interfaces;
 using Compliance.ViewModels;
 using Compliance.Utilities;
 using Compliance.Debugging;
-using Compliance.CommonDevice;
 using Xamarin.Essentials;
 using Compliance.Upgrading;
 

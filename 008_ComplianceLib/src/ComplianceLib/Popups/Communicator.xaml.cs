@@ -39,7 +39,7 @@ namespace ComplianceLib.Popups
 		{
 			// Cancel runs before the popup is popped so the background send sees cancellation
 			// first. If OnAppearing has not run yet, _tokenSource is still null.
-			_tokenSource.Cancel ();
+			_tokenSource?.Cancel ();
 			Canceled?.Invoke (sender, e);
 			Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync (true);
 		}
@@ -56,7 +56,7 @@ namespace ComplianceLib.Popups
 		/// T only fixes the type the JSON reply is deserialized into; call Show on the result to
 		/// push it and start the send.
 		/// </summary>
-		public static Communicator Send<T>(string url, object data, string title, string message, int timeout) {
+		public static Communicator Send<T>(string url, object data, string title, string message, int timeout = 0) {
 			return new Communicator {
 				url = url,
 				Timeout = timeout,
@@ -77,6 +77,7 @@ namespace ComplianceLib.Popups
 		private void DoSend() {
 			ComplianceCloud.Communicator c = new ComplianceCloud.Communicator ();
 			_tokenSource = new CancellationTokenSource ();
+			_token = _tokenSource.Token;
 
 			// The send runs off the UI thread; every outcome, including errors, ends in one Done
 			// call on the main thread.
@@ -85,9 +86,16 @@ namespace ComplianceLib.Popups
 				string js = "";
 
 				try {
-					js = c.Send (url, Data);
+					// A cancel stops a send not yet started and stops waiting for one under way, so
+					// its reply is dropped.
+					var send = Task.Run (() => c.Send (url, Data), _token);
+					Task.WaitAny (new Task[] { send }, _token);
+					js = send.GetAwaiter ().GetResult ();
 					r.Data = Newtonsoft.Json.JsonConvert.DeserializeObject (js, ReturnType);
 
+				} catch (OperationCanceledException) {
+					r.Error = "User Cancelled";
+					r.DidUserCancel = true;
 				} catch (AggregateException exx) {
 
 					// Every inner exception is marked handled, so the outer catch never sees them;

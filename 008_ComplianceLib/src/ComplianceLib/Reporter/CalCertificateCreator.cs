@@ -206,7 +206,7 @@ namespace ComplianceLib.Reporter
         }
 
         /// <summary>
-        /// True as soon as any sensor has a Bump2 point; the whole table then gets the four Span 2
+        /// True as soon as any sensor has a Span2 point; the whole table then gets the four Span 2
         /// columns.
         /// </summary>
         private bool ContainsSpan2()
@@ -215,7 +215,7 @@ namespace ComplianceLib.Reporter
             {
                 foreach(var rp in s.CalResultPoints)
                 {
-                    if (rp.CalStep == CalSteps.Bump2)
+                    if (rp.CalStep == CalSteps.Span2)
                     {
                         return true;
                     }
@@ -258,33 +258,29 @@ namespace ComplianceLib.Reporter
             {
                 List<string> row = new List<string>();
                 row.Add(s.Label);
-                // Test rows carry only the label plus five cells and no Span 2 cells, fewer than
-                // the header has columns.
+                // Test rows carry "--" in every column after the label.
                 if (_test)
                 {
-                    row.Add("--");
-                    row.Add("--");
-                    row.Add("--");
-                    row.Add("--");
-                    row.Add("--");
+                    while (row.Count < grid.Columns.Count)
+                        row.Add("--");
                 }
                 else
                 {
                     var current = CommonDevice.SensorHelper.GetSlotCurrentSensor(Globals.CurrentDevice, s.Sensor);
-                    // The first Bump point is the span point; it feeds the span gas, reading,
+                    // The first Span1 point is the span point; it feeds the span gas, reading,
                     // adjusted and deviation cells.
-                    var rp1 = s.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.Bump);
+                    var rp1 = s.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.Span1);
                     if (rp1 == null)
                     {
                         row.Add("--");
                     }
                     else
                     {
-                        row.Add(current.ValueToString(rp1.Value));
+                        row.Add(SpanGas(rp1, current));
                     }
-                    // The first point that is either Zero or Zero2 supplies both zero cells; a
+                    // The first point that is either Zero or FreshAir supplies both zero cells; a
                     // skipped zero shows "--" in both, like a missing one.
-                    var rpz = s.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.Zero || f.CalStep == CalSteps.Zero2);
+                    var rpz = s.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.Zero || f.CalStep == CalSteps.FreshAir);
                     if (rpz == null)
                     {
                         row.Add("--");
@@ -311,7 +307,7 @@ namespace ComplianceLib.Reporter
                         row.Add(current.ValueToString(rp1.PreCalValue));
                         row.Add(current.ValueToString(rp1.Value));
                         string v = "";
-                        if (current.ValueToDouble(rp1.PreCalValue, ref v) == 0.0)
+                        if (current.ValueToDouble(rp1.PreCalValue, out v) == 0.0)
                         {
                             row.Add("--");
                         }
@@ -321,7 +317,7 @@ namespace ComplianceLib.Reporter
                             // pre-calibration reading, e.g. pre 50.0, adjusted 52.0 gives
                             // (52-50)*100/50 = 4.0. The zero check above keeps the divisor
                             // non-zero; a NaN from the converted values still prints "--".
-                            var dev = (double)(current.ValueToDouble(rp1.Value, ref v) - current.ValueToDouble(rp1.PreCalValue, ref v)) * 100 / current.ValueToDouble(rp1.PreCalValue, ref v);
+                            var dev = (double)(current.ValueToDouble(rp1.Value, out v) - current.ValueToDouble(rp1.PreCalValue, out v)) * 100 / current.ValueToDouble(rp1.PreCalValue, out v);
                             if(double.IsNaN(dev))
                             {
                                 row.Add("--");
@@ -334,10 +330,10 @@ namespace ComplianceLib.Reporter
                     }
 
                     // Span 2 cells are added only when the columns exist, so every row keeps the
-                    // same cell count as the header whether or not this sensor has a Bump2 point.
+                    // same cell count as the header whether or not this sensor has a Span2 point.
                     if (containsSpan2)
                     {
-                        var rp2 = s.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.Bump2);
+                        var rp2 = s.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.Span2);
                         if (rp2 == null)
                         {
                             row.Add("--");
@@ -347,22 +343,19 @@ namespace ComplianceLib.Reporter
                         }
                         else
                         {
-                            // The Span 2 gas column is filled from the adjusted value of the Bump2
-                            // point, so it and the adjusted column show the same number.
-                            row.Add(current.ValueToString(rp2.Value));
+                            row.Add(SpanGas(rp2, current));
                             row.Add(current.ValueToString(rp2.PreCalValue));
                             row.Add(current.ValueToString(rp2.Value));
                             string v = "";
-                            if (current.ValueToDouble(rp2.Value, ref v) == 0.0)
+                            if (current.ValueToDouble(rp2.PreCalValue, out v) == 0.0)
                             {
                                 row.Add("--");
                             }
                             else
                             {
-                                // Span 2 deviation is the pre-calibration reading as a percentage
-                                // of the adjusted value, e.g. pre 48.0, adjusted 50.0 gives 96.0.
-                                // The zero test on the adjusted value above guards this divisor.
-                                var dev = (double)(current.ValueToDouble(rp2.PreCalValue, ref v)) * 100 / current.ValueToDouble(rp2.Value, ref v);
+                                // Same rule as span 1: the change from the pre-calibration reading
+                                // as a percentage of it, e.g. pre 48.0, adjusted 50.0 gives 4.2.
+                                var dev = (double)(current.ValueToDouble(rp2.Value, out v) - current.ValueToDouble(rp2.PreCalValue, out v)) * 100 / current.ValueToDouble(rp2.PreCalValue, out v);
                                 if (double.IsNaN(dev))
                                 {
                                     row.Add("--");
@@ -382,6 +375,16 @@ namespace ComplianceLib.Reporter
             
             return newY;
 
+        }
+
+        /// <summary>
+        /// The concentration of the sensor's gas in the bottle the point used, or "--" when the
+        /// bottle is unknown or holds no such gas.
+        /// </summary>
+        private string SpanGas(CalResultPoint rp, SensorConfig current)
+        {
+            var gas = rp.Bottle?.Gasses?.FirstOrDefault(f => f.GasName == current.SensorDefinition?.Gas || f.GasName == current.GasName);
+            return gas == null ? "--" : current.ValueToString(current.DoubleToValue(gas.Concentration));
         }
 
         /// <summary>

@@ -53,7 +53,7 @@ namespace Compliance.ViewModels
                 SetProperty(ref isBusy, value);
                 Xamarin.Essentials.MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    Xamarin.Essentials.DeviceDisplay.KeepScreenOn = false;
+                    Xamarin.Essentials.DeviceDisplay.KeepScreenOn = value;
                 });
             }
         }

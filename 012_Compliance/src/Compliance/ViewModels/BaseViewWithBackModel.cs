@@ -5,7 +5,6 @@
 using CommonComms;
 using NFCComms;
 using UIBits.Controls;
-using UIBits.Devices;
 using Xamarin.Forms;
 using USBComms;
 using CommonDevice;

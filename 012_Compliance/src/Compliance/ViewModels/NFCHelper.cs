@@ -137,7 +137,7 @@ namespace Compliance.ViewModels
 
                 // If the lid is open and we want to do lid processing and we are not doing the pin change or serial number change which turn off the lid control temporarily
                 // we don't send this event
-                if (Globals.IsEnforcer && !_consumer.IgnoreLid && !USBComms.PingEnforcer.Instance.OverrideLidControlNFCClose 
+                if (ComplianceData.Globals.IsEnforcer && !_consumer.IgnoreLid && !USBComms.PingEnforcer.Instance.OverrideLidControlNFCClose 
                     && PingEnforcer.Instance.SensorState != null && PingEnforcer.Instance.SensorState.State != null 
                     && !PingEnforcer.Instance.SensorState.State.Lid)
                     return;

@@ -306,7 +306,7 @@ namespace ComplianceLib.Popups
 		{
             ComplianceDebug.Log.Debug("Scan done beep!");
 			lblLabel.Text = Language.ResX.AppResources.Scan_NFC_done;
-			audioPlayer.Play();
+			audioPlayer?.Play();
 			imgIcon.Source = ImageFactory.Instance.GetImage("UIBits.Assets.scandone.jpg");
 			btnCancel.IsVisible = false;
 			lblScan.IsVisible = false;

@@ -12,7 +12,6 @@ using Compliance.ViewModels.InstallViewModels;
 using System.Timers;
 using Compliance.Messaging;
 using Compliance.DataAccess;
-using Compliance.CommonDevice;
 using Xamarin.Essentials;
 
 namespace Compliance.Views.InstallViews

@@ -9,7 +9,6 @@ using Syncfusion.SfDataGrid.XForms;
 
 using Compliance.Interfaces;
 using Compliance.ViewModels.InstallViewModels;
-using Compliance.CommonDevice;
 
 namespace Compliance.Views.InstallViews
 {

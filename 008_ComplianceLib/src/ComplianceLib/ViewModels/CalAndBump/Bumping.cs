@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Compliance.ViewModels;
 using Compliance.Interfaces;
-using Compliance.PageFactory;
 using Compliance.Popups;
 using CommonDevice;
 using ComplianceInterfaces;

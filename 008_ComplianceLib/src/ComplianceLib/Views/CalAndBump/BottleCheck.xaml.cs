@@ -8,7 +8,6 @@ using CommonComms;
 using Compliance.ViewModels;
 using Compliance.Models;
 using Compliance.Interfaces;
-using ComplianceData.Database;
 using ComplianceCloud.Reporting;
 using ComplianceLanguage;
 using ComplianceDebug;

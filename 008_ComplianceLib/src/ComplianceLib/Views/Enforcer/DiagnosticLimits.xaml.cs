@@ -7,7 +7,6 @@ using System;
 using Compliance.Driver.Interfaces;
 using Compliance.Interfaces;
 using Compliance.ViewModels;
-using ComplianceLib.Language;
 using ComplianceLib.ViewModels.Enforcer;
 using UIBits;
 using Xamarin.Forms;

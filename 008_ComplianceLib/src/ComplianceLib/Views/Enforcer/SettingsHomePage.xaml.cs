@@ -5,7 +5,6 @@
 using Compliance.Driver.Interfaces;
 using Compliance.Interfaces;
 using Compliance.ViewModels;
-using ComplianceLib.Language;
 using ComplianceLib.ViewModels.Enforcer;
 using UIBits;
 using Xamarin.Forms;

@@ -8,7 +8,6 @@ using Compliance.ViewModels;
 using UIBits;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ComplianceLib.Language;
 
 namespace ComplianceLib.Views.Enforcer
 {

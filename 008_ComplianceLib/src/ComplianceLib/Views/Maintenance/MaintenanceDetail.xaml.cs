@@ -1,6 +1,5 @@
 using Compliance.Attributes;
 using Compliance.Interfaces;
-using Compliance.Language;
 using Compliance.PageData.Scans;
 using Compliance.Repositories;
 using Compliance.ViewModels;

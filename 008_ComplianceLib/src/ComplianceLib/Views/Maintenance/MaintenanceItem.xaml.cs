@@ -4,7 +4,6 @@
  */
 using System;
 using Xamarin.Forms;
-using Compliance.UIBits.DataGrid;
 using Language.ResX;
 using UIBits.CustomControls;
 using Compliance.Interfaces;
