@@ -1,5 +1,4 @@
 using System;
-using System.IO.Ports;
 using System.Collections.Generic;
 
 using Android.App;
@@ -29,8 +28,9 @@ using AndroidX.Core.App;
 using System.Threading.Tasks;
 using Hoho.Android.UsbSerial.Driver;
 
-using Compliance.Resources;
 using ComplianceDebug;
+
+[assembly: Dependency(typeof(Compliance.Droid.AndroidBrightnessService))]
 
 namespace Compliance.Droid
 {

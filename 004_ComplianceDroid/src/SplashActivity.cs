@@ -15,7 +15,7 @@ namespace Compliance.Droid
 {
     // NoHistory keeps the splash out of the back stack, and SingleTop sends a repeat launch to
     // OnNewIntent instead of creating a second instance.
-    [Activity(Theme = "@style/MyTheme.Splash", MainLauncher = false, NoHistory = true, LaunchMode = Android.Content.PM.LaunchMode.SingleTop, Exported = true, ScreenOrientation = Android.Content.PM.ScreenOrientation.Portrait)]
+    [Activity(Theme = "@style/MyTheme.Splash", MainLauncher = true, NoHistory = true, LaunchMode = Android.Content.PM.LaunchMode.SingleTop, Exported = true, ScreenOrientation = Android.Content.PM.ScreenOrientation.Portrait)]
     
     //UPG association
     [IntentFilter(new[] { Android.Content.Intent.ActionView },

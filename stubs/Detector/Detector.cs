@@ -67,6 +67,9 @@ namespace GasDetector
 
         public int Sensors { get; private set; }
 
+        /// <summary>Sensors (a bit each) that no longer respond to gas: a bump or calibration run fails them.</summary>
+        public byte FailedSensors { get; set; }
+
         /// <summary>The NDEF text the tag holds at first.</summary>
         public string NdefText { get; private set; }
 
@@ -192,7 +195,8 @@ namespace GasDetector
         /// <summary>
         /// A write starts a run (control's low nibble 1 calibrate, 2 bump; the high nibble the step)
         /// or, with the low nibble 0, stops it. Each read while it runs is a poll; after RunPolls the
-        /// low nibble is cleared and every sensor in the map passes, reading its target.
+        /// low nibble is cleared and every sensor in the map passes, reading its target, unless it
+        /// is one of the failed sensors.
         /// Reply: control, map, result, temperature, then per sensor the reading and its ADC.
         /// </summary>
         byte[] Bump(byte[] data)
@@ -208,7 +212,7 @@ namespace GasDetector
             else if ((_bumpControl & 0x0F) != 0 && --_bumpPolls <= 0)
             {
                 _bumpControl &= 0xF0;
-                _bumpResult = _bumpMap;
+                _bumpResult = (byte)(_bumpMap & ~FailedSensors);
             }
             var reply = new List<byte> { _bumpControl, _bumpMap, _bumpResult };
             reply.AddRange(BitConverter.GetBytes(Temperature()));
@@ -224,7 +228,8 @@ namespace GasDetector
         /// <summary>
         /// A write with channel maps starts a run at sequence 1 (all maps 0 ends it: sequence 0).
         /// Each read while it runs is a poll, moving the sequence on; after RunPolls it is 6
-        /// (finished) and every channel asked for passes, its zero and span values the targets.
+        /// (finished) and every channel asked for passes, its zero and span values the targets;
+        /// a failed sensor fails its channels and ends the run at 7 (zero or fresh air) or 8 (span).
         /// Reply: fresh-air, zero and span maps, zero and span results, sequence, counter,
         /// temperature, then per sensor the zero and span values.
         /// </summary>
@@ -248,8 +253,12 @@ namespace GasDetector
                 _calSequence = (byte)(_calCounter >= RunPolls ? 6 : _calSequence + 1);
                 if (_calSequence == 6)
                 {
-                    _zeroResult = (byte)(_freshAirMap | _zeroMap);
-                    _spanResult = _spanMap;
+                    _zeroResult = (byte)((_freshAirMap | _zeroMap) & ~FailedSensors);
+                    _spanResult = (byte)(_spanMap & ~FailedSensors);
+                    if (_zeroResult != (_freshAirMap | _zeroMap))
+                        _calSequence = 7;
+                    else if (_spanResult != _spanMap)
+                        _calSequence = 8;
                 }
             }
             var reply = new List<byte> { _freshAirMap, _zeroMap, _spanMap, _zeroResult, _spanResult, _calSequence, _calCounter };

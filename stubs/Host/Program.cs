@@ -1,51 +1,128 @@
-// Stands in for Android starting the app: it launches the activity marked MainLauncher and runs the main thread until Ctrl+C.
+// Stands in for Android starting the app: it launches the head's MainLauncher activity, puts the detector, dock and cloud stand-ins in reach, and runs the main thread until stopped.
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Android.App;
 using Android.Content;
+using Android.Hardware.Usb;
+using Android.Nfc;
 using Android.OS;
+using GasDetector;
 
 namespace Host
 {
     static class Program
     {
         /// <summary>
-        /// Usage: Host [app.dll]. Without an argument the launcher is looked for in the assemblies
-        /// beside the host.
+        /// Usage: Host [file.upg] [--cloud-port N]. A .upg file is opened with the app, as when the
+        /// user opens it from another app. COMPLIANCE_DETECTOR names the detector's data file.
+        /// Commands on stdin: t (tap or take away the detector), l (close or open the dock's lid),
+        /// d (plug or unplug the dock), q (quit).
         /// </summary>
         static int Main(string[] args)
         {
-            Type launcher = args.Length > 0
-                ? AndroidHost.FindLauncher(Assembly.LoadFrom(Path.GetFullPath(args[0])))
-                : Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Select(FindIn).FirstOrDefault(t => t != null);
+            string upg = null;
+            int cloudPort = 5080;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--cloud-port" && i + 1 < args.Length)
+                    cloudPort = int.Parse(args[++i]);
+                else
+                    upg = Path.GetFullPath(args[i]);
+            }
+
+            Type launcher = AndroidHost.FindLauncher(Assembly.Load("Compliance.Droid"));
             if (launcher == null)
             {
                 Console.Error.WriteLine("No activity marked MainLauncher was found.");
                 return 1;
             }
+
+            // Where the app keeps its files (Compliance.Data.Database and ComplianceDebug.Debug).
+            string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+            Console.WriteLine("Database: " + Path.Combine(appData, "compliance.db3"));
+            Console.WriteLine("Log file: " + ComplianceDebug.Debug.LogFile);
+
+            var cloud = new CloudServer.Server(Path.Combine(appData, "CloudServer"));
+            try
+            {
+                cloud.Start(cloudPort);
+                Console.WriteLine("Cloud server: " + cloud.BaseUrl + " (enter it as the server URL in the setup); requests go to " + cloud.LogFile);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Cloud server not started (" + e.Message + "); start it with: dotnet run --project stubs/CloudServer -- " + cloudPort);
+            }
+
+            var usb = (UsbManager)Application.Context.GetSystemService(Context.UsbService);
+            var nfc = ((NfcManager)Application.Context.GetSystemService(Context.NfcService)).DefaultAdapter;
+            var dock = new EnforcerDock.Dock();
+            usb.Attach(dock.Device);
+            bool docked = true;
+            Console.WriteLine("Dock: plugged in, lid open");
+
+            Detector detector = Detector.FromEnvironment();
+            DetectorTag tag = detector == null ? null : new DetectorTag(detector);
+            Console.WriteLine(detector == null
+                ? "Detector: none (set " + Detector.EnvironmentVariable + " to a data file, or pdmpro, sst1, sst4)"
+                : "Detector: " + detector.Model + " from " + Environment.GetEnvironmentVariable(Detector.EnvironmentVariable));
+            Console.WriteLine("Commands: t tap/take away the detector, l close/open the lid, d plug/unplug the dock, q quit");
+
             Console.CancelKeyPress += (sender, e) =>
             {
                 e.Cancel = true;
                 MainLoop.Stop();
             };
-            var context = Application.Context;
-            context.StartActivity(new Intent(context, launcher) { Action = "android.intent.action.MAIN" });
-            MainLoop.Run();
-            return 0;
-        }
+            var input = new Thread(() =>
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null)
+                {
+                    switch (line.Trim())
+                    {
+                        case "t":
+                            if (tag == null)
+                                Console.WriteLine("No detector");
+                            else if (tag.InField)
+                            {
+                                tag.Leave(nfc);
+                                Console.WriteLine("Detector taken away");
+                            }
+                            else
+                            {
+                                tag.Enter(nfc);
+                                Console.WriteLine("Detector tapped");
+                            }
+                            break;
+                        case "l":
+                            dock.LidShut = !dock.LidShut;
+                            Console.WriteLine(dock.LidShut ? "Lid closed" : "Lid open");
+                            break;
+                        case "d":
+                            if (docked)
+                                usb.Detach(dock.Device);
+                            else
+                                usb.Attach(dock.Device);
+                            docked = !docked;
+                            Console.WriteLine(docked ? "Dock plugged in" : "Dock unplugged");
+                            break;
+                        case "q":
+                            MainLoop.Stop();
+                            return;
+                    }
+                }
+            }) { IsBackground = true, Name = "Host input" };
+            input.Start();
 
-        static Type FindIn(string path)
-        {
-            try
-            {
-                return AndroidHost.FindLauncher(Assembly.LoadFrom(path));
-            }
-            catch (BadImageFormatException)
-            {
-                return null;
-            }
+            var context = Application.Context;
+            var intent = new Intent(context, launcher) { Action = "android.intent.action.MAIN" };
+            if (upg != null)
+                intent = new Intent(context, launcher) { Action = Intent.ActionView, Data = Android.Net.Uri.Parse(new Uri(upg).AbsoluteUri) };
+            context.StartActivity(intent);
+            MainLoop.Run();
+            cloud.Dispose();
+            return 0;
         }
     }
 }

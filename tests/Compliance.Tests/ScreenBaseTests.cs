@@ -44,6 +44,7 @@ namespace Compliance.Tests
     {
         static readonly string AppData = Path.Combine(Path.GetTempPath(), "ComplianceScreenTests-" + Guid.NewGuid().ToString("N"));
         static readonly NfcAdapter Adapter = ((NfcManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NfcService)).DefaultAdapter;
+        static readonly UsbManager Usb = (UsbManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.UsbService);
 
         class ReaderCallback : NfcAdapter.IReaderCallback
         {
@@ -102,29 +103,38 @@ namespace Compliance.Tests
             }
         }
 
-        static ScreenBaseTests()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", AppData);
-        }
-
         public ScreenBaseTests()
         {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", AppData);
             FormsHost.Init();
         }
 
-        /// <summary>Taps for NFC on a screen, brings the tag made from the detector and runs the app until the popup has reported back.</summary>
-        static Screen Tap(Func<DetectorTag, Tag> tag, int delay = 0)
+        /// <summary>The phone's NFC link as MainActivity sets it up: ST25 is the IST25Communicator and gets each tag the adapter finds.</summary>
+        static ST25 Reader()
         {
             var st25 = new ST25(Adapter);
             DependencyService.RegisterSingleton<IST25Communicator>(st25);
             Adapter.EnableReaderMode(null, new ReaderCallback(st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
-            var detector = new DetectorTag(Detector.Load(Path.Combine(AppContext.BaseDirectory, "data", "pdmpro.json")));
+            return st25;
+        }
+
+        static DetectorTag Pdm() => new DetectorTag(Detector.Load(Path.Combine(AppContext.BaseDirectory, "data", "pdmpro.json")));
+
+        /// <summary>
+        /// Taps for NFC on a screen, brings the tag made from the detector (once bringIn holds) and
+        /// runs the app until the popup has reported back.
+        /// </summary>
+        static Screen Tap(Func<DetectorTag, Tag> tag, Func<bool> bringIn = null)
+        {
+            var st25 = Reader();
+            var detector = Pdm();
             var screen = new Screen();
             try
             {
                 screen.TapForNFC.Execute(null);
                 Assert.IsType<NFCPopup>(PopupNavigation.Instance.PopupStack.Last());
-                FormsHost.RunUntil(() => false, delay);
+                if (bringIn != null)
+                    Assert.True(FormsHost.RunUntil(bringIn, 10));
                 detector.InField = true;
                 Adapter.TagEntered(tag(detector));
                 Assert.True(FormsHost.RunUntil(() => screen.Closed, 15));
@@ -150,39 +160,84 @@ namespace Compliance.Tests
         [Fact]
         public async Task NFC_exchange_in_the_Enforcer_dock_switches_to_the_device_coil_and_retries_until_the_detector_is_in()
         {
-            // The dock as MainActivity finds it, lid shut; the station in Enforcer mode.
-            var usb = (UsbManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.UsbService);
-            var serial = new SerialComms { usbManager = usb };
-            DependencyService.RegisterSingleton<ISerialComms>(serial);
-            DependencyService.RegisterSingleton<IBrightnessService>(new Brightness());
-            var dock = new EnforcerDock.Dock { LidShut = true };
-            usb.Attach(dock.Device);
-            serial.SetPort((await new UsbSerialProber(UsbSerialProber.DefaultProbeTable).FindAllDriversAsync(usb)).Single().Ports[0]);
-            PingEnforcer.Instance.Start();
-            Assert.True(SpinWait.SpinUntil(() => PingEnforcer.Instance.SensorState.State?.Lid == true, 5000));
-            await Database.Instance.OpenDatabase();
-            await ComplianceData.Globals.SetDeviceType(2);
+            var dock = await PlugDock();
+            int mode = ComplianceData.Globals.DeviceType;
+            SetMode(2);
             var coils = new List<NFCCoilOptions>();
             PingEnforcer.HandleCoilStatus seen = c => coils.Add(c);
             PingEnforcer.Instance.CoilStatus += seen;
             try
             {
-                var screen = Tap(d => d.Tag, 3);
+                var screen = Tap(d => d.Tag, () => coils.Contains(NFCCoilOptions.Tag));
 
                 Assert.Null(screen.Failed);
                 Assert.Equal("50200042", screen.Snapshot.SerialNumber.Setting);
-                // Not in after the first wait: the tag coil and back to the device coil; the tag coil again on closing.
+                // Not in by the end of the first wait: the tag coil and back to the device coil; the tag coil again on closing.
                 Assert.True(SpinWait.SpinUntil(() => coils.Count == 4, 3000));
                 Assert.Equal(new[] { NFCCoilOptions.Device, NFCCoilOptions.Tag, NFCCoilOptions.Device, NFCCoilOptions.Tag }, coils);
             }
             finally
             {
                 PingEnforcer.Instance.CoilStatus -= seen;
-                await ComplianceData.Globals.SetDeviceType(0);
-                ComplianceData.Globals.Config = null;
-                serial.Port = null;
-                usb.Detach(dock.Device);
+                SetMode(mode);
+                Unplug(dock);
             }
+        }
+
+        [Fact]
+        public async Task Remove_device_alert_closes_when_the_lid_opens_and_frees_the_NFC_lock()
+        {
+            var dock = await PlugDock();
+            var st25 = new ST25(Adapter) { LockAbort = true };
+            DependencyService.RegisterSingleton<IST25Communicator>(st25);
+            try
+            {
+                EnforcerAlert.Show("Gas not matching", Language.ResX.AppResources.RemoveDevice, true);
+                var alert = Assert.IsType<EnforcerAlert>(PopupNavigation.Instance.PopupStack.Last());
+                dock.LidShut = false;
+
+                Assert.True(FormsHost.RunUntil(() => !PopupNavigation.Instance.PopupStack.Contains(alert)));
+                Assert.False(st25.LockAbort);
+            }
+            finally
+            {
+                Unplug(dock);
+            }
+        }
+
+        [Fact]
+        public void Waiting_for_a_tag_goes_on_past_the_first_wait_until_the_tag_arrives()
+        {
+            Reader();
+            var detector = Pdm();
+            var helper = new NFCUI.Helper();
+            bool? arrived = null;
+            helper.TagArrived += a => arrived = a;
+            try
+            {
+                helper.WaitForTag(6000);
+                Thread.Sleep(2500);
+                detector.Enter(Adapter);
+
+                Assert.True(SpinWait.SpinUntil(() => arrived != null, 5000));
+                Assert.True(arrived);
+            }
+            finally
+            {
+                detector.Leave(Adapter);
+            }
+        }
+
+        [Fact]
+        public void Busy_popup_runs_its_job_in_the_background_with_progress_then_closes()
+        {
+            object finished = null;
+            Busy.ShowBusy("Working", "Please wait", (data, progress) => { progress.Report(0.5); return true; }, data => finished = data, data => { }, "job");
+            var busy = Assert.IsType<Busy>(PopupNavigation.Instance.PopupStack.Last());
+
+            Assert.True(FormsHost.RunUntil(() => !PopupNavigation.Instance.PopupStack.Contains(busy)));
+            Assert.Equal("job", finished);
+            Assert.Equal(0.5, busy.Progress);
         }
 
         [Fact]
@@ -237,8 +292,19 @@ namespace Compliance.Tests
         }
 
         [Fact]
-        public void Reader_registered_through_the_request_popup_sends_the_bottle_expiry_with_its_ping()
+        public async Task Reader_registered_through_the_request_popup_sends_the_earliest_bottle_expiry_with_its_ping()
         {
+            await Database.Instance.OpenDatabase();
+            await Database.Instance.DB.DeleteAllAsync<GasBottle>();
+            foreach (var (gas, expiry) in new[] { ("CH₄", new DateTime(2028, 1, 31)), ("CO₂", new DateTime(2027, 3, 31)) })
+            {
+                var bottle = new GasBottle { Name = gas, ExpireDate = expiry };
+                bottle.AddGas(new BottleGas { GasName = gas, Concentration = 50 });
+                await bottle.Save();
+            }
+            ComplianceLib.Helpers.GasBottles.SetEarliestExpiryDate();
+            Assert.True(await Task.Run(() => SpinWait.SpinUntil(() => ComplianceCloud.Globals.GasExpiryDate == new DateTime(2027, 3, 31), 5000)));
+
             string url = ComplianceCloud.Globals.ComplianceURL;
             using (var server = new CloudServer.Server())
             {
@@ -253,11 +319,9 @@ namespace Compliance.Tests
                 Assert.True(FormsHost.RunUntil(() => done != null, 10));
                 ComplianceCloud.Globals.DeviceUID = ((ReaderRegisterResponse)done.Data).UID;
 
-                // Where GasBottles.SetEarliestExpiryDate stores the earliest bottle expiry.
-                ComplianceLib.Globals.GasExpiryDate = new DateTime(2027, 3, 31);
                 var pinger = new PingServer();
                 pinger.Start();
-                Assert.True(SpinWait.SpinUntil(() => server.Readers.Single().LastPing != null, 20000));
+                Assert.True(await Task.Run(() => SpinWait.SpinUntil(() => server.Readers.Single().LastPing != null, 20000)));
                 pinger.Stop();
                 Assert.Equal(new DateTime(2027, 3, 31), server.Readers.Single().GasExpireDate);
             }
@@ -293,6 +357,31 @@ namespace Compliance.Tests
                 silent.Stop();
                 ComplianceCloud.Globals.ComplianceURL = url;
             }
+        }
+
+        /// <summary>The station's mode as SetDeviceType stores it, without loading a station config (and its PIN and server settings).</summary>
+        static void SetMode(int mode) => typeof(ComplianceData.Globals).GetProperty("DeviceType").SetValue(null, mode);
+
+        /// <summary>Plugs in the dock, lid shut, as MainActivity finds it, and polls it as the app does.</summary>
+        static async Task<EnforcerDock.Dock> PlugDock()
+        {
+            // The dock's Communicator keeps the first serial link it gets; EnforcerTests registers the one all dock tests share.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(EnforcerTests).TypeHandle);
+            var serial = (SerialComms)DependencyService.Get<ISerialComms>();
+            serial.usbManager = Usb;
+            DependencyService.RegisterSingleton<IBrightnessService>(new Brightness());
+            var dock = new EnforcerDock.Dock { LidShut = true };
+            Usb.Attach(dock.Device);
+            serial.SetPort((await new UsbSerialProber(UsbSerialProber.DefaultProbeTable).FindAllDriversAsync(Usb)).Single().Ports[0]);
+            PingEnforcer.Instance.Start();
+            Assert.True(SpinWait.SpinUntil(() => PingEnforcer.Instance.SensorState.State?.Lid == true, 5000));
+            return dock;
+        }
+
+        static void Unplug(EnforcerDock.Dock dock)
+        {
+            ((SerialComms)DependencyService.Get<ISerialComms>()).Port = null;
+            Usb.Detach(dock.Device);
         }
 
         /// <summary>The page's content streams as text.</summary>

@@ -4,7 +4,6 @@ using Compliance.Interfaces;
 using Compliance.Views.ComplianceMode;
 using Compliance.Views.DeviceLink;
 using Compliance.Views.InstallViews;
-using Syncfusion.Data.Extensions;
 using Syncfusion.XForms.PopupLayout;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -89,23 +88,23 @@ namespace Compliance
         /// </summary>
         public void CreateHomeViews()
         {
-           Compliance.Interfaces.IPage oldpage =
+           var oldpage =
             PageFactory.Instance.GetView<Compliance.Views.InstallViews.CompliancePage1>();
 
-            Compliance.Interfaces.IPage newpage =
+            var newpage =
             PageFactory.Instance.GetView<Compliance.Views.DeviceLink.HomeView>();
 
-            Compliance.Interfaces.IPage newpage2 =
+            var newpage2 =
             PageFactory.Instance.GetView<Compliance.Views.ComplianceMode.HomeView>();
 
-            Compliance.Interfaces.IPage newpage3 =
+            var newpage3 =
             PageFactory.Instance.GetView<Compliance.Views.Enforcer.HomeView>();
 
 
-            Compliance.Interfaces.IPage newpage4 =
+            var newpage4 =
             PageFactory.Instance.GetView<ComplianceLib.Views.CalAndBump.GasTest>();
 
-            Compliance.Interfaces.IPage newpage5 =
+            var newpage5 =
             PageFactory.Instance.GetView<ComplianceLib.Views.Menu.MenuPassword>();
 
         }
@@ -213,13 +212,13 @@ namespace Compliance
 
         /// <summary>
         /// Swaps the view inside an open popup without re-showing it, closing the old content
-        /// first. _popupContent keeps the old view, so a later PopdownContent closes that one
-        /// again.
+        /// first; a later PopdownContent closes the new one.
         /// </summary>
         public void SetPopupContent (ContentView view, object page_data)
         {
 			ComplianceDebug.Log.Debug ("Set popup content " + view.GetType ().Name, "SetPopupContent", "/Users/devuser/Projects/watchgas/ComplianceLib/MainPage.xaml.cs",159);
             (_popupContent as Compliance.Interfaces.IPage).Close();
+            _popupContent = view;
             popupLayout.PopupView.ContentTemplate = new DataTemplate(() => view);
             (view as Compliance.Interfaces.IPage).Open(this, page_data);
         }

@@ -1,4 +1,4 @@
-// Stand-in for the Syncfusion data grid (SfDataGrid, GridColumn, GridColumnSizer): shows its columns and ItemsSource rows as labels in a Grid.
+// Stand-in for the Syncfusion data grid (SfDataGrid, GridColumn, GridSwitchColumn, GridColumnSizer): shows its columns and ItemsSource rows in a Grid; tapping a row selects its item.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,14 +10,18 @@ using Xamarin.Forms;
 namespace Syncfusion.SfDataGrid.XForms
 {
     /// <summary>
-    /// A header row with each column's title, then one row per item with a label bound to each
-    /// column's MappingName. Column widths come from the GridColumnSizer whenever the width changes.
+    /// A header row with each column's title, then one row per item with a cell bound to each
+    /// column's MappingName; tapping a row makes its item the SelectedItem. Column widths come from
+    /// the GridColumnSizer whenever the width changes.
     /// </summary>
     [ContentProperty(nameof(Columns))]
     public class SfDataGrid : ContentView
     {
         public static readonly BindableProperty ItemsSourceProperty =
             BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(SfDataGrid), null, propertyChanged: OnItemsSourceChanged);
+
+        public static readonly BindableProperty SelectedItemProperty =
+            BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(SfDataGrid), null, BindingMode.TwoWay);
 
         private readonly Grid _grid = new Grid { RowSpacing = 0, ColumnSpacing = 0 };
         private GridColumnSizer _gridColumnSizer;
@@ -40,6 +44,13 @@ namespace Syncfusion.SfDataGrid.XForms
         {
             get { return (IEnumerable)GetValue(ItemsSourceProperty); }
             set { SetValue(ItemsSourceProperty, value); }
+        }
+
+        /// <summary>The item of the row last tapped.</summary>
+        public object SelectedItem
+        {
+            get { return GetValue(SelectedItemProperty); }
+            set { SetValue(SelectedItemProperty, value); }
         }
 
         public ObservableCollection<GridColumn> Columns { get; }
@@ -119,8 +130,10 @@ namespace Syncfusion.SfDataGrid.XForms
                 _grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 for (int c = 0; c < Columns.Count; c++)
                 {
-                    Label cell = new Label { BindingContext = item };
-                    cell.SetBinding(Label.TextProperty, Columns[c].MappingName);
+                    View cell = Columns[c].CreateCell(item);
+                    TapGestureRecognizer tap = new TapGestureRecognizer();
+                    tap.Tapped += (s, e) => SelectedItem = item;
+                    cell.GestureRecognizers.Add(tap);
                     _grid.Children.Add(cell, c, row);
                 }
                 row++;
@@ -138,6 +151,27 @@ namespace Syncfusion.SfDataGrid.XForms
         public string HeaderText { get; set; }
 
         public double ActualWidth { get; internal set; }
+
+        /// <summary>A label showing the item's value.</summary>
+        internal virtual View CreateCell(object item)
+        {
+            Label cell = new Label { BindingContext = item };
+            cell.SetBinding(Label.TextProperty, MappingName);
+            return cell;
+        }
+    }
+
+    /// <summary>
+    /// A column of switches, each bound both ways to the item's bool property.
+    /// </summary>
+    public class GridSwitchColumn : GridColumn
+    {
+        internal override View CreateCell(object item)
+        {
+            Switch cell = new Switch { BindingContext = item };
+            cell.SetBinding(Switch.IsToggledProperty, MappingName, BindingMode.TwoWay);
+            return cell;
+        }
     }
 
     /// <summary>

@@ -40,5 +40,6 @@ namespace Compliance.Data
 		public string ConnectionId { get; set; }
 		public string PIN { get; set; }
 		public string Name { get; set; }
+		public string Version { get; set; }
 	}
 }

@@ -1,61 +1,18 @@
-using System;
-using System.Threading.Tasks;
 using SQLite;
-using ComplianceInterfaces;
 
 namespace Compliance.Data
 {
 	/// <summary>
 	/// Cloud settings of the station in DeviceLink mode
 	/// </summary>
-	public class DeviceLinkConfig : ICloudSetup
+	public class DeviceLinkConfig : CloudConfig<DeviceLinkConfig>
 	{
-		public DeviceLinkConfig()
-		{
-			EnableSave = true;
-		}
-
-		/// <summary>
-		/// Load the stored configuration, or a new one when none is stored
-		/// </summary>
-		/// <returns></returns>
-		public static async Task<DeviceLinkConfig> Load()
-		{
-			var config = await Database.Instance.DB.Table<DeviceLinkConfig>().FirstOrDefaultAsync();
-			if (config == null)
-				config = new DeviceLinkConfig();
-			return config;
-		}
-
-		/// <summary>
-		/// Save the configuration
-		/// </summary>
-		/// <returns></returns>
-		public async Task Save()
-		{
-			if (ID != 0)
-				await Database.Instance.DB.UpdateAsync(this);
-			else
-				await Database.Instance.DB.InsertAsync(this);
-		}
-
-		[PrimaryKey, AutoIncrement]
-		public int ID { get; set; }
-		public bool UseCloud { get; set; }
-		public string StationName { get; set; }
 		public string CompanyName { get; set; }
-		public string ComplianceURL { get; set; }
-		public string SiteUID { get; set; }
-		public string ServerURL { get; set; }
-		public string DeviceUID { get; set; }
 
 		/// <summary>
 		/// Live readings go to the real-time server (ServerURL)
 		/// </summary>
 		[Ignore]
-		public bool AllowServer { get { return true; } }
-
-		[Ignore]
-		public bool EnableSave { get; set; }
+		public override bool AllowServer { get { return true; } }
 	}
 }

@@ -6,13 +6,6 @@ using Compliance.Interfaces;
 using Xamarin.Forms;
 
 using Compliance.Data;
-using Compliance.Helpers;
-using Compliance.Views;
-using Compliance.Views.DeviceLink;
-using Compliance.Views.InstallViews;
-using Compliance.Views.ComplianceMode;
-using Compliance.Views.Enforcer;
-using Compliance.Models.Device;
 using Xamarin.Essentials;
 using DeviceFactory;
 using ComplianceDebug;
@@ -209,7 +202,7 @@ namespace Compliance.ViewModels
             {
                 System.Text.StringBuilder s = new System.Text.StringBuilder();
                 // One device name per line, in the order the factory lists them.
-                foreach (IDevice d in Factory.Instance.DeviceTypes)
+                foreach (IDevice d in DeviceFactory.Factory.Instance.DeviceTypes)
                 {
                     s.AppendLine(d.Name);
                 }

@@ -1,7 +1,6 @@
 using Compliance.Interfaces;
 using Xamarin.Forms;
 using Compliance.Data;
-using Compliance.Helpers;
 using UIBits;
 using Upgrades;
 using ComplianceData;

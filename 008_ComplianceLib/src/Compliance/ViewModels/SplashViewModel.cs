@@ -4,7 +4,6 @@ using Compliance.Interfaces;
 using Xamarin.Forms;
 using Xamarin.Essentials;
 using Compliance.Data;
-using Compliance.Helpers;
 using Compliance.ViewModels.Menu;
 using UIBits;
 using DeviceFactory;

@@ -1,7 +1,7 @@
 /*
- * Page view for initial setup that creates its own InitialSetupViewModel as binding context and
- * forwards Open and Close to it; the static create returns a CompliancePage1 view from PageFactory
- * rather than a new InitialSetupView.
+ * Page view for initial setup (the mode chooser) that creates its own InitialSetupViewModel as
+ * binding context and forwards Open and Close to it; the static create returns the one
+ * InitialSetupView that PageFactory keeps.
  */
 using Compliance.Interfaces;
 using Xamarin.Forms;
@@ -34,7 +34,7 @@ namespace Compliance.Views
 
         public static ContentView create()
         {
-            return PageFactory.Instance.GetView<CompliancePage1>();
+            return PageFactory.Instance.GetView<InitialSetupView>();
         }
     }
 }

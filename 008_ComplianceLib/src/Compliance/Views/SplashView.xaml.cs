@@ -5,13 +5,9 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Compliance.Messaging;
 using Compliance.Interfaces;
 using Compliance.ViewModels;
-using Compliance.Utilities;
-using Compliance.Debugging;
 using Xamarin.Essentials;
-using Compliance.Upgrading;
 
 namespace Compliance.Views
 {

@@ -37,7 +37,7 @@ namespace ComplianceLib.ViewModels
             Back = new Command(() =>
             {
                 LoadHomeView(false);
-                if (ComplianceData.Globals.AccessLevel == ComplianceData.Password.PasswordUses.NeedsPassword)
+                if (ComplianceData.Globals.AccessLevel == ComplianceData.Password.PasswordUses.None)
                     _pageContainer.PopupContent(Compliance.PageFactory.Instance.GetView<Views.Menu.MenuPassword>());
                 else
                 {

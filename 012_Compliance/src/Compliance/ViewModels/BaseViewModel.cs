@@ -106,11 +106,19 @@ namespace Compliance.ViewModels
             Device.BeginInvokeOnMainThread(() =>
             {
                 ContentView view;
-                // An undefined device type sends the user to the first install view instead of the
-                // home view.
+                // An undefined device type sends the user to the mode chooser instead of the home
+                // view; DeviceLink and Compliance have their own home views.
                 if (ComplianceData.Globals.DeviceType == -1)
                 {
-                    view = (ContentView)PageFactory.Instance.GetView("Compliance.Views.InstallViews.EnforcerPage1");
+                    view = Compliance.Views.InitialSetupView.create();
+                }
+                else if (ComplianceData.Globals.DeviceType == 0)
+                {
+                    view = PageFactory.Instance.GetView("Compliance.Views.DeviceLink.HomeView");
+                }
+                else if (ComplianceData.Globals.DeviceType == 1)
+                {
+                    view = PageFactory.Instance.GetView("Compliance.Views.ComplianceMode.HomeView");
                 }
                 else
                 {

@@ -405,7 +405,7 @@ namespace Compliance.ViewModels.Common
 
 			if (m is CommonComms.PumpConfig)
 			{
-				var sensor = m as CommonComms.SensorConfig;
+				var sensor = m as CommonComms.PumpConfig;
 
                 foreach (var c in CommonDevice.Globals.CurrentDevice.Changes)
                 {
@@ -428,7 +428,7 @@ namespace Compliance.ViewModels.Common
 		void Pumpcomms_MessageResponse2(ICommsMessage m)
 		{
 			ComplianceDebug.Log.Debug("Got PumpConfig2 response " + m.GetType().ToString(), nameof(Pumpcomms_MessageResponse2));
-			m.MessageResponse -= Comms_MessageResponse;
+			m.MessageResponse -= Pumpcomms_MessageResponse2;
 			_count_responses++;
 		}
 
@@ -477,7 +477,7 @@ namespace Compliance.ViewModels.Common
         void Config_MessageResponse(ICommsMessage m)
         {
 			ComplianceDebug.Log.Debug("Got Config response " + m.GetType().ToString(), nameof(Config_MessageResponse));
-			m.MessageResponse -= Comms_MessageResponse;
+			m.MessageResponse -= Config_MessageResponse;
 			_count_responses++;
         }
 

@@ -1,6 +1,5 @@
 namespace Compliance.ViewModels.Common
 {
-    using UIBits.ViewModels;
     using System;
     using System.Threading.Tasks;
     using Logging = ComplianceDebug;
@@ -487,7 +486,7 @@ namespace Compliance.ViewModels.Common
         /// </summary>
         private void SetSaveEnabled(ComplianceInterfaces.IDevice device)
         {
-            Device.BeginInvokeOnMainThread(() =>
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
                 if (device.isRealDevice == false)
                 {

@@ -1,4 +1,3 @@
-using UIBits.ViewModels;
 using System.Collections.Generic;
 using Xamarin.Forms;
 using Syncfusion.SfDataGrid.XForms;

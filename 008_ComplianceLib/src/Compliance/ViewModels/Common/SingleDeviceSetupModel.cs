@@ -9,7 +9,6 @@ using ComplianceInterfaces;
 using ComplianceLib.ViewModels.Menu;
 using ComplianceLib.Views.Common;
 using ComplianceLib.Views.Menu;
-using Syncfusion.SfPopupLayout.XForms;
 using Xamarin.Forms;
 
 namespace Compliance.ViewModels.Common
@@ -38,7 +37,7 @@ namespace Compliance.ViewModels.Common
             Back = new Command(() => {
                 LoadHomeView(false);
                 // Show menu
-                var items = ComplianceLib.ViewModels.Menu.Menu.GetMenu(Globals.AccessLevel);
+                var items = ComplianceLib.ViewModels.Menu.Menu.GetMenu(ComplianceData.Globals.AccessLevel);
                 _pageContainer.PopupContent(PageFactory.Instance.GetView<MenuView>(), items);
             });
         }
@@ -91,7 +90,7 @@ namespace Compliance.ViewModels.Common
             // Replies and counters start fresh for each NFC session, before any message is sent.
             _received = new List<ICommsMessage>();
 
-            if (Globals.IsEnforcer) {
+            if (ComplianceData.Globals.IsEnforcer) {
                 DependencyService.Get<NFCComms.IST25Communicator>().LockAbort = true;
             }
 

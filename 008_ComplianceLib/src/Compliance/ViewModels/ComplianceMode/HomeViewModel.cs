@@ -165,7 +165,7 @@ namespace Compliance.ViewModels.ComplianceMode
 
         void cm_MessageResponse(ICommsMessage m)
         {
-            m.MessageResponse -= Pm_MessageResponse;
+            m.MessageResponse -= cm_MessageResponse;
             _received.Add(m);
             _count_responses++;
         }

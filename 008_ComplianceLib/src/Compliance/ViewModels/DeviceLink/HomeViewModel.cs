@@ -10,7 +10,6 @@ using ComplianceInterfaces;
 using System.Collections.Generic;
 using UIBits;
 using Syncfusion.SfDataGrid.XForms;
-using Syncfusion.Data;
 using Language.ResX;
 using ComplianceLib.Views.DeviceLink;
 using DeviceFactory;
@@ -40,7 +39,7 @@ namespace Compliance.ViewModels.DeviceLink
             BluetoothIcon = ImageFactory.Instance.GetImage("UIBits.Assets.Bluetooth-logo.png");
             FactoryReset = new Command(async () =>
             {
-                await Factory.FactoryReset();
+                await Compliance.Data.Factory.FactoryReset();
                 // Device type -1 is stored before the initial setup view loads, which then starts
                 // from no chosen device type.
                 await ComplianceData.Globals.SetDeviceType(-1);
@@ -48,7 +47,7 @@ namespace Compliance.ViewModels.DeviceLink
             });
             Bluetooth = new Command(() =>
             {
-                _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<LiveReading>());
+                _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<ComplianceLib.Views.DeviceLink.LiveReading>());
             });
         }
 

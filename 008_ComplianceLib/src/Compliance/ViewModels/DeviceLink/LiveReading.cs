@@ -16,6 +16,7 @@ namespace Compliance.ViewModels.DeviceLink
     using Xamarin.Forms;
     using Xamarin.Essentials;
     using Language.ResX;
+    using Communicator = BLEComms.Communicator;
 
     /// <summary>
     /// View model for the live sensor screen: it requests the device setup, builds one channel per
@@ -160,7 +161,7 @@ namespace Compliance.ViewModels.DeviceLink
                     LiveReadingChannel readingChannel = this.Channels.FirstOrDefault(f => f.SensorNumber == sensor.SensorNumber);
                     if (readingChannel != null)
                     {
-                        readingChannel.Value = readingChannel.SensorConfig.ValueToString(sensor.Value, ref unit);
+                        readingChannel.Value = readingChannel.SensorConfig.ValueToString(sensor.Value, out unit);
                         readingChannel.Units = unit;
 
                         // Sensor numbers start at 0 but log fields start at ch1; sensor 2 fills

@@ -1,7 +1,6 @@
 namespace Compliance.ViewModels.DeviceLink
 {
     using CommonComms;
-    using ComplianceData.Helpers;
     using Xamarin.Forms;
 
     /// <summary>

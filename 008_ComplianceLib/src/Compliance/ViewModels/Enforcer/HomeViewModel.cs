@@ -18,7 +18,6 @@ using CommonDevice;
 using Xamarin.Essentials;
 using ComplianceLib;
 using Language;
-using Compliance.Controls;
 
 namespace Compliance.ViewModels.Enforcer
 {
@@ -232,9 +231,10 @@ namespace Compliance.ViewModels.Enforcer
 
         /// <summary>
         /// Guard against a second read of the same insertion, since both the tag-arrived event and
-        /// the lid handler can start one.
+        /// the lid handler can start one. Each read starts a fresh gas test, which the read fills
+        /// with the calibration data and the zero-cal flag.
         /// </summary>
-        void RequestDeviceDetails()
+        async void RequestDeviceDetails()
         {
             if(_requesting_details)
             {
@@ -243,6 +243,7 @@ namespace Compliance.ViewModels.Enforcer
                 return;
             }
             _requesting_details = true;
+            await InitGasTest();
 
             ComplianceDebug.Log.Debug("Requesting device details");
             // Snapshot0 is sent first; its response handler then queues every other request as
@@ -393,7 +394,7 @@ namespace Compliance.ViewModels.Enforcer
 
         private void Pm_MessageResponse(ICommsMessage m)
         {
-            m.MessageResponse -= Rtc_MessageResponse;
+            m.MessageResponse -= Pm_MessageResponse;
             _received.Add(m);
             _count_responses++;
         }
@@ -546,7 +547,7 @@ namespace Compliance.ViewModels.Enforcer
         /// </summary>
         private void St_TranscieveMessageResponse(object resp, string error)
         {
-            Device.BeginInvokeOnMainThread(async () =>
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
             {
                 IST25Communicator service = DependencyService.Get<NFCComms.IST25Communicator>();
                 service.TranscieveMessageResponse -= St_TranscieveMessageResponse;
@@ -607,7 +608,7 @@ namespace Compliance.ViewModels.Enforcer
         }
         private void St_ScanTimeout()
         {
-            Device.BeginInvokeOnMainThread(async () =>
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
             {
                 ComplianceDebug.Log.Debug("Scan timeout ");
                 PingEnforcer.Instance.SwitchCoil(USBComms.Comms.NFCCoilOptions.Tag);
@@ -674,7 +675,7 @@ namespace Compliance.ViewModels.Enforcer
                             // Ticks once a second for up to 10 s; it gives up at zero only if no
                             // tag appeared and no read started.
                             int _wait_timer = 10;
-                            Device.StartTimer(new TimeSpan(0, 0, 1), () =>
+                            Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 1), () =>
                             {
                                 if (--_wait_timer == 0 && !isTagPresent && !_requesting_details)
                                 {
@@ -795,10 +796,7 @@ namespace Compliance.ViewModels.Enforcer
         async Task BuildSensorList()
         {
             
-            // Starts from a fresh gas test with reloaded bottles, so earlier results do not carry
-            // over.
-            await InitGasTest();
-
+            // The gas test and its bottles were made fresh when the read started.
             CommonDevice.Globals.CurrentGasTest.EnforcerSensors.Clear();
 
             int slot = 0;

@@ -60,11 +60,18 @@ namespace Compliance.ViewModels.InstallViewModels
                     ConfirmComplianceMode();
                 }
             });
+            this.Next = new Command(() =>
+            {
+                // Config is forwarded as page data so page 2 edits the same unsaved instance.
+                _pageContainer.LoadContent(PageFactory.Instance.GetView<CompliancePage2>(), Config, false);
+            });
             this.Exit = new Command(() =>
             {
+                _pageContainer.LoadContent(Compliance.Views.InitialSetupView.create());
             });
             this.Back = new Command(() =>
             {
+                _pageContainer.LoadContent(Compliance.Views.InitialSetupView.create());
             });
         }
 

@@ -6,7 +6,6 @@ using Compliance.Data;
 using Compliance.Views.InstallViews;
 
 using UIBits;
-using Compliance.Utility.Linq;
 
 using ComplianceInterfaces;
 using ComplianceDebug;
@@ -33,9 +32,11 @@ namespace Compliance.ViewModels.InstallViewModels
             });
             this.Exit = new Command(() =>
             {
+                _pageContainer.LoadContent(Compliance.Views.InitialSetupView.create());
             });
             this.Back = new Command(() =>
             {
+                _pageContainer.LoadContent(Compliance.Views.InitialSetupView.create());
             });
         }
 

@@ -12,8 +12,6 @@ using ComplianceData;
 
 using Language.ResX;
 
-using Compliance.Utility.Linq;
-
 using ComplianceInterfaces;
 using ComplianceDebug;
 
@@ -44,9 +42,11 @@ namespace Compliance.ViewModels.InstallViewModels
             });
             this.Exit = new Command(() =>
             {
+                _pageContainer.LoadContent(Compliance.Views.InitialSetupView.create());
             });
             this.Back = new Command(() =>
             {
+                _pageContainer.LoadContent(Compliance.Views.InitialSetupView.create());
             });
         }
         /// <summary>

@@ -10,8 +10,6 @@ using UIBits;
 
 using Language.ResX;
 
-using Compliance.Utility.Linq;
-
 namespace Compliance.ViewModels.InstallViewModels
 {
     /// <summary>

@@ -172,7 +172,7 @@ namespace Compliance.ViewModels.InstallViewModels
             _running = true;
             // Runs every 500 ms, blinking the connect prompt, until a serial number arrives or the
             // page closes.
-            Device.StartTimer(new TimeSpan(0, 0, 0, 0, 500), () => {
+            Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 500), () => {
                 ShowConnectPrompt = !ShowConnectPrompt;
                 // A request is sent only when connected and the countdown has reached 0.
                 if (USBComms.Communicator.Instance.IsConnected && _counter == 0)

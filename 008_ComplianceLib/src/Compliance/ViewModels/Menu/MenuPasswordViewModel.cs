@@ -1,11 +1,8 @@
 using System;
 using System.ComponentModel;
 using ComplianceData;
-using Compliance.Helpers;
 using Compliance.Interfaces;
-using Compliance.Models.Device;
 using Compliance.ViewModels.Menu;
-using Compliance.Views.Menu;
 using ComplianceInterfaces;
 using Xamarin.Forms;
 using static ComplianceData.Password;

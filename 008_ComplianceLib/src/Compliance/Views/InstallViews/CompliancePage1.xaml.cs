@@ -10,8 +10,6 @@ using Syncfusion.SfDataGrid.XForms;
 using Compliance.Interfaces;
 using Compliance.ViewModels.InstallViewModels;
 using System.Timers;
-using Compliance.Messaging;
-using Compliance.DataAccess;
 using Xamarin.Essentials;
 
 namespace Compliance.Views.InstallViews

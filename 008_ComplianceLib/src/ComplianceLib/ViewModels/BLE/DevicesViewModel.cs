@@ -21,6 +21,7 @@ using ComplianceInterfaces;
 using ComplianceLib.Views.Menu;
 using ComplianceLib.ViewModels.Menu;
 using Xamarin.Essentials;
+using Communicator = BLEComms.Communicator;
 
 namespace ComplianceLib.ViewModels.BLE
 {

@@ -26,7 +26,7 @@ namespace ComplianceLib.ViewModels.BLE
 			// afterwards, and its Open refills from storage without this device.
 			Unpair = new Command(async () =>
 			{
-				device.Delete();
+				await device.Delete();
 				await Helper.Disconnect(device);
 				_pageContainer.LoadContent(PageFactory.Instance.GetView<DevicesView>());
 			});

@@ -73,7 +73,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 ShowTap = false;
                 // With the lid closed, the test starts by itself after one second, unless the page
                 // was closed in the meantime.
-                Device.StartTimer(new TimeSpan(0, 0, 1), () =>
+                Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 1), () =>
                 {
                     if (_isOpen)
                         StartAlarmTest();
@@ -90,7 +90,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
         void SkipAlarmTest()
         {
             Prompt = "Alarm test skipped";
-            Device.StartTimer(new TimeSpan(0, 0, 5), () =>
+            Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 5), () =>
             {
                 _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>(), null);
                 return false;
@@ -120,7 +120,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             }
             else
             {
-                Device.BeginInvokeOnMainThread(() =>
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                 {
                     FailDiagnostic(AppResources.Fail, AppResources.DeviceCommunicationFailed, "");
                     Compliance.Popups.UserAlerts.AlertUserWait("Communication with device failed to complete");
@@ -223,7 +223,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             {
                 if (_diagnostic != null)
                 {
-                    Device.BeginInvokeOnMainThread(() =>
+                    Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                     {
                         _diagnostic.SetCurrentTestStatus(st1, st2);
                     });
@@ -238,7 +238,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             {
                 if (_diagnostic != null)
                 {
-                    Device.BeginInvokeOnMainThread(() =>
+                    Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                     {
                         _diagnostic.FailCurrentTest(st1, st2, false, st3);
                     });
@@ -253,7 +253,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             {
                 if (_diagnostic != null)
                 {
-                    Device.BeginInvokeOnMainThread(() =>
+                    Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                     {
                         _diagnostic.PassCurrentTest(st1, st2, st3);
                     });
@@ -276,7 +276,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 {
                     if (OnDiagnostic)
                         return;
-                    Device.StartTimer(new TimeSpan(0, 0, 3), () => { if (_isOpen) _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>(), null); return false; });
+                    Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 3), () => { if (_isOpen) _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>(), null); return false; });
                 }
             }
             else
@@ -341,7 +341,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
         {
             if (running)
             {
-                Device.StartTimer(new TimeSpan(0, 0, 4), () => { PingEnforcer.Instance.StopAlarmMonitor(); return false; });
+                Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 4), () => { PingEnforcer.Instance.StopAlarmMonitor(); return false; });
                 return;
             }
             // Set before the next NFC session so that session switches the alarms off.

@@ -59,11 +59,11 @@ namespace ComplianceLib.ViewModels.CalAndBump {
                     // straight to the alarm test.
                     if (Globals.CurrentGasTest.IsFreshAirOnly)
                     {
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<GasBottleConfirm>(), null, false);
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>(), null, false);
                     }
                     else
                     {
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<AlarmTest>(), null, false);
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.AlarmTest>(), null, false);
                     }
                 },
                 canExecute: () =>
@@ -133,7 +133,7 @@ namespace ComplianceLib.ViewModels.CalAndBump {
                 // Status text, LEDs and CanProceed are bound to the UI, so all updates go to the
                 // main thread. The flags are read only inside this callback, after the loop has
                 // set them.
-                Device.BeginInvokeOnMainThread(() =>
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                 {
                     Log.Debug("Processing GasPressures");
                     double pressure;
@@ -309,7 +309,7 @@ namespace ComplianceLib.ViewModels.CalAndBump {
                     // are fixed or the screen closes.
                     if (allperfect)
                     {
-                        Device.StartTimer(interval: new TimeSpan(0, 0, 1),
+                        Xamarin.Forms.Device.StartTimer(interval: new TimeSpan(0, 0, 1),
                             callback: () =>
                             {
                                 // The timer can fire after Close. The _isOpen check stops a closed
@@ -326,7 +326,7 @@ namespace ComplianceLib.ViewModels.CalAndBump {
                     }
                     else
                     {
-                        Device.StartTimer(interval: new TimeSpan(0, 0, 5),
+                        Xamarin.Forms.Device.StartTimer(interval: new TimeSpan(0, 0, 5),
                             callback: () =>
                             {
                                 if (_isOpen)
@@ -358,7 +358,7 @@ namespace ComplianceLib.ViewModels.CalAndBump {
         /// </summary>
         private void Instance_MessageTimeout(ICommsMessage m)
         {
-            Device.BeginInvokeOnMainThread(() =>
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
                 FinalStatus = "Enforcer timeout";
                 CanProceed = false;

@@ -69,7 +69,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 CommonDevice.Globals.CurrentGasTest.DoSpan1Cal = true;
                 CommonDevice.Globals.CurrentGasTest.DoSpan2Cal = false;
                 // Calibration always starts at the fresh-air step, with span 1 on and span 2 off.
-                CommonDevice.Globals.CurrentGasTest.CalStep = CommonDevice.CalSteps.FreshAirBase;
+                CommonDevice.Globals.CurrentGasTest.CalStep = CommonDevice.CalSteps.FreshAir;
                 if (!ComplianceData.Globals.IsEnforcer)
                     _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<ComplianceLib.Views.CalAndBump.SelectGasBottle>(), this);
                 else
@@ -132,7 +132,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             OnPropertyChanged(string.Empty);
             // Operators see Calibrate only in enforcer mode; any higher access level always sees
             // it.
-            ShowCalibrate = ComplianceData.Globals.AccessLevel != ComplianceData.Password.PasswordUses.Operator || CommonDevice.Globals.CurrentGasTest.IsEnforcer;
+            ShowCalibrate = ComplianceData.Globals.AccessLevel != ComplianceData.Password.PasswordUses.User || CommonDevice.Globals.CurrentGasTest.IsEnforcer;
             ShowBumpMore = !CommonDevice.Globals.CurrentGasTest.IsEnforcer;
 
             _isOpen = true;
@@ -208,7 +208,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                                     ComplianceDebug.Log.Debug("Add result for sensor " + sensor.ToString()+ " : "+sensorLabel);
                                     _results.Add(r);
                                     await Compliance.Data.EventLog.AddEvent(CommonDevice.Globals.CurrentDevice, ComplianceInterfaces.DateTimeExtensions.ToTimeStamp(DateTime.Now),
-                                        Language.ResX.AppResources.BumpTest, r.Label + " " + r.ResultText);
+                                        Language.ResX.AppResources.BumpTest, r.Label + " " + r.ResultText, 0);
                                 }
                                 else
                                     ComplianceDebug.Log.Debug("No result for sensor " + sensor.ToString());

@@ -95,7 +95,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 CommonDevice.Globals.CurrentGasTest.DoFreshAirCal = true;
                 CommonDevice.Globals.CurrentGasTest.DoSpan1Cal = true;
                 CommonDevice.Globals.CurrentGasTest.DoSpan2Cal = false;
-                CommonDevice.Globals.CurrentGasTest.CalStep = CommonDevice.CalSteps.FreshAirBase;
+                CommonDevice.Globals.CurrentGasTest.CalStep = CommonDevice.CalSteps.FreshAir;
                 if (!ComplianceData.Globals.IsEnforcer)
                     _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<ComplianceLib.Views.CalAndBump.SelectGasBottle>(), this);
                 else
@@ -200,7 +200,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             _results = null;
             await BuildResults();
             OnPropertyChanged(string.Empty);
-            ShowCalibrate = ComplianceData.Globals.AccessLevel != ComplianceData.Password.PasswordUses.Operator || CommonDevice.Globals.CurrentGasTest.IsEnforcer;
+            ShowCalibrate = ComplianceData.Globals.AccessLevel != ComplianceData.Password.PasswordUses.User || CommonDevice.Globals.CurrentGasTest.IsEnforcer;
             ShowBumpMore = !CommonDevice.Globals.CurrentGasTest.IsEnforcer;
 
             _isOpen = true;
@@ -282,7 +282,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                                     ComplianceDebug.Log.Debug("Add result for sensor " + sensor.ToString()+ " : "+sensorLabel);
                                     _results.Add(r);
                                     await Compliance.Data.EventLog.AddEvent(CommonDevice.Globals.CurrentDevice, ComplianceInterfaces.DateTimeExtensions.ToTimeStamp(DateTime.Now),
-                                        Language.ResX.AppResources.BumpTest, r.Label + " " + r.ResultText);
+                                        Language.ResX.AppResources.BumpTest, r.Label + " " + r.ResultText, 0);
                                 }
                                 else
                                     ComplianceDebug.Log.Debug("No result for sensor " + sensor.ToString());

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Compliance;
 using Compliance.ViewModels;
 using Compliance.Interfaces;
 using Compliance.Popups;
@@ -31,7 +32,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
             Back = new Command(() =>
             {
-                _pageContainer.LoadContent(PageFactory.Instance.GetView<GasBottleConfirm>());
+                _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>());
             });
 
             // Starts a radio read; completion is handled in NFCClosed.
@@ -439,7 +440,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                     Globals.CurrentGasTest.ZeroResult.Add(new CalBumpResult() {IsZero = false, IsFreshAir = true, Result = _bmp, SelectedBottle = Globals.CurrentGasTest.SelectedBottle});
                     if(!CheckCalPassed())
                     {                        
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<CalFailed>(), _bmp, false);
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalFailed>(), _bmp, false);
                         return;
                     }
                     // Next step order after fresh air is zero, then span 1, then span 2, taking
@@ -461,7 +462,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                                 Globals.CurrentGasTest.CalStep = CalSteps.Span2;
                             }
                         }
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<GasBottleConfirm>());
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>());
                     }
                     else
                     {                        
@@ -474,7 +475,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                     Globals.CurrentGasTest.ZeroResult.Add(new CalBumpResult() { IsZero = false, IsFreshAir = true, Result = _bmp, SelectedBottle = Globals.CurrentGasTest.SelectedBottle });
                     if (!CheckCalPassed())
                     {
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<CalFailed>(), _bmp, false);
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalFailed>(), _bmp, false);
                         return;
                     }
                     if (Globals.CurrentGasTest.DoSpan1Cal || Globals.CurrentGasTest.DoSpan2Cal)
@@ -487,7 +488,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                         {
                             Globals.CurrentGasTest.CalStep = CalSteps.Span2;
                         }
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<GasBottleConfirm>());
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>());
                     }
                     else
                     {
@@ -500,7 +501,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                     Globals.CurrentGasTest.Span1Result.Add(new CalBumpResult() { Result = _bmp, SelectedBottle = Globals.CurrentGasTest.SelectedBottle });
                     if (!CheckCalPassed())
                     {
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<CalFailed>(), _bmp, false);
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalFailed>(), _bmp, false);
                         return;
                     }
                     if (Globals.CurrentGasTest.DoSpan2Cal)
@@ -509,7 +510,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                         Globals.CurrentGasTest.BottleSelectStep = CalSteps.Span2;
                         // Span 2 needs its own bottle, so the bottle selection page is opened for
                         // that step rather than the confirm page.
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<SelectGasBottle>(), null, false);
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.SelectGasBottle>(), null, false);
                     }
                     else
                     {
@@ -527,7 +528,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                             Globals.CurrentGasTest.DoneSpan1Cal = false; // do next bottle
                             Log.Debug("Cal start next bottle");
                             isOpen = false;
-                            _pageContainer.LoadContent(PageFactory.Instance.GetView<GasBottleConfirm>());
+                            _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>());
                         }
                         
                     }
@@ -538,7 +539,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                     Globals.CurrentGasTest.Span2Result.Add(new CalBumpResult() { Result = _bmp, SelectedBottle = Globals.CurrentGasTest.SelectedBottle });
                     if (!CheckCalPassed())
                     {
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<CalFailed>(), _bmp, false);
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalFailed>(), _bmp, false);
                         return;
                     }
                     _pageContainer.LoadContent(PageFactory.Instance.GetView<ComplianceLib.Views.CalAndBump.CalResult>(), new CalResult(), false);
@@ -586,13 +587,13 @@ namespace ComplianceLib.ViewModels.CalAndBump
                             {
                                 Log.Debug("Bump all bottles finished");
                                 isOpen = false;
-                                _pageContainer.LoadContent(PageFactory.Instance.GetView<BumpResult>());
+                                _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.BumpResult>());
                             }
                             else
                             {
                                 Log.Debug("Bump start next bottle");
                                 isOpen = false;
-                                _pageContainer.LoadContent(PageFactory.Instance.GetView<GasBottleConfirm>());
+                                _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>());
                                 
                             }
                         }

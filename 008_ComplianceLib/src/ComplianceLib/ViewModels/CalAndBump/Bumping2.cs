@@ -8,7 +8,6 @@ using Compliance.Popups;
 using ComplianceInterfaces;
 using ComplianceDebug;
 using ComplianceLib.Views.CalAndBump;
-using PageFactoryLib.PageServices;
 using ComplianceData;
 using CommonComms;
 using USBComms;
@@ -85,12 +84,12 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 // the nonzero fresh-air or zero maps.
                 switch (Globals.CurrentGasTest.CalStep)
                 {
-                    case CalSteps.spanSteps:
+                    case CalSteps.FreshAir:
                         return true;
-                    case CalSteps.zero:
+                    case CalSteps.Zero:
                         if (Globals.CurrentGasTest.FreshAirMap != 0) return true;
                         break;
-                    case CalSteps.spanTest:
+                    case CalSteps.Span1:
                         if (Globals.CurrentGasTest.ZeroMap != 0) return true;
                         if (Globals.CurrentGasTest.FreshAirMap != 0) return true;
                         break;
@@ -108,36 +107,36 @@ namespace ComplianceLib.ViewModels.CalAndBump
             if (Globals.CurrentGasTest.IsBump)
             {
                 AbortCalHelper abortHelper = new AbortCalHelper();
-                abortHelper.AbortCalibration(()=> { }, ()=> _pageContainer.LoadContent(PageFactory.Instance.GetView<GasTest>()));
+                abortHelper.AbortCalibration(()=> { }, ()=> _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasTest>()));
                 return;
             } 
 
             switch (Globals.CurrentGasTest.CalStep)
             {
-                case CalSteps.spanSteps:
+                case CalSteps.FreshAir:
                     AbortCalHelper abortHeler = new AbortCalHelper();
-                    abortHeler.AbortCalibration(()=> { }, ()=> _pageContainer.LoadContent(PageFactory.Instance.GetView<GasTest>()));
+                    abortHeler.AbortCalibration(()=> { }, ()=> _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasTest>()));
                     break ;
-                case CalSteps.zero:
+                case CalSteps.Zero:
                     // Returning to fresh air clears the zero skip so the zero step is shown again.
                     if (Globals.CurrentGasTest.FreshAirMap != 0)
                     {
                         Globals.CurrentGasTest.ManualSkipZero = false;
-                        Globals.CurrentGasTest.CalStep = CalSteps.spanSteps;
+                        Globals.CurrentGasTest.CalStep = CalSteps.FreshAir;
                         OnPropertyChanged(string.Empty);
                         StartStepTimer();
                     }
                     break;
-                case CalSteps.spanTest:
+                case CalSteps.Span1:
                     if (Globals.CurrentGasTest.ZeroMap != 0)
                     {
-                        Globals.CurrentGasTest.CalStep = CalSteps.zero;
+                        Globals.CurrentGasTest.CalStep = CalSteps.Zero;
                         OnPropertyChanged(string.Empty);
                         StartStepTimer();
                     }
                     else if (Globals.CurrentGasTest.FreshAirMap != 0)
                     {
-                        Globals.CurrentGasTest.CalStep = CalSteps.spanSteps;
+                        Globals.CurrentGasTest.CalStep = CalSteps.FreshAir;
                         OnPropertyChanged(string.Empty);
                         StartStepTimer();
                     }
@@ -153,17 +152,17 @@ namespace ComplianceLib.ViewModels.CalAndBump
             {
                 switch (Globals.CurrentGasTest.CalStep)
                 {
-                    case CalSteps.spanSteps:
+                    case CalSteps.FreshAir:
                         Globals.CurrentGasTest.DoneFreshAirCal = true;
                         if (Globals.CurrentGasTest.ZeroMap != 0)
                         {
-                            Globals.CurrentGasTest.CalStep = CalSteps.zero;
+                            Globals.CurrentGasTest.CalStep = CalSteps.Zero;
                             OnPropertyChanged(string.Empty);
                             StartStepTimer();
                         }
                         else if (Globals.CurrentGasTest.SpanMap != 0)
                         {
-                            Globals.CurrentGasTest.CalStep = CalSteps.spanTest;
+                            Globals.CurrentGasTest.CalStep = CalSteps.Span1;
                             OnPropertyChanged(string.Empty);
                             StartStepTimer();
                         }
@@ -172,11 +171,11 @@ namespace ComplianceLib.ViewModels.CalAndBump
                             FinishBumping();
                         }
                         break;
-                    case CalSteps.zero:
+                    case CalSteps.Zero:
                         Globals.CurrentGasTest.DoneZeroCal = true;
                         if (Globals.CurrentGasTest.SpanMap != 0)
                         {
-                            Globals.CurrentGasTest.CalStep = CalSteps.spanTest;
+                            Globals.CurrentGasTest.CalStep = CalSteps.Span1;
                             OnPropertyChanged(string.Empty);
                             StartStepTimer();
                         }
@@ -185,11 +184,11 @@ namespace ComplianceLib.ViewModels.CalAndBump
                             FinishBumping();
                         }
                         break;
-                    case CalSteps.spanTest:
+                    case CalSteps.Span1:
                         Globals.CurrentGasTest.DoneSpan1Cal = true;
                         FinishBumping();
                         break;
-                    case CalSteps.span2Test:
+                    case CalSteps.Span2:
                         Globals.CurrentGasTest.DoneSpan2Cal = true;
                         FinishBumping();
                         break;
@@ -205,7 +204,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
         void FinishBumping()
         {
             // Only calibrations go to the result page; a bump ends elsewhere.
-            if (!Globals.CurrentGasTest.IsBump) _pageContainer.LoadContent(PageFactory.Instance.GetView<CalResult>(), new CalResult2());
+            if (!Globals.CurrentGasTest.IsBump) _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalResult>(), new CalResult2());
 
             if(Globals.CurrentGasTest.IsEnforcer)
             {
@@ -329,7 +328,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             {
                 delay = 60; // default
 
-                CalControl2 bump = CurrentGasTest.CalControl2Starts.LastOrDefault();
+                CalControl2 bump = Globals.CurrentGasTest.CalControl2Starts.LastOrDefault();
 
                 if (bump == null)
                 {
@@ -359,15 +358,15 @@ namespace ComplianceLib.ViewModels.CalAndBump
                     {
                         // Zero and fresh-air steps use ZeroTime; span steps use TestTime. Any
                         // other step keeps TestTime from above.
-                        switch(CurrentGasTest.CalStep)
+                        switch(Globals.CurrentGasTest.CalStep)
                         {
-                            case CalSteps.zero:
-                            case CalSteps.spanSteps:
+                            case CalSteps.Zero:
+                            case CalSteps.FreshAir:
                                 delay = bump.ZeroTime;
                                 break;
 
-                            case CalSteps.spanTest:
-                            case CalSteps.span2Test:
+                            case CalSteps.Span1:
+                            case CalSteps.Span2:
                                 delay = bump.TestTime;
                                 break;
                         }
@@ -488,19 +487,19 @@ namespace ComplianceLib.ViewModels.CalAndBump
         {
             get
             {
-                if (CurrentGasTest.IsBump)
+                if (Globals.CurrentGasTest.IsBump)
                 {
                     return Language.ResX.AppResources.ConnectGas;
                 }
-                switch (CurrentGasTest.CalStep)
+                switch (Globals.CurrentGasTest.CalStep)
                 {
-                    case CalSteps.zero:
+                    case CalSteps.Zero:
                         return Language.ResX.AppResources.PromptZero;
-                    case CalSteps.spanSteps:
+                    case CalSteps.FreshAir:
                         return Language.ResX.AppResources.PromptFreshAir;
-                    case CalSteps.spanTest:
+                    case CalSteps.Span1:
                         return Language.ResX.AppResources.ConnectGas;
-                    case CalSteps.span2Test:
+                    case CalSteps.Span2:
                         return Language.ResX.AppResources.ConnectGas;
                 }
                 return "Done";
@@ -511,19 +510,19 @@ namespace ComplianceLib.ViewModels.CalAndBump
         {
             get
             {
-                if (CurrentGasTest.IsBump)
+                if (Globals.CurrentGasTest.IsBump)
                 {
                     return "";
                 }
-                switch (CurrentGasTest.CalStep)
+                switch (Globals.CurrentGasTest.CalStep)
                 {
-                    case CalSteps.zero:
+                    case CalSteps.Zero:
                         return Language.ResX.AppResources.WaitZero;
-                    case CalSteps.spanSteps:
+                    case CalSteps.FreshAir:
                         return Language.ResX.AppResources.WaitFreshAir;
-                    case CalSteps.spanTest:
+                    case CalSteps.Span1:
                         return Language.ResX.AppResources.WaitSpan1;
-                    case CalSteps.span2Test:
+                    case CalSteps.Span2:
                         return Language.ResX.AppResources.WaitSpan2;
                 }
                 return "Done";
@@ -534,7 +533,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
         {
             get
             {
-                return CurrentGasTest.IsBump || CurrentGasTest.CalStep == CalSteps.spanTest || CurrentGasTest.CalStep == CalSteps.span2Test;
+                return Globals.CurrentGasTest.IsBump || Globals.CurrentGasTest.CalStep == CalSteps.Span1 || Globals.CurrentGasTest.CalStep == CalSteps.Span2;
             }
         }
 
@@ -542,7 +541,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
         {
             get
             {
-                return !CurrentGasTest.IsBump && CurrentGasTest.CalStep == CalSteps.zero;
+                return !Globals.CurrentGasTest.IsBump && Globals.CurrentGasTest.CalStep == CalSteps.Zero;
             }
         }
 
@@ -558,19 +557,19 @@ namespace ComplianceLib.ViewModels.CalAndBump
         {
             get
             {
-                if (CurrentGasTest.IsBump)
+                if (Globals.CurrentGasTest.IsBump)
                 {
                     return Language.ResX.AppResources.BumpTestDone;
                 }
-                switch (CurrentGasTest.CalStep)
+                switch (Globals.CurrentGasTest.CalStep)
                 {
-                    case CalSteps.zero:
+                    case CalSteps.Zero:
                         return Language.ResX.AppResources.ZeroCalDone;
-                    case CalSteps.spanSteps:
+                    case CalSteps.FreshAir:
                         return Language.ResX.AppResources.FreshAirCalDone;
-                    case CalSteps.spanTest:
+                    case CalSteps.Span1:
                         return Language.ResX.AppResources.Span1Done;
-                    case CalSteps.span2Test:
+                    case CalSteps.Span2:
                         return Language.ResX.AppResources.Span2Done;
                 }
                 return "Done";
@@ -599,7 +598,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             _wrong_device = false;
 
             // need ID to check unit is right
-            DeviceType deviceType = new DeviceType();
+            CommonComms.DeviceType deviceType = new CommonComms.DeviceType();
             deviceType.MessageResponse += Device_type_MessageResponse;
             m.Add(deviceType);
             _expected_responses++;
@@ -615,8 +614,8 @@ namespace ComplianceLib.ViewModels.CalAndBump
         private void Device_type_MessageResponse(ICommsMessage m)
         {
             m.MessageResponse -= Device_type_MessageResponse;
-            _device_type = (m as DeviceType).Device;
-            Log.Debug("Got device type response " + (m as DeviceType).Device);
+            _device_type = (m as CommonComms.DeviceType).Device;
+            Log.Debug("Got device type response " + (m as CommonComms.DeviceType).Device);
 
             // Only counted; the type is compared once the serial arrives.
             ++_count_responses;
@@ -666,13 +665,13 @@ namespace ComplianceLib.ViewModels.CalAndBump
             // HandleCalDone later switches on PreviousCalStep, not CalStep.
             if (_bmp.IsFinished)
             {
-                CurrentGasTest.AddCalCtrl2Result(m as CalControl2);
-                CurrentGasTest.PreviousCalStep = CurrentGasTest.CalStep;
+                Globals.CurrentGasTest.AddCalCtrl2Result(m as CalControl2);
+                Globals.CurrentGasTest.PreviousCalStep = Globals.CurrentGasTest.CalStep;
 
                 // Service information and expiry settings are fetched only once every sensor slot
                 // has been spanned; their replies are queued in _received and merged into the
                 // device's messages in NFCClosed.
-                if (CurrentGasTest.AllSensorsSpanned(Globals.CurrentDevice.SensorSlots.Count))
+                if (Globals.CurrentGasTest.AllSensorsSpanned(Globals.CurrentDevice.SensorSlots.Count))
                 {
                     ServiceInformation si = new ServiceInformation();
                     si.MessageResponse += ServiceInformation_MessageResponse;
@@ -686,9 +685,9 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 }
 
                 // confirm successful
-                if ((CurrentGasTest.IsBump && !ComplianceData.Globals.IsEnforcer) || CurrentGasTest.AllSensorsSpanned(Globals.CurrentDevice.SensorSlots.Count))
+                if ((Globals.CurrentGasTest.IsBump && !ComplianceData.Globals.IsEnforcer) || Globals.CurrentGasTest.AllSensorsSpanned(Globals.CurrentDevice.SensorSlots.Count))
                 {
-                    CalControl2 c = CalControl2.CalEndMessage(Globals.CurrentDevice.SensorSlots.Count, CurrentGasTest.IsBump, CurrentGasTest.IsFactory);
+                    CalControl2 c = CalControl2.CalEndMessage(Globals.CurrentDevice.SensorSlots.Count, Globals.CurrentGasTest.IsBump, Globals.CurrentGasTest.IsFactory);
 
                     c.MessageResponse += Cal_end_MessageResponse;
                     _expected_responses++;
@@ -743,7 +742,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 {
                     if ((_bmp.SpanResultMap & bit) == 0)
                     {
-                        Log.Debug(CurrentGasTest.PreviousCalStep + " Failed sensor : " + sensor);
+                        Log.Debug(Globals.CurrentGasTest.PreviousCalStep + " Failed sensor : " + sensor);
                         map |= bit;
                     }
                 }
@@ -769,7 +768,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 {
                     if ((_bmp.ZeroResultMap & bit) == 0)
                     {
-                        Log.Debug(CurrentGasTest.PreviousCalStep + " Failed sensor : " + sensor);
+                        Log.Debug(Globals.CurrentGasTest.PreviousCalStep + " Failed sensor : " + sensor);
                         map |= bit;
                     }
                 }
@@ -784,16 +783,16 @@ namespace ComplianceLib.ViewModels.CalAndBump
         void HandleCalDone()
         {
             string msg = "HandleCalDone: ";
-            Log.Debug(msg + CurrentGasTest.PreviousCalStep);
+            Log.Debug(msg + Globals.CurrentGasTest.PreviousCalStep);
 
             // The step is read from PreviousCalStep, which the finished CalControl2 response sets,
             // so this follows the step the detector reported.
-            switch (CurrentGasTest.PreviousCalStep)
+            switch (Globals.CurrentGasTest.PreviousCalStep)
             {
                 default:
                     break;
-                case CalSteps.spanSteps:
-                    CurrentGasTest.DoneFreshAirCal = true;
+                case CalSteps.FreshAir:
+                    Globals.CurrentGasTest.DoneFreshAirCal = true;
                     
                     // Fresh-air results are judged by CheckZeroPassed, since fresh air is recorded
                     // in the zero result map.
@@ -801,88 +800,88 @@ namespace ComplianceLib.ViewModels.CalAndBump
                     {
                         // fail, retry dialogue
                         CloseAllValves();
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<CalFailed>(), _bmp);
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalFailed>(), _bmp);
                         return;
                     }
 
                     // continue with other types of calibration
-                    if (CurrentGasTest.DoZeroCal || CurrentGasTest.DoSpan1Cal || CurrentGasTest.DoSpan2Cal)
+                    if (Globals.CurrentGasTest.DoZeroCal || Globals.CurrentGasTest.DoSpan1Cal || Globals.CurrentGasTest.DoSpan2Cal)
                     {
-                        if (CurrentGasTest.DoZeroCal)
+                        if (Globals.CurrentGasTest.DoZeroCal)
                         {
-                            CurrentGasTest.CalStep = CalSteps.zero;
+                            Globals.CurrentGasTest.CalStep = CalSteps.Zero;
                         }
-                        else if (CurrentGasTest.DoSpan1Cal)
+                        else if (Globals.CurrentGasTest.DoSpan1Cal)
                         {
-                            CurrentGasTest.CalStep = CalSteps.spanTest;
+                            Globals.CurrentGasTest.CalStep = CalSteps.Span1;
                         }
                         else
                         {
-                            CurrentGasTest.CalStep = CalSteps.span2Test;
+                            Globals.CurrentGasTest.CalStep = CalSteps.Span2;
                         }
 
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<GasBottleConfirm>());
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>());
                         return;
                     }
 
                     CloseAllValves();
                     // finished
-                    _pageContainer.LoadContent(PageFactory.Instance.GetView<CalResult>(), new CalResult2());
+                    _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalResult>(), new CalResult2());
                     break;
 
-                case CalSteps.zero:
-                    CurrentGasTest.DoneZeroCal = true;
+                case CalSteps.Zero:
+                    Globals.CurrentGasTest.DoneZeroCal = true;
                     if (!CheckZeroPassed())
                     {
                         // fail, retry dialogue
                         CloseAllValves();
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<CalFailed>(), _bmp);
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalFailed>(), _bmp);
                         return;
                     }
 
-                    if (CurrentGasTest.DoSpan1Cal || CurrentGasTest.DoSpan2Cal)
+                    if (Globals.CurrentGasTest.DoSpan1Cal || Globals.CurrentGasTest.DoSpan2Cal)
                     {
-                        if (CurrentGasTest.DoSpan1Cal)
+                        if (Globals.CurrentGasTest.DoSpan1Cal)
                         {
-                            CurrentGasTest.CalStep = CalSteps.spanTest;
+                            Globals.CurrentGasTest.CalStep = CalSteps.Span1;
                         }
                         else
                         {
-                            CurrentGasTest.CalStep = CalSteps.span2Test;
+                            Globals.CurrentGasTest.CalStep = CalSteps.Span2;
                         }
 
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<GasBottleConfirm>());
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>());
                         return;
                     }
 
                     CloseAllValves();
                     // finished 
-                    _pageContainer.LoadContent(PageFactory.Instance.GetView<CalResult>(), new CalResult2());
+                    _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalResult>(), new CalResult2());
                     break;
 
-                case CalSteps.spanTest:
-                    CurrentGasTest.DoneSpan1Cal = true;
+                case CalSteps.Span1:
+                    Globals.CurrentGasTest.DoneSpan1Cal = true;
 
                     if (!CheckCalPassed())
                     {
                         CloseAllValves();
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<CalFailed>(), _bmp);
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalFailed>(), _bmp);
                         
                         return;
                     }
 
                     // may have another span point
-                    if (CurrentGasTest.DoSpan2Cal)
+                    if (Globals.CurrentGasTest.DoSpan2Cal)
                     {
-                        CurrentGasTest.CalStep = CalSteps.span2Test;
-                        CurrentGasTest.BottleSelectStep = CalSteps.span2Test;
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<SelectGasBottle>());
+                        Globals.CurrentGasTest.CalStep = CalSteps.Span2;
+                        Globals.CurrentGasTest.BottleSelectStep = CalSteps.Span2;
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.SelectGasBottle>());
                         return;
                     }
 
                     // When no further bottle remains the calibration is complete. Otherwise span 1
                     // is cleared so the next bottle repeats it.
-                    if(!CurrentGasTest.NextBottleIndex())
+                    if(!Globals.CurrentGasTest.NextBottleIndex(false))
                     {
                         CloseAllValves();
                         Log.Debug("Cal all bottles finished");
@@ -890,30 +889,30 @@ namespace ComplianceLib.ViewModels.CalAndBump
                         // stop acting on this page.
                         isOpen = false;
 
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<CalResult>(), new CalResult2());
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalResult>(), new CalResult2());
                     }
                     else
                     {
-                        CurrentGasTest.DoneSpan1Cal = false;
+                        Globals.CurrentGasTest.DoneSpan1Cal = false;
                         Log.Debug("Cal start next bottle");
                         isOpen = false;
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<GasBottleConfirm>());
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>());
                         return;
                     }
                     break;
 
-                case CalSteps.span2Test:
-                    CurrentGasTest.DoneSpan2Cal = true;
+                case CalSteps.Span2:
+                    Globals.CurrentGasTest.DoneSpan2Cal = true;
 
                     // Unlike the other failure paths, valves are not closed here.
                     if (!CheckCalPassed())
                     {
-                        _pageContainer.LoadContent(PageFactory.Instance.GetView<CalFailed>(), _bmp);
+                        _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalFailed>(), _bmp);
                         return;
                     }
 
                     // we're done
-                    _pageContainer.LoadContent(PageFactory.Instance.GetView<CalResult>(), new CalResult2());
+                    _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalResult>(), new CalResult2());
                     break;
             }
         }
@@ -947,20 +946,20 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 // above ensures on this path.
                 if (_bmp.IsFinished)
                 {
-                    if (CurrentGasTest.IsBump)
+                    if (Globals.CurrentGasTest.IsBump)
                     {
-                        if (!CurrentGasTest.NextBottleIndex())
+                        if (!Globals.CurrentGasTest.NextBottleIndex(false))
                         {
                             CloseAllValves();
                             Log.Debug("Bump all bottles finished");
                             isOpen = false;
-                            _pageContainer.LoadContent(PageFactory.Instance.GetView<BumpResult>());
+                            _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.BumpResult>());
                         }
                         else
                         {
                             Log.Debug("Bump start next bottle");
                             isOpen = false;
-                            _pageContainer.LoadContent(PageFactory.Instance.GetView<GasBottleConfirm>());
+                            _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.GasBottleConfirm>());
                         }
                     }
                     else
@@ -971,12 +970,12 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 else
                 {
                     Log.Debug("Bump/cal not finished");
-                    if(CurrentGasTest.IsEnforcer)
+                    if(Globals.CurrentGasTest.IsEnforcer)
                     {
                         // Docking-station mode retries automatically after five seconds instead of
                         // prompting the user.
                         AutoCheckFinish(5);
-                    }else if (CurrentGasTest.IsBump)
+                    }else if (Globals.CurrentGasTest.IsBump)
                     {
                         UserAlerts.AlertUserWait(Language.ResX.AppResources.BumpTestNotFinished);
                     }

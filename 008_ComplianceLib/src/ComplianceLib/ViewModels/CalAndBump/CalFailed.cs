@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Xamarin.Forms;
 using Compliance.Interfaces;
-using Compliance.Helpers;
 using ComplianceInterfaces;
 using CommonDevice;
 using ComplianceData;
@@ -58,7 +57,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
             // One-shot timer, since the callback returns false. It fires ten seconds after Open
             // and only navigates if the page is still open.
-            Device.StartTimer(new TimeSpan(0, 0, 10), () =>
+            Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 10), () =>
             {
                 if (_isOpen)
                     this._pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<ComplianceLib.Views.CalAndBump.GasTest>(), null);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Compliance.ViewModels;
+using Compliance.Interfaces;
 using Xamarin.Forms;
 using CommonDevice;
 using ComplianceLib.Views.CalAndBump;
@@ -54,13 +55,13 @@ namespace ComplianceLib.ViewModels.CalAndBump
             // Next is gated by EnableNext. The setter raises ChangeCanExecute so the button state
             // follows.
             Next = new Command(
-                () => { this._pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<ZeroResults>(), this.CalResultInfo); },
+                () => { this._pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<Views.CalAndBump.ZeroResults>(), this.CalResultInfo); },
                 () => { return this.EnableNext; }
             );
 
             Calibrate = new Xamarin.Forms.Command(() =>
             {
-                this._pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<SelectGasBottle>(), Globals.CurrentDevice);
+                this._pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<Views.CalAndBump.SelectGasBottle>(), Globals.CurrentDevice);
             });
 
 
@@ -220,7 +221,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                         Log.Debug("Zero results " + result.Result.SensorMap.ToString("X2"), "Results");
                         // A high nibble of 0x10 in the control code marks a fresh-air result. Any
                         // other value is treated as zero air.
-                        AddResult(result, (result.Result.Control & 0xF0) == 0x10 ? Language.ResX.AppResources.FreshAir : Language.ResX.AppResources.ZeroAir, (result.Result.Control & 0xF0) == 0x10 ? CalSteps.FreshAir : CalSteps.ZeroAir);
+                        AddResult(result, (result.Result.Control & 0xF0) == 0x10 ? Language.ResX.AppResources.FreshAir : Language.ResX.AppResources.ZeroAir, (result.Result.Control & 0xF0) == 0x10 ? CalSteps.FreshAir : CalSteps.Zero);
                     }
 
 

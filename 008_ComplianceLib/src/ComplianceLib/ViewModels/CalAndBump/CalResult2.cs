@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using ComplianceDebug;
 using Compliance;
 using Compliance.Interfaces;
-using Compliance.Views;
 using Compliance.Data;
 using Compliance.Popups;
 using CommonComms;
@@ -95,10 +94,10 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
             Calibrate = new Command(() =>
             {
-                // This clears the span flag and rewinds the step to Cal1 before choosing a bottle,
+                // This clears the span flag and rewinds the step to Span1 before choosing a bottle,
                 // so another span calibration starts from the beginning.
                 Globals.CurrentGasTest.DoneSpan1Cal = false;
-                Globals.CurrentGasTest.CalStep = CalSteps.Cal1;
+                Globals.CurrentGasTest.CalStep = CalSteps.Span1;
                 _pageContainer.LoadContent(PageFactory.Instance.GetView<ComplianceLib.Views.CalAndBump.SelectGasBottle>(), Globals.CurrentDevice);
             }, () => { return Globals.CurrentGasTest.DoSpan1Cal; });
         }
@@ -135,7 +134,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
                 // This runs once: returning false stops the timer after the first tick, one second
                 // after opening, and Next runs only if the page is still open.
-                Device.StartTimer(new TimeSpan(0, 0, 1), () =>
+                Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 1), () =>
                 {
                     if (_isOpen)
                     {
@@ -263,7 +262,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                             {
                                 // The fresh air point takes its value from the zero concentrations
                                 // array.
-                                AddResult(sensor, Language.ResX.AppResources.FreshAir, CalSteps.CalFreshAir, ctrl.ZeroConcentrations[sensor], ctrl, false);
+                                AddResult(sensor, Language.ResX.AppResources.FreshAir, CalSteps.FreshAir, ctrl.ZeroConcentrations[sensor], ctrl, false);
                             }
 
                             //Add the zero point
@@ -273,18 +272,18 @@ namespace ComplianceLib.ViewModels.CalAndBump
                                 // and counted, but it is marked skipped and labelled as such.
                                 if (Globals.CurrentGasTest.ZeroHasBeenSkipped(sensor) || Globals.CurrentGasTest.ManualSkipZero)
                                 {
-                                    AddResult(sensor, Language.ResX.AppResources.ZeroSkipped, CalSteps.CalZero, ctrl.ZeroConcentrations[sensor], ctrl, true);
+                                    AddResult(sensor, Language.ResX.AppResources.ZeroSkipped, CalSteps.Zero, ctrl.ZeroConcentrations[sensor], ctrl, true);
                                 }
                                 else
                                 {
-                                    AddResult(sensor, Language.ResX.AppResources.ZeroAir, CalSteps.CalZero, ctrl.ZeroConcentrations[sensor], ctrl, false);
+                                    AddResult(sensor, Language.ResX.AppResources.ZeroAir, CalSteps.Zero, ctrl.ZeroConcentrations[sensor], ctrl, false);
                                 }
                             }
 
                             //Add the span point
                             if ((ctrl.SpanChannels & (1 << sensor)) != 0)
                             {
-                                AddResult(sensor, Language.ResX.AppResources.Span1, CalSteps.Cal1, ctrl.SpanConcentrations[sensor], ctrl, false);
+                                AddResult(sensor, Language.ResX.AppResources.Span1, CalSteps.Span1, ctrl.SpanConcentrations[sensor], ctrl, false);
                             }
                         }
                     }
@@ -496,7 +495,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
                                 if ((ctrl.FreshAirChannels & (1 << sensor)) != 0)
                                 {
-                                    var input = result.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.CalFreshAir);
+                                    var input = result.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.FreshAir);
 
                                     if (input != null)
                                     {
@@ -513,7 +512,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
                                 if ((ctrl.ZeroChannels & (1 << sensor)) != 0)
                                 {
-                                    var input = result.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.CalZero);
+                                    var input = result.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.Zero);
 
                                     if (input != null)
                                     {
@@ -537,7 +536,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                                     // pre-cal value.
                                     if ((ctrl.ZeroResultMap & (1 << sensor)) != 0)
                                     {
-                                        var input = result.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.CalZero);
+                                        var input = result.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.Zero);
 
                                         if (input != null)
                                         {
@@ -555,7 +554,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
                                 if ((ctrl.SpanChannels & (1 << sensor)) != 0)
                                 {
-                                    var input = result.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.Cal1);
+                                    var input = result.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.Span1);
 
                                     if (input != null)
                                     {

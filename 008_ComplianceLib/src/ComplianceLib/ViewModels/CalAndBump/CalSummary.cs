@@ -46,7 +46,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             {
                 // user can choose to abort cal
                 _isOpen = false; 
-                _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<Inspection>(), CalResultInfo);
+                _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<Views.CalAndBump.Inspection>(), CalResultInfo);
             });
             Next = new Command(() => 
             {
@@ -56,7 +56,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                     LoadHomeView();
                 }else{
                     _isOpen = false;
-                    _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<CalDone>(), CalResultInfo);
+                    _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<Views.CalAndBump.CalDone>(), CalResultInfo);
                 }
             }, () => {return true;});
         }
@@ -85,7 +85,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             OnPropertyChanged("");
             // One-shot timer. If the user has already left by Exit, Back or Next, _isOpen is false
             // and Next is not run again.
-            Device.StartTimer(new TimeSpan(0, 0, timeleft), () =>
+            Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, timeleft), () =>
               {
                   if (_isOpen)
                   {

@@ -34,7 +34,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 			Back = new Command(() =>
 			{
 				// Users who can only calibrate skip bottle selection, so Back goes home instead.
-				if(ComplianceData.Globals.AccessLevel != ComplianceData.Password.PasswordUses.CanCal){
+				if(ComplianceData.Globals.AccessLevel != ComplianceData.Password.PasswordUses.Factory){
 						_pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<Views.CalAndBump.SelectGasBottle>());
 				}else{
 					LoadHomeView();
@@ -114,7 +114,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 				PingEnforcer.Instance.EnforcerSensorUpdate += Instance_EnforcerSensorUpdate;
 				ShowTap = false;
 				// Starts NFC once after 1 second; returning false stops the timer.
-				Device.StartTimer(new TimeSpan(0,0,1), () => 
+				Xamarin.Forms.Device.StartTimer(new TimeSpan(0,0,1), () => 
 				{
 					NFC.StartNFC();
 					return false; // True = Repeat again, False = Stop the timer
@@ -162,9 +162,9 @@ namespace ComplianceLib.ViewModels.CalAndBump
 		public bool ShowGasBottle{ 
 			get {
 				return (Globals.CurrentGasTest.IsBump 
-					|| Globals.CurrentGasTest.CalStep == CalSteps.ZERO 
-					|| Globals.CurrentGasTest.CalStep == CalSteps.SPANONE 
-					|| Globals.CurrentGasTest.CalStep == CalSteps.SPANTWO); 
+					|| Globals.CurrentGasTest.CalStep == CalSteps.Zero 
+					|| Globals.CurrentGasTest.CalStep == CalSteps.Span1 
+					|| Globals.CurrentGasTest.CalStep == CalSteps.Span2); 
 			}
 		}
 		public string BottleName{ 
@@ -222,7 +222,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 				// are checked before the step starts. Bumps and fresh air always reread Snapshot0.
 				if(_device != null 
 					&& Globals.CurrentGasTest.IsBump == false 
-					&& Globals.CurrentGasTest.CalStep != CalSteps.FRESHAIR 
+					&& Globals.CurrentGasTest.CalStep != CalSteps.FreshAir 
 					&& DeviceIdentification.GetDeviceMessage<Snapshot0>(Globals.CurrentDevice) != null){
 					_received = _device.Messages;
 					_wrong_device = false;
@@ -366,9 +366,9 @@ namespace ComplianceLib.ViewModels.CalAndBump
 			BuildSensorList();
 			Globals.CurrentGasTest.SensorMap = SensorMap;
 			if(IsSensorSelected){
-				if(Globals.CurrentGasTest.IsBump || Globals.CurrentGasTest.CalStep == CalSteps.SPANONE || Globals.CurrentGasTest.CalStep == CalSteps.SPANTWO ) {
+				if(Globals.CurrentGasTest.IsBump || Globals.CurrentGasTest.CalStep == CalSteps.Span1 || Globals.CurrentGasTest.CalStep == CalSteps.Span2 ) {
 					Log.Debug("Sending message to start span/bump action for sensors "+Globals.CurrentGasTest.SensorMap.ToString("X2"));
-				}else if(Globals.CurrentGasTest.CalStep == CalSteps.ZERO){
+				}else if(Globals.CurrentGasTest.CalStep == CalSteps.Zero){
 					Log.Debug("Sending message to start zero action for sensors "+Globals.CurrentGasTest.SensorMap.ToString("X2"));
 				}else{//Fresh Air
 					Log.Debug("Sending message to start fresh air action for sensors "+Globals.CurrentGasTest.SensorMap.ToString("X2"));
@@ -430,7 +430,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 					await Globals.SetCurrentDevice(_device);
 					_device.ClearChanges();
 					if(IsSensorSelected){
-						_pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<Bumping>());
+						_pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<Views.CalAndBump.Bumping>());
 					}else{
 						UserAlerts.AlertUserWait(ResX.AppResources.NoSensorsToTest);
 						_pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<Views.CalAndBump.SelectGasBottle>());
@@ -485,15 +485,15 @@ namespace ComplianceLib.ViewModels.CalAndBump
 					SensorDefinition sensor_def = CommonDevice.SensorDefinitions.Sensors.FirstOrDefault(f=>f.ID == c.SensorType);
 					if(sensor_def != null){
 						bool disabled = false;
-						if(Globals.CurrentGasTest.IsBump || Globals.CurrentGasTest.CalStep == CalSteps.SPANONE || Globals.CurrentGasTest.CalStep == CalSteps.SPANTWO ) {
+						if(Globals.CurrentGasTest.IsBump || Globals.CurrentGasTest.CalStep == CalSteps.Span1 || Globals.CurrentGasTest.CalStep == CalSteps.Span2 ) {
 							//Any sensor can be bumped or span calibrated
-						}else if(Globals.CurrentGasTest.CalStep == CalSteps.ZERO){
+						}else if(Globals.CurrentGasTest.CalStep == CalSteps.Zero){
 							//Only sensors which need zero gas can be zero calibrated
 							if(sensor_def.NeedsZeroGas == false){
 								disabled = true;
 							}
 
-						}else if(Globals.CurrentGasTest.CalStep == CalSteps.FRESHAIR){//Fresh Air
+						}else if(Globals.CurrentGasTest.CalStep == CalSteps.FreshAir){//Fresh Air
 							//Sensors which need zero gas can only be zero calibrated
 							if(sensor_def.NeedsZeroGas){
 								disabled = true;
@@ -509,7 +509,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 						// Zero and fresh air steps select every sensor that is not disabled, as
 						// does having no bottle; otherwise the bottle must suit the sensor.
 						// IsSensorSelected is set even when the sensor itself is disabled.
-						if(!Globals.CurrentGasTest.IsBump && (Globals.CurrentGasTest.CalStep == CalSteps.ZERO || Globals.CurrentGasTest.CalStep == CalSteps.FRESHAIR)) 
+						if(!Globals.CurrentGasTest.IsBump && (Globals.CurrentGasTest.CalStep == CalSteps.Zero || Globals.CurrentGasTest.CalStep == CalSteps.FreshAir)) 
 						{
 							IsSensorSelected = true;
 							selected = !disabled;

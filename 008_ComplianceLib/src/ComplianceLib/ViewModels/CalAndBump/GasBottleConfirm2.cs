@@ -8,6 +8,7 @@ using Xamarin.Forms;
 using Compliance;
 using Compliance.Data;
 using Compliance.Interfaces;
+using Compliance.ViewModels;
 using Compliance.Popups;
 
 using CommonComms;
@@ -132,7 +133,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
       if (IsDevicepresent()) {
         USBComms.PingEnforcer.Instance.EnforcerSensorUpdate += Instance_EnforcerSensorUpdate;
         this.ShowTap = false;
-        Device.StartTimer(new System.TimeSpan(0, 0, 1), () =>
+        Xamarin.Forms.Device.StartTimer(new System.TimeSpan(0, 0, 1), () =>
         {
           if (_isOpen) {
             NFC.StartNFC();
@@ -226,7 +227,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
     public bool ShowGasBottle {
       get {
-        return (Globals.CurrentGasTest.IsBump || Globals.CurrentGasTest.CalStep == CalSteps.CalibrationZero || Globals.CurrentGasTest.CalStep == CalSteps.CalibrationSpan1 || Globals.CurrentGasTest.CalStep == CalSteps.CalibrationSpan2);
+        return (Globals.CurrentGasTest.IsBump || Globals.CurrentGasTest.CalStep == CalSteps.Zero || Globals.CurrentGasTest.CalStep == CalSteps.Span1 || Globals.CurrentGasTest.CalStep == CalSteps.Span2);
       }
     }
 
@@ -314,7 +315,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
         // For a calibration step after fresh air on a device already read, only the type and
         // serial are re-read to confirm it is the same detector. Bumps and the fresh-air step
         // always do a full Snapshot0 read.
-        if (_device != null && _device.isRealDevice && !Globals.CurrentGasTest.IsBump && Globals.CurrentGasTest.CalStep != CalSteps.CalibrationFreshAir &&
+        if (_device != null && _device.isRealDevice && !Globals.CurrentGasTest.IsBump && Globals.CurrentGasTest.CalStep != CalSteps.FreshAir &&
             CommonDevice.DeviceIdentification.GetDeviceMessage<CommonComms.Snapshot0>(Globals.CurrentDevice) != null)
         {
           _received = _device.Messages;
@@ -497,9 +498,9 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
       if (IsSensorSelected) {
 
-        if (Globals.CurrentGasTest.IsBump || Globals.CurrentGasTest.CalStep == CalSteps.CalibrationSpan1 || Globals.CurrentGasTest.CalStep == CalSteps.CalibrationSpan2) {
+        if (Globals.CurrentGasTest.IsBump || Globals.CurrentGasTest.CalStep == CalSteps.Span1 || Globals.CurrentGasTest.CalStep == CalSteps.Span2) {
           ComplianceDebug.Log.Debug("Sending message to start span/bump action for sensors " + Globals.CurrentGasTest.SpanMap.ToString("X2"), "StartAction", this);
-        } else if (Globals.CurrentGasTest.CalStep == CalSteps.CalibrationZero) {
+        } else if (Globals.CurrentGasTest.CalStep == CalSteps.Zero) {
           ComplianceDebug.Log.Debug("Sending message to start zero action for sensors " + Globals.CurrentGasTest.ZeroMap.ToString("X2"), "StartAction", this);
         } else {
           ComplianceDebug.Log.Debug("Sending message to start fresh air action for sensors " + Globals.CurrentGasTest.FreshAirMap.ToString("X2"), "StartAction", this);
@@ -799,7 +800,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
               // v3 bump is all or nothing
               if (Globals.CurrentGasTest.IsBump) {
                 cal1 = false;
-              } else if (Globals.CurrentGasTest.CalStep == CalSteps.CalibrationFreshAir) {
+              } else if (Globals.CurrentGasTest.CalStep == CalSteps.FreshAir) {
                 cal2 = false;
               } else {
                 cal1 = false;

@@ -92,7 +92,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
                 // Operators go straight home; higher access levels also get the menu for their
                 // level on top of the home view.
-                if (ComplianceData.Globals.AccessLevel != Password.PasswordUses.Operator)
+                if (ComplianceData.Globals.AccessLevel != Password.PasswordUses.User)
                 {
                     var menuItems = ComplianceLib.ViewModels.Menu.Menu.GetMenu(ComplianceData.Globals.AccessLevel);
                     _pageContainer.PopupContent(Compliance.PageFactory.Instance.GetView<ComplianceLib.Views.Menu.MenuView>(), menuItems);
@@ -152,7 +152,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 }
                 // Calibration also needs the docking unit or a calibration or factory access
                 // level, and no other action running.
-                return (!isExecuting && (IsEnforcer || ComplianceData.Globals.AccessLevel == Password.PasswordUses.CalibrationTechnician || ComplianceData.Globals.AccessLevel == Password.PasswordUses.CalibrationDriver || ComplianceData.Globals.AccessLevel == Password.PasswordUses.FactoryUser));
+                return (!isExecuting && (IsEnforcer || ComplianceData.Globals.AccessLevel == Password.PasswordUses.Service || ComplianceData.Globals.AccessLevel == Password.PasswordUses.Setup || ComplianceData.Globals.AccessLevel == Password.PasswordUses.Factory));
             });
 
             FreshAir = new Command(() =>
@@ -199,7 +199,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 CommonDevice.Globals.CurrentGasTest.DoFreshAirCal = true;
                 CommonDevice.Globals.CurrentGasTest.DoSpan1Cal = false;
                 CommonDevice.Globals.CurrentGasTest.DoSpan2Cal = false;
-                CommonDevice.Globals.CurrentGasTest.CalStep = CalSteps.TestFreshAir;
+                CommonDevice.Globals.CurrentGasTest.CalStep = CalSteps.FreshAir;
 
                 if (ComplianceData.Globals.IsEnforcer && enforcerSetup != null && enforcerSetup.FreshAirPressureSensorFitted)
                 {
@@ -249,12 +249,12 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 Age = CommonDevice.Globals.CurrentDevice.HealthProvider.GetMonitorAgeHealth(),
                 Battery = CommonDevice.Globals.CurrentDevice.HealthProvider.GetBatteryHealth(),
                 Bump = CommonDevice.Globals.CurrentDevice.HealthProvider.GetBumpHealth(),
-                Calibration = CommonDevice.Globals.CurrentDevice.HealthProvider.GetCalibrationHealth(),
+                Calibration = CommonDevice.Globals.CurrentDevice.HealthProvider.GetCalibrationHealth(false),
                 TimeStamp = DateTime.Now.ToTimeStamp()
             };
 
             healthData.AddHash();
-            var communicator = new Communicator();
+            var communicator = new ComplianceCloud.Communicator();
             try
             {
                 // A failed health upload is only logged, so the ping below is still sent.
@@ -278,7 +278,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 User = s.UserID.Setting
             };
             pingData.AddHash();
-            var pingCommunicator = new Communicator();
+            var pingCommunicator = new ComplianceCloud.Communicator();
             try
             {
                 pingCommunicator.Send<UnitPingResponse>("/Units/PingUnit", pingData);
@@ -341,7 +341,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 CommonDevice.Globals.CurrentGasTest.DoFreshAirCal = true;
                 CommonDevice.Globals.CurrentGasTest.DoSpan1Cal = true;
                 CommonDevice.Globals.CurrentGasTest.DoSpan2Cal = false;
-                CommonDevice.Globals.CurrentGasTest.CalStep = CalSteps.TestFreshAir;
+                CommonDevice.Globals.CurrentGasTest.CalStep = CalSteps.FreshAir;
 
                 // Calibration with no gas bottles defined is abandoned, and the busy flag is
                 // cleared.
@@ -485,13 +485,13 @@ namespace ComplianceLib.ViewModels.CalAndBump
                     // unknown-error text is shown.
                     if (FaultMonitor.Instance.GetPumpStatus(out sensors))
                     {
-                        return string.Format(AppResources.CannotCalibrate + sensors);
+                        return AppResources.CannotCalibrate + sensors;
                     }
                     if (FaultMonitor.Instance.GetValveStatus(out sensors))
                     {
-                        return string.Format(AppResources.CannotCalibrate + sensors);
+                        return AppResources.CannotCalibrate + sensors;
                     }
-                    return string.Format(AppResources.CannotCalibrate + string.Format(AppResources.UnknownError, ""));
+                    return AppResources.CannotCalibrate + string.Format(AppResources.UnknownError, "");
                 }
                 else
                 {

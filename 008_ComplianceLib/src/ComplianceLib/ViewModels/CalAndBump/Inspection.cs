@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using ComplianceInterfaces;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
@@ -313,12 +314,12 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 {
                     switch (point.CalStep)
                     {
-                        case CommonDevice.CalSteps.ZeroSkipped:
-                        case CommonDevice.CalSteps.ZeroAir:
+                        case CommonDevice.CalSteps.FreshAir:
+                        case CommonDevice.CalSteps.Zero:
 
-                            // Index 0 holds the zero point, 1 the Span1 point and 2 the Span2
-                            // point; a skipped zero still overwrites index 0 with its recorded
-                            // values.
+                            // Index 0 holds the zero or fresh-air point, 1 the Span1 point and 2
+                            // the Span2 point; a skipped zero still overwrites index 0 with its
+                            // recorded values.
                             calibrationData.ADC[0] = point.ADC;
                             calibrationData.Value[0] = point.Value;
                             calibrationData.Temperature[0] = (ushort)point.Temperature;
@@ -423,9 +424,9 @@ namespace ComplianceLib.ViewModels.CalAndBump
             foreach (CalResultSensor rs in _results.Sensors)
             {
                 CalResultPoint rpspan = rs.CalResultPoints.FirstOrDefault(f => f.CalStep == CommonDevice.CalSteps.Span1);
-                // Both zero steps are accepted, so a skipped zero still appears in the summary
-                // message.
-                CalResultPoint rpzero = rs.CalResultPoints.FirstOrDefault(f => f.CalStep == CommonDevice.CalSteps.ZeroAir || f.CalStep == CommonDevice.CalSteps.ZeroSkipped);
+                // A zero or fresh-air point is accepted, so a skipped zero still appears in the
+                // summary message.
+                CalResultPoint rpzero = rs.CalResultPoints.FirstOrDefault(f => f.CalStep == CommonDevice.CalSteps.Zero || f.CalStep == CommonDevice.CalSteps.FreshAir);
                 if (rpzero != null || rpspan != null)
                 {
                     // Sensors are separated by "; ", for example " O2:<zero>,<span>; CO:<zero>".
@@ -440,10 +441,10 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 {
                     if (rpzero.Skipped)
                         sensors.Append(Language.ResX.AppResources.ZeroSkipped);
-                    else if (rpzero.CalStep == CommonDevice.CalSteps.ZeroAir)
-                        sensors.Append(Language.ResX.AppResources.FreshAir);
-                    else
+                    else if (rpzero.CalStep == CommonDevice.CalSteps.Zero)
                         sensors.Append(Language.ResX.AppResources.ZeroAir);
+                    else
+                        sensors.Append(Language.ResX.AppResources.FreshAir);
 
                     if (rpspan != null)
                         sensors.Append(",");

@@ -53,7 +53,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 // compliance view when coming from there.
                 if (_page_data != null)
                 {
-                    if (_page_data is BumpResult)
+                    if (_page_data is BumpResult2)
                     { 
                         _pageContainer.LoadContent(PageFactory.Instance.GetView<ComplianceLib.Views.CalAndBump.BumpResult>(), Globals.CurrentDevice);
                         return;

@@ -85,8 +85,8 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
         /// <summary>
         /// Packs slot selections into a bit per slot, with slot 0 in bit 0, by shifting right and
-        /// setting bit 7 each round over 8 rounds. Selecting slots 0 and 2 gives 0x05. Only the
-        /// first 8 list entries count.
+        /// setting bit 7 each round over 8 rounds. Selecting slots 0 and 2 gives 0x05. Only slots
+        /// 0 to 7 count.
         /// </summary>
         public byte SensorMap
         {
@@ -96,12 +96,9 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 for (int slot = 0; slot < 8; slot++)
                 {
                     map >>= 1;
-                    if (slot < _SensorList.Count)
+                    if (_SensorList.Any(f => f.SensorSlot == slot && f.Selected))
                     {
-                        if (_SensorList[slot].Selected)
-                        {
-                            map |= 0x80;
-                        }
+                        map |= 0x80;
                     }
                 }
                 return map;
@@ -256,9 +253,8 @@ namespace ComplianceLib.ViewModels.CalAndBump
             foreach (ISensorSlot s in Globals.CurrentDevice.SensorSlots)
             {
                 SensorConfig SensorConfig = SensorHelper.GetSlotCurrentSensor(Globals.CurrentDevice, slot);
-                // The slot counter moves only for fitted sensors, and a fitted sensor with no
-                // known definition still moves it. SensorSlot can therefore drift from the real
-                // slot index when empty slots come first.
+                // The slot counter moves for every slot, fitted or not, so SensorSlot is the real
+                // slot index.
                 if (SensorConfig.SensorType > 0)
                 {
                     SensorDefinition SensorDefinition = SensorDefinitions.Sensors.FirstOrDefault(f => f.ID == SensorConfig.SensorType);
@@ -288,8 +284,8 @@ namespace ComplianceLib.ViewModels.CalAndBump
                         SelectableSensor.SelectionChanged += SelectableSensor_SelectionChanged;
                         _SensorList.Add(SelectableSensor);
                     }
-                    slot++;
                 }
+                slot++;
             }
         }
 

@@ -4,9 +4,7 @@ using System.Linq;
 using Compliance;
 using Compliance.Interfaces;
 using Compliance.ViewModels;
-using Compliance.Views;
 using ComplianceData;
-using ComplianceLib.Models;
 using ComplianceLib.ViewModels.Common;
 using ComplianceLib.Views.CalAndBump;
 using CommonDevice;
@@ -48,7 +46,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 if (CalResultInfo.CalSpanDone)
                     _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.SpanResults>(), CalResultInfo);
                 else
-                    _pageContainer.LoadContent(PageFactory.Instance.GetView<Inspection>(), CalResultInfo);
+                    _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.Inspection>(), CalResultInfo);
             }, () => { return true; });
         }
 
@@ -120,7 +118,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 er.Label = sensor.Label;
                 // A fresh-air calibration point counts as the zero reading; only the first
                 // matching point is used.
-                CalResultPoint crp = sensor.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.Zero || f.CalStep == CalSteps.FreshAirCal);
+                CalResultPoint crp = sensor.CalResultPoints.FirstOrDefault(f => f.CalStep == CalSteps.Zero || f.CalStep == CalSteps.FreshAir);
                 if (crp == null)
                 {
                     // A sensor with no zero point is listed as failed with a blank value.

@@ -5,13 +5,11 @@ using Compliance.ViewModels;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
-using UIBits.Views.Switches;
 
 using ComplianceData;
 using ComplianceInterfaces;
 
 using ComplianceLib.Popups;
-using ComplianceLib.Views.DataCap;
 using ComplianceLib.ViewModels.Menu;
 
 using Compliance.Data;
@@ -151,7 +149,7 @@ namespace ComplianceLib.ViewModels.Common
             var data = e.Data as ReaderRegisterResponse;
             switch (data.ResponseCode)
             {
-                case ReaderRegisterResponse.ResponseCodes.Ok:
+                case ReaderRegisterResponse.ResponseCodes.Success:
                     // The UID assigned by the service is saved and made global only on success;
                     // other codes leave the stored UID unchanged.
                     Config.DeviceUID = data.UID;
@@ -160,13 +158,13 @@ namespace ComplianceLib.ViewModels.Common
 
                     UserAlerts.AlertUserWait(AppResources.RegisteringReaderSuccess);
                     break;
-                case ReaderRegisterResponse.ResponseCodes.Failed:
+                case ReaderRegisterResponse.ResponseCodes.Fail:
                     UserAlerts.AlertUserWait(AppResources.RegisteringReaderFailed);
                     break;
-                case ReaderRegisterResponse.ResponseCodes.DeviceNotRecognised:
+                case ReaderRegisterResponse.ResponseCodes.UnrecognisedUID:
                     UserAlerts.AlertUserWait(AppResources.RegisteringReaderFailed + " " + AppResources.UnrecognisedUID);
                     break;
-                case ReaderRegisterResponse.ResponseCodes.ModeIDNotRecognised:
+                case ReaderRegisterResponse.ResponseCodes.UnrecognisedModeID:
                     UserAlerts.AlertUserWait(AppResources.RegisteringReaderFailed + " " + AppResources.UnrecognisedModeID);
                     break;
             }

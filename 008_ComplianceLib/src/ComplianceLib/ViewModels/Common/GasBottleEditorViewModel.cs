@@ -116,7 +116,7 @@ namespace ComplianceLib.ViewModels.Common
 					_pageContainer.LoadContent(PageFactory.Instance.GetView<ComplianceLib.Views.Common.GasBottleListView>());
 				}
 			});
-			// The expiry summary is refreshed only after the save has finished. The No choice
+			// The expiry summary is refreshed only after the save has finished. The Yes choice
 			// re-runs ConfigureUI with null, giving a fresh blank bottle for another entry.
 			Save = new Command(async () => {
 				await DoSave(true);

@@ -9,7 +9,6 @@ using Language.ResX;
 using ComplianceData;
 using ComplianceLib.ViewModels.Menu;
 using ComplianceLib.Views.Common;
-using Compliance.Views.Popups;
 using Command = Xamarin.Forms.Command;
 
 namespace ComplianceLib.ViewModels.Common

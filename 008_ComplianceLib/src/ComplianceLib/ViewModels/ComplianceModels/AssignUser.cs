@@ -3,11 +3,9 @@ using Compliance.Data;
 using Compliance.Interfaces;
 using ComplianceDebug;
 using ComplianceInterfaces;
-using DeviceManager;
 using Xamarin.Forms;
 using CommonComms;
 using UIBits.Controls;
-using ComplianceLib.Interfaces;
 using Compliance.Popups;
 using System.Collections.Generic;
 using CommonDevice;
@@ -32,9 +30,10 @@ namespace ComplianceLib.ViewModels.ComplianceModels
             // After a successful assignment Back returns to the compliance view rather than home.
             Back = new Command(() => { if(assigned) _pageContainer.LoadContent(PageFactory.Instance.GetView<ComplianceLib.Views.ComplianceViews.ComplianceView>(), Globals.CurrentDevice, false); else LoadHomeView(true); });
             // Both buttons share one NFC tap; _readNDEF picks between reading a badge and writing
-            // to the detector, so it must be set before TapForNFC runs.
-            Next = new Command(() => { _readNDEF=false;  TapForNFC.Execute(null); },()=> EnableNext);
-            TapBadge = new Command(() => { _readNDEF = true; TapForNFC.Execute(null); });
+            // to the detector, and ReadNDEF tells the tap to read the badge, so both are set
+            // before TapForNFC runs.
+            Next = new Command(() => { ReadNDEF = _readNDEF = false;  TapForNFC.Execute(null); },()=> EnableNext);
+            TapBadge = new Command(() => { ReadNDEF = _readNDEF = true; TapForNFC.Execute(null); });
         }
         bool _readNDEF;
         bool assigned;

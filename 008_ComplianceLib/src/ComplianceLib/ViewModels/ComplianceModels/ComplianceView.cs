@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using ComplianceInterfaces;
 using Compliance;
-using Compliance.Pages;
 using Compliance.ViewModels;
 using ComplianceDebug;
 using ComplianceData;
@@ -92,7 +91,7 @@ namespace ComplianceLib.ViewModels.ComplianceModels
             {
                 // Access level and the gas test mode are set globally before navigating, for the
                 // bump pages that follow.
-                ComplianceData.Globals.AccessLevel = Password.PasswordUses.BumpTest;
+                ComplianceData.Globals.AccessLevel = Password.PasswordUses.User;
                 ComplianceData.Globals.IsFactoryAccess = false;
                 ComplianceData.Globals.IsServiceAccess = false;
                 CommonDevice.Globals.CurrentGasTest = new GasTestOperation { IsBump = true, IsFactory = false };
@@ -190,7 +189,7 @@ namespace ComplianceLib.ViewModels.ComplianceModels
             {
                 // This is a one-shot timer that returns false. It goes home only if the screen is
                 // still open when it fires.
-                Device.StartTimer(new TimeSpan(0, 0, _show_time), () =>
+                Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, _show_time), () =>
                 {
                     if (_isOpen)
                     {
@@ -346,7 +345,7 @@ namespace ComplianceLib.ViewModels.ComplianceModels
                     // Toggles the status text every 500 ms. The timer stops once the screen closes
                     // or the user confirms. Confirming also forces the text back to visible, so it
                     // never freezes hidden.
-                    Device.StartTimer(new TimeSpan(0, 0, 0, 0, 500), () =>
+                    Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 500), () =>
                     {
                         ShowCompliance = !ShowCompliance;
                         if (_confirmed)
@@ -768,7 +767,7 @@ namespace ComplianceLib.ViewModels.ComplianceModels
         /// </summary>
         private void Device_serial_MessageResponse(ICommsMessage m)
         {
-            m.MessageResponse -= Device_type_MessageResponse;
+            m.MessageResponse -= Device_serial_MessageResponse;
             _count_responses++;
             _device_serial = ((StringResponseMessage)(m as CommonComms.SerialNumber)).Setting;
             Log.Debug("Got device serial response " + _device_serial);
@@ -867,7 +866,7 @@ namespace ComplianceLib.ViewModels.ComplianceModels
         private void Config_MessageResponse(ICommsMessage m)
         {
             Log.Debug("Got Config response " + m.GetType().ToString());
-            m.MessageResponse -= Comms_MessageResponse;
+            m.MessageResponse -= Config_MessageResponse;
             _count_responses++;
         }
 

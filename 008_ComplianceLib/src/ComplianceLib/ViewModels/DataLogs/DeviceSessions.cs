@@ -74,7 +74,7 @@ namespace ComplianceLib.ViewModels.DataLogs {
 
         private async void SendSelectedFiles() {
             List<string> files = new List<string>();
-            Popups.Busy.ShowBusy<object>(AppResources.DatalogSessions, AppResources.CreatingCSVFiles,
+            Popups.Busy.ShowBusy(AppResources.DatalogSessions, AppResources.CreatingCSVFiles,
                 (obj, progress) => {
                     int selected = 0;
                     foreach(CalCertificatesInfo file in _sessions) {
@@ -92,7 +92,7 @@ namespace ComplianceLib.ViewModels.DataLogs {
                 async (obj) => {
                     // The share sheet opens only when at least one CSV was produced.
                     if(files.Count > 0)
-                        _ = await Helpers.Share.ShareFiles(files.ToArray(), AppResources.DatalogSessions);
+                        await Helpers.Share.ShareFiles(files.ToArray(), AppResources.DatalogSessions);
                     // Both the completion and the failure callback clear isExecuting. Otherwise
                     // the buttons would stay disabled after a failed export.
                     isExecuting = false;

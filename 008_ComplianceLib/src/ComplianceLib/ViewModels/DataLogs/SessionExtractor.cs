@@ -1,10 +1,8 @@
 using Compliance;
 using Compliance.Data;
 using Compliance.Interfaces;
-using Compliance.Model;
 using Compliance.Popups;
 using Compliance.ViewModels;
-using Compliance.Views;
 using CommonComms;
 using CommonDevice;
 using ComplianceDebug;
@@ -51,7 +49,7 @@ namespace ComplianceLib.ViewModels.DataLogs
             Summaries = new ObservableCollection<ILogSession>();
 
             Exit = new Command(() => { LoadHomeView(true); });
-            Back = new Command(() => { _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<ChoseLog>()); });
+            Back = new Command(() => { _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<Views.DataLogs.ChoseLog>()); });
             // Download is enabled only while at least one session is ticked and no download is
             // running.
             Download = new Command(() => { StopExtract(); StartDownload(); }, () => { return IsSomeSelected && ! IsDownloading; });
@@ -165,13 +163,19 @@ namespace ComplianceLib.ViewModels.DataLogs
             }
             if ( _device.LogExtractor.CanDeleteAll ) // any device can do it
             {
-                // The first callback is left empty so that only the confirming answer queues the
-                // delete-all for the next NFC tap.
+                // The first callback is left empty so that only the confirming answer deletes: at
+                // once over Bluetooth, otherwise on the next NFC tap.
                 AlertPopup.ShowAlertYesNo(AppResources.DeleteAll, AppResources.ConfirmDeleteAll, 0, () =>
                  {
                  },
                  () =>
                  {
+                     if (IsConnected)
+                     {
+                         _device.LogExtractor.DeleteAllLogs(_device, BLEComms.Communicator.Instance);
+                         Summaries.Clear();
+                         return;
+                     }
                      NFCAction = SessionAction.DeleteAll;
                      TapForNFC.Execute(null);
                  });
@@ -216,8 +220,51 @@ namespace ComplianceLib.ViewModels.DataLogs
             set { SetProperty(ref _Progress, value); }
         }
 
+        /// <summary>
+        /// Downloads one ticked session over Bluetooth; when it completes the next ticked one
+        /// starts, on the main thread, after the finished stream has let go of the extractor.
+        /// </summary>
         void StartDownload(ILogSession session)
         {
+            _extractor = _device.LogExtractor.ExtractLogSession(_device, BLEComms.Communicator.Instance, UpgradeMethods.BLE, session).Subscribe(
+                new Observer<ILogProgress>
+                    (
+                       progress => // OnNext
+                       {
+                           if (progress.Finished)
+                           {
+                               session.Downloaded = !progress.Failed;
+                               _readings_completed += progress.LogData.ReadingsSoFar;
+                           }
+                           else
+                           {
+                               _readings_so_far = _readings_completed + progress.LogData.ReadingsSoFar;
+                               MainThread.BeginInvokeOnMainThread(() =>
+                               {
+                                   Progress = _readings_so_far / (double)_total_readings;
+                               });
+                           }
+                       },
+                        (ex) => // OnError
+                        {
+                            Log.Error("Session Download Exception", ex);
+                        },
+                        () => // OnCompleted
+                        {
+                            MainThread.BeginInvokeOnMainThread(() =>
+                            {
+                                _downloadSession++;
+                                if (_downloadSession < _sessionsToDownload.Count)
+                                {
+                                    StartDownload(_sessionsToDownload[_downloadSession]);
+                                }
+                                else
+                                {
+                                    StopDownload(true);
+                                }
+                            });
+                        }
+                  ));
         }
 
         /// <summary>
@@ -303,8 +350,45 @@ namespace ComplianceLib.ViewModels.DataLogs
             }
         }
 
+        /// <summary>
+        /// Lists the connected device's sessions over Bluetooth. Without device page data the
+        /// connected device's type picks the handler.
+        /// </summary>
         void StartExtract()
         {
+            if (_device == null)
+            {
+                _device = DeviceFactory.Factory.Instance.Devices.FirstOrDefault(f => f.DeviceType == ConnectedDevice.DeviceType);
+            }
+            if (_device == null || _device.LogExtractor == null || !_device.LogExtractor.AvailableViaBLE)
+            {
+                Compliance.Popups.UserAlerts.AlertUserWait(string.Format(AppResources.DeviceDoesNotHaveLog, ConnectedDeviceName));
+                return;
+            }
+            IsBusy = true;
+            Summaries.Clear();
+            _extractor = _device.LogExtractor.ExtractSessions(BLEComms.Communicator.Instance, UpgradeMethods.BLE).Subscribe(
+                new Observer<ISessionProgress>
+                    (
+                       session => // OnNext
+                       {
+                           Log.Debug("Session Extract " + session.LogSession.SummaryLines[0]);
+                           MainThread.BeginInvokeOnMainThread(() =>
+                            {
+                                Summaries.Add(session.LogSession);
+                                session.LogSession.SelectionChanged += LogSession_SelectionChanged;
+                            });
+                       },
+                        (ex) => // OnError
+                        {
+                            Log.Error("Session Extract Exception", ex);
+                        },
+                        () => // OnCompleted
+                        {
+                            Log.Debug("Session Extract Finished");
+                            StopExtract();
+                        }
+                  ));
         }
 
 

@@ -7,7 +7,6 @@ using Xamarin.Essentials;
 using CommonDevice;
 using ComplianceDebug;
 using ComplianceInterfaces;
-using ComplianceLib.Util;
 using ComplianceLib.Views.DataLogs;
 using DeviceFactory;
 using Language.ResX;
@@ -33,7 +32,7 @@ namespace ComplianceLib.ViewModels.DataLogs
             isOpen = false;
 
             Exit = new Command(() => { LoadHomeView(true); });
-            Back = new Command(() => { _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<ChoseLog>()); });
+            Back = new Command(() => { _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<Views.DataLogs.ChoseLog>()); });
         }
 
         /// <summary>
@@ -88,7 +87,7 @@ namespace ComplianceLib.ViewModels.DataLogs
                         // before the page content is replaced.
                         Device.StartTimer(TimeSpan.FromMilliseconds(100), () =>
                         {
-                            _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<DeviceSessions>(), _SelectedSession);
+                            _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<Views.DataLogs.DeviceSessions>(), _SelectedSession);
                             return false;
                         });
 

@@ -42,7 +42,7 @@ namespace ComplianceLib.ViewModels.Enforcer
             });
             Back = new Command(() =>
             {
-                _pageContainer.LoadContent(PageFactory.Instance.GetView<SettingsHomePage>());
+                _pageContainer.LoadContent(PageFactory.Instance.GetView<ComplianceLib.Views.Enforcer.SettingsHomePage>());
             });
         }
 

@@ -42,8 +42,8 @@ namespace ComplianceLib.ViewModels.Enforcer
         /// </summary>
         int _test_sequence, _test_index;
         /// <summary>
-        /// Starts true for each run and only goes false in FailCurrentTest. The calibration is
-        /// saved only if it is still true at the end of the run.
+        /// Starts true for each run and goes false in FailCurrentTest or when the unit is lost. The
+        /// calibration is saved only if it is still true at the end of the run.
         /// </summary>
         bool _result;
 
@@ -62,7 +62,7 @@ namespace ComplianceLib.ViewModels.Enforcer
             });
             Back = new Command(() =>
             {
-                _pageContainer.LoadContent(PageFactory.Instance.GetView<SettingsHomePage>());
+                _pageContainer.LoadContent(PageFactory.Instance.GetView<ComplianceLib.Views.Enforcer.SettingsHomePage>());
             });
 
             // While a run is active the same button aborts it. _aborted is set before StopRun so
@@ -154,7 +154,7 @@ namespace ComplianceLib.ViewModels.Enforcer
             {
                 FailCurrentTest(AppResources.TimeoutOnly, "",true);
             }
-            // A kill signal also comes from Close and from a lost connection; only a user abort is
+            // A kill signal also comes from a lost connection; only a user abort or Close is
             // recorded as Aborted here.
             if (whichOne == 0 && _aborted)
             {
@@ -283,7 +283,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                     SetCurrentTestStatus(AppResources.AlarmTest);
                     // Polls once a second. Step 600 switches the NFC coil to detect mode. Steps
                     // 601 to 604 look for a tag four times; when one is found the alarm test opens
-                    // and step 610 is set so no more ticks act. Step 605 passes the check as
+                    // and step 610 is set so no more ticks act. Step 605 fails the check as
                     // skipped with no device. Returning false stops the timer.
                     Device.StartTimer(new TimeSpan(0, 0, 1), () => {
                         if (Running)
@@ -308,7 +308,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                                     }
                                     break;
                                 case 605:
-                                    PassCurrentTest("Skipped", "No device");
+                                    FailCurrentTest("Skipped", "No device", false);
                                     return false;
                             }
                         }
@@ -658,7 +658,9 @@ namespace ComplianceLib.ViewModels.Enforcer
                     CompletedTests[_test_index].PumpCurrent = speed.Current;
                     RequestMeasureVacuum();
                     break;
-                // During the alarm check, replies are ignored rather than treated as unexpected.
+                // After the last port check and during the alarm check, replies are ignored rather
+                // than treated as unexpected.
+                case 504:
                 case 600:
                     break;
 
@@ -789,6 +791,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                         FailCurrentTest(AppResources.Fail, AppResources.FailedToCloseValves, true);
                     }
                     break;
+                case 504:
                 case 600:
                     break;
                 default:
@@ -801,10 +804,11 @@ namespace ComplianceLib.ViewModels.Enforcer
 
         /// <summary>
         /// Unsubscribes and clears the pump-block inhibit. Setting the kill event releases a runner
-        /// that is blocked in WaitTestDone.
+        /// that is blocked in WaitTestDone, which then reports Aborted.
         /// </summary>
         public override void Close()
         {
+            _aborted = true;
             PingEnforcer.Instance.ValveStatus -= Instance_ValveStatus;
             Communicator.Instance.MessageTimeout -= Instance_MessageTimeout;
             PingEnforcer.Instance.FlowStatus -= Instance_FlowStatus;
@@ -816,8 +820,7 @@ namespace ComplianceLib.ViewModels.Enforcer
         }
 
         /// <summary>
-        /// Losing the unit stops the run. Only a user abort sets _aborted, so the runner reports
-        /// fail or pass from _result.
+        /// Losing the unit stops the run as failed.
         /// </summary>
         public void EnforcerStatusUpdate(EnforcerSystemStatus s)
         {
@@ -828,6 +831,7 @@ namespace ComplianceLib.ViewModels.Enforcer
             else
             {
                 CanRun = false;
+                _result = false;
                 Running = false;
                 _killEvent.Set();
             }

@@ -176,7 +176,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                 // Unassigned.
                 if (value != null) {
                     if (SelectedBottle2 != null && SelectedBottle2.ID >= 0 && value.ID == SelectedBottle2.ID) {
-                        Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
+                        Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
                             OnPropertyChanged(nameof(SelectedBottle1));
                             OnPropertyChanged(nameof(SelectedBottle1Label));
                             return false;
@@ -184,7 +184,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                         return;
                     }
                     if (SelectedBottle3 != null && SelectedBottle3.ID >= 0 && value.ID == SelectedBottle3.ID) {
-                        Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
+                        Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
                             OnPropertyChanged(nameof(SelectedBottle1));
                             OnPropertyChanged(nameof(SelectedBottle1Label));
                             return false;
@@ -192,7 +192,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                         return;
                     }
                     if (SelectedBottle4 != null && SelectedBottle4.ID >= 0 && value.ID == SelectedBottle4.ID) {
-                        Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
+                        Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
                             OnPropertyChanged(nameof(SelectedBottle1));
                             OnPropertyChanged(nameof(SelectedBottle1Label));
                             return false;
@@ -240,7 +240,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                 // holds this bottle, and the picker is reset after 100 ms.
                 if (value != null) {
                     if (SelectedBottle1 != null && SelectedBottle1.ID >= 0 && value.ID == SelectedBottle1.ID) {
-                        Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
+                        Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
                             OnPropertyChanged(nameof(SelectedBottle2));
                             OnPropertyChanged(nameof(SelectedBottle2Label));
                             return false;
@@ -248,7 +248,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                         return;
                     }
                     if (SelectedBottle3 != null && SelectedBottle3.ID >= 0 && value.ID == SelectedBottle3.ID) {
-                        Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
+                        Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
                             OnPropertyChanged(nameof(SelectedBottle2));
                             OnPropertyChanged(nameof(SelectedBottle2Label));
                             return false;
@@ -256,7 +256,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                         return;
                     }
                     if (SelectedBottle4 != null && SelectedBottle4.ID >= 0 && value.ID == SelectedBottle4.ID) {
-                        Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
+                        Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
                             OnPropertyChanged(nameof(SelectedBottle2));
                             OnPropertyChanged(nameof(SelectedBottle2Label));
                             return false;
@@ -297,7 +297,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                 // Same duplicate rule as port 1, checked against ports 2, 1 and 4.
                 if (value != null) {
                     if (SelectedBottle2 != null && SelectedBottle2.ID >= 0 && value.ID == SelectedBottle2.ID) {
-                        Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
+                        Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
                             OnPropertyChanged(nameof(SelectedBottle3));
                             OnPropertyChanged(nameof(SelectedBottle3Label));
                             return false;
@@ -305,7 +305,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                         return;
                     }
                     if (SelectedBottle1 != null && SelectedBottle1.ID >= 0 && value.ID == SelectedBottle1.ID) {
-                        Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
+                        Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
                             OnPropertyChanged(nameof(SelectedBottle3));
                             OnPropertyChanged(nameof(SelectedBottle3Label));
                             return false;
@@ -313,7 +313,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                         return;
                     }
                     if (SelectedBottle4 != null && SelectedBottle4.ID >= 0 && value.ID == SelectedBottle4.ID) {
-                        Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
+                        Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
                             OnPropertyChanged(nameof(SelectedBottle3));
                             OnPropertyChanged(nameof(SelectedBottle3Label));
                             return false;
@@ -355,7 +355,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                 // Same duplicate rule as port 1, checked against ports 2, 3 and 1.
                 if (value != null) {
                     if (SelectedBottle2 != null && SelectedBottle2.ID >= 0 && value.ID == SelectedBottle2.ID) {
-                        Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
+                        Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
                             OnPropertyChanged(nameof(SelectedBottle4));
                             OnPropertyChanged(nameof(SelectedBottle4Label));
                             return false;
@@ -363,7 +363,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                         return;
                     }
                     if (SelectedBottle3 != null && SelectedBottle3.ID >= 0 && value.ID == SelectedBottle3.ID) {
-                        Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
+                        Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
                             OnPropertyChanged(nameof(SelectedBottle4));
                             OnPropertyChanged(nameof(SelectedBottle4Label));
                             return false;
@@ -371,7 +371,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                         return;
                     }
                     if (SelectedBottle1 != null && SelectedBottle1.ID >= 0 && value.ID == SelectedBottle1.ID) {
-                        Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
+                        Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 0, 0, 100), () => {
                             OnPropertyChanged(nameof(SelectedBottle4));
                             OnPropertyChanged(nameof(SelectedBottle4Label));
                             return false;

@@ -32,10 +32,10 @@ namespace ComplianceLib.ViewModels.Enforcer
                 LoadHomeView(true);
             });
             Back = new Command(() => {
-                // OperatorUK users return straight to the home view. Every other access level also
-                // gets the menu for its level as a popup.
+                // Operators (User level) return straight to the home view. Every other access
+                // level also gets the menu for its level as a popup.
                 LoadHomeView(false);
-                if (Globals.AccessLevel != Password.PasswordUses.OperatorUK) {
+                if (Globals.AccessLevel != Password.PasswordUses.User) {
                     List<ComplianceLib.ViewModels.Menu.MenuItem> items = ComplianceLib.ViewModels.Menu.Menu.GetMenu(Globals.AccessLevel);
                     _pageContainer.PopupContent(PageFactory.Instance.GetView<MenuView>(), items);
                 }

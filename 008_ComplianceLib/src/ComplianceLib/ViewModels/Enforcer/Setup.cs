@@ -1,5 +1,5 @@
 using System;
-using CommonDevice.ViewModels;
+using Compliance.ViewModels;
 using Compliance.Interfaces;
 using CommonComms;
 using USBComms;
@@ -136,7 +136,7 @@ namespace ComplianceLib.ViewModels.Enforcer
 
 			// The reply can arrive off the UI thread, and SerialNumber raises a bound property
 			// change, so the update runs on the main thread.
-			Device.BeginInvokeOnMainThread(() => {
+			Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
 
 				SerialNumber = (m as SerialNumber).Setting;
 			});

@@ -88,7 +88,7 @@ namespace ComplianceLib.ViewModels.Enforcer
             Title = AppResources.TestControl;
             _killEvent = new AutoResetEvent(false);
             Exit = new Command(() => LoadHomeView(true));
-            Back = new Command(() => {_pageContainer.LoadContent(PageFactory.Instance.GetView<SettingsHomePage>());});
+            Back = new Command(() => {_pageContainer.LoadContent(PageFactory.Instance.GetView<ComplianceLib.Views.Enforcer.SettingsHomePage>());});
             EnforcerReset = new Command(() => {
                 USBComms.Comms.Reset sendCycle = new USBComms.Comms.Reset();
                 USBComms.Communicator.Instance.QueueMessage(sendCycle);

@@ -36,7 +36,7 @@ namespace ComplianceLib.ViewModels.EventLogs
             });
             Back = new Command(() =>
             {
-                _pageContainer.LoadContent(PageFactory.Instance.GetView<EventFileList>());
+                _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.EventLogs.EventFileList>());
             });
             // The share runs even when CreateCSV failed, because CreateCSV catches its own
             // exceptions and does not tell the caller.

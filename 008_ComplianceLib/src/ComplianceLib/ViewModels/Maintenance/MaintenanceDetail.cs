@@ -79,6 +79,7 @@ namespace ComplianceLib.ViewModels.Maintenance {
             DeviceSerial = new DeviceMaintenance() { Label = Language.ResX.AppResources.DeviceSerialNumber, Visible = true };
             ServiceDue = new ServiceDue() { Visible = false };
             DeviceModel = new DeviceModel() { Visible = false };
+            ActivationTime = new ActivationTime() { Visible = false };
             DeviceSpecific = new DeviceSpecific() { Visible = false };
         }
 
@@ -156,6 +157,10 @@ namespace ComplianceLib.ViewModels.Maintenance {
             DeviceModel.Device = _device;
             DeviceModel.Refresh();
 
+            ActivationTime.Snapshot1 = snapshot1;
+            ActivationTime.Device = _device;
+            ActivationTime.Refresh();
+
             DeviceSpecific!.DeviceType = DeviceIdentification.GetDeviceMessage<DeviceType>(_device);
             DeviceSpecific.Device = _device;
             // Visibility is whatever the device returns after building its own views into the
@@ -186,6 +191,7 @@ namespace ComplianceLib.ViewModels.Maintenance {
         public SensorMaintenance Sensor8 { get; set; }
         public ServiceDue ServiceDue { get; set; }
         public DeviceModel DeviceModel { get; set; }
+        public ActivationTime ActivationTime { get; set; }
     }
 
     /// <summary>

@@ -50,7 +50,7 @@ namespace ComplianceLib.ViewModels.Maintenance
             {
                 LoadHomeView(false);
                 var accesslevel = ComplianceData.Globals.AccessLevel;
-                if (accesslevel != ComplianceData.Password.PasswordUses.NOLEVEL)
+                if (accesslevel != ComplianceData.Password.PasswordUses.None)
                 {
                     var menus = Menu.Menu.GetMenu(accesslevel);
                     _pageContainer.PopupContent(Compliance.PageFactory.Instance.GetView<MenuView>(), menus);
@@ -227,7 +227,7 @@ namespace ComplianceLib.ViewModels.Maintenance
                         await CommonDevice.Globals.SetCurrentDevice(_device);
                         _device.HealthProvider.Device = _device;
                         _device.ClearChanges();
-                        _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<MaintenanceDetail>(), null);
+                        _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<ComplianceLib.Views.Maintenance.MaintenanceDetail>(), null);
                     }
                 }
             }

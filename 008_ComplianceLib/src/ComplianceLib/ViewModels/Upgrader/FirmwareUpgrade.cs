@@ -70,9 +70,8 @@ namespace ComplianceLib.ViewModels.Upgrader
                 {
                     Action = "";
                     Result = "";
-                    // The Start command always passes USB as the method. The method chosen from
-                    // the BLE flag is passed in PrepareUpgrade.
-                    _upgrader.StartUpgrade(_upgrade.Info, UpgradeMethods.Dock, this,BLEComms.Communicator.Instance);
+                    // The same method as PrepareUpgrade, chosen from the BLE flag.
+                    _upgrader.StartUpgrade(_upgrade.Info, _upgrade.UpgradeViaBLE?UpgradeMethods.BLE:UpgradeMethods.Dock, this,BLEComms.Communicator.Instance);
                 }
                 catch (System.Exception ex)
                 {
@@ -166,7 +165,7 @@ namespace ComplianceLib.ViewModels.Upgrader
             // The upgrader gets the first chance to handle an NFC close. A true result with a
             // reason alerts the user. A reason without true is only logged. Otherwise a fail
             // message or a generic comms failure is shown.
-            if (_upgrader.NFCClosed(failMessage, ref failReason))
+            if (_upgrader.NFCClosed(failMessage, out failReason))
             {
                 Compliance.Popups.UserAlerts.AlertUserWait(failReason);
             }

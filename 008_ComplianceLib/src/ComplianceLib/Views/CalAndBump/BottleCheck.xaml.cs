@@ -2,18 +2,13 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using ComplianceLib.ViewModels.CalAndBump;
-using ComplianceLib.Views.SetupWizard;
 using CommonDevice;
 using CommonComms;
 using Compliance.ViewModels;
-using Compliance.Models;
 using Compliance.Interfaces;
-using ComplianceCloud.Reporting;
-using ComplianceLanguage;
 using ComplianceDebug;
 using DeviceFactory;
 using USBComms;
-using BLEComms;
 using Serilog;
 using ComplianceData;
 

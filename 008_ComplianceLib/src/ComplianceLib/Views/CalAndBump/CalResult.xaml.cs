@@ -1,10 +1,9 @@
 /*
- * Starts bound to a new CalResult view model, but Open can swap in a view model passed as page
+ * Starts bound to a new CalResult2 view model, but Open can swap in a view model passed as page
  * data and rebind the XAML to it.
  */
 using Compliance.Interfaces;
 using Compliance.ViewModels;
-using Compliance.ViewModels.Sensor;
 using ComplianceLib.ViewModels.CalAndBump;
 using System;
 using Xamarin.Forms;
@@ -22,7 +21,7 @@ namespace ComplianceLib.Views.CalAndBump
         public CalResult()
         {
             InitializeComponent();
-            Model = new ViewModels.CalAndBump.CalResult();
+            Model = new ViewModels.CalAndBump.CalResult2();
             BindingContext = Model;
         }
 

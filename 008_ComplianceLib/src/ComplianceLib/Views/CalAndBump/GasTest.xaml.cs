@@ -3,7 +3,6 @@ using Xamarin.Forms.Xaml;
 
 using ComplianceLib.ViewModels.CalAndBump;
 using Compliance.ViewModels;
-using Compliance.Models;
 using Compliance.Interfaces;
 using USBComms;
 using ComplianceData;

@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 using ComplianceLib.ViewModels.Certificates;
 using Compliance.ViewModels;
 using Compliance.Interfaces;
-using ComplianceLanguage;
 using ComplianceLib.ViewModels;
 using ComplianceInterfaces;
 

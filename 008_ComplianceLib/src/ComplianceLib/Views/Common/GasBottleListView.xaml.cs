@@ -6,7 +6,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Compliance.Interfaces;
 using ComplianceLib.ViewModels.Common;
-using Syncfusion.SfPicker.XForms;
 
 namespace ComplianceLib.Views.Common
 {

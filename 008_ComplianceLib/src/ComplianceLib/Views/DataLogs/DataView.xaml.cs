@@ -1,6 +1,5 @@
 using Compliance.Data;
 using Compliance.Interfaces;
-using Compliance.Messenger.Dialog;
 using Syncfusion.XForms.TabView;
 using System;
 using System.Linq;
@@ -8,7 +7,6 @@ using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Language.ResX;
-using UIBits.Dialog;
 using System.Diagnostics.CodeAnalysis;
 
 namespace ComplianceLib.Views.DataLogs

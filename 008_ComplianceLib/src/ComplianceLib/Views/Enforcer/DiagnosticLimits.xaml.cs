@@ -4,7 +4,6 @@
  * limits happens in the model.
  */
 using System;
-using Compliance.Driver.Interfaces;
 using Compliance.Interfaces;
 using Compliance.ViewModels;
 using ComplianceLib.ViewModels.Enforcer;

@@ -23,8 +23,8 @@ namespace ComplianceLib.Views.Enforcer
 
 		    Model = new ViewModels.Enforcer.Diagnostics();
 	        BindingContext = Model;
-	        // Only additions are handled; each added test view gets a handler that re-measures its
-	        // cell when its tree nodes change.
+	        // Only additions are handled; each added test gets a handler that re-measures its
+	        // cell when its status lines change.
 	        testList.DataSource.DisplayItems.CollectionChanged += DisplayItems_CollectionChanged;
 	    }
 
@@ -32,12 +32,12 @@ namespace ComplianceLib.Views.Enforcer
 	    {
 	        if (e.Action == NotifyCollectionChangedAction.Add)
             {
-	            foreach (DiagnosticTestView item in e.NewItems)
+	            foreach (ViewModels.Enforcer.CompletedTest item in e.NewItems)
 	            {
 
-                    item.TreeView.Nodes.CollectionChanged += async delegate
+                    item.PropertyChanged += async delegate
                     {
-                        // Node changes may be raised off the UI thread, and the cell must only be
+                        // Status changes may be raised off the UI thread, and the cell must only be
                         // touched on the main thread.
                         await Device.InvokeOnMainThreadAsync(()=>
                         {
@@ -47,8 +47,8 @@ namespace ComplianceLib.Views.Enforcer
                             if (cell != null)
                             {
                                 // -1 removes the height cap so the cell can grow or shrink to fit
-                                // the tree's new node count.
-                                cell.MaximumHeightRequest = -1; //Enables recalculation of TreeView
+                                // the new status lines.
+                                cell.MaximumHeightRequest = -1;
                             }
                         });
 	                };

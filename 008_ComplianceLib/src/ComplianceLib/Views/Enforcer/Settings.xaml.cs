@@ -52,7 +52,7 @@ namespace ComplianceLib.Views.Enforcer
                     await CreateView(pageContainer, setup);
                     // The model is opened on the main thread only after CreateView has filled
                     // _pages.
-                    await Device.InvokeOnMainThreadAsync(() => Model.Open(pageContainer, _pages));
+                    await Xamarin.Forms.Device.InvokeOnMainThreadAsync(() => Model.Open(pageContainer, _pages));
                 });
             }
 
@@ -93,7 +93,7 @@ namespace ComplianceLib.Views.Enforcer
 	        view = CreateSetup(AppResources.Enforcer_Setup, setup, pageContainer, page_data);
 	        stack.Children.Add(view);
 
-            await Device.InvokeOnMainThreadAsync(() => {
+            await Xamarin.Forms.Device.InvokeOnMainThreadAsync(() => {
 	            // The scroll view's content may only be set on the main thread.
 	            mScrollView.Content = stack;
 	        });

@@ -2,7 +2,6 @@
  * Settings home screen that binds its controls to a new view model and passes opening and closing,
  * with the container and page data, straight to it.
  */
-using Compliance.Driver.Interfaces;
 using Compliance.Interfaces;
 using Compliance.ViewModels;
 using ComplianceLib.ViewModels.Enforcer;

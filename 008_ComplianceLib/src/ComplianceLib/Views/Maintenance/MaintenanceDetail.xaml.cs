@@ -1,7 +1,4 @@
-using Compliance.Attributes;
 using Compliance.Interfaces;
-using Compliance.PageData.Scans;
-using Compliance.Repositories;
 using Compliance.ViewModels;
 using Newtonsoft.Json;
 using System.Collections.Generic;
@@ -11,7 +8,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ComplianceLib.Views.Maintenance
 {
-	[XamlFilePath ( "Views/Maintenance/MaintenanceDetail.xaml" ) ]
 	public partial class MaintenanceDetail : ContentView, Compliance.Interfaces.IPage
 	{
 		public ViewModels.Maintenance.MaintenanceDetail Model { get; set; }
@@ -44,6 +40,7 @@ namespace ComplianceLib.Views.Maintenance
 			DeviceSerial.BindingContext = Model.DeviceSerial;
 			ServiceDue.BindingContext = Model.ServiceDue;
 			DeviceModel.BindingContext = Model.DeviceModel;
+			ActivationTime.BindingContext = Model.ActivationTime;
 
 			DeviceSpecific.BindingContext = Model.DeviceSpecific;
 

@@ -5,10 +5,7 @@
 using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Syncfusion.SfListView.XForms;
 using Syncfusion.SfPdfViewer.XForms;
-using Syncfusion.SfComboBox.XForms;
-using Syncfusion.SfPicker.XForms;
 using CommonDevice;
 using ComplianceData;
 using Syncfusion.SfDataGrid.XForms;

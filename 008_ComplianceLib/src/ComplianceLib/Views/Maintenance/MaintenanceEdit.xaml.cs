@@ -6,12 +6,13 @@ namespace ComplianceLib.Views.Maintenance
 {
     public partial class MaintenanceEdit : ContentView, IPage
     {
-        public MaintenanceDetail Model { get; set; }
+        public ViewModels.Maintenance.MaintenanceDetail Model { get; set; }
 
         public MaintenanceEdit()
         {
             InitializeComponent();
-            Model = new MaintenanceDetail();
+            // Its own model, marked as editing, so Back returns to the detail page.
+            Model = new ViewModels.Maintenance.MaintenanceDetail() { Editting = true };
             Sensor1.Model = Model.Sensor1;
             Sensor1.Model = Model.Sensor1;
             Sensor2.Model = Model.Sensor2;
@@ -27,6 +28,7 @@ namespace ComplianceLib.Views.Maintenance
             DeviceSerial.Model = Model.DeviceSerial;
             ServiceDue.Model = Model.ServiceDue;
             DeviceModel.Model = Model.DeviceModel;
+            ActivationTime.Model = Model.ActivationTime;
             BindingContext = Model;
         }
         

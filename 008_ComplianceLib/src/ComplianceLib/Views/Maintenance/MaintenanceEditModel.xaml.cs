@@ -2,7 +2,6 @@
  * Shows the model picker and, when Model is assigned, makes that DeviceModel the binding context,
  * so the combo box's Options, SelectedModel and ModelName bindings read from it.
  */
-using ComplianceLib.Resources;
 using ComplianceLib.ViewModels.Maintenance;
 using Language.ResX;
 

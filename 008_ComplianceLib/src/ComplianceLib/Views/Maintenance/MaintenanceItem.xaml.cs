@@ -5,7 +5,6 @@
 using System;
 using Xamarin.Forms;
 using Language.ResX;
-using UIBits.CustomControls;
 using Compliance.Interfaces;
 using Uri = System.Uri;
 

@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BLEComms;
+using BLERadio;
+using CommonComms;
+using Compliance.Data;
+using ComplianceInterfaces;
+using GasDetector;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Compliance.Tests
+{
+    /// <summary>
+    /// The BLE link's jobs through Helper, Connector, Scanner and Communicator, over the radio
+    /// stand-in, to the detector stand-in's BLE side.
+    /// </summary>
+    public class BLETests : IDisposable
+    {
+        static readonly Radio Radio = new Radio();
+
+        static BLETests()
+        {
+            FormsHost.Init();
+            DependencyService.RegisterSingleton<IBLERadio>(Radio);
+        }
+
+        class ScanHandler : IScanResultHandler
+        {
+            public readonly List<BLEDevice> Found = new List<BLEDevice>();
+            public bool Done;
+            public void ScanResult(BLEDevice device) { lock (Found) Found.Add(device); }
+            public void ScanDone() { Done = true; }
+        }
+
+        /// <summary>The detector gone quiet: it advertises and links, and answers nothing.</summary>
+        class Mute : IPeripheral
+        {
+            readonly IPeripheral _peripheral;
+            public Mute(IPeripheral peripheral) { _peripheral = peripheral; }
+            public string Address => _peripheral.Address;
+            public string Name => _peripheral.Name;
+            public byte[] ManufacturerData => _peripheral.ManufacturerData;
+            public void Write(byte[] data) { }
+            public event Action<byte[]> Notify { add { } remove { } }
+        }
+
+        readonly DetectorRadio _detector = new DetectorRadio(Detector.Load(Path.Combine(AppContext.BaseDirectory, "data", "pdmpro.json")));
+        readonly List<IPeripheral> _inRange = new List<IPeripheral>();
+        readonly List<bool> _status = new List<bool>();
+
+        public BLETests()
+        {
+            Helper.ConnectionStatusChanged += Status;
+        }
+
+        public void Dispose()
+        {
+            Helper.Disconnect(false).Wait();
+            Helper.ConnectionStatusChanged -= Status;
+            foreach (var peripheral in _inRange)
+                Radio.Leave(peripheral);
+        }
+
+        void Status(bool connected)
+        {
+            lock (_status) _status.Add(connected);
+        }
+
+        void Enter(IPeripheral peripheral)
+        {
+            _inRange.Add(peripheral);
+            Radio.Enter(peripheral);
+        }
+
+        /// <summary>As the pairing screen connects a chosen device with its PIN.</summary>
+        void Connect(IPeripheral peripheral, string pin)
+        {
+            Enter(peripheral);
+            Helper.Connect(new BLEDevice { ConnectionId = Radio.Id(peripheral), PIN = pin, DeviceType = 2 });
+            Assert.True(SpinWait.SpinUntil(() => Helper.IsConnected, 5000));
+        }
+
+        /// <summary>Queues the message; "" once it has its reply, else why it failed.</summary>
+        static string Send(ICommsMessage m)
+        {
+            string result = null;
+            m.MessageResponse += r => result = "";
+            m.MessageFail += (r, why) => result = why;
+            Communicator.Instance.QueueMessage(m);
+            Assert.True(SpinWait.SpinUntil(() => result != null, 5000));
+            return result;
+        }
+
+        [Fact]
+        public void ScanReportsTheDetectorInRange()
+        {
+            Enter(_detector);
+            var handler = new ScanHandler();
+            Helper.ScanNow(handler);
+
+            Assert.True(SpinWait.SpinUntil(() => { lock (handler.Found) return handler.Found.Count > 0; }, 5000));
+            Helper.StopScan();
+            Assert.True(SpinWait.SpinUntil(() => handler.Done, 5000));
+            var found = handler.Found[0];
+            Assert.Equal("00000000-0000-0000-0000-pdm-0042", found.ConnectionId);
+            Assert.Equal("PDM+ PRO 42", found.Name);
+            Assert.Equal(2, found.DeviceType);
+            Assert.Equal("PDM+ PRO", found.DeviceName);
+        }
+
+        [Fact]
+        public void ConnectWithThePINThenMessagesGetTheirRepliesUntilTheLinkDrops()
+        {
+            Connect(_detector, "12345");
+            Assert.Equal(12345u, CommonComms.Globals.CurrentDeviceBLEPIN);
+            Assert.Equal(Radio.Id(_detector), Helper.ConnectedDevice.ConnectionId);
+            Assert.True(Communicator.Instance.IsConnected);
+
+            var snapshot = new Snapshot0();
+            var sensors = new SensorSnapshot { SensorPair = 0 };
+            snapshot.MessageResponse += m => m.FollowUpMessages.Add(sensors);
+            Assert.Equal("", Send(snapshot));
+            Assert.Equal("50200042", snapshot.SerialNumber.Setting);
+            Assert.True(SpinWait.SpinUntil(() => sensors.Sensor1 != null, 5000));
+            Assert.Equal(new uint[] { 70, 43 }, new[] { sensors.Sensor0.SensorType, sensors.Sensor1.SensorType });
+
+            Radio.Leave(_detector);
+            Assert.False(Helper.IsConnected);
+            Assert.Null(Helper.ConnectedDevice);
+            Assert.False(Communicator.Instance.IsConnected);
+            Assert.False(Connector.Instance.IsConnectedOrConnecting);
+            Assert.Equal(new[] { true, false }, _status);
+        }
+
+        [Fact]
+        public void MessageTimesOutWhenTheDetectorIsSilent()
+        {
+            Connect(new Mute(_detector), "12345");
+            var version = new VersionNumbers();
+            ICommsMessage timedOut = null;
+            HandleIncomingMessage timeout = m => timedOut = m;
+            Communicator.Instance.MessageTimeout += timeout;
+            try
+            {
+                Assert.Equal("Timeout", Send(version));
+            }
+            finally
+            {
+                Communicator.Instance.MessageTimeout -= timeout;
+            }
+            Assert.Same(version, timedOut);
+        }
+
+        [Fact]
+        public void WrongPINGetsTheFailedPairingError()
+        {
+            Connect(_detector, "54321");
+            CommsMessageError error = null;
+            HandleIncomingMessage incoming = m => error = m as CommsMessageError;
+            Communicator.Instance.IncomingMessage += incoming;
+            try
+            {
+                Assert.Equal("Error response code: 5", Send(new Snapshot0()));
+                Assert.True(SpinWait.SpinUntil(() => error != null, 5000));
+            }
+            finally
+            {
+                Communicator.Instance.IncomingMessage -= incoming;
+            }
+            Assert.Equal(ErrorCode.BleBleakPair, error.Error);
+        }
+
+        [Fact]
+        public void PDMPROListsItsSessionsOverTheLink()
+        {
+            Connect(_detector, "12345");
+            var extractor = DeviceFactory.Factory.Instance.Devices.First(d => d.DeviceType == 2).LogExtractor;
+            Assert.True(extractor.AvailableViaBLE);
+            var sessions = new List<ILogSession>();
+            bool done = false;
+            using (extractor.ExtractSessions(Communicator.Instance, UpgradeMethods.BLE).Subscribe(p => sessions.Add(p.LogSession), () => done = true))
+                Assert.True(SpinWait.SpinUntil(() => done, 5000));
+
+            Assert.Equal(new[] { 1, 2 }, sessions.Select(s => s.Session));
+            Assert.Equal("01 Mar 2024 08:00", sessions[0].SummaryLines[1]);
+            // 8 h at 60 s and 2 h at 30 s, the first reading included.
+            Assert.Equal(new[] { 481, 241 }, sessions.Select(s => s.NumberSavedReadings));
+        }
+    }
+}
