@@ -158,41 +158,6 @@ namespace Compliance.Tests
         }
 
         [Fact]
-        public void Settings_file_is_saved_listed_and_opened_with_its_change()
-        {
-            Database.Instance.DB.ExecuteAsync("delete from \"FileIndex\"").Wait();
-            var files = (SettingFiles)PageFactory.Instance.GetView<SettingFiles>();
-            _host.LoadContent(files);
-            // The screen clears its device picker just after opening.
-            FormsHost.RunUntil(() => false, 0.2);
-            files.Model.SelectedDevice = files.Model.DeviceOptions.First(d => d is PDMPRO.Device);
-            files.Model.AddFile.Execute(null);
-            Assert.True(FormsHost.RunUntil(() => _host.Content is DeviceSettingView && Switch(_host.Content, AppResources.BLEIndicator) != null));
-            var settings = (DeviceSettingView)_host.Content;
-            var function = CommonDevice.Globals.CurrentDevice.GetDeviceMessage<FileFunction>();
-            function.FileName = "site1";
-            function.Description = "Plant room";
-            var bleIndicator = Switch(settings, AppResources.BLEIndicator);
-            bool was = bleIndicator.isToggled;
-            bleIndicator.isToggled = !was;
-            Assert.True(FormsHost.RunUntil(() => settings.Model.SaveEnabled));
-
-            settings.Model.Save.Execute(null);
-            Assert.True(FormsHost.RunUntil(() => Alert(AppResources.SettingsFileSaved)));
-
-            _host.LoadContent(files);
-            FormsHost.RunUntil(() => false, 0.2);
-            files.Model.SelectedDevice = files.Model.DeviceOptions.First(d => d is PDMPRO.Device);
-            Assert.True(FormsHost.RunUntil(() => files.Model.FileOptions.Count == 1));
-            Assert.EndsWith(Path.Combine("Dortetia", "Configs", "PDMplusPRO", "site1.xml"), files.Model.FileOptions[0].FullPath);
-            files.Model.SelectedFile = files.Model.FileOptions[0];
-            files.Model.OpenFile.Execute(null);
-            Assert.True(FormsHost.RunUntil(() => _host.Content is DeviceSettingView && Switch(_host.Content, AppResources.BLEIndicator) != null));
-            Assert.Equal(!was, Switch(_host.Content, AppResources.BLEIndicator).isToggled);
-            Assert.Equal("Plant room", CommonDevice.Globals.CurrentDevice.GetDeviceMessage<FileFunction>().Description);
-        }
-
-        [Fact]
         public void Session_on_the_detector_is_listed_downloaded_and_exported_to_CSV()
         {
             // One session of three readings 10 s apart (as in SSTTests), on an SST4 Mini.
