@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.Json.Nodes;
 using Android.Nfc;
 using CommonComms;
@@ -155,6 +154,41 @@ namespace Compliance.Tests
             Tap(((SingleDeviceSetup)_host.Content).Model.TapForNFC, tag);
             Assert.True(FormsHost.RunUntil(() => _host.Content is DeviceSettingView && Switch(_host.Content, AppResources.BLEIndicator) != null));
             Assert.Equal(!was, CommonDevice.Globals.CurrentDevice.GetDeviceMessage<Indicators>().comms_indicator);
+        }
+
+        [Fact]
+        public void Settings_file_is_saved_listed_and_opened_with_its_change()
+        {
+            Database.Instance.DB.ExecuteAsync("delete from \"FileIndex\"").Wait();
+            var files = (SettingFiles)PageFactory.Instance.GetView<SettingFiles>();
+            _host.LoadContent(files);
+            // The screen clears its device picker just after opening.
+            FormsHost.RunUntil(() => false, 0.2);
+            files.Model.SelectedDevice = files.Model.DeviceOptions.First(d => d is PDMPRO.Device);
+            files.Model.AddFile.Execute(null);
+            Assert.True(FormsHost.RunUntil(() => _host.Content is DeviceSettingView && Switch(_host.Content, AppResources.BLEIndicator) != null));
+            var settings = (DeviceSettingView)_host.Content;
+            var function = CommonDevice.Globals.CurrentDevice.GetDeviceMessage<FileFunction>();
+            function.FileName = "site1";
+            function.Description = "Plant room";
+            var bleIndicator = Switch(settings, AppResources.BLEIndicator);
+            bool was = bleIndicator.isToggled;
+            bleIndicator.isToggled = !was;
+            Assert.True(FormsHost.RunUntil(() => settings.Model.SaveEnabled));
+
+            settings.Model.Save.Execute(null);
+            Assert.True(FormsHost.RunUntil(() => Alert(AppResources.SettingsFileSaved)));
+
+            _host.LoadContent(files);
+            FormsHost.RunUntil(() => false, 0.2);
+            files.Model.SelectedDevice = files.Model.DeviceOptions.First(d => d is PDMPRO.Device);
+            Assert.True(FormsHost.RunUntil(() => files.Model.FileOptions.Count == 1));
+            Assert.EndsWith(Path.Combine("Dortetia", "Configs", "PDMplusPRO", "site1.xml"), files.Model.FileOptions[0].FullPath);
+            files.Model.SelectedFile = files.Model.FileOptions[0];
+            files.Model.OpenFile.Execute(null);
+            Assert.True(FormsHost.RunUntil(() => _host.Content is DeviceSettingView && Switch(_host.Content, AppResources.BLEIndicator) != null));
+            Assert.Equal(!was, Switch(_host.Content, AppResources.BLEIndicator).isToggled);
+            Assert.Equal("Plant room", CommonDevice.Globals.CurrentDevice.GetDeviceMessage<FileFunction>().Description);
         }
 
         [Fact]

@@ -105,6 +105,8 @@ namespace ComplianceLib.ViewModels.Common
                 // control from closing NFC mid-test.
                 PingEnforcer.Instance.OverrideLidControlNFCClose = true;
             }
+            // Close let go of the USB replies; a USB choice kept from the last visit takes them again.
+            EnableUSB(USB);
             RepeatTime = 3;
             AutoRepeat = false;
             _SelectedMessage = null;

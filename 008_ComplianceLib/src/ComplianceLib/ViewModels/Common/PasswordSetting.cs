@@ -173,6 +173,9 @@ namespace ComplianceLib.ViewModels.Common
             AdminPassword.Password = "";
             AdminPassword.EditEnabled = false;
 
+            UserPassword.Password = "";
+            UserPassword.EditEnabled = false;
+
             SetupPassword.Password = "";
             SetupPassword.EditEnabled = false;
 
