@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace ComplianceCloud
@@ -56,12 +57,13 @@ namespace ComplianceCloud
 			});
 		}
 
-		public string Send(string url, object data)
+		public string Send(string url, object data, CancellationToken token = default)
 		{
 			try
 			{
 				var sendurl = Globals.ComplianceURL + url;
 				var webRequest = (HttpWebRequest)WebRequest.Create(sendurl);
+				token.Register(webRequest.Abort);
 				webRequest.KeepAlive = false;
 				webRequest.ProtocolVersion = HttpVersion.Version11;
 				webRequest.Method = "POST";
@@ -75,7 +77,8 @@ namespace ComplianceCloud
 				var stream = webRequest.GetRequestStream();
 				stream.Write(bytes, 0, bytes.Length);
 				stream.Close();
-				var webResponse = (HttpWebResponse)webRequest.GetResponse();
+				// Abort stops only an asynchronous wait for the response.
+				var webResponse = (HttpWebResponse)webRequest.GetResponseAsync().GetAwaiter().GetResult();
 				var resultText = "";
 				using (StreamReader streamReader = new StreamReader(webResponse.GetResponseStream()))
 				{

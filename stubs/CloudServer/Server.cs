@@ -139,7 +139,8 @@ namespace CloudServer
 				return;
 			_listener = null;
 			listener.Close();
-			_thread.Join();
+			// Close does not always wake a GetContext under way; that (background) thread then stays blocked.
+			_thread.Join(TimeSpan.FromSeconds(2));
 			_thread = null;
 		}
 

@@ -1,4 +1,4 @@
-// Stands in for Android starting the app: it launches the head's MainLauncher activity, puts the detector, dock and cloud stand-ins in reach, and runs the main thread until stopped.
+// Stands in for Android starting the app: it launches the head's MainLauncher activity, puts the detector (NFC and BLE), dock and cloud stand-ins in reach, and runs the main thread until stopped.
 using System;
 using System.IO;
 using System.Reflection;
@@ -64,6 +64,11 @@ namespace Host
 
             Detector detector = Detector.FromEnvironment();
             DetectorTag tag = detector == null ? null : new DetectorTag(detector);
+            // The phone's BLE radio, with the detector in its range.
+            var radio = new BLERadio.Radio();
+            Xamarin.Forms.DependencyService.RegisterSingleton<BLEComms.IBLERadio>(radio);
+            if (detector != null)
+                radio.Enter(new DetectorRadio(detector));
             Console.WriteLine(detector == null
                 ? "Detector: none (set " + Detector.EnvironmentVariable + " to a data file, or pdmpro, sst1, sst4)"
                 : "Detector: " + detector.Model + " from " + Environment.GetEnvironmentVariable(Detector.EnvironmentVariable));

@@ -343,6 +343,7 @@ namespace Compliance.Tests
                 var popup = ComplianceLib.Popups.Communicator.Send<ReaderRegisterResponse>(ComplianceCloud.Globals.RegisterURL, new ReaderRegisterData(), "Registering", "Please wait");
                 popup.Done += (sender, r) => done = r;
                 popup.Canceled += (sender, e) => canceled = true;
+                ServicePointManager.DnsRefreshTimeout = 120000;
                 popup.Show();
                 Assert.True(SpinWait.SpinUntil(() => silent.Pending(), 5000));
 
@@ -351,6 +352,9 @@ namespace Compliance.Tests
                 Assert.True(canceled && done.DidUserCancel);
                 Assert.Null(done.Data);
                 Assert.True(FormsHost.RunUntil(() => !PopupNavigation.Instance.PopupStack.Contains(popup)));
+
+                // The request under way is aborted: it fails at once (a failed send resets the DNS refresh time).
+                Assert.True(SpinWait.SpinUntil(() => ServicePointManager.DnsRefreshTimeout == 0, 5000));
             }
             finally
             {

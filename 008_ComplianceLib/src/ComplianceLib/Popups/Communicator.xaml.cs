@@ -86,9 +86,8 @@ namespace ComplianceLib.Popups
 				string js = "";
 
 				try {
-					// A cancel stops a send not yet started and stops waiting for one under way, so
-					// its reply is dropped.
-					var send = Task.Run (() => c.Send (url, Data), _token);
+					// A cancel stops a send not yet started and aborts one under way.
+					var send = Task.Run (() => c.Send (url, Data, _token), _token);
 					Task.WaitAny (new Task[] { send }, _token);
 					js = send.GetAwaiter ().GetResult ();
 					r.Data = Newtonsoft.Json.JsonConvert.DeserializeObject (js, ReturnType);
