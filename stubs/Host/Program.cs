@@ -22,6 +22,8 @@ namespace Host
         /// </summary>
         static int Main(string[] args)
         {
+            // The USB and NFC links block pool threads while they read; a tablet has the cores for them.
+            ThreadPool.SetMinThreads(16, 16);
             string upg = null;
             int cloudPort = 5080;
             for (int i = 0; i < args.Length; i++)

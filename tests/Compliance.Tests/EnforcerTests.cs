@@ -80,7 +80,7 @@ namespace Compliance.Tests
             bool answered = false;
             version.MessageResponse += m => answered = true;
             Communicator.Instance.QueueMessage(version);
-            Until(() => answered);
+            Until(() => answered, 10);
         }
 
         public void Dispose()
@@ -144,7 +144,8 @@ namespace Compliance.Tests
             Ping.SpeedStatus += seen;
             Ping.CloseAllValves();
             Ping.PumpSpeed(150);
-            Until(() => reply != null);
+            // A reply to a stop left from an earlier test may come first.
+            Until(() => reply?.Speed > 0);
             Ping.SpeedStatus -= seen;
 
             Assert.Equal(100, _dock.PumpSpeed);
