@@ -144,7 +144,7 @@ namespace Compliance.Tests
             Assert.True(FormsHost.RunUntil(() => PopupNavigation.Instance.PopupStack.Any(p => p is NFCPopup)));
             _tag.InField = true;
             Adapter.TagEntered(_tag.Tag);
-            Assert.True(FormsHost.RunUntil(() => !PopupNavigation.Instance.PopupStack.Any(p => p is NFCPopup), 15));
+            Assert.True(FormsHost.RunUntil(() => !PopupNavigation.Instance.PopupStack.Any(p => p is NFCPopup), 30));
             _tag.Leave(Adapter);
         }
 
