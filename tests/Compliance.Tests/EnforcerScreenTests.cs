@@ -61,19 +61,6 @@ namespace Compliance.Tests
             public void SetPopupContent(ContentView view, object page_data) { }
         }
 
-        class ReaderCallback : NfcAdapter.IReaderCallback
-        {
-            readonly ST25 _st25;
-            public ReaderCallback(ST25 st25) { _st25 = st25; }
-
-            public void OnTagDiscovered(Tag tag)
-            {
-                var discover = new TagDiscovery(new Android.Content.Intent());
-                discover.TagDiscovered += info => _st25.TagInfo = info;
-                discover.Execute(tag);
-            }
-        }
-
         /// <summary>The screen dimming belongs to the activity, which these tests do not start.</summary>
         class Brightness : IBrightnessService
         {
@@ -103,7 +90,7 @@ namespace Compliance.Tests
             StandInAppResources();
             DependencyService.RegisterSingleton<IBrightnessService>(new Brightness());
             DependencyService.RegisterSingleton<IST25Communicator>(_st25);
-            Adapter.EnableReaderMode(null, new ReaderCallback(_st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
+            Adapter.EnableReaderMode(null, new NFCCallback(_st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
         }
 
         public void Dispose()

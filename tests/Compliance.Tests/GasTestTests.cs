@@ -36,19 +36,6 @@ namespace Compliance.Tests
         static readonly string AppData = Path.Combine(Path.GetTempPath(), "ComplianceGasTests-" + Guid.NewGuid().ToString("N"));
         static readonly NfcAdapter Adapter = ((NfcManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NfcService)).DefaultAdapter;
 
-        class ReaderCallback : NfcAdapter.IReaderCallback
-        {
-            readonly ST25 _st25;
-            public ReaderCallback(ST25 st25) { _st25 = st25; }
-
-            public void OnTagDiscovered(Tag tag)
-            {
-                var discover = new TagDiscovery(new Android.Content.Intent());
-                discover.TagDiscovered += info => _st25.TagInfo = info;
-                discover.Execute(tag);
-            }
-        }
-
         /// <summary>The main page's part: the view shown is closed before the next opens with its page data; home (no view here) only closes it.</summary>
         class Container : IPageContainer
         {
@@ -101,7 +88,7 @@ namespace Compliance.Tests
             File.Delete(path);
 
             DependencyService.RegisterSingleton<IST25Communicator>(_st25);
-            Adapter.EnableReaderMode(null, new ReaderCallback(_st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
+            Adapter.EnableReaderMode(null, new NFCCallback(_st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
 
             // A registered station in Compliance mode, reporting to the cloud stand-in.
             _server.Start(0);

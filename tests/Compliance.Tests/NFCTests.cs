@@ -21,19 +21,6 @@ namespace Compliance.Tests
     {
         static readonly NfcAdapter Adapter = ((NfcManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NfcService)).DefaultAdapter;
 
-        class ReaderCallback : NfcAdapter.IReaderCallback
-        {
-            readonly ST25 _st25;
-            public ReaderCallback(ST25 st25) { _st25 = st25; }
-
-            public void OnTagDiscovered(Tag tag)
-            {
-                var discover = new TagDiscovery(new Android.Content.Intent());
-                discover.TagDiscovered += info => _st25.TagInfo = info;
-                discover.Execute(tag);
-            }
-        }
-
         /// <summary>A bad radio link: the last byte of each mailbox read comes back turned.</summary>
         class NoisyTag : ITagDevice
         {
@@ -58,7 +45,7 @@ namespace Compliance.Tests
 
         public NFCTests()
         {
-            Adapter.EnableReaderMode(null, new ReaderCallback(_st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
+            Adapter.EnableReaderMode(null, new NFCCallback(_st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
             _st25.TranscieveMessageResponse += (response, error) => { lock (_responses) _responses.Add((response, error)); };
         }
 

@@ -30,19 +30,6 @@ namespace Compliance.Tests
         static readonly NfcAdapter Adapter = ((NfcManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NfcService)).DefaultAdapter;
         static readonly string AppData = Path.Combine(Path.GetTempPath(), "ComplianceSSTTests-" + Guid.NewGuid().ToString("N"));
 
-        class ReaderCallback : NfcAdapter.IReaderCallback
-        {
-            readonly ST25 _st25;
-            public ReaderCallback(ST25 st25) { _st25 = st25; }
-
-            public void OnTagDiscovered(Tag tag)
-            {
-                var discover = new TagDiscovery(new Android.Content.Intent());
-                discover.TagDiscovered += info => _st25.TagInfo = info;
-                discover.Execute(tag);
-            }
-        }
-
         class Listener : IUpgradeProgressListener
         {
             public readonly List<IUpgradeProgress> Steps = new List<IUpgradeProgress>();
@@ -74,7 +61,7 @@ namespace Compliance.Tests
             var tag = new DetectorTag(detector);
             string error = null;
             st25.TranscieveMessageResponse += (response, e) => error = e;
-            Adapter.EnableReaderMode(null, new ReaderCallback(st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
+            Adapter.EnableReaderMode(null, new NFCCallback(st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
             st25.Transcieve(messages.ToList(), false);
             // The detector is held to the phone once the scan is open, as a user does.
             Assert.True(SpinWait.SpinUntil(() => st25.Scanning, 5000));

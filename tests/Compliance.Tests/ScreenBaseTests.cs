@@ -46,19 +46,6 @@ namespace Compliance.Tests
         static readonly NfcAdapter Adapter = ((NfcManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NfcService)).DefaultAdapter;
         static readonly UsbManager Usb = (UsbManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.UsbService);
 
-        class ReaderCallback : NfcAdapter.IReaderCallback
-        {
-            readonly ST25 _st25;
-            public ReaderCallback(ST25 st25) { _st25 = st25; }
-
-            public void OnTagDiscovered(Tag tag)
-            {
-                var discover = new TagDiscovery(new Android.Content.Intent());
-                discover.TagDiscovered += info => _st25.TagInfo = info;
-                discover.Execute(tag);
-            }
-        }
-
         /// <summary>A bad radio link: the last byte of each mailbox read comes back turned.</summary>
         class NoisyTag : ITagDevice
         {
@@ -114,7 +101,7 @@ namespace Compliance.Tests
         {
             var st25 = new ST25(Adapter);
             DependencyService.RegisterSingleton<IST25Communicator>(st25);
-            Adapter.EnableReaderMode(null, new ReaderCallback(st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
+            Adapter.EnableReaderMode(null, new NFCCallback(st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
             return st25;
         }
 

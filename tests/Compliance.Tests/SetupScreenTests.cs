@@ -33,19 +33,6 @@ namespace Compliance.Tests
         static readonly string AppData = Path.Combine(Path.GetTempPath(), "ComplianceSetupTests-" + Guid.NewGuid().ToString("N"));
         static readonly NfcAdapter Adapter = ((NfcManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NfcService)).DefaultAdapter;
 
-        class ReaderCallback : NfcAdapter.IReaderCallback
-        {
-            readonly ST25 _st25;
-            public ReaderCallback(ST25 st25) { _st25 = st25; }
-
-            public void OnTagDiscovered(Tag tag)
-            {
-                var discover = new TagDiscovery(new Android.Content.Intent());
-                discover.TagDiscovered += info => _st25.TagInfo = info;
-                discover.Execute(tag);
-            }
-        }
-
         /// <summary>MainPage's part: one screen at a time, closed before the next one opens.</summary>
         class Host : IPageContainer
         {
@@ -83,7 +70,7 @@ namespace Compliance.Tests
             Database.Instance.OpenDatabase().Wait();
             ComplianceData.Globals.SetDeviceType(0).Wait();
             DependencyService.RegisterSingleton<IST25Communicator>(_st25);
-            Adapter.EnableReaderMode(null, new ReaderCallback(_st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
+            Adapter.EnableReaderMode(null, new NFCCallback(_st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
         }
 
         public void Dispose()

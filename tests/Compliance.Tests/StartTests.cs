@@ -65,19 +65,6 @@ namespace Compliance.Tests
         static readonly UsbManager Usb = (UsbManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.UsbService);
         readonly StartedApp _app;
 
-        class ReaderCallback : NfcAdapter.IReaderCallback
-        {
-            readonly ST25 _st25;
-            public ReaderCallback(ST25 st25) { _st25 = st25; }
-
-            public void OnTagDiscovered(Tag tag)
-            {
-                var discover = new TagDiscovery(new Android.Content.Intent());
-                discover.TagDiscovered += info => _st25.TagInfo = info;
-                discover.Execute(tag);
-            }
-        }
-
         public StartTests(StartedApp app)
         {
             _app = app;
@@ -180,7 +167,7 @@ namespace Compliance.Tests
         {
             var st25 = new ST25(Adapter);
             DependencyService.RegisterSingleton<IST25Communicator>(st25);
-            Adapter.EnableReaderMode(null, new ReaderCallback(st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
+            Adapter.EnableReaderMode(null, new NFCCallback(st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);
         }
 
         [Fact]
