@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace GasDetector
 {
@@ -13,9 +15,9 @@ namespace GasDetector
     /// earlier bytes, then an optional 4-byte PIN. A request with no data, or with only its key
     /// (the sensor number of a sensor setting), reads what is stored for the command; a request
     /// with more data is a write, which is kept and answered with what is now stored. Snapshots are
-    /// put together from the stored parts; the clock, the bump and calibration runs and the
-    /// event-log pages are the detector's own. A fault is answered with an error frame: command
-    /// 0xFF, code, command.
+    /// put together from the stored parts; the clock, the bump and calibration runs, the
+    /// event-log pages, clearing the data log and a firmware upgrade are the detector's own. A
+    /// fault is answered with an error frame: command 0xFF, code, command.
     /// </summary>
     public class Detector
     {
@@ -25,7 +27,8 @@ namespace GasDetector
         const byte STX = 2, ERROR = 0xFF;
         const byte UNRECOGNISED = 1, CSUM_FAIL = 2, INVALID_LENGTH = 4, INVALID_PIN = 5;
         const byte SENSOR_CONFIG = 0x03, RTC = 0x08, SERVICE_INFORMATION = 0x0E, BUMP_CONTROL = 17;
-        const byte SNAPSHOT0 = 32, SNAPSHOT1 = 33, SENSOR_SNAPSHOT = 34, TEMPERATURES = 37, CAL_CONTROL = 45;
+        const byte SNAPSHOT0 = 32, SNAPSHOT1 = 33, SENSOR_SNAPSHOT = 34, TEMPERATURES = 37, CLEAR_LOG = 41, CAL_CONTROL = 45;
+        const byte VERSION_NUMBERS = 0x09;
 
         /// <summary>
         /// Snapshot0's parts in wire order: device type, device ID, serial number, clock,
@@ -52,6 +55,10 @@ namespace GasDetector
         ushort[] _bumpTargets = new ushort[0];
         byte _freshAirMap, _zeroMap, _spanMap, _zeroResult, _spanResult, _calSequence, _calCounter;
         ushort[] _zeroTargets = new ushort[0], _spanTargets = new ushort[0];
+        readonly List<string> _logCommands = new List<string>();
+        readonly Dictionary<string, byte[]> _emptyLog = new Dictionary<string, byte[]>();
+        byte? _startUpgrade, _upgradeBlock, _finishUpgrade;
+        List<byte> _image;
 
         Detector()
         {
@@ -80,11 +87,13 @@ namespace GasDetector
         }
 
         /// <summary>
-        /// Reads a data file: model, uid, sensors, optional pin, clockOffset (seconds) and ndef,
-        /// keyBytes (command to the number of key bytes its requests lead with), commands (stored
-        /// payloads in hex under "CC" or "CC/KK", command and key) and eventLog (the page command,
-        /// its key bytes, records per page and record size, whether short pages are filled with
-        /// empty records, and the records in hex). Comments are allowed.
+        /// Reads a data file: model, uid, sensors, optional pin, clockOffset (seconds), ndef and
+        /// failedSensors, keyBytes (command to the number of key bytes its requests lead with),
+        /// commands (stored payloads in hex under "CC" or "CC/KK", command and key), eventLog (the
+        /// page command, its key bytes, records per page and record size, whether short pages are
+        /// filled with empty records, and the records in hex), log (the commands whose stored
+        /// payloads hold the data log, and what an emptied log answers) and firmware (the start,
+        /// block and finish commands of an upgrade). Comments are allowed.
         /// </summary>
         public static Detector Load(string path)
         {
@@ -104,6 +113,8 @@ namespace GasDetector
                     detector._clockOffset = offset.GetDouble();
                 if (root.TryGetProperty("ndef", out var ndef))
                     detector.NdefText = ndef.GetString();
+                if (root.TryGetProperty("failedSensors", out var failed))
+                    detector.FailedSensors = failed.GetByte();
                 if (root.TryGetProperty("keyBytes", out var keys))
                 {
                     foreach (var key in keys.EnumerateObject())
@@ -120,6 +131,19 @@ namespace GasDetector
                     detector._fullPages = log.GetProperty("fullPages").GetBoolean();
                     foreach (var record in log.GetProperty("records").EnumerateArray())
                         detector._events.Add(Hex(record.GetString()));
+                }
+                if (root.TryGetProperty("log", out var dataLog))
+                {
+                    foreach (var command in dataLog.GetProperty("commands").EnumerateArray())
+                        detector._logCommands.Add(command.GetString().ToUpperInvariant());
+                    foreach (var command in dataLog.GetProperty("empty").EnumerateObject())
+                        detector._emptyLog[command.Name.ToUpperInvariant()] = Hex(command.Value.GetString());
+                }
+                if (root.TryGetProperty("firmware", out var firmware))
+                {
+                    detector._startUpgrade = Convert.ToByte(firmware.GetProperty("start").GetString(), 16);
+                    detector._upgradeBlock = Convert.ToByte(firmware.GetProperty("block").GetString(), 16);
+                    detector._finishUpgrade = Convert.ToByte(firmware.GetProperty("finish").GetString(), 16);
                 }
                 return detector;
             }
@@ -179,9 +203,24 @@ namespace GasDetector
                     return Bump(data);
                 case CAL_CONTROL:
                     return Calibrate(data);
+                case CLEAR_LOG:
+                    return ClearLog();
             }
             if (cmd == _eventCommand)
                 return EventPage(data);
+            if (cmd == _startUpgrade)
+            {
+                _image = new List<byte>();
+                return new byte[] { 1 };
+            }
+            if (cmd == _upgradeBlock)
+            {
+                // A block is its 4-byte address, then its data.
+                _image?.AddRange(data.Skip(4));
+                return new byte[] { (byte)(_image == null ? 0 : 1) };
+            }
+            if (cmd == _finishUpgrade)
+                return FinishUpgrade();
 
             int keyBytes = _keyBytes.TryGetValue(cmd, out var n) ? n : 0;
             string key = Key(cmd, data.Take(keyBytes).ToArray());
@@ -269,6 +308,38 @@ namespace GasDetector
                 reply.AddRange(BitConverter.GetBytes((_spanResult & (1 << i)) != 0 && i < _spanTargets.Length ? _spanTargets[i] : (ushort)0));
             }
             return reply.ToArray();
+        }
+
+        /// <summary>
+        /// Empties the data log: the stored payloads of its commands go, and those that say what
+        /// is logged (the session count) take their empty values. A detector with no log refuses.
+        /// </summary>
+        byte[] ClearLog()
+        {
+            if (_logCommands.Count == 0)
+                return null;
+            foreach (var key in _stored.Keys.Where(key => _logCommands.Contains(key.Split('/')[0])).ToList())
+                _stored.Remove(key);
+            foreach (var empty in _emptyLog)
+                _stored[empty.Key] = empty.Value;
+            return new byte[0];
+        }
+
+        /// <summary>
+        /// The new firmware names its version on its first line; an image that names none is
+        /// refused (0), else the versions read from now on carry it (1).
+        /// </summary>
+        byte[] FinishUpgrade()
+        {
+            var image = _image ?? new List<byte>();
+            _image = null;
+            int end = image.IndexOf((byte)'\n');
+            string version = end > 0 ? Encoding.ASCII.GetString(image.GetRange(0, end).ToArray()).Trim() : "";
+            if (!Regex.IsMatch(version, "^[0-9]+(\\.[0-9]+)*$"))
+                return new byte[] { 0 };
+            string bootloader = Encoding.ASCII.GetString(Read(VERSION_NUMBERS) ?? new byte[0]).Split(',').ElementAtOrDefault(1) ?? "";
+            _stored[Key(VERSION_NUMBERS, new byte[0])] = Encoding.ASCII.GetBytes(version + "," + bootloader);
+            return new byte[] { 1 };
         }
 
         /// <summary>The page the request's key (low byte first) names; empty past the last record.</summary>

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Android.Hardware.Usb;
+using Android.Nfc;
+using GasDetector;
 
 namespace EnforcerDock
 {
@@ -13,7 +15,8 @@ namespace EnforcerDock
     /// bits of the sum of all earlier bytes; each frame is answered with a frame of the same command
     /// (an error frame, command 0xFF with code and command, when it cannot be). Its state is what a
     /// test sets (lid, gauges, battery, fault bits, the detector's alarm) and what commands set
-    /// (valves, pump, LEDs, coil, serial number, firmware).
+    /// (valves, pump, LEDs, coil, serial number, firmware). A detector put in the dock is in the
+    /// phone's NFC field while the device coil is on.
     /// </summary>
     public class Dock : IUsbDeviceIo
     {
@@ -22,6 +25,7 @@ namespace EnforcerDock
         const byte POWER = 0x38, SYSTEM_STATE = 0x39, ALARM_TEST = 0x3A, ALARM_TEST_END = 0x3B, RESET = 0x3C;
         const byte END_UPGRADE = 103, UPGRADE_DATA = 104, START_UPGRADE = 105, ERROR = 0xFF;
         const byte UNRECOGNISED = 1, CSUM_FAIL = 2, INVALID_LENGTH = 4, CRC_FAILED = 6;
+        const byte DEVICE_COIL = 0;
 
         readonly object _lock = new object();
         readonly List<byte> _fromHost = new List<byte>();
@@ -31,6 +35,9 @@ namespace EnforcerDock
         ushort _crc;
         bool _upgrading;
         List<byte> _image;
+        readonly object _reachLock = new object();
+        DetectorTag _docked;
+        NfcAdapter _adapter;
 
         /// <param name="bigEndian">Sends and reads its 16- and 24-bit values high byte first.</param>
         public Dock(bool bigEndian = false)
@@ -92,6 +99,48 @@ namespace EnforcerDock
         public bool AlarmTestRunning { get; private set; }
         ushort _minLight, _f0Min, _f0Max, _f1Min, _f1Max;
 
+        /// <summary>Puts a detector in the dock, where the device coil reaches its tag.</summary>
+        public void Put(DetectorTag detector, NfcAdapter adapter)
+        {
+            lock (_reachLock)
+            {
+                _docked = detector;
+                _adapter = adapter;
+            }
+            Reach();
+        }
+
+        /// <summary>Lifts the detector out of the dock.</summary>
+        public void Lift()
+        {
+            lock (_reachLock)
+            {
+                if (_docked?.InField == true)
+                    _docked.Leave(_adapter);
+                _docked = null;
+            }
+        }
+
+        public DetectorTag Docked
+        {
+            get { lock (_reachLock) return _docked; }
+        }
+
+        /// <summary>Brings the docked detector's tag into the field or out of it as the coil now stands.</summary>
+        void Reach()
+        {
+            lock (_reachLock)
+            {
+                bool reached = Coil == DEVICE_COIL;
+                if (_docked == null || _docked.InField == reached)
+                    return;
+                if (reached)
+                    _docked.Enter(_adapter);
+                else
+                    _docked.Leave(_adapter);
+            }
+        }
+
         /// <summary>The firmware blocks of the last upgrade, in the order received.</summary>
         public List<byte[]> FirmwareBlocks { get; } = new List<byte[]>();
 
@@ -116,6 +165,7 @@ namespace EnforcerDock
                         if (Answering)
                             _toHost.AddRange(Answer(frame));
                     }
+                    Reach();
                     Monitor.PulseAll(_lock);
                     return length;
                 }

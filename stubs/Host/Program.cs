@@ -17,8 +17,8 @@ namespace Host
         /// <summary>
         /// Usage: Host [file.upg] [--cloud-port N]. A .upg file is opened with the app, as when the
         /// user opens it from another app. COMPLIANCE_DETECTOR names the detector's data file.
-        /// Commands on stdin: t (tap or take away the detector), l (close or open the dock's lid),
-        /// d (plug or unplug the dock), q (quit).
+        /// Commands on stdin: t (tap or take away the detector), p (put the detector in the dock or
+        /// lift it out), l (close or open the dock's lid), d (plug or unplug the dock), q (quit).
         /// </summary>
         static int Main(string[] args)
         {
@@ -74,7 +74,7 @@ namespace Host
             Console.WriteLine(detector == null
                 ? "Detector: none (set " + Detector.EnvironmentVariable + " to a data file, or pdmpro, sst1, sst4)"
                 : "Detector: " + detector.Model + " from " + Environment.GetEnvironmentVariable(Detector.EnvironmentVariable));
-            Console.WriteLine("Commands: t tap/take away the detector, l close/open the lid, d plug/unplug the dock, q quit");
+            Console.WriteLine("Commands: t tap/take away the detector, p put it in/lift it out of the dock, l close/open the lid, d plug/unplug the dock, q quit");
 
             Console.CancelKeyPress += (sender, e) =>
             {
@@ -100,6 +100,20 @@ namespace Host
                             {
                                 tag.Enter(nfc);
                                 Console.WriteLine("Detector tapped");
+                            }
+                            break;
+                        case "p":
+                            if (tag == null)
+                                Console.WriteLine("No detector");
+                            else if (dock.Docked == null)
+                            {
+                                dock.Put(tag, nfc);
+                                Console.WriteLine("Detector in the dock");
+                            }
+                            else
+                            {
+                                dock.Lift();
+                                Console.WriteLine("Detector lifted out of the dock");
                             }
                             break;
                         case "l":

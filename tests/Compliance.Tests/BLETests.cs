@@ -175,10 +175,12 @@ namespace Compliance.Tests
         }
 
         [Fact]
-        public void PDMPROListsItsSessionsOverTheLink()
+        public void PDMPROListsAndDownloadsItsSessionsOverTheLink()
         {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "ComplianceBLETests-" + Guid.NewGuid().ToString("N")));
             Connect(_detector, "12345");
-            var extractor = DeviceFactory.Factory.Instance.Devices.First(d => d.DeviceType == 2).LogExtractor;
+            var device = DeviceFactory.Factory.Instance.Devices.First(d => d.DeviceType == 2);
+            var extractor = device.LogExtractor;
             Assert.True(extractor.AvailableViaBLE);
             var sessions = new List<ILogSession>();
             bool done = false;
@@ -187,8 +189,16 @@ namespace Compliance.Tests
 
             Assert.Equal(new[] { 1, 2 }, sessions.Select(s => s.Session));
             Assert.Equal("01 Mar 2024 08:00", sessions[0].SummaryLines[1]);
-            // 8 h at 60 s and 2 h at 30 s, the first reading included.
-            Assert.Equal(new[] { 481, 241 }, sessions.Select(s => s.NumberSavedReadings));
+            // 10 min at 60 s and 5 min at 30 s, the first reading included.
+            Assert.Equal(new[] { 11, 11 }, sessions.Select(s => s.NumberSavedReadings));
+
+            // The first session's readings, with their temperatures, down to a session file.
+            var progress = new List<ILogProgress>();
+            using (extractor.ExtractLogSession(device, Communicator.Instance, UpgradeMethods.BLE, sessions[0]).Subscribe(progress.Add))
+                Assert.True(SpinWait.SpinUntil(() => progress.LastOrDefault()?.Finished == true, 5000));
+            var log = (ComplianceData.DataLog)progress.Last().LogData;
+            Assert.Equal(11, log.Values.Count);
+            Assert.Equal(("20.9", "21.0"), (log.Values[0].Values[0].Value, log.Values[0].Values[2].Value));
         }
     }
 }

@@ -75,12 +75,9 @@ namespace Compliance.Tests
             bottle.AddGas(new BottleGas { GasName = "CO₂", Concentration = 4000 });
             await bottle.Save();
 
-            // The detector also holds a user calibration record for each sensor and its service information.
+            // The detector also holds its service information.
             var options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
             var root = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "pdmpro.json")), null, options);
-            root["keyBytes"]["04"] = 2;
-            root["commands"]["04/0001"] = "0001 00A7771D 00 05 E8030000 D208 FFFFFFFF FFFF FFFFFFFF FFFF E100 FFFF FFFF 6400";
-            root["commands"]["04/0101"] = "0101 00A7771D 00 05 10000000 0000 A00F0000 9001 FFFFFFFF FFFF E100 E100 FFFF 6400";
             root["commands"]["0E"] = "8090DF1E 00D68300 100E0000 0067C203 80DFA31A 00 50434231323334353637 42415437363534333231 5F 60090000 78000000 62 0000";
             string path = Path.Combine(Path.GetTempPath(), "pdmpro-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(path, root.ToJsonString());

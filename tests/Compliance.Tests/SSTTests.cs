@@ -316,25 +316,9 @@ namespace Compliance.Tests
             FormsHost.Init();
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", AppData);
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-            // One session of three readings 10 s apart, stored as a block of two and a block of one.
-            var start = new DateTime(2024, 3, 1, 8, 0, 0).ToTimeStamp();
-            var summary = new byte[90];
-            BitConverter.GetBytes(start).CopyTo(summary, 3);
-            BitConverter.GetBytes(start + 20).CopyTo(summary, 7);
-            summary[11] = 10;
-            summary[45] = 1;
-            summary[46] = 1;
-            summary[88] = 1; summary[89] = 1;
-            string Reading(int i) => Convert.ToHexString(BitConverter.GetBytes(start + 10 * (uint)i)) + "D200" + Convert.ToHexString(BitConverter.GetBytes((ushort)(10 + i))) + "0000000000000000000000000000";
-            var device = Scan(new SST4.Device { DeviceModel = 2 }, Load("sst4"));
-            string Config(int n) { var c = device.GetSlotCurrentSensor(n); c.Sending = true; var f = c.GetBytes(CommsChannel.NFC, true); return Convert.ToHexString(f, 3, f[2]); }
-            var detector = Load("sst4", new Dictionary<string, string>
-            {
-                ["60"] = "0100", ["61/000000"] = Convert.ToHexString(summary), ["61/000001"] = Config(0) + Config(1), ["61/000002"] = Config(2) + Config(3),
-                ["64/00000000"] = Reading(0) + Reading(1), ["64/00000200"] = Reading(2), ["29"] = "00",
-                // Sensor 2's TWA alarm tripped (0x25: sensor 2, alarm type 2, tripped).
-                ["63/00000000"] = "07" + Convert.ToHexString(BitConverter.GetBytes(start + 15)) + "25 0A00",
-            }, new Dictionary<string, int> { ["61"] = 3, ["64"] = 4, ["63"] = 4 });
+            // The SST4 Mini's one session: six readings a minute apart, and a CO TWA alarm.
+            var detector = Load("sst4");
+            var device = Scan(new SST4.Device { DeviceModel = 2 }, detector);
             var extractor = (SST4.DataLog.LogExtractor)device.LogExtractor;
 
             var listed = new List<ILogSession>();
@@ -342,7 +326,7 @@ namespace Compliance.Tests
             using (extractor.ExtractSessions(list, UpgradeMethods.Dock).Subscribe(p => listed.Add(p.LogSession)))
                 Assert.Equal("", Tap(detector, list));
             var session = (SST4.Comms.SST4SessionData)Assert.Single(listed);
-            Assert.Equal((3, 10), (session.NumberSavedReadings, session.Interval));
+            Assert.Equal((6, 60), (session.NumberSavedReadings, session.Interval));
 
             var progress = new List<ILogProgress>();
             var download = new Snapshot0();
@@ -350,10 +334,10 @@ namespace Compliance.Tests
                 Assert.Equal("", Tap(detector, download));
             Assert.True(progress.Last().Finished && !progress.Last().Failed);
             string path = Assert.Single(DependencyService.Get<ISave>().ReadLogSessionFiles("SST4-02"));
-            Assert.Equal("508000422024-03-01-080000.sess", Path.GetFileName(path));
+            Assert.Equal("508000422024-03-04-090000.sess", Path.GetFileName(path));
             var log = ComplianceData.DataLog.Read(path);
             Assert.Equal(9, log.Header.Channels.Count);
-            Assert.Equal(new[] { "10", "11", "12" }, log.Values.Select(v => v.Values[0].Value));
+            Assert.Equal(new[] { "0", "5", "22", "40", "18", "4" }, log.Values.Select(v => v.Values[2].Value));
             // The alarm's value goes in the column of its sensor's TWA channel (6), after the date and time.
             var alarm = Assert.Single(log.Events);
             Assert.Equal(("Alarm", 7), (alarm.Event, alarm.DetailColumn));
@@ -521,7 +505,8 @@ namespace Compliance.Tests
             var firmware = Path.Combine(Path.GetTempPath(), "sst1-" + Guid.NewGuid().ToString("N") + ".hex");
             var image = Enumerable.Range(0, 160).Select(i => (byte)i).ToArray();
             File.WriteAllLines(firmware, Enumerable.Range(0, 10).Select(i => HexRecord(0, 0x8000 + 16 * i, image.Skip(16 * i).Take(16).ToArray())).Append(HexRecord(1, 0, new byte[0])));
-            var detector = Load("sst1", new Dictionary<string, string> { ["6A"] = "01", ["69"] = "00", ["6B"] = "00" });
+            // The image names no version on its first line, so the detector refuses it at the finish.
+            var detector = Load("sst1");
             var info = new UpgradeInfo { DeviceType = 4, PCB = "1*", FirmwarePath = firmware };
             var listener = new Listener();
             var upgrader = new SST1.Upgrade.Upgrader();

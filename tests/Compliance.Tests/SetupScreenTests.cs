@@ -181,23 +181,8 @@ namespace Compliance.Tests
         [Fact]
         public void Session_on_the_detector_is_listed_downloaded_and_exported_to_CSV()
         {
-            // One session of three readings 10 s apart (as in SSTTests), on an SST4 Mini.
-            var start = new DateTime(2024, 3, 1, 8, 0, 0).ToTimeStamp();
-            var summary = new byte[90];
-            BitConverter.GetBytes(start).CopyTo(summary, 3);
-            BitConverter.GetBytes(start + 20).CopyTo(summary, 7);
-            summary[11] = 10;
-            summary[45] = 1; summary[46] = 1; summary[88] = 1; summary[89] = 1;
-            string Reading(int i) => Convert.ToHexString(BitConverter.GetBytes(start + 10 * (uint)i)) + "D200" + Convert.ToHexString(BitConverter.GetBytes((ushort)(10 + i))) + "0000000000000000000000000000";
-            var tag = new DetectorTag(Load("sst4", root =>
-            {
-                var c = root["commands"];
-                string Config(int n) => (string)c["03/0" + n];
-                c["60"] = "0100"; c["61/000000"] = Convert.ToHexString(summary);
-                c["61/000001"] = Config(0) + Config(1); c["61/000002"] = Config(2) + Config(3);
-                c["64/00000000"] = Reading(0) + Reading(1); c["64/00000200"] = Reading(2); c["63/00000000"] = "00";
-                root["keyBytes"]["61"] = 3; root["keyBytes"]["64"] = 4; root["keyBytes"]["63"] = 4;
-            }));
+            // The SST4 Mini's one session: six readings a minute apart.
+            var tag = new DetectorTag(Load("sst4"));
             foreach (var old in DependencyService.Get<ISave>().ReadLogSessionFiles("SST4-02"))
                 File.Delete(old);
             // This detector asks for its NFC PIN, which the station's settings hold.
@@ -224,9 +209,10 @@ namespace Compliance.Tests
             sessions.Model.SendSessions.Execute(null);
             Assert.True(FormsHost.RunUntil(() => Xamarin.Essentials.Share.LastRequest is Xamarin.Essentials.ShareMultipleFilesRequest r && r.Title == AppResources.DatalogSessions, 10));
             string csv = ((Xamarin.Essentials.ShareMultipleFilesRequest)Xamarin.Essentials.Share.LastRequest).Files.Single().FullPath;
-            Assert.EndsWith("508000422024-03-01-080000.csv", csv);
+            Assert.EndsWith("508000422024-03-04-090000.csv", csv);
             var lines = File.ReadAllLines(csv);
-            Assert.Equal(new[] { "01 Mar 2024,08:00:00,10", "01 Mar 2024,08:00:10,11", "01 Mar 2024,08:00:20,12" }, lines.TakeLast(3).Select(l => string.Join(",", l.Split(',').Take(3))));
+            // LEL, O₂ and CO.
+            Assert.Equal(new[] { "04 Mar 2024,09:04:00,0,20.9,18", "04 Mar 2024,09:05:00,0,20.9,4" }, lines.TakeLast(2).Select(l => string.Join(",", l.Split(',').Take(5))));
         }
 
         [Fact]

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Hardware.Usb;
@@ -181,13 +179,8 @@ namespace Compliance.Tests
             await new EnforcerPorts { Port = 1, GasBottleID = bottle.ID }.Save();
             await Data.Factory.FactoryReset();
             var chooser = Assert.IsType<InitialSetupView>(await Restart());
-            // An SST1 (H₂S), which the dock supports, holding a user calibration record.
-            var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "sst1.json")), null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip });
-            data["keyBytes"]["04"] = 2;
-            data["commands"]["04/0001"] = "0001 00A7771D 00 05 E8030000 D208 FFFFFFFF FFFF FFFFFFFF FFFF E100 FFFF FFFF 6400";
-            string path = Path.Combine(StartedApp.AppData, "sst1.json");
-            File.WriteAllText(path, data.ToJsonString());
-            var detector = new DetectorTag(Detector.Load(path));
+            // An SST1 (H₂S), which the dock supports.
+            var detector = new DetectorTag(Detector.Load(Path.Combine(AppContext.BaseDirectory, "data", "sst1.json")));
             // The dock plugged in, lid open, found as MainActivity finds it; a cloud of its own.
             var dock = new EnforcerDock.Dock { SerialNumber = "ENF000456" };
             var serial = (SerialComms)DependencyService.Get<ISerialComms>();
@@ -223,7 +216,7 @@ namespace Compliance.Tests
                 Assert.Equal(2, await new Configuration().GetSettingAsInt(Configuration.SettingTypes.OperatingMode, -1));
 
                 // A detector put in the dock is read when the lid closes, calibration records and all.
-                detector.Enter(Adapter);
+                dock.Put(detector, Adapter);
                 dock.LidShut = true;
                 Assert.True(FormsHost.RunUntil(() => Shown is ComplianceLib.Views.CalAndBump.GasTest, 30));
                 Assert.Equal("50700042", CommonDevice.Globals.CurrentDevice.SerialNumber);
@@ -231,7 +224,7 @@ namespace Compliance.Tests
             }
             finally
             {
-                detector.Leave(Adapter);
+                dock.Lift();
                 foreach (var popup in PopupNavigation.Instance.PopupStack.ToList())
                     await PopupNavigation.Instance.RemovePageAsync(popup, false);
                 USBComms.PingEnforcer.Instance.Stop();
