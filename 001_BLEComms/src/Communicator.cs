@@ -71,11 +71,13 @@ namespace BLEComms
         }
 
         /// <summary>
-        /// svc is the new link (an IBLELink), or null when the link is gone. Queued messages go
-        /// out on the new link.
+        /// svc is the new link (an IBLELink), or null when the link is gone. What was waiting or
+        /// queued for the old link times out now, so it never goes out on, or times out on, the
+        /// new one.
         /// </summary>
         public async void ConnectChanged(object svc)
         {
+            var dropped = new List<ICommsMessage>();
             lock (_lock)
             {
                 if (_link != null)
@@ -89,8 +91,20 @@ namespace BLEComms
                     _link.Notified += HandleAsynchronousReply;
                 }
                 IsConnected = _link != null;
+                if (_waiting != null)
+                {
+                    dropped.Add(_waiting);
+                }
+                dropped.AddRange(_queue);
+                _queue.Clear();
+                _waiting = null;
+                // Stops the waiting message's timer.
+                _sent++;
             }
-            SendNext();
+            foreach (var m in dropped)
+            {
+                TimedOut(m);
+            }
         }
 
         public void QueueMessage(object m)
@@ -242,10 +256,15 @@ namespace BLEComms
                 _waiting = null;
             }
 
+            TimedOut(m);
+            SendNext();
+        }
+
+        void TimedOut(ICommsMessage m)
+        {
             Log.Debug("BLE message timeout, command " + (m as CommsMessage)?.Command);
             (m as CommsMessage)?.NotifyMessageFail("Timeout");
             MessageTimeout?.Invoke(m);
-            SendNext();
         }
     }
 }

@@ -156,6 +156,29 @@ namespace Compliance.Tests
         }
 
         [Fact]
+        public void WhatWasQueuedWithNoLinkDoesNotTimeOutOnTheNextLink()
+        {
+            Connect(_detector, "12345");
+            Radio.Leave(_detector);
+            // As the live-readings screen stops live logging when it closes with the detector gone.
+            Communicator.Instance.QueueMessage(new LiveLogActive { LogActive = false, Sending = true });
+            Connect(_detector, "12345");
+
+            var timedOut = new List<ICommsMessage>();
+            HandleIncomingMessage timeout = m => { lock (timedOut) timedOut.Add(m); };
+            Communicator.Instance.MessageTimeout += timeout;
+            try
+            {
+                Assert.Equal("", Send(new Snapshot0()));
+            }
+            finally
+            {
+                Communicator.Instance.MessageTimeout -= timeout;
+            }
+            Assert.Empty(timedOut);
+        }
+
+        [Fact]
         public void WrongPINGetsTheFailedPairingError()
         {
             Connect(_detector, "54321");
