@@ -232,9 +232,9 @@ namespace Compliance.Droid
                   {
                       _session_mutex.ReleaseMutex();
                   }
-                  // If a tag is already connected, the new request runs on it directly without
-                  // waiting for a scan.
-                  if (_tagInfo != null && _tagInfo.TechFound)
+                  // If the session already has the tag, the new request runs on it directly
+                  // without waiting for a scan; a tag still arriving reaches it through the session.
+                  if (_session?.Tag != null && _session.Tag.TechFound)
                   {
                       Log.Debug("Scan skipped as tag already here - calling _session_TagArrived");
                       _session_TagArrived(_session);

@@ -81,6 +81,28 @@ namespace Compliance.Tests
         }
 
         [Fact]
+        public void TagArrivingAsAScanStartsIsRead()
+        {
+            // A slow listener holds the tag's arrival after ST25 has it and before the open scan's session does.
+            var release = new ManualResetEventSlim();
+            _st25.ST25Arrived += () => release.Wait(5000);
+            _st25.Transcieve(new List<ICommsMessage> { new SerialNumber() }, false);
+            Assert.True(SpinWait.SpinUntil(() => _st25.Scanning, 5000));
+            _tag.Enter(Adapter);
+            Assert.True(SpinWait.SpinUntil(() => _st25.TagInfo != null, 5000));
+
+            // The popup's scan starts while the arrival is held.
+            var snapshot = new Snapshot0();
+            _st25.Transcieve(new List<ICommsMessage> { snapshot }, false);
+            Thread.Sleep(500);
+            release.Set();
+
+            Assert.True(Responses(1));
+            Assert.Equal("", _responses[0].error);
+            Assert.Equal("50200042", snapshot.SerialNumber.Setting);
+        }
+
+        [Fact]
         public void ChecksumFailureFailsTheMessage()
         {
             var version = new VersionNumbers();
