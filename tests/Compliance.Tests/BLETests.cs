@@ -2,13 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 using BLEComms;
 using BLERadio;
 using CommonComms;
 using Compliance.Data;
 using ComplianceInterfaces;
+using ComplianceLib.ViewModels.DataLogs;
 using GasDetector;
+using Rg.Plugins.Popup.Services;
+using UIBits.Controls;
 using Xamarin.Forms;
 using Xunit;
 
@@ -222,6 +227,38 @@ namespace Compliance.Tests
             var log = (ComplianceData.DataLog)progress.Last().LogData;
             Assert.Equal(11, log.Values.Count);
             Assert.Equal(("20.9", "21.0"), (log.Values[0].Values[0].Value, log.Values[0].Values[2].Value));
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void DeleteAllOverTheLinkEmptiesTheListOnlyOnTheDetectorsConfirmation(bool confirms)
+        {
+            // A detector that knows the clear-log command confirms it; one without it answers an error.
+            var options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
+            var root = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "pdmpro.json")), null, options);
+            root["commands"].AsObject().Remove("29");
+            if (confirms)
+                root["commands"]["29"] = "";
+            string path = Path.Combine(Path.GetTempPath(), "pdmpro-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, root.ToJsonString());
+            var detector = new DetectorRadio(Detector.Load(path));
+            File.Delete(path);
+            Connect(detector, "12345");
+            var screen = new SessionExtractor();
+            screen.Open(null, DeviceFactory.Factory.Instance.Devices.First(d => d.DeviceType == 2));
+            Assert.True(FormsHost.RunUntil(() => screen.Summaries.Count == 2 && !screen.IsBusy));
+
+            screen.Delete.Execute(null);
+            AlertPopup popup = null;
+            Assert.True(FormsHost.RunUntil(() => (popup = PopupNavigation.Instance.PopupStack.OfType<AlertPopup>().LastOrDefault()) != null));
+            popup.FindByName<Button>("btnYes").SendClicked();
+            Assert.True(FormsHost.RunUntil(() => !PopupNavigation.Instance.PopupStack.Contains(popup)));
+            // Messages go in turn, so once this one has its reply the delete has had its own.
+            Assert.Equal("", Send(new VersionNumbers()));
+
+            Assert.Equal(confirms, FormsHost.RunUntil(() => screen.Summaries.Count == 0, 1));
+            screen.Close();
         }
     }
 }

@@ -172,8 +172,8 @@ namespace ComplianceLib.ViewModels.DataLogs
                  {
                      if (IsConnected)
                      {
-                         _device.LogExtractor.DeleteAllLogs(_device, BLEComms.Communicator.Instance);
-                         Summaries.Clear();
+                         // The list is cleared only once the device has confirmed the delete.
+                         _device.LogExtractor.DeleteAllLogs(_device, new ConfirmingCommunicator(m => MainThread.BeginInvokeOnMainThread(() => Summaries.Clear())));
                          return;
                      }
                      NFCAction = SessionAction.DeleteAll;
@@ -181,6 +181,38 @@ namespace ComplianceLib.ViewModels.DataLogs
                  });
             }
 
+        }
+
+        /// <summary>
+        /// The BLE link, handing each message on; confirmed runs on each one's reply, so a failed or
+        /// refused message does not run it.
+        /// </summary>
+        class ConfirmingCommunicator : IDeviceCommunicator
+        {
+            HandleMessageResponse _confirmed;
+
+            public ConfirmingCommunicator(HandleMessageResponse confirmed)
+            {
+                _confirmed = confirmed;
+            }
+
+            public void QueueMessage(ICommsMessage m)
+            {
+                m.MessageResponse += _confirmed;
+                BLEComms.Communicator.Instance.QueueMessage(m);
+            }
+
+            public event HandleIncomingMessage IncomingMessage
+            {
+                add { BLEComms.Communicator.Instance.IncomingMessage += value; }
+                remove { BLEComms.Communicator.Instance.IncomingMessage -= value; }
+            }
+
+            public event HandleIncomingMessage MessageTimeout
+            {
+                add { BLEComms.Communicator.Instance.MessageTimeout += value; }
+                remove { BLEComms.Communicator.Instance.MessageTimeout -= value; }
+            }
         }
 
         /// <summary>
