@@ -443,9 +443,9 @@ namespace ComplianceLib.ViewModels.Common
                             throw new Exception("Command 0");
                         }
                         Log.Debug("Message " + p.GetType().Assembly.FullName);
-                        // The assembly's simple name becomes the filter group, e.g. "USBComms,
-                        // Version=..." gives "Enforcer" and "CommonComms" gives "All".
-                        string applies_to = p.GetType().Assembly.FullName.Split(',')[0];
+                        // The first part of the namespace (the message's part) becomes the filter
+                        // group, e.g. "USBComms" gives "Enforcer" and "CommonComms" gives "All".
+                        string applies_to = p.GetType().Namespace.Split('.')[0];
                         if ("CommonComms".Equals(applies_to)) applies_to = "All";
                         if ("USBComms".Equals(applies_to)) applies_to = "Enforcer";
 
