@@ -647,7 +647,7 @@ namespace ComplianceLib.ViewModels.Common
                     }
                 }
             }
-            else
+            else if (SelectedMessage == null)
             {
                 Response = "No message selected!" + Environment.NewLine;
             }
