@@ -14,12 +14,13 @@ namespace Compliance.Droid
     {
         readonly ST25 _owner;
 
-        public NFCTagReaderSession(ST25 owner, TagInfo current)
+        public NFCTagReaderSession(ST25 owner)
         {
             _owner = owner;
-            Tag = current;
             _owner.ST25Arrived += Owner_ST25Arrived;
             _owner.ST25Departed += Owner_ST25Departed;
+            // Taken once following, so a tag that arrives while the session is made is not missed.
+            Tag = _owner.TagInfo;
         }
 
         public TagInfo Tag { get; private set; }

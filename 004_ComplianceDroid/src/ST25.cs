@@ -222,7 +222,7 @@ namespace Compliance.Droid
                       if (_session == null)
                       {
                           Log.Debug("StartScann- create new session");
-                          _session = new NFCTagReaderSession(this, _tagInfo);
+                          _session = new NFCTagReaderSession(this);
                           _session.TagArrived += _session_TagArrived;
                           _session.TagDeparted += _session_TagDeparted;
                           _session.TagFinished += _session_TagFinished;
