@@ -234,12 +234,11 @@ namespace Compliance.Tests
         [InlineData(false)]
         public void DeleteAllOverTheLinkEmptiesTheListOnlyOnTheDetectorsConfirmation(bool confirms)
         {
-            // A detector that knows the clear-log command confirms it; one without it answers an error.
+            // The detector clears its log and confirms; one with no log to clear answers an error.
             var options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
             var root = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "pdmpro.json")), null, options);
-            root["commands"].AsObject().Remove("29");
-            if (confirms)
-                root["commands"]["29"] = "";
+            if (!confirms)
+                root.AsObject().Remove("log");
             string path = Path.Combine(Path.GetTempPath(), "pdmpro-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(path, root.ToJsonString());
             var detector = new DetectorRadio(Detector.Load(path));
