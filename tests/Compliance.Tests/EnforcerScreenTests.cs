@@ -200,10 +200,10 @@ namespace Compliance.Tests
             GasBottle air = model.Bottles.Single(b => b.Name == "Air"), mix = model.Bottles.Single(b => b.Name == "Mix");
 
             OnMain(Find<Button>(pickers[0]).Single().SendClicked);
-            Assert.True(SpinWait.SpinUntil(() => _dock.Leds[1] == 0x17, 3000));
+            Assert.True(SpinWait.SpinUntil(() => _dock.Leds[2] == 0x17, 3000));
             OnMain(() => pickers[0].SelectedItem = air);
             OnMain(Find<Button>(pickers[0]).Single().SendClicked);
-            Assert.True(SpinWait.SpinUntil(() => _dock.Leds[1] == 0, 3000));
+            Assert.True(SpinWait.SpinUntil(() => _dock.Leds[2] == 0, 3000));
             // Air is on port 1 already, so port 2 snaps back to Unassigned.
             OnMain(() => pickers[1].SelectedItem = air);
             Assert.True(FormsHost.RunUntil(() => (pickers[1].SelectedItem as GasBottle)?.ID == -1));

@@ -40,25 +40,25 @@ namespace ComplianceLib.Views.Enforcer
 
         private void SfComboBox1_DropDownOpen(object sender, EventArgs e)
         {
-            // List 1 maps to bottle 1 (LED index 0), and the Closed handler below is the only place that turns
+            // List 1 maps to bottle 1, and the Closed handler below is the only place that turns
             // this LED off.
-            USBComms.LEDController.Instance.SetBottleLED(0, USBComms.LEDController.LEDColours.White, USBComms.LEDController.LEDStates.Flash1);
+            USBComms.LEDController.Instance.SetBottleLED(1, USBComms.LEDController.LEDColours.White, USBComms.LEDController.LEDStates.Flash1);
         }
 
         private void SfComboBox1_DropDownClosed(object sender, EventArgs e)
         {
-            USBComms.LEDController.Instance.SetBottleLED(0, USBComms.LEDController.LEDColours.Off, USBComms.LEDController.LEDStates.Normal);
+            USBComms.LEDController.Instance.SetBottleLED(1, USBComms.LEDController.LEDColours.Off, USBComms.LEDController.LEDStates.Normal);
         }
 
         private void SfComboBox2_DropDownOpen(object sender, EventArgs e)
         {
             // Same pairing for list 2 and bottle 2.
-            USBComms.LEDController.Instance.SetBottleLED(1, USBComms.LEDController.LEDColours.White, USBComms.LEDController.LEDStates.Flash1);
+            USBComms.LEDController.Instance.SetBottleLED(2, USBComms.LEDController.LEDColours.White, USBComms.LEDController.LEDStates.Flash1);
         }
 
         private void SfComboBox2_DropDownClosed(object sender, EventArgs e)
         {
-            USBComms.LEDController.Instance.SetBottleLED(1, USBComms.LEDController.LEDColours.Off, USBComms.LEDController.LEDStates.Normal);
+            USBComms.LEDController.Instance.SetBottleLED(2, USBComms.LEDController.LEDColours.Off, USBComms.LEDController.LEDStates.Normal);
         }
     }
 }
