@@ -220,6 +220,26 @@ namespace Compliance.Tests
             Assert.Equal("Air", model.SelectedBottle1Label);
         }
 
+        [Fact]
+        public async Task Settings_saved_twice_keep_one_row_read_back_and_the_pump_speed_in_use()
+        {
+            await PlugDock();
+            await Database.Instance.DB.DeleteAllAsync<EnforcerSetup>();
+            var view = Show<Views.Enforcer.Settings>();
+            Assert.True(FormsHost.RunUntil(() => view.Model.Pages?.Count == 2));
+            var setup = view.Model.Pages.OfType<Views.Enforcer.Setup>().Single().Model;
+            foreach (int speed in new[] { 60, 80 })
+            {
+                OnMain(() => setup.PumpSpeed = speed);
+                OnMain(() => view.Model.Save.Execute(null));
+                Assert.True(FormsHost.RunUntil(() => PopupNavigation.Instance.PopupStack.Count > 0));
+                ClearPopups();
+                Assert.True(FormsHost.RunUntil(() => Database.Instance.DB.Table<EnforcerSetup>().FirstOrDefaultAsync().Result?.PumpSpeed == speed));
+            }
+            Assert.Equal(1, await Database.Instance.DB.Table<EnforcerSetup>().CountAsync());
+            Assert.Equal(80, ComplianceData.Globals.EnforcerSetup.PumpSpeed);
+        }
+
         /// <summary>Limits the dock stand-in's pump meets: 3 units of current per % speed open, 6 blocked, 0.1 kPa per % blocked.</summary>
         static async Task SaveDiagnosticLimits()
         {

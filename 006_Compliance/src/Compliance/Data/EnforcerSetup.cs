@@ -22,15 +22,15 @@ namespace Compliance.Data
 		}
 
 		/// <summary>
-		/// Save the setup
+		/// Save the setup, one row that overlapping saves replace, and use it from now on
 		/// </summary>
 		/// <returns></returns>
 		public async Task Save()
 		{
-			if (ID != 0)
-				await Database.Instance.DB.UpdateAsync(this);
-			else
-				await Database.Instance.DB.InsertAsync(this);
+			if (ID == 0)
+				ID = 1;
+			ComplianceData.Globals.EnforcerSetup = this;
+			await Database.Instance.DB.InsertOrReplaceAsync(this);
 		}
 
 		[PrimaryKey, AutoIncrement]
