@@ -40,10 +40,13 @@ namespace ComplianceData
         }
 
         /// <summary>
-        /// Returns the first of the uses whose password this is, or None.
+        /// Returns the first of the uses whose password this is, or None; the factory password
+        /// is the master password and passes as the first use.
         /// </summary>
         public async Task<Password.PasswordUses> CheckPassword(string password, params Password.PasswordUses[] uses)
         {
+            if (uses.Length > 0 && await CheckFactoryPassword(password))
+                return uses[0];
             foreach (var use in uses)
             {
                 if (await CheckPassword(password, use))
