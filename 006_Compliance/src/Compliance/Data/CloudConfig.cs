@@ -8,7 +8,7 @@ namespace Compliance.Data
 	/// <summary>
 	/// Cloud settings of the station, one row a mode
 	/// </summary>
-	public abstract class CloudConfig<T> : ICloudSetup where T : CloudConfig<T>, new()
+	public abstract class CloudConfig<T> : Compliance.ViewModels.BaseModel, ICloudSetup where T : CloudConfig<T>, new()
 	{
 		/// <summary>
 		/// Load the stored configuration, or a new one when none is stored

@@ -8,7 +8,8 @@ namespace Compliance.Data
 	public class EnforcerConfig : CloudConfig<EnforcerConfig>
 	{
 		public string Location { get; set; }
-		public string EnforcerSerialNumber { get; set; }
+		string _EnforcerSerialNumber;
+		public string EnforcerSerialNumber { get => _EnforcerSerialNumber; set => SetProperty(ref _EnforcerSerialNumber, value); }
 
 		/// <summary>
 		/// The real-time server (ServerURL) is sent with the registration
