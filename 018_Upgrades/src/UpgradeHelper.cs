@@ -177,6 +177,9 @@ namespace Upgrades
 
         public async Task SaveUpgradeFile(MemoryStream st)
         {
+            // A file opened with the app at a cold start comes before the splash opens the database.
+            if (!Database.Instance.IsOpen)
+                await Database.Instance.OpenDatabase();
             string path = UpgradePath;
             string zip = Path.Combine(path, "upgrade.zip");
             if (File.Exists(zip))
