@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using CommonDevice.ViewModels;
 using Xamarin.Forms;
 
@@ -18,5 +20,16 @@ namespace CommonDevice.Views
 			get { return BindingContext as SensorSettingViewModel; }
 			set { BindingContext = value; }
 		}
+	}
+
+	/// <summary>
+	/// Hands the units picker's choice back to the model, but not the empty selection the picker
+	/// makes while its list is rebuilt for a new sensor type.
+	/// </summary>
+	public class ChosenUnits : IValueConverter
+	{
+		public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value;
+
+		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => value ?? Binding.DoNothing;
 	}
 }
