@@ -383,7 +383,7 @@ namespace ComplianceLib.Reporter
         /// </summary>
         private string SpanGas(CalResultPoint rp, SensorConfig current)
         {
-            var gas = rp.Bottle?.Gasses?.FirstOrDefault(f => f.GasName == current.SensorDefinition?.Gas || f.GasName == current.GasName);
+            var gas = rp.Bottle?.Gasses?.FirstOrDefault(f => f.GasName == current.SensorDefinition?.Gas || f.GasName == current.GasName || f.GasName == current.Gas?.Formula);
             return gas == null ? "--" : current.ValueToString(current.DoubleToValue(gas.Concentration));
         }
 
