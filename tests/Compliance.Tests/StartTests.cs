@@ -144,6 +144,13 @@ namespace Compliance.Tests
 
             password.Password.Password = "wrong";
             Assert.False(FormsHost.RunUntil(() => password.EnableNext, 1));
+            // The factory password is the master password: the first level asked for, with factory access.
+            password.Password.Password = "factory";
+            Assert.True(FormsHost.RunUntil(() => password.EnableNext));
+            password.Next.Execute(null);
+            Assert.Equal((ComplianceData.Password.PasswordUses.Service, true), (ComplianceData.Globals.AccessLevel, ComplianceData.Globals.IsFactoryAccess));
+            home.Model.Menu.Execute(null);
+            Assert.False(FormsHost.RunUntil(() => password.EnableNext, 1));
             password.Password.Password = "setup";
             Assert.True(FormsHost.RunUntil(() => password.EnableNext));
             password.Next.Execute(null);
@@ -157,7 +164,12 @@ namespace Compliance.Tests
             Assert.True(ComplianceLib.ViewModels.Menu.Menu.GetMenu(ComplianceData.Password.PasswordUses.User).Count < menu.Count);
 
             menuView.ActionMenu.Execute(menu.Single(m => m.Text == Language.ResX.AppResources.Application_Setting));
-            Assert.IsType<ComplianceLib.Views.ApplicationSettingsView>(Shown);
+            var settings = Assert.IsType<ComplianceLib.Views.ApplicationSettingsView>(Shown);
+            Opened(settings);
+            // Back reopens the menu for the level still held.
+            ((ViewModels.BaseViewModel)settings.BindingContext).Back.Execute(null);
+            Assert.Equal(ComplianceData.Password.PasswordUses.Setup, ComplianceData.Globals.AccessLevel);
+            Assert.Equal(texts, menuView.Menu.Select(m => m.Text));
         }
 
         /// <summary>The phone's NFC link as MainActivity sets it up: ST25 gets each tag the adapter finds.</summary>
@@ -205,7 +217,7 @@ namespace Compliance.Tests
                 page1.Model.Config.ComplianceURL = cloud.BaseUrl;
                 page1.Model.Next.Execute(null);
                 var page2 = Assert.IsType<EnforcerPage2>(Shown);
-                Assert.True(FormsHost.RunUntil(() => page2.Model.Config?.EnforcerSerialNumber == "ENF000456", 10));
+                Assert.True(FormsHost.RunUntil(() => ((Grid)page2.Content).Children.OfType<Label>().Any(l => l.Text == "ENF000456"), 10));
                 page2.Model.Save.Execute(null);
 
                 Assert.True(FormsHost.RunUntil(() => Shown is Compliance.Views.Enforcer.HomeView && PopupNavigation.Instance.PopupStack.Count == 0, 15));
