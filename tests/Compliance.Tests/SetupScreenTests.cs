@@ -196,8 +196,7 @@ namespace Compliance.Tests
             tag.Leave(Adapter);
             extractor.Model.Summaries[0].Selected = true;
             Tap(extractor.Model.Download, tag);
-            Assert.True(FormsHost.RunUntil(() => !extractor.Model.IsDownloading));
-            Assert.True(extractor.Model.Summaries[0].Downloaded);
+            Assert.True(FormsHost.RunUntil(() => extractor.Model.Summaries[0].Downloaded && !extractor.Model.IsDownloading));
 
             var list = (SessionList)PageFactory.Instance.GetView<SessionList>();
             _host.LoadContent(list, null);
