@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Threading;
 using BLEComms;
 using BLERadio;
@@ -235,14 +233,7 @@ namespace Compliance.Tests
         public void DeleteAllOverTheLinkEmptiesTheListOnlyOnTheDetectorsConfirmation(bool confirms)
         {
             // The detector clears its log and confirms; one with no log to clear answers an error.
-            var options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
-            var root = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "pdmpro.json")), null, options);
-            if (!confirms)
-                root.AsObject().Remove("log");
-            string path = Path.Combine(Path.GetTempPath(), "pdmpro-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(path, root.ToJsonString());
-            var detector = new DetectorRadio(Detector.Load(path));
-            File.Delete(path);
+            var detector = new DetectorRadio(SetupScreenTests.Load("pdmpro", root => { if (!confirms) root.AsObject().Remove("log"); }));
             Connect(detector, "12345");
             var screen = new SessionExtractor();
             screen.Open(null, DeviceFactory.Factory.Instance.Devices.First(d => d.DeviceType == 2));

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Nfc;
@@ -76,13 +74,7 @@ namespace Compliance.Tests
             await bottle.Save();
 
             // The detector also holds its service information.
-            var options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
-            var root = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "pdmpro.json")), null, options);
-            root["commands"]["0E"] = "8090DF1E 00D68300 100E0000 0067C203 80DFA31A 00 50434231323334353637 42415437363534333231 5F 60090000 78000000 62 0000";
-            string path = Path.Combine(Path.GetTempPath(), "pdmpro-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(path, root.ToJsonString());
-            _tag = new DetectorTag(Detector.Load(path));
-            File.Delete(path);
+            _tag = new DetectorTag(SetupScreenTests.Load("pdmpro", root => root["commands"]["0E"] = "8090DF1E 00D68300 100E0000 0067C203 80DFA31A 00 50434231323334353637 42415437363534333231 5F 60090000 78000000 62 0000"));
 
             DependencyService.RegisterSingleton<IST25Communicator>(_st25);
             Adapter.EnableReaderMode(null, new NFCCallback(_st25), NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, null);

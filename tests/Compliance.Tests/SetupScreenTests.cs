@@ -82,7 +82,8 @@ namespace Compliance.Tests
             ComplianceData.Globals.Config = null;
         }
 
-        static Detector Load(string name, Action<JsonNode> change = null)
+        /// <summary>A detector of the stand-in's data file, changed as given.</summary>
+        internal static Detector Load(string name, Action<JsonNode> change = null)
         {
             var root = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", name + ".json")), null,
                 new System.Text.Json.JsonDocumentOptions { CommentHandling = System.Text.Json.JsonCommentHandling.Skip });
