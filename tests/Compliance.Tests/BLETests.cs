@@ -227,6 +227,30 @@ namespace Compliance.Tests
             Assert.Equal(("20.9", "21.0"), (log.Values[0].Values[0].Value, log.Values[0].Values[2].Value));
         }
 
+        [Fact]
+        public async System.Threading.Tasks.Task LiveReadingsGoToTheServerWithTheDetectorsBattery()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "ComplianceBLETests-" + Guid.NewGuid().ToString("N")));
+            await Database.Instance.OpenDatabase();
+            using (var server = new CloudServer.Server())
+            {
+                server.Start(0);
+                await new DeviceLinkConfig { UseCloud = true, ComplianceURL = server.BaseUrl, ServerURL = server.BaseUrl + "/live" }.Save();
+                await ComplianceData.Globals.SetDeviceType(0);
+                // As the pairing screen connects the detector it lists, with its serial number.
+                Enter(_detector);
+                Helper.Connect(new BLEDevice { ConnectionId = Radio.Id(_detector), PIN = "12345", DeviceType = 2, SerialNumber = "50200042" });
+                Assert.True(SpinWait.SpinUntil(() => Helper.IsConnected, 5000));
+                var screen = new Compliance.ViewModels.DeviceLink.LiveReading();
+                screen.Open(null, null);
+                Assert.True(FormsHost.RunUntil(() => server.LiveLogs.Count > 0, 20));
+                screen.Close();
+                var log = server.LiveLogs[0];
+                Assert.Equal(("50200042", "87", "20.9"), ((string)log["serial"], (string)log["bat"], (string)log["ch1"]));
+            }
+            ComplianceData.Globals.Config = null;
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

@@ -307,6 +307,7 @@ namespace Compliance.Tests
         public async Task Maintenance_edit_of_a_sensor_serial_is_checked_as_typed_and_written_to_the_detector()
         {
             await ComplianceData.Globals.SetDeviceType(1);
+            ComplianceData.Globals.AccessLevel = ComplianceData.Password.PasswordUses.Setup;
             var scan = Show<Views.Maintenance.MaintenanceScan>();
             OnMain(() => scan.Model.TapForNFC.Execute(null));
             _detector.Enter(Adapter);
@@ -343,6 +344,10 @@ namespace Compliance.Tests
             var read = new SensorConfig { SensorNumber = 0 };
             Assert.True(read.SetResponse(_detector.Detector.Handle(read.GetBytes(CommsChannel.NFC, true))));
             Assert.Equal("S098765432", read.SerialNumber);
+
+            // Exit leaves the level None, so the menu asks for the password again.
+            OnMain(() => detail.Exit.Execute(null));
+            Assert.Equal(ComplianceData.Password.PasswordUses.None, ComplianceData.Globals.AccessLevel);
         }
 
         /// <summary>The package maker's hash: SHA1 of the values joined, then the salt, in lower-case hex.</summary>

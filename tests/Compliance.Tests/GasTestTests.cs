@@ -259,6 +259,7 @@ namespace Compliance.Tests
 
             Assert.True(FormsHost.RunUntil(() => _container.View == null));
             Assert.Empty(CommonDevice.Globals.CurrentGasTest.CalControl2Starts);
+            Assert.Equal(ComplianceData.Password.PasswordUses.None, ComplianceData.Globals.AccessLevel);
             Assert.Empty(Events(AppResources.BumpTest));
         }
 

@@ -170,6 +170,9 @@ namespace Compliance.Tests
             ((ViewModels.BaseViewModel)settings.BindingContext).Back.Execute(null);
             Assert.Equal(ComplianceData.Password.PasswordUses.Setup, ComplianceData.Globals.AccessLevel);
             Assert.Equal(texts, menuView.Menu.Select(m => m.Text));
+            // Exit leaves the level None, so the menu asks for the password again.
+            ((ViewModels.BaseViewModel)settings.BindingContext).Exit.Execute(null);
+            Assert.Equal(ComplianceData.Password.PasswordUses.None, ComplianceData.Globals.AccessLevel);
         }
 
         /// <summary>The phone's NFC link as MainActivity sets it up: ST25 gets each tag the adapter finds.</summary>

@@ -53,7 +53,7 @@ namespace Compliance.ViewModels
                 {
                     // Back returns to the home view and reopens the setup menu for the current
                     // access level, rather than going to the previous page.
-                    LoadHomeView();
+                    LoadHomeView(false);
                     List<ComplianceLib.ViewModels.Menu.MenuItem> menu = ComplianceLib.ViewModels.Menu.Menu.GetMenu(Globals.AccessLevel);
                     _pageContainer.PopupContent(Compliance.PageFactory.Instance.GetView<ComplianceLib.Views.Menu.MenuView>(), menu);
                 });

@@ -93,9 +93,9 @@ namespace Compliance.ViewModels
             }
         }
 
-        public void LoadHomeView(bool clear_access_level = false)
+        public void LoadHomeView(bool clear_access_level = true)
         {
-            // When asked, the access level is reset to none and the database is backed up before
+            // By default the access level is reset to none and the database is backed up before
             // leaving, so the home screen opens without elevated access.
             if (clear_access_level)
             {

@@ -88,7 +88,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                     PingEnforcer.Instance.SwitchOffValvesAndPump();
                 }
 
-                LoadHomeView();
+                LoadHomeView(false);
 
                 // Operators go straight home; higher access levels also get the menu for their
                 // level on top of the home view.

@@ -57,7 +57,7 @@ namespace ComplianceLib.ViewModels.Common
 
                 isExecuting = true;
 
-                LoadHomeView();
+                LoadHomeView(false);
                 List<MenuItem> items = ComplianceLib.ViewModels.Menu.Menu.GetMenu(Globals.AccessLevel);
                 _pageContainer.PopupContent(PageFactory.Instance.GetView<ComplianceLib.Views.Menu.MenuView>(), items);
             });

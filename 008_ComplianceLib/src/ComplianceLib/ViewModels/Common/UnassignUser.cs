@@ -36,7 +36,7 @@ namespace ComplianceLib.ViewModels.Common
 
             Back = new Command(() =>
             {
-                LoadHomeView();
+                LoadHomeView(false);
                 List<MenuItem> items = ComplianceLib.ViewModels.Menu.Menu.GetMenu(Globals.AccessLevel);
                 _pageContainer.PopupContent(PageFactory.Instance.GetView<ComplianceLib.Views.Menu.MenuView>(), items);
             });

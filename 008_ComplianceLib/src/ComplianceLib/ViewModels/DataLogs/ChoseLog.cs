@@ -22,7 +22,7 @@ namespace ComplianceLib.ViewModels.DataLogs
             Exit = new Command(() => { LoadHomeView(true); });
             Back = new Command(() =>
             {
-                LoadHomeView();
+                LoadHomeView(false);
                 var items = Menu.Menu.GetMenu(Globals.AccessLevel);
                 _pageContainer.PopupContent(PageFactory.Instance.GetView<MenuView>(), items);
             });
