@@ -345,7 +345,7 @@ namespace Compliance.Tests
             Assert.True(read.SetResponse(_detector.Detector.Handle(read.GetBytes(CommsChannel.NFC, true))));
             Assert.Equal("S098765432", read.SerialNumber);
 
-            // Exit leaves the level None, so the menu asks for the password again.
+            // Exit leaves the access level None.
             OnMain(() => detail.Exit.Execute(null));
             Assert.Equal(ComplianceData.Password.PasswordUses.None, ComplianceData.Globals.AccessLevel);
         }

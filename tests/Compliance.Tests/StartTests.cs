@@ -170,7 +170,7 @@ namespace Compliance.Tests
             ((ViewModels.BaseViewModel)settings.BindingContext).Back.Execute(null);
             Assert.Equal(ComplianceData.Password.PasswordUses.Setup, ComplianceData.Globals.AccessLevel);
             Assert.Equal(texts, menuView.Menu.Select(m => m.Text));
-            // Exit leaves the level None, so the menu asks for the password again.
+            // Exit leaves the access level None.
             ((ViewModels.BaseViewModel)settings.BindingContext).Exit.Execute(null);
             Assert.Equal(ComplianceData.Password.PasswordUses.None, ComplianceData.Globals.AccessLevel);
         }
