@@ -79,11 +79,11 @@ namespace Compliance.Tests
             Radio.Enter(peripheral);
         }
 
-        /// <summary>As the pairing screen connects a chosen device with its PIN.</summary>
-        void Connect(IPeripheral peripheral, string pin)
+        /// <summary>As the pairing screen connects a chosen device with its PIN (and the serial number it lists).</summary>
+        void Connect(IPeripheral peripheral, string pin, string serial = null)
         {
             Enter(peripheral);
-            Helper.Connect(new BLEDevice { ConnectionId = Radio.Id(peripheral), PIN = pin, DeviceType = 2 });
+            Helper.Connect(new BLEDevice { ConnectionId = Radio.Id(peripheral), PIN = pin, DeviceType = 2, SerialNumber = serial });
             Assert.True(SpinWait.SpinUntil(() => Helper.IsConnected, 5000));
         }
 
@@ -237,10 +237,7 @@ namespace Compliance.Tests
                 server.Start(0);
                 await new DeviceLinkConfig { UseCloud = true, ComplianceURL = server.BaseUrl, ServerURL = server.BaseUrl + "/live" }.Save();
                 await ComplianceData.Globals.SetDeviceType(0);
-                // As the pairing screen connects the detector it lists, with its serial number.
-                Enter(_detector);
-                Helper.Connect(new BLEDevice { ConnectionId = Radio.Id(_detector), PIN = "12345", DeviceType = 2, SerialNumber = "50200042" });
-                Assert.True(SpinWait.SpinUntil(() => Helper.IsConnected, 5000));
+                Connect(_detector, "12345", "50200042");
                 var screen = new Compliance.ViewModels.DeviceLink.LiveReading();
                 screen.Open(null, null);
                 Assert.True(FormsHost.RunUntil(() => server.LiveLogs.Count > 0, 20));
