@@ -36,7 +36,7 @@ namespace CommonComms
         /// </summary>
         public static ICommsMessage CreateMessage(Byte[] data)
         {
-            if (data.Length == 0)
+            if (data.Length < 2)
                 return null;
             if (!CommsMessage.VerifyCsum(data))
             {
