@@ -426,6 +426,15 @@ namespace CommonComms
 				count++;
 			}
 
+			if (_old_vibrator.GetValueOrDefault(_vibrator) == _vibrator)
+			{
+				_old_vibrator = null;
+			}
+			else
+			{
+				count++;
+			}
+
 			if (count > 0)
 			{
 				device.AddChange(this);
