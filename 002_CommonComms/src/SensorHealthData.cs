@@ -37,7 +37,7 @@ namespace CommonComms
         public string PeakReading
         {
             get {
-                if (_service == null) return "";
+                if (_service == null || _sensorConfig == null) return "";
                 string units;
                 // Peak is a raw reading, so it goes through the same unit conversion as live
                 // values. This needs _sensorConfig to be non-null.
