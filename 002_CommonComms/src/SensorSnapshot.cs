@@ -30,9 +30,9 @@ namespace CommonComms
             SensorPair = (byte) (sensor / 2);
 
             Sensor0 = new SensorConfig();
-            Sensor0.CreateDefault(device, sensor);
+            Sensor0.CreateDefault(device, SensorPair * 2);
             Sensor1 = new SensorConfig();
-            Sensor1.CreateDefault(device, sensor+1);
+            Sensor1.CreateDefault(device, SensorPair * 2 + 1);
 
         }
 
