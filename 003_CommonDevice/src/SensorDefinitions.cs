@@ -347,7 +347,7 @@ namespace CommonDevice
             
             Sensors.Add(new SensorWithErrorDefinition{ ComplianceType = ComplianceType.CO,
                 ID = 19,
-                MolecularWeight = 31.9988,
+                MolecularWeight = 28.011,
                 UnitsOptions = new[] {SensorUnits.ppm, SensorUnits.mg},
                 Label = "CO",
                 Gas = "CO",
@@ -560,7 +560,7 @@ namespace CommonDevice
                 ConversionDecimals = 2,
                 DisplayDecimals = 2,
                 Offset = 0,
-                Units = "%",
+                Units = "ppm",
                 Minimum = 0,
                 Maximum = 50
             });
