@@ -92,7 +92,7 @@ namespace CommonDevice.ViewModels
                 {
                     // Writes to the message only when the new text differs from its current
                     // setting, so loading in Open does not mark the device as changed.
-                    if ((_device != null)&&(_device.isRealDevice) && (_UserID != ((StringResponseMessage)DeviceIdentification.GetDeviceMessage<Snapshot0>(_device).UserID).Setting))
+                    if ((_device != null)&&(_device.isRealDevice) && (DeviceIdentification.GetDeviceMessage<Snapshot0>(_device)?.UserID != null) && (_UserID != ((StringResponseMessage)DeviceIdentification.GetDeviceMessage<Snapshot0>(_device).UserID).Setting))
                     {
                         StringResponseMessage msg = (StringResponseMessage)DeviceIdentification.GetDeviceMessage<Snapshot0>(_device).UserID;
                         msg.ChangeSetting(value);
@@ -110,7 +110,7 @@ namespace CommonDevice.ViewModels
                 if (SetProperty(ref _location, value))
                 {
                     // Same guard as UserID: loading the stored location does not count as an edit.
-                    if ((_device != null)&&(_device.isRealDevice) && (_location != ((StringResponseMessage)DeviceIdentification.GetDeviceMessage<Snapshot0>(_device).Location).Setting))
+                    if ((_device != null)&&(_device.isRealDevice) && (DeviceIdentification.GetDeviceMessage<Snapshot0>(_device)?.Location != null) && (_location != ((StringResponseMessage)DeviceIdentification.GetDeviceMessage<Snapshot0>(_device).Location).Setting))
                     {
                         StringResponseMessage msg = (StringResponseMessage)DeviceIdentification.GetDeviceMessage<Snapshot0>(_device).Location;
                         msg.ChangeSetting(value);
