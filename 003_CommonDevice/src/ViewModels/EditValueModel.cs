@@ -153,12 +153,16 @@ namespace CommonDevice.ViewModels
                 Log.Debug(ValueLabel + " UpdateToStore being set to " + Value.ToString() + " storing as " + value.ToString());
                 if (SetBackingStore != null)
                 {
-                    SetBackingStore(value);
+                    value = SetBackingStore(value);
                 }
                 string units2;
-                // Converts the stored raw value back only to refresh Units; the returned double is
-                // dropped.
-                _sensor.ValueToDouble(value, out units2);
+                // Converts the stored raw value back to refresh Units, and Value where the store
+                // adjusted it, so a value being typed is not rewritten.
+                double stored = _sensor.ValueToDouble(value, out units2);
+                if (value != _sensor.DoubleToValue(Value))
+                {
+                    Value = stored;
+                }
                 Units = units2;
                 Decimals = _sensor.DisplayDecimals;
                 RoundingDecimals = _sensor.ConversionDecimals;
