@@ -419,9 +419,9 @@ namespace CommonDevice.ViewModels
 						else
 						{
 							_ResponseFactor = value;
-							// Stored as a whole number of hundredths, so 1.25 becomes 125. The
-							// cast truncates any finer fraction.
-							_sensor.ResponseFactor = (uint)(_ResponseFactor * 100);
+							// Stored as a whole number of hundredths, so 1.25 becomes 125. Any
+							// finer fraction is rounded to the nearest hundredth.
+							_sensor.ResponseFactor = (uint)Math.Round(_ResponseFactor * 100);
 							_sensor.HasSettingChanged(_device);
 						}
 					}
@@ -501,7 +501,7 @@ namespace CommonDevice.ViewModels
 					return false;
 				}
 				var sensorDef = _slot.OptionalSensors.FirstOrDefault (f => f.ID == (long)_sensor.SensorType);
-				if (sensorDef.AlarmType == 0)
+				if (sensorDef == null || sensorDef.AlarmType == 0)
 				{
 					return false;
 				}
