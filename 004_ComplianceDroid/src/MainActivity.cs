@@ -192,9 +192,9 @@ namespace Compliance.Droid
             if (NFCAdapter == null)
             {
                 var manager = GetSystemService(Context.NfcService) as NfcManager;
-                // DefaultAdapter is null on a device without NFC, and the EnableReaderMode call
-                // would then throw.
-                NFCAdapter = manager.DefaultAdapter;
+                // DefaultAdapter is null on a device without NFC, and reader mode is then not
+                // enabled.
+                NFCAdapter = manager?.DefaultAdapter;
                 if (_st25 == null)
                 {
                     _st25 = new ST25(NFCAdapter);
@@ -205,7 +205,7 @@ namespace Compliance.Droid
 
                 // SkipNdefCheck hands every tag of these technologies to the callback without an
                 // NDEF read, and reader mode sends tags to NFCCallback instead of to intents.
-                NFCAdapter.EnableReaderMode(this, nFCCallback, NfcReaderFlags.NfcA | NfcReaderFlags.NfcB | NfcReaderFlags.NfcF | NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, savedInstanceState);
+                NFCAdapter?.EnableReaderMode(this, nFCCallback, NfcReaderFlags.NfcA | NfcReaderFlags.NfcB | NfcReaderFlags.NfcF | NfcReaderFlags.NfcV | NfcReaderFlags.SkipNdefCheck, savedInstanceState);
             }
 
             return NFCAdapter;
@@ -221,6 +221,21 @@ namespace Compliance.Droid
         protected override async void OnStart()
         {
             base.OnStart();
+        }
+
+        protected override void OnDestroy()
+        {
+            if (detachedReceiver != null)
+            {
+                UnregisterReceiver(detachedReceiver);
+                detachedReceiver = null;
+            }
+            if (attachedReceiver != null)
+            {
+                UnregisterReceiver(attachedReceiver);
+                attachedReceiver = null;
+            }
+            base.OnDestroy();
         }
 
         protected override void OnNewIntent(Android.Content.Intent intent)

@@ -46,6 +46,10 @@ namespace Android.App
         {
         }
 
+        protected internal virtual void OnDestroy()
+        {
+        }
+
         public virtual void OnBackPressed()
         {
         }
@@ -214,6 +218,11 @@ namespace Android.App
         internal static void RegisterReceiver(Context context, BroadcastReceiver receiver, IntentFilter filter)
         {
             lock (_receivers) _receivers.Add((context, receiver, filter));
+        }
+
+        internal static void UnregisterReceiver(BroadcastReceiver receiver)
+        {
+            lock (_receivers) _receivers.RemoveAll(r => r.receiver == receiver);
         }
 
         internal static void SendBroadcast(Intent intent)

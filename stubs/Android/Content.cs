@@ -40,6 +40,11 @@ namespace Android.Content
             return null;
         }
 
+        public void UnregisterReceiver(BroadcastReceiver receiver)
+        {
+            AndroidHost.UnregisterReceiver(receiver);
+        }
+
         public void SendBroadcast(Intent intent)
         {
             AndroidHost.SendBroadcast(intent);
