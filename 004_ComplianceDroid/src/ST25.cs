@@ -246,7 +246,7 @@ namespace Compliance.Droid
                   while (_scanning && (noTimeout || timeout > 0))
                   {
                     Thread.Sleep(1000);
-                    timeout--;
+                    if (!noTimeout) timeout--;
                     // Returning here keeps the session open so later requests can reuse the tag.
                     if((this.TagInfo != null && this.TagInfo.TechFound))
                       {
@@ -301,11 +301,12 @@ namespace Compliance.Droid
 
             TryCloseTag();
 
-            if (_nfcAdapter != null)
+            var tagInfo = TagInfo;
+            if (_nfcAdapter != null && tagInfo != null)
             {
                 Log.Debug("Calling NFCAdaptor.Ignore");
-                // TagInfo may already be null here; that would throw.
-                _nfcAdapter.Ignore(TagInfo.androidTag, 1000, this, null);
+                // TagInfo may already be null here, so it is checked first.
+                _nfcAdapter.Ignore(tagInfo.androidTag, 1000, this, null);
             }
         }
 
@@ -453,6 +454,7 @@ namespace Compliance.Droid
                                     }
                                     _session.Dispose();
                                     _session = null;
+                                    _scanning = false;
 
                                     ScanTimeout?.Invoke();
                                     return;
