@@ -109,7 +109,7 @@ namespace Compliance.Droid
         protected override void OnNewIntent(Android.Content.Intent intent)
         {
             Log.Debug(TAG, "OnNewIntent ");
-            HandleIntent(intent);
+            Intent = intent;
             base.OnNewIntent(intent);
         }
 
@@ -125,8 +125,8 @@ namespace Compliance.Droid
                 Log.Debug(TAG, "Null Intent ");
                 return;
             }
-            // This logs the activity's Intent property, not the parameter, so after OnNewIntent it
-            // can show the older action.
+            // This logs the activity's Intent property, which OnNewIntent keeps equal to the
+            // parameter.
             Log.Debug(TAG, "Intent "+Intent.Action);
             try
             {
@@ -135,7 +135,7 @@ namespace Compliance.Droid
                 {
                     // The query returns null or an empty cursor for some providers; the catch
                     // below absorbs the resulting failure.
-                    ICursor cursor = ContentResolver.Query(intent.Data, null, null, null);
+                    using ICursor cursor = ContentResolver.Query(intent.Data, null, null, null);
                     // Stays empty when no "_display_name" column is found, and then the extension
                     // test below fails and nothing is saved.
                     string fileName = "";
@@ -151,7 +151,7 @@ namespace Compliance.Droid
 
                     }
                     // The whole file is buffered in memory before it is passed on.
-                    Stream aStream = ContentResolver.OpenInputStream(intent.Data);
+                    using Stream aStream = ContentResolver.OpenInputStream(intent.Data);
                     var ms = new MemoryStream();
                     aStream.CopyTo(ms);
                     //UPG File
