@@ -19,8 +19,7 @@ namespace ComplianceCloud
 
 		private string SanitizeResult(string r)
 		{
-			r = r.Trim(new char[] { '\"' });
-			r = r.Replace("\\\"", "\"");
+			if (r.Trim().StartsWith("\"")) r = JsonConvert.DeserializeObject<string>(r);
 
 			return r;
 		}

@@ -460,8 +460,8 @@ namespace CloudServer
 		}
 
 		/// <summary>
-		/// Communicator.SanitizeResult trims quotes off the reply and turns \" into " before it parses it, so
-		/// quotes and backslashes inside strings go as \u0022 and \u005c, which that leaves alone.
+		/// The reply is a plain JSON object, which Communicator.SanitizeResult leaves alone; quotes and
+		/// backslashes inside strings go as \u0022 and \u005c.
 		/// </summary>
 		private static string ReplyJson(object reply)
 		{
