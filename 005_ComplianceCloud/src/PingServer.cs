@@ -67,13 +67,7 @@ namespace ComplianceCloud
 						{
 							return true;
 						});
-						foreach (var inner in ex.InnerExceptions)
-						{
-							if (inner is TaskCanceledException)
-							{
-								_running = false;
-							}
-						}
+						ServerStatusUpdate?.Invoke(new ServerStatus() { Available = false });
 					}
 					catch (Exception)
 					{
