@@ -207,7 +207,7 @@ public class IntelHexFile
     bool ReadFileLine()
     {
         string s = _file.ReadLine ();
-        if (VerifyLine(s))
+        if (s != null && VerifyLine(s))
         {
             int length = Convert.ToUInt16 (s.Substring (1, 2), 16);
             uint address = Convert.ToUInt16 (s.Substring (3, 4), 16);
