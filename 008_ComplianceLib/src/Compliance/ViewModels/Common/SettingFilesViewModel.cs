@@ -457,7 +457,13 @@ namespace Compliance.ViewModels.Common
             ComplianceInterfaces.IDevice device = GetDevice;
             if ( device != null)
             {
-                _FileOptions = await FileIndex.GetFiles(device.DeviceType);
+                List<FileIndex> files = await FileIndex.GetFiles(device.DeviceType);
+                if ( device != GetDevice)
+                {
+                    // Selection changed while loading, a newer lookup owns the list
+                    return;
+                }
+                _FileOptions = files;
             }
             OnPropertyChanged("FileOptions");
             OnPropertyChanged("IsFileListVisible");
