@@ -345,6 +345,7 @@ namespace Compliance.ViewModels.DeviceLink
             OnPropertyChanged(nameof(IsBLEConnected));
             OnPropertyChanged(nameof(BLEDeviceSerialNumber));
 
+            Helper.ConnectionStatusChanged -= Helper_ConnectionStatusChanged;
             Helper.ConnectionStatusChanged += Helper_ConnectionStatusChanged;
         }
 
