@@ -40,6 +40,7 @@ namespace Compliance.ViewModels.DeviceLink
 
         private IDevice _device;
         bool _running;
+        int _timer_generation;
 
         public LiveReading()
         {
@@ -76,11 +77,15 @@ namespace Compliance.ViewModels.DeviceLink
             _send_counter = 100;
             _ready = false;
             _running = true;
+            int generation = ++_timer_generation;
 
             // The timer stops itself by returning false once _running is cleared in Close, and on
             // that last tick it sends one more "log inactive" message.
             Device.StartTimer(TimeSpan.FromSeconds(5), () =>
             {
+                if (generation != _timer_generation)
+                    return false;
+
                 //send request for batteryitems
 
                 if (_ready && _running)
@@ -222,11 +227,13 @@ namespace Compliance.ViewModels.DeviceLink
 
         /// <summary>
         /// The device type from snapshot 0 picks the device model; an unknown type leaves _device
-        /// null and the loop below throws.
+        /// null and no sensor snapshots are requested.
         /// </summary>
         void Snapshot0_MessageResponse(ICommsMessage m)
         {
             this._device = DeviceFactory.Factory.Instance.Devices.FirstOrDefault(f => f.DeviceType == this.snapshot0.DeviceType.Device);
+            if (this._device == null)
+                return;
 
             this.sensorSnapshots = new List<SensorSnapshot>();
             _required_sensor_snapshots = 0;
@@ -307,6 +314,7 @@ namespace Compliance.ViewModels.DeviceLink
                 {
                     if (!_ready)
                     {
+                        this.Channels.Clear();
                         this.RequestSetup();
                     }
                 }
@@ -333,6 +341,7 @@ namespace Compliance.ViewModels.DeviceLink
             Communicator.Instance.QueueMessage(l);
 
             BLEComms.Helper.ConnectionStatusChanged -= Helper_ConnectionStatusChanged;
+            Communicator.Instance.MessageTimeout -= Instance_MessageTimeout;
 
             base.Close();
         }
