@@ -69,6 +69,8 @@ namespace Compliance.ViewModels
                 // thread because it is bound to the screen.
                 Task.Factory.StartNew(async () =>
                 {
+                    try
+                    {
                     Debug.Logger.Information("Splash screen doing work");
                     await Debug.GetPermissions();
 
@@ -112,6 +114,15 @@ namespace Compliance.ViewModels
                     Log.Info($"LORNEVIK version: {VersionTracking.CurrentVersion}");
 
                     LoadHomeView(true);
+                    }
+                    catch (Exception ex)
+                    {
+                        Debug.Logger.Information($"Splash screen start-up failed: {ex}");
+                        Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+                        {
+                            Error = ex.Message;
+                        });
+                    }
                 });
                 return false;
             });
