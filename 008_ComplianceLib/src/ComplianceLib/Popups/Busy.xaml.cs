@@ -211,6 +211,8 @@ namespace ComplianceLib.Popups
                     Task.Run(
                         async () =>
                         {
+                          try
+                          {
                             if (_action != null)
                             {
                                 if (_action(_data, this))
@@ -238,9 +240,18 @@ namespace ComplianceLib.Popups
                                 }
                             }
 
-                            // This runs only after the job and its callback have returned, so the
-                            // popup stays up until that callback finishes.
+                          }
+                          catch (Exception e)
+                          {
+                            Log.Error($"Busy job failed {e.Message}", "OnAppearing");
+                            _failed(_data);
+                          }
+                          finally
+                          {
+                            // This runs only after the job and its callback have returned or thrown,
+                            // so the popup stays up until that callback finishes.
                             ClosePopup(this);
+                          }
                         });
                     return false;
                 });
