@@ -78,6 +78,7 @@ namespace ComplianceLib.Popups
 			ComplianceCloud.Communicator c = new ComplianceCloud.Communicator ();
 			_tokenSource = new CancellationTokenSource ();
 			_token = _tokenSource.Token;
+			CancellationToken token = _token;
 
 			// The send runs off the UI thread; every outcome, including errors, ends in one Done
 			// call on the main thread.
@@ -87,8 +88,8 @@ namespace ComplianceLib.Popups
 
 				try {
 					// A cancel stops a send not yet started and aborts one under way.
-					var send = Task.Run (() => c.Send (url, Data, _token), _token);
-					Task.WaitAny (new Task[] { send }, _token);
+					var send = Task.Run (() => c.Send (url, Data, token), token);
+					Task.WaitAny (new Task[] { send }, token);
 					js = send.GetAwaiter ().GetResult ();
 					r.Data = Newtonsoft.Json.JsonConvert.DeserializeObject (js, ReturnType);
 
@@ -98,18 +99,26 @@ namespace ComplianceLib.Popups
 				} catch (AggregateException exx) {
 
 					// Every inner exception is marked handled, so the outer catch never sees them;
-					// only a TaskCanceledException sets an error, any other leaves Error null.
+					// a TaskCanceledException marks a cancel, any other sets its message as Error.
 					exx.Handle (ex => true);
 
 					foreach (Exception ex in exx.InnerExceptions) {
 						if (ex is TaskCanceledException) {
 							r.Error = "User Cancelled";
 							r.DidUserCancel = true;
+						} else if (r.Error == null) {
+							r.Error = ex.Message;
 						}
 					}
 
 				} catch (Exception ex) {
 					r.Error = ex.Message;
+				}
+
+				if (token.IsCancellationRequested) {
+					r.Data = null;
+					r.Error = "User Cancelled";
+					r.DidUserCancel = true;
 				}
 
 				// Done fires after ClosePopup only queues its removal, so handlers may run while
