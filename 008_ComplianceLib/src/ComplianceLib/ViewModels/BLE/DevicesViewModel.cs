@@ -208,13 +208,18 @@ namespace ComplianceLib.ViewModels.BLE
 				CommsMessageError c = m as CommsMessageError;
 				Log.Debug("HandleConnectionError " + c.Error);
 				// Only this error code leads to asking for the PIN again, for the device being
-				// connected. Other CommsMessageError codes are only logged.
+				// connected. Other CommsMessageError codes drop the connection.
 				if (c.Error == ErrorCode.BleBleakPair)
 					MainThread.BeginInvokeOnMainThread(() =>
 					{
-						SelectedNewDevice = _ConnectingDevice;
-						PromptForPin();
+						if (SelectedNewDevice == _ConnectingDevice) PromptForPin();
+						else SelectedNewDevice = _ConnectingDevice;
 					});
+				else
+				{
+					Log.Debug("Connection Error - disconnecting ");
+					Helper.Disconnect();
+				}
 			}
 			else
 			{
@@ -424,12 +429,14 @@ namespace ComplianceLib.ViewModels.BLE
 			if (!_ready)
 			{
 				IsScanning = false;
+				isExecuting = false;
 				UserAlerts.AlertUser("Adapter not ready Bluetooth access", 5);
 				return;
 			}
 			if (!await GetPermissions())
 			{
 				IsScanning = false;
+				isExecuting = false;
 				UserAlerts.AlertUser("Permissions prevent Bluetooth access", 5);
 				return;
 			}
