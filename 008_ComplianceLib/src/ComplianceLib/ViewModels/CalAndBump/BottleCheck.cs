@@ -19,6 +19,7 @@ using ComplianceLib.Views.CalAndBump;
 namespace ComplianceLib.ViewModels.CalAndBump {
     public class BottleCheck :  BaseViewWithBackModel {
         private bool _isOpen;
+        private int _openGeneration;
         private EnforcerSetup _enforcer_setup;
         private bool _CanProceed;
         private string _FinalStatus;
@@ -79,7 +80,9 @@ namespace ComplianceLib.ViewModels.CalAndBump {
             // The check starts as blocked until the first pressure reply arrives, so Continue
             // cannot run on old state from a previous opening.
             CanProceed = false;
+            int generation = ++_openGeneration;
             _enforcer_setup= await EnforcerSetup.Load();
+            if (generation != _openGeneration) return;
             bottles_needed = new List<int>();
             // Several sensors can share one bottle index, so each needed bottle is opened and
             // recorded only once. EnforcerBottleIndex is used directly as an index, so it must be
@@ -394,6 +397,7 @@ namespace ComplianceLib.ViewModels.CalAndBump {
             // Clearing _isOpen first makes pending timers and the Continue command do nothing once
             // teardown has started.
             _isOpen = false;
+            _openGeneration++;
             Communicator.Instance.MessageTimeout -= Instance_MessageTimeout;
             base.Close();
         }
