@@ -472,7 +472,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
                 case CalSteps.Zero:
                     Globals.CurrentGasTest.DoneZeroCal = true;
-                    Globals.CurrentGasTest.ZeroResult.Add(new CalBumpResult() { IsZero = false, IsFreshAir = true, Result = _bmp, SelectedBottle = Globals.CurrentGasTest.SelectedBottle });
+                    Globals.CurrentGasTest.ZeroResult.Add(new CalBumpResult() { IsZero = true, IsFreshAir = false, Result = _bmp, SelectedBottle = Globals.CurrentGasTest.SelectedBottle });
                     if (!CheckCalPassed())
                     {
                         _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.CalAndBump.CalFailed>(), _bmp, false);
