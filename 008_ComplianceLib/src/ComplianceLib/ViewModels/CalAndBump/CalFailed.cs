@@ -20,6 +20,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
     {
         CommonComms.BumpControl _bmp;
         bool _isOpen;
+        int _openGeneration;
         CalControl2 _cal_ctrl2;
         public CalFailed()
         {
@@ -54,12 +55,13 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
 
             _isOpen = true;
+            int generation = ++_openGeneration;
 
             // One-shot timer, since the callback returns false. It fires ten seconds after Open
             // and only navigates if the page is still open.
             Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 10), () =>
             {
-                if (_isOpen)
+                if (_isOpen && generation == _openGeneration)
                     this._pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<ComplianceLib.Views.CalAndBump.GasTest>(), null);
 
                 return false;
