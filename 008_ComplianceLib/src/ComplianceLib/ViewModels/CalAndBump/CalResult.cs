@@ -104,8 +104,8 @@ namespace ComplianceLib.ViewModels.CalAndBump
         }
 
         /// <summary>
-        /// Counts slots whose current sensor has a type above zero. It calls SensorType directly,
-        /// so a slot without a sensor config would throw here.
+        /// Counts slots whose current sensor has a type above zero. A slot without a sensor config
+        /// is not counted.
         /// </summary>
         int CountActiveSensors()
         {
@@ -113,7 +113,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             int Active = 0;
             foreach (ISensorSlot sb in Globals.CurrentDevice.SensorSlots)
             {
-                if (SensorHelper.GetSlotCurrentSensor(Globals.CurrentDevice, S).SensorType > 0)
+                if (SensorHelper.GetSlotCurrentSensor(Globals.CurrentDevice, S)?.SensorType > 0)
                     Active++;
 
                 S++;
@@ -136,7 +136,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             {
 
                 SensorConfig sensorConfig = SensorHelper.GetSlotCurrentSensor(Globals.CurrentDevice, Sensor);
-                if (sensorConfig.SensorType > 0)
+                if (sensorConfig != null && sensorConfig.SensorType > 0)
                 {
                     SensorDefinition gasSensor = SensorDefinitions.Sensors.FirstOrDefault(f => f.ID == sensorConfig.SensorType);
                     if (gasSensor != null)
