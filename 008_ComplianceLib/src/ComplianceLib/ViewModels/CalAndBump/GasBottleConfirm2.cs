@@ -368,6 +368,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
           sensor_cmd.Sending = false;
           sensor_cmd.MessageResponse += Cal2result_MessageResponse;
           m.FollowUpMessages.Add(sensor_cmd);
+          _expected_responses++;
         } else {
           List<ICommsMessage> action_list = StartAction(null);
           if (action_list.Count > 0) {
@@ -424,6 +425,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
         int cdc = 0;
         if (!Globals.CurrentGasTest.IsBump)
         {
+          Globals.CurrentGasTest.CalibrationData.Clear();
           for (int j = 0; j < _device.SensorSlots.Count; j++)
           {
             CalibrationData cd = new CalibrationData();
@@ -770,7 +772,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
         var config = SensorHelper.GetSlotCurrentSensor(Globals.CurrentDevice, sensor);
         // A slot with no sensor type still gets an unselected entry with an empty label, which
         // keeps the indices aligned with the slots.
-        if (config.SensorType > 0) {
+        if (config?.SensorType > 0) {
 
           CommonDevice.SensorDefinition sd = SensorDefinitions.Sensors.FirstOrDefault(f => f.ID == config.SensorType);
           if (sd != null) {
@@ -815,6 +817,10 @@ namespace ComplianceLib.ViewModels.CalAndBump
             _SensorList.Add(new SelectableSensor() { SensorSlot = sensor, Number = (sensor + 1).ToString(), Label = label, Selected = sd.NeedsZeroGas ? false : (cal1) });
             _ZeroSensorList.Add(new SelectableSensor() { SensorSlot = sensor, Number = (sensor + 1).ToString(), Label = label, Selected = sd.NeedsZeroGas ? (cal1) : false });
             _SpanSensorList.Add(new SelectableSensor() { SensorSlot = sensor, Number = (sensor + 1).ToString(), Label = label, Selected = cal2 });
+          } else {
+            _SensorList.Add(new SelectableSensor() { SensorSlot = sensor, Number = (sensor + 1).ToString(), Label = "", Selected = false });
+            _ZeroSensorList.Add(new SelectableSensor() { SensorSlot = sensor, Number = (sensor + 1).ToString(), Label = "", Selected = false });
+            _SpanSensorList.Add(new SelectableSensor() { SensorSlot = sensor, Number = (sensor + 1).ToString(), Label = "", Selected = false });
           }
           sensor++;
         } else {
