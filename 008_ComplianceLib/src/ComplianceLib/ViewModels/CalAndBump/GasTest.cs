@@ -524,6 +524,11 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 // changes raised during the load are not seen.
                 enforcerSetup = await EnforcerSetup.Load();
 
+                if (!_isOpen)
+                {
+                    return;
+                }
+
                 IsEnforcer = true;
                 PingEnforcer.Instance.EnforcerSensorUpdate += Instance_EnforcerSensorUpdate;
                 FaultMonitor.Instance.Fault += Instance_Fault;
