@@ -109,6 +109,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             // The received list and counters are reset on every attempt so a retry does not count
             // replies from an earlier read.
             _received = new List<ICommsMessage>();
+            Globals.CurrentGasTest.CalibrationData.Clear();
             List<ICommsMessage> messages = base.PrepareNFCMessages();
 
             // Search for device and read all the needed status information
