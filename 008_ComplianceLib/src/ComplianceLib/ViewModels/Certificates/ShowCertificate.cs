@@ -45,9 +45,9 @@ namespace ComplianceLib.ViewModels.Certificates
             Share = new Command(async () => {
                 // The open file stream is closed before sharing so the file is not held while the
                 // share runs.
-                if (PdfStream!=null)
+                if (_PdfStream!=null)
                 {
-                    PdfStream.Close();
+                    _PdfStream.Close();
                     _PdfStream = null;
                 }
                 await Helpers.Share.ShareFile(_certificate.FilePath, Language.ResX.AppResources.Calibration_Certificates);
@@ -61,7 +61,7 @@ namespace ComplianceLib.ViewModels.Certificates
             get 
             {
                 // When no stream is open, a blank built-in PDF is returned instead of null. This
-                // makes the getter never null, so the close checks always pass.
+                // makes the getter never null, so a null check on the getter always passes.
                 if (_PdfStream==null)
                     return UIBits.ImageFactory.Instance.GetImageStream("UIBits.Assets.empty.pdf");
                 return _PdfStream; 
@@ -94,9 +94,9 @@ namespace ComplianceLib.ViewModels.Certificates
         {
             _isOpen = false;
             base.Close();
-            if (PdfStream!=null)
+            if (_PdfStream!=null)
             {
-                PdfStream.Close();
+                _PdfStream.Close();
                 PdfStream = null;
             }
         }
