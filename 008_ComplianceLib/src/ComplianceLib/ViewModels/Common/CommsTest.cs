@@ -202,6 +202,10 @@ namespace ComplianceLib.ViewModels.Common
         public override void Close()
         {
             EnableUSB(false);
+            if (ComplianceData.Globals.IsEnforcer)
+            {
+                PingEnforcer.Instance.OverrideLidControlNFCClose = false;
+            }
 
             base.Close();
         }
