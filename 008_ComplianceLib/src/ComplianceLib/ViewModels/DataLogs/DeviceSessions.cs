@@ -123,8 +123,8 @@ namespace ComplianceLib.ViewModels.DataLogs {
             }
             // Recounting after removal sets CountSelected, which re-evaluates CanExecute on both
             // commands.
-            UpdateCountSelected();
             isExecuting = false;
+            UpdateCountSelected();
         }
 
         private int _CountSelected;
@@ -155,7 +155,7 @@ namespace ComplianceLib.ViewModels.DataLogs {
             // file path. Coming back from DataView with the same session keeps the existing list
             // and skips a second scan.
             if(_selectedDeviceSession == null || page_data == null || _selectedDeviceSession.FilePath != ((CalCertificatesInfo)page_data).FilePath) {
-                _selectedDeviceSession = (CalCertificatesInfo)page_data;
+                _selectedDeviceSession = (CalCertificatesInfo)page_data ?? _selectedDeviceSession;
                 _sessions.Clear();
                 DeviceName = _selectedDeviceSession.DeviceName;
                 SerialNumber = _selectedDeviceSession.SerialNumber;
