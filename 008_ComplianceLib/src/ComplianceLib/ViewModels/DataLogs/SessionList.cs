@@ -56,7 +56,7 @@ namespace ComplianceLib.ViewModels.DataLogs
                         IsLogs = true;
                         IsBusy = true;
 
-                        Sessions.Clear();
+                        MainThread.BeginInvokeOnMainThread(() => Sessions.Clear());
                         ReadSessions(progress);
                         return true;
                     },
