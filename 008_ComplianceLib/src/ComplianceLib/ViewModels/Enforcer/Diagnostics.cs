@@ -225,7 +225,7 @@ namespace ComplianceLib.ViewModels.Enforcer
             // Each check's sequence number is the step that its lambda's first device reply is
             // matched against. Each lambda then blocks in WaitTestDone until a handler passes or
             // fails it.
-            if (Tests == null)
+            if (Tests == null || CompletedTests == null)
             {
                 Tests = new System.Collections.Generic.List<DiagnosticTest>();
 
@@ -900,7 +900,7 @@ namespace ComplianceLib.ViewModels.Enforcer
                     {
                         OverallResult = AppResources.Aborted;
                     }
-                    else  if (_result )
+                    else  if (_result && _test_index >= Tests.Count)
                     {
                         OverallResult = AppResources.Pass;
                         ResultColour = Color.Green;
