@@ -58,6 +58,10 @@ namespace ComplianceLib.ViewModels.Enforcer
             // NumberOfPorts setter sees a change and rebuilds the rows when Init sets it again.
             CanSave = true;
             _NumberOfPorts = 0;
+            _SelectedBottle1 = null;
+            _SelectedBottle2 = null;
+            _SelectedBottle3 = null;
+            _SelectedBottle4 = null;
             IsBusy = true;
             ShowBottle1 = false;
             ShowBottle2 = false;
@@ -89,6 +93,7 @@ namespace ComplianceLib.ViewModels.Enforcer
             // Shows two ports straight away. The gas pressure reply then replaces this count when
             // it arrives.
             NumberOfPorts = 2;
+            IsBusy = false;
         }
         private void Gas_pressures_MessageResponse(ComplianceInterfaces.ICommsMessage m)
         {
@@ -97,7 +102,9 @@ namespace ComplianceLib.ViewModels.Enforcer
             // The reported bottle count includes one that is not a port, so 5 bottles gives 4
             // ports. A count of 1 or less gives 0 ports, and that hides nothing that is already
             // shown.
-            NumberOfPorts = (m as GasPressures).NumberBottles - 1;
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
+                NumberOfPorts = (m as GasPressures).NumberBottles - 1;
+            });
         }
         private int _NumberOfPorts;
         /// <summary>
