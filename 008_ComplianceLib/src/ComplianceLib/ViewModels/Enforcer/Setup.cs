@@ -216,10 +216,11 @@ namespace ComplianceLib.ViewModels.Enforcer
 			{
 				if (SetProperty(ref _FreshAirFlushTime, value))
 				{
-					// There is no comparison with _setup here, so any change, including the load
-					// in Open, sets CanSave.
-					_setup.FinalFlushTime = _FreshAirFlushTime;
-					CanSave = true;
+					if (_FreshAirFlushTime != _setup.FinalFlushTime)
+					{
+						_setup.FinalFlushTime = _FreshAirFlushTime;
+						CanSave = true;
+					}
 				}
 			}
 		}
@@ -231,7 +232,10 @@ namespace ComplianceLib.ViewModels.Enforcer
 		/// </summary>
 		private void Gas_pressures_MessageResponse(ICommsMessage m)
 		{
-			NumberBottles = (m as GasPressures).NumberBottles-1;
+			Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
+
+				NumberBottles = (m as GasPressures).NumberBottles-1;
+			});
 		}
 
 		public int NumberBottles
