@@ -16,6 +16,7 @@ namespace ComplianceLib.ViewModels.EventLogs
     public class EventFileList : BaseViewWithBackModel, IDeviceSelectionChangedListener
     {
         private bool isOpen;
+        private bool csvCreated;
         private bool _AllowRefresh;
         private bool _IsDeviceSelected;
         private bool _IsOneDeviceSelected;
@@ -55,7 +56,10 @@ namespace ComplianceLib.ViewModels.EventLogs
             SendEvents = new Command(async () =>
             {
                 await CreateCSV();
-                await Helpers.Share.ShareFile(FilePath, AppResources.Event_Log);
+                if (csvCreated)
+                {
+                    await Helpers.Share.ShareFile(FilePath, AppResources.Event_Log);
+                }
             }, () =>
             {
                 return IsDeviceSelected;
@@ -109,8 +113,7 @@ namespace ComplianceLib.ViewModels.EventLogs
         }
         /// <summary>
         /// Fields use the current culture's list separator so spreadsheet apps in that locale split
-        /// them correctly. Event and detail are wrapped in quotes, but embedded quotes are not
-        /// escaped.
+        /// them correctly. Event and detail are wrapped in quotes, with embedded quotes doubled.
         /// </summary>
         public static void CreateLogCSVContent(StreamWriter sw, SelectableDevice dev, List<Compliance.Data.EventLog> logs)
         {
@@ -126,16 +129,17 @@ namespace ComplianceLib.ViewModels.EventLogs
                 sw.Write(sep);
                 sw.Write(date.ToString("HH:mm:ss"));
                 sw.Write(sep);
-                sw.Write("\"" + log.Event + "\"");
+                sw.Write("\"" + (log.Event + "").Replace("\"", "\"\"") + "\"");
                 sw.Write(sep);
                 // ColumnDetail is appended after a space only when it is non-empty.
-                sw.Write("\"" + log.Detail + (string.IsNullOrEmpty(log.ColumnDetail) ? "" : " " + log.ColumnDetail) +"\"");
+                sw.Write("\"" + (log.Detail + (string.IsNullOrEmpty(log.ColumnDetail) ? "" : " " + log.ColumnDetail)).Replace("\"", "\"\"") +"\"");
                 sw.WriteLine();
             }
         }
 
         private async Task CreateCSV()
         {
+            csvCreated = false;
             try
             {
                 var filePath = FilePath;
@@ -166,6 +170,7 @@ namespace ComplianceLib.ViewModels.EventLogs
                         }
                     }
                 };
+                csvCreated = true;
             }
             catch (Exception ex)
             {
