@@ -23,6 +23,7 @@ namespace ComplianceLib.ViewModels.Upgrader
         IDevice _device;
         IDeviceUpgrader _upgrader;
         bool isOpen = false;
+        bool _prepareFailed = false;
 
         bool _CanStart;
         bool _CanAbort;
@@ -76,6 +77,7 @@ namespace ComplianceLib.ViewModels.Upgrader
                 catch (System.Exception ex)
                 {
                     ComplianceDebug.Log.Debug("Failed to start upgrade " + ex.Message);
+                    DeviceDisplay.KeepScreenOn = false;
                     Compliance.Popups.UserAlerts.AlertUserWait(ex.Message);
                 }
             },
@@ -113,7 +115,7 @@ namespace ComplianceLib.ViewModels.Upgrader
                 // Other device types take their upgrader from the first registered device with the
                 // same type. If none matches, _device is null here.
                 _device = DeviceFactory.Factory.Instance.Devices.FirstOrDefault(f => (f.DeviceType == _upgrade.Info.DeviceType));
-                _upgrader = _device.Upgrader;
+                _upgrader = _device?.Upgrader;
             }
             Action = "";
             Result = "";
@@ -137,6 +139,7 @@ namespace ComplianceLib.ViewModels.Upgrader
 
             // If preparing fails, the user is alerted and Start stays disabled, but the page still
             // opens.
+            _prepareFailed = false;
             try
             {
                 _upgrader.PrepareUpgrade(_upgrade.Info, _upgrade.UpgradeViaBLE?UpgradeMethods.BLE:UpgradeMethods.Dock, this, Communicator.Instance);
@@ -145,6 +148,7 @@ namespace ComplianceLib.ViewModels.Upgrader
             {
                 ComplianceDebug.Log.Debug("Failed to prepare upgrade " + ex.Message);
                 Compliance.Popups.UserAlerts.AlertUserWait(ex.Message);
+                _prepareFailed = true;
                 CanStart = false;
             }
             // This subscription must be removed in Close, or a closed page would keep receiving
@@ -215,7 +219,7 @@ namespace ComplianceLib.ViewModels.Upgrader
                 }
                 else
                 {
-                    CanStart = true;
+                    CanStart = !_prepareFailed;
                 }
             });
         }
