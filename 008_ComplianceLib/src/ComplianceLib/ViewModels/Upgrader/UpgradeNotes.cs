@@ -97,6 +97,7 @@ namespace ComplianceLib.ViewModels.Upgrader {
             // Notes come from a releasenotes.pdf in the upgrade's root folder, falling back to the
             // bundled placeholder when none exists.
             string file = Path.Combine(_upgrade.Info.RootPath, "releasenotes.pdf");
+            _pdfDocumentStream?.Dispose();
             if (File.Exists(file)) {
                 // The file is opened here and handed to the viewer through the bound property.
                 PdfDocumentStream = new FileStream(file, FileMode.Open);
@@ -165,6 +166,7 @@ namespace ComplianceLib.ViewModels.Upgrader {
         public override void Close() {
             base.Close();
             BLEComms.Helper.ConnectionStatusChanged -= Helper_ConnectionStatusChanged;
+            _pdfDocumentStream?.Dispose();
         }
         public bool IsEnforcerUpgrade { get => _IsEnforcerUpgrade; set => SetProperty(ref _IsEnforcerUpgrade, value); }
         public Compliance.Data.BLEDevice ConnectedDevice { get => BLEComms.Helper.ConnectedDevice; }
