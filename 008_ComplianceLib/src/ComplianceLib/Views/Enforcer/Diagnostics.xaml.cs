@@ -41,9 +41,9 @@ namespace ComplianceLib.Views.Enforcer
                         // touched on the main thread.
                         await Device.InvokeOnMainThreadAsync(()=>
                         {
-                            // The index is captured from the add event, so it refers to where the
-                            // item was inserted then, not where it sits now.
-                            var cell = testList.ItemContainerGenerator.ContainerFromIndex(e.NewStartingIndex);
+                            // The index is looked up now, so it refers to where the item sits
+                            // at the time of the node change.
+                            var cell = testList.ItemContainerGenerator.ContainerFromIndex(testList.DataSource.DisplayItems.IndexOf(item));
                             if (cell != null)
                             {
                                 // -1 removes the height cap so the cell can grow or shrink to fit
