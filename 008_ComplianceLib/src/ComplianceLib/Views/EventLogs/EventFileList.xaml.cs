@@ -31,6 +31,8 @@ namespace ComplianceLib.Views.EventLogs
             // receives the list.
             System.Threading.Tasks.Task.Run(async () =>
             {
+                try
+                {
                 List<Compliance.Data.Device> devices = await Compliance.Data.Device.GetDevices();
 
                 List<SelectableDevice> _devices = devices.Select(f => new SelectableDevice()
@@ -48,6 +50,16 @@ namespace ComplianceLib.Views.EventLogs
                 {
                     Model.Open(pageContainer, _devices);
                 });
+                }
+                catch (Exception ex)
+                {
+                    ComplianceDebug.Log.Error("Problem reading devices: " + ex.Message);
+                    // Open with an empty list so the busy state ends and the grid is shown.
+                    await Xamarin.Forms.Device.InvokeOnMainThreadAsync(() =>
+                    {
+                        Model.Open(pageContainer, new List<SelectableDevice>());
+                    });
+                }
 
             });
           
