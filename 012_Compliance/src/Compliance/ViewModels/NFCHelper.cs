@@ -122,6 +122,7 @@ namespace Compliance.ViewModels
                 }
                 catch (Exception ex)
                 {
+                    Device.BeginInvokeOnMainThread(() => AlertPopup.ShowAlert("", ex.Message, 5));
                 }
             });
         }
