@@ -301,8 +301,14 @@ namespace PDMPRO.Datalog
             m.MessageResponse -= Count_MessageResponse;
             _first_session = (m as Comms.SessionCount).First;
             _last_session = (m as Comms.SessionCount).Last;
-            // The first summary is fetched even if First is greater than Last; the bound is only
-            // checked after each reply.
+            // No summary is fetched when First is greater than Last; the list is simply completed.
+            if (_first_session > _last_session)
+            {
+                _communicator.IncomingMessage -= _communicator_IncomingMessage;
+                _communicator.MessageTimeout -= _communicator_MessageTimeout;
+                _observer.OnCompleted();
+                return;
+            }
             FetchSession(_first_session);
         }
 
@@ -351,9 +357,21 @@ namespace PDMPRO.Datalog
             }
         }
 
-        //Communication timeouts are ignored here
+        //A timed out log block ends the download as failed; other timeouts are ignored here
         void _communicator_MessageTimeout(ICommsMessage m)
         {
+            if (m is Comms.SessionData)
+            {
+                m.MessageResponse -= Data_MessageResponse;
+                _communicator.IncomingMessage -= _communicator_IncomingMessage;
+                _communicator.MessageTimeout -= _communicator_MessageTimeout;
+                LogProgress p = new LogProgress();
+                p.Failed = true;
+                p.Finished = true;
+                p.LogData = _log;
+                _logobserver.OnNext(p);
+                _logobserver.OnCompleted();
+            }
         }
 
         //If the communicator is not focused on the LogExtractor then we don't want to trouble ourselves with these
