@@ -311,8 +311,8 @@ namespace PDMPRO.ViewModels
 						_filterConfig.HasSettingChanged(_device);
 						// Both slot editors follow the master switch, so they are greyed out while
 						// filtering is off.
-						Sensor0Value.ValueEnabled = value;
-						Sensor1Value.ValueEnabled = value;
+						Sensor0Value.UpdateFromStore(); Sensor0Value.ValueEnabled = value;
+						Sensor1Value.UpdateFromStore(); Sensor1Value.ValueEnabled = value;
 					}
 				});
 			}
@@ -478,7 +478,8 @@ namespace PDMPRO.ViewModels
 			{
 				// Reads through BumpSpeed, so it follows the device value rather than a cached
 				// label.
-				return BumpSpeed.Label;
+				var speed = BumpSpeed;
+				return speed != null ? speed.Label : "";
 			}
 		}
 		
