@@ -23,10 +23,10 @@ namespace SST1.ViewModels
             _snapshot1 = DeviceIdentification.GetDeviceMessage<Snapshot1>(_device);
             _calibHealth = DeviceIdentification.GetDeviceMessage<CalibrationHealth>(_device);
 
-            // Dereferences _snapshot1 directly, so construction throws when the device has no
-            // Snapshot1 even though the properties below guard against null. Slot 0 is the first
-            // sensor.
-            this.sensor1 = new SensorHealthData(0, this._snapshot1.ServiceInformation, this._calibHealth, SensorHelper.GetSlotCurrentSensor(_device, 0));
+            // Sensor data is only built when the device has supplied a Snapshot1, matching the
+            // null handling of the properties below. Slot 0 is the first sensor.
+            if (this._snapshot1 != null)
+                this.sensor1 = new SensorHealthData(0, this._snapshot1.ServiceInformation, this._calibHealth, SensorHelper.GetSlotCurrentSensor(_device, 0));
 
         }
         public override void Open(Compliance.Interfaces.IPageContainer pageContainer, object page_data)
