@@ -291,10 +291,10 @@ namespace SST4.ViewModels
                         _filterConfig.HasSettingChanged(_device);
                         // The four slot editors are enabled or disabled together with the master
                         // switch.
-                        Sensor0Value.ValueEnabled = value;
-                        Sensor1Value.ValueEnabled = value;
-                        Sensor2Value.ValueEnabled = value;
-                        Sensor3Value.ValueEnabled = value;
+                        Sensor0Value.UpdateFromStore(); Sensor0Value.ValueEnabled = value;
+                        Sensor1Value.UpdateFromStore(); Sensor1Value.ValueEnabled = value;
+                        Sensor2Value.UpdateFromStore(); Sensor2Value.ValueEnabled = value;
+                        Sensor3Value.UpdateFromStore(); Sensor3Value.ValueEnabled = value;
                     }
                 });
             }
@@ -554,7 +554,7 @@ namespace SST4.ViewModels
         {
             get
             {
-                return BumpSpeed.Label;
+                return BumpSpeed?.Label;
             }
         }
 
