@@ -251,13 +251,16 @@ namespace SST4.ViewModels
             {
                 SetProperty(ref _DatalogInterval, value, "DatalogInterval", ()=>
                 {
-                    // Unlike the other setters, this one has no null check on the message.
+                    // Like the other setters, this one skips the write when the message is null.
                     LogConfig logConfig = DeviceIdentification.GetDeviceMessage<LogConfig>(_device);
 
-                    // The value is cast to ushort, so anything outside 0 to 65535 wraps. For
-                    // example, 65536 is stored as 0.
-                    logConfig.Interval = (ushort)value;
-                    logConfig.HasSettingChanged(_device);
+                    if (logConfig != null)
+                    {
+                        // The value is cast to ushort, so anything outside 0 to 65535 wraps. For
+                        // example, 65536 is stored as 0.
+                        logConfig.Interval = (ushort)value;
+                        logConfig.HasSettingChanged(_device);
+                    }
 
                 });
              
