@@ -27,8 +27,10 @@ namespace SST4.ViewModels
 
 
 
-            // Dereferences _snapshot1 without a null check, even though the properties below allow
-            // for it being null.
+            // Sensor objects are only built when _snapshot1 is available, matching the properties
+            // below that allow for it being null.
+            if (_snapshot1 == null) return;
+
             sensor1 = new SensorHealthData(0, _snapshot1.ServiceInformation, _calibHealth, SensorHelper.GetSlotCurrentSensor(_device, 0));
             sensor2 = new SensorHealthData(1, _snapshot1.ServiceInformation, _calibHealth, SensorHelper.GetSlotCurrentSensor(_device, 1));
             sensor3 = new SensorHealthData(2, _snapshot1.ServiceInformation, _calibHealth, SensorHelper.GetSlotCurrentSensor(_device, 2));
