@@ -138,6 +138,11 @@ namespace UIBits.Controls
             {
                 if (s.Contains(".")) { s = s.Replace(".", ","); }
             }
+            else if (sep == ".")
+            {
+                // In dot cultures a typed comma is read as the decimal mark, not a group separator.
+                if (s.Contains(",")) { s = s.Replace(",", "."); }
+            }
 
             bool isQuiet = false;
             double value;
