@@ -23,6 +23,8 @@ namespace USBComms.Comms
             if (base.ProcessResponse())
             {
                 // An empty reply still counts as success, and the previous values are kept.
+                if (Length == 1)
+                    return false;
                 if (Length > 0)
                 {
                     if (Communicator.Instance.IsBigEndian)
