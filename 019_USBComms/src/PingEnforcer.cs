@@ -38,6 +38,7 @@ namespace USBComms
         /// and _killEvent ends the loop's one-second wait early when Stop is called.
         /// </summary>
         bool _running;
+        int _generation;
         object PingLock = new object();
         AutoResetEvent _killEvent;
 
@@ -111,6 +112,13 @@ namespace USBComms
             {
                 ComplianceDebug.Log.Debug("Fresh air flush prevents switch off pump");
                 return;
+            }
+
+            // A fault ends any flush still waiting for fresh air, so the close is not undone.
+            if (fault)
+            {
+                ValveStatus -= FreshAirFlush_ValveStatus;
+                IsFreshAirFlushing = false;
             }
 
             PumpSpeed(0);
@@ -460,16 +468,18 @@ namespace USBComms
                 OverrideLidControlNFCClose = false;
                 _running = true;
             }
+            int gen = Interlocked.Increment(ref _generation);
 
             Task.Run(() =>
             {
                 var com = Communicator.Instance;
                 // Any message that times out marks the unit unavailable until the next lid reply.
+                com.MessageTimeout -= C_MessageTimeout;
                 com.MessageTimeout += C_MessageTimeout;
                 // t counts passes between battery and system queries: at 0 they are sent and t
                 // becomes 5, then it falls 4, 3, 2, 1, 0, so they go out every sixth pass.
                 Int32 t = 0;
-                while (_running == true)
+                while (_running == true && gen == Volatile.Read(ref _generation))
                 {
                     try
                     {
