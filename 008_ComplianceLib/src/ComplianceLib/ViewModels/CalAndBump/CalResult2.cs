@@ -155,7 +155,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
             int activeSensorCount = 0;
             foreach (var slot in Globals.CurrentDevice.SensorSlots)
             {
-                if (SensorHelper.GetSlotCurrentSensor(Globals.CurrentDevice, slot_no).SensorType > 0)
+                if (SensorHelper.GetSlotCurrentSensor(Globals.CurrentDevice, slot_no)?.SensorType > 0)
                 {
                     activeSensorCount++;
                 }
@@ -171,7 +171,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
         void AddResult(int sensor, string label, CalSteps step, UInt16 concentration, CalControl2 ctrl, bool skipped = false)
         {
             var sensorConfig = SensorHelper.GetSlotCurrentSensor(Globals.CurrentDevice, sensor);
-            if (sensorConfig.SensorType > 0)
+            if (sensorConfig?.SensorType > 0)
             {
                 // A sensor type with no matching definition adds no point and is not counted as
                 // done.
@@ -483,7 +483,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 {
                     SensorConfig sensorConfig = SensorHelper.GetSlotCurrentSensor(Globals.CurrentDevice, sensor);
 
-                    if (sensorConfig.SensorType > 0)
+                    if (sensorConfig?.SensorType > 0)
                     {
                         var sensorDef = SensorDefinitions.Sensors.FirstOrDefault(f => f.ID == sensorConfig.SensorType);
                         if (sensorDef != null)

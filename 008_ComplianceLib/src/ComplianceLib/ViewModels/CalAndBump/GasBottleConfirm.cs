@@ -307,6 +307,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 				}
 
 				if(Globals.CurrentGasTest.IsBump == false){
+					Globals.CurrentGasTest.CalibrationData.Clear();
 					for(int i=0;i<_device.SensorSlots.Count;i++){
 						CalibrationData s = new CalibrationData();
 						s.Sending = false;
@@ -481,7 +482,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
 			IsSensorSelected = false;
 			foreach(ISensorSlot s in Globals.CurrentDevice.SensorSlots){
 				SensorConfig c = SensorHelper.GetSlotCurrentSensor(CommonDevice.Globals.CurrentDevice,i);
-				if(c.SensorType > 0){
+				if(c?.SensorType > 0){
 					SensorDefinition sensor_def = CommonDevice.SensorDefinitions.Sensors.FirstOrDefault(f=>f.ID == c.SensorType);
 					if(sensor_def != null){
 						bool disabled = false;
@@ -527,6 +528,8 @@ namespace ComplianceLib.ViewModels.CalAndBump
 							Selected = selected
 						};
 						_SensorList.Add(selectableSensor);
+					}else{
+						_SensorList.Add(new SelectableSensor(){ SensorSlot = i, Selected = false, Number = (i+1).ToString(), Label = "" });
 					}
 				}else{
 					SelectableSensor selectableSensor = new SelectableSensor(){

@@ -255,7 +255,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 SensorConfig SensorConfig = SensorHelper.GetSlotCurrentSensor(Globals.CurrentDevice, slot);
                 // The slot counter moves for every slot, fitted or not, so SensorSlot is the real
                 // slot index.
-                if (SensorConfig.SensorType > 0)
+                if (SensorConfig?.SensorType > 0)
                 {
                     SensorDefinition SensorDefinition = SensorDefinitions.Sensors.FirstOrDefault(f => f.ID == SensorConfig.SensorType);
                     if (SensorDefinition != null)
