@@ -15,6 +15,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
         private bool _ShowBumpMore;
         private bool _ShowCalibrate;
         private bool _isOpen;
+        int _openGeneration;
 
         private System.Action _action;
 
@@ -204,13 +205,14 @@ namespace ComplianceLib.ViewModels.CalAndBump
             ShowBumpMore = !CommonDevice.Globals.CurrentGasTest.IsEnforcer;
 
             _isOpen = true;
+            int generation = ++_openGeneration;
             if (!CommonDevice.Globals.CurrentGasTest.IsEnforcer)
             {
                 // Remove-device prompt appears only in enforcer mode.
                 ShowRemoveDevice = false;
                 Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 10), () =>
                     {
-                        if (_isOpen)
+                        if (_isOpen && generation == _openGeneration)
                         {
                             _pageContainer.LoadContent(Compliance.PageFactory.Instance.GetView<ComplianceLib.Views.CalAndBump.GasTest>());
                         }
@@ -226,7 +228,7 @@ namespace ComplianceLib.ViewModels.CalAndBump
                 // asks for it and any sensor failed, otherwise exit home.
                 Xamarin.Forms.Device.StartTimer(new TimeSpan(0, 0, 3), () =>
                 {
-                    if(_isOpen)
+                    if(_isOpen && generation == _openGeneration)
                     {
                         // Setup may be null when none is stored; in that case it always exits.
                         if (setup != null && setup.AutoCalIfBumpFails && AnyFails)
