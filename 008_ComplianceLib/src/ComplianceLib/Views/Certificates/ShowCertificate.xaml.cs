@@ -36,10 +36,11 @@ namespace ComplianceLib.Views.Certificates
             Model.Open(pageContainer, page_data);
 
             // With no stream the viewer is left empty rather than loading null.
-            if (Model.PdfStream != null)
+            var pdfStream = Model.PdfStream;
+            if (pdfStream != null)
             {
                 // Open must run first, since it is what sets PdfStream.
-                pdfViewer.LoadDocument(Model.PdfStream);
+                pdfViewer.LoadDocument(pdfStream);
             }
         }
 
