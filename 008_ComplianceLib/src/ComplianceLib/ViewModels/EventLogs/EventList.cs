@@ -24,6 +24,7 @@ namespace ComplianceLib.ViewModels.EventLogs
         List<EventLog> _Logs;
         string _DeviceName;
         string _SerialNumber;
+        bool csvCreated;
 
         public Command SendEvents { get; set; }
 
@@ -38,17 +39,19 @@ namespace ComplianceLib.ViewModels.EventLogs
             {
                 _pageContainer.LoadContent(PageFactory.Instance.GetView<Views.EventLogs.EventFileList>());
             });
-            // The share runs even when CreateCSV failed, because CreateCSV catches its own
-            // exceptions and does not tell the caller.
             SendEvents = new Command(async () =>
             {
                 await CreateCSV();
-                await Helpers.Share.ShareFile(EventFileList.FilePath, Language.ResX.AppResources.Event_Log);
+                if (csvCreated)
+                {
+                    await Helpers.Share.ShareFile(EventFileList.FilePath, Language.ResX.AppResources.Event_Log);
+                }
             }, () => { return true; });
         }
 
         async Task CreateCSV()
         {
+            csvCreated = false;
             try
             {
                 string csvpath = EventFileList.FilePath;
@@ -72,6 +75,7 @@ namespace ComplianceLib.ViewModels.EventLogs
                     logcsv.WriteLine(header);
                     EventFileList.CreateLogCSVContent(logcsv, _device, Logs);
                 }
+                csvCreated = true;
             }
             catch (Exception ex)
             {
