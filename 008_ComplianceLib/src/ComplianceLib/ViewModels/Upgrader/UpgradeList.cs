@@ -76,6 +76,7 @@ namespace ComplianceLib.ViewModels.Upgrader
                     (object obj) =>
                     {
                         Log.Debug("Finished");
+                        IsBusy = false;
                         this.RequestVersionNumber();
                         FillUpgrades();
                         OnPropertyChanged("ConnectedSerialNumber");
@@ -84,7 +85,7 @@ namespace ComplianceLib.ViewModels.Upgrader
                     },
                     (object obj) =>
                     {
-                        return;
+                        IsBusy = false;
                     },
                     this);
             }
