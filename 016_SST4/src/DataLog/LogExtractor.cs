@@ -389,9 +389,14 @@ namespace SST4.DataLog
             m.MessageResponse -= Count_MessageResponse;
 
             _first_session = 0;
-            // Sessions are numbered 0 to count minus 1. A count of 0 still fetches session 0,
-            // because the count is only checked after the first fetch.
+            // Sessions are numbered 0 to count minus 1. A count of 0 fetches none; the list is
+            // simply completed.
             _last_session = (m as SST4NrSessions).NumberOfSessions;
+            if (_last_session == 0)
+            {
+                _observer.OnCompleted();
+                return;
+            }
 
             FetchSession(_first_session, m);
         }
