@@ -70,13 +70,17 @@ namespace UIBits.Controls
         private void CheckInput()
         {
             // When the culture uses a comma, a typed point is changed to a comma so that either
-            // separator parses. In other cultures the text is parsed unchanged.
+            // separator parses. In point cultures a typed comma is changed to a point.
             string decsep = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             string Test = this.Text;
             if (this.Text == null) Test = string.Empty;
             if (decsep == "," && Test.Contains("."))
             {
                 Test = Test.Replace(".", ",");
+            }
+            else if (decsep == "." && Test.Contains(","))
+            {
+                Test = Test.Replace(",", ".");
             }
             bool wrongOne = false;
             // Text that does not parse, including empty text, sets Value to Minimum, and the Value
