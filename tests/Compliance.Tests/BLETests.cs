@@ -270,6 +270,15 @@ namespace Compliance.Tests
 
             Assert.Equal(confirms, FormsHost.RunUntil(() => screen.Summaries.Count == 0, 1));
             screen.Close();
+            if (confirms)
+            {
+                // Listing the emptied log again ends with no sessions.
+                var sessions = new List<ILogSession>();
+                bool done = false;
+                using (DeviceFactory.Factory.Instance.Devices.First(d => d.DeviceType == 2).LogExtractor.ExtractSessions(Communicator.Instance, UpgradeMethods.BLE).Subscribe(p => sessions.Add(p.LogSession), () => done = true))
+                    Assert.True(SpinWait.SpinUntil(() => done, 5000));
+                Assert.Empty(sessions);
+            }
         }
     }
 }

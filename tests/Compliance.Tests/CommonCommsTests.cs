@@ -145,5 +145,18 @@ namespace Compliance.Tests
             Assert.Equal(1, loaded.Speed);
             Assert.Empty(loaded.NewValue);
         }
+    
+
+        [Fact]
+        public void Turning_off_only_the_vibrator_is_a_change_to_send()
+        {
+            var device = DispatchProxy.Create<IDevice, ChangeList>();
+            var indicators = new Indicators();
+            indicators.CreateDefault(device, null);
+
+            indicators.vibrator = false;
+            Assert.True(indicators.HasSettingChanged(device));
+            Assert.Same(indicators, Assert.Single(((ChangeList)(object)device).Changes));
+        }
     }
 }

@@ -218,6 +218,7 @@ namespace Compliance.Tests
             OnMain(() => _container.LoadContent(view));
             Assert.True(FormsHost.RunUntil(() => model.SelectedBottle2?.Name == "Mix"));
             Assert.Equal("Air", model.SelectedBottle1Label);
+            Assert.False(model.IsBusy);
         }
 
         [Fact]

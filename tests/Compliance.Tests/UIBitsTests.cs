@@ -59,6 +59,25 @@ namespace Compliance.Tests
         }
 
         [Fact]
+        public void NumericTextBox_reads_a_typed_comma_as_the_decimal_mark_where_the_culture_uses_a_point()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+            try
+            {
+                var box = new CustomNumericTextBox { Minimum = 0, Maximum = 100 };
+                box.SetValue(CustomNumericTextBox.MaximumNumberDecimalDigitsProperty, 2);
+                box.Text = "1,5";
+                box.SendCompleted();
+                Assert.Equal(1.5, box.Value);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void PasswordEntry_edits_its_model_and_shows_the_text_on_the_eye_button()
         {
             var control = new PasswordEntry();

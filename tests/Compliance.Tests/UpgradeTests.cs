@@ -110,6 +110,15 @@ namespace Compliance.Tests
         }
 
         [Fact]
+        public void A_hex_file_cut_off_before_its_end_record_is_refused_as_invalid()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".hex");
+            File.WriteAllText(path, Bootloader.Replace(":00000001FF\n", ""));
+            var e = Assert.Throws<Exception>(() => new ComplianceInterfaces.IntelHexFile(path));
+            Assert.Equal("Invalid Hex File at line 2", e.Message);
+        }
+
+        [Fact]
         public void An_upgrade_may_be_written_only_by_the_app_version_it_requires_or_later()
         {
             var current = new Version(VersionTracking.CurrentVersion);
