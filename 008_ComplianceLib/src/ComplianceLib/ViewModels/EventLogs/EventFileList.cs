@@ -16,7 +16,6 @@ namespace ComplianceLib.ViewModels.EventLogs
     public class EventFileList : BaseViewWithBackModel, IDeviceSelectionChangedListener
     {
         private bool isOpen;
-        private bool csvCreated;
         private bool _AllowRefresh;
         private bool _IsDeviceSelected;
         private bool _IsOneDeviceSelected;
@@ -55,8 +54,7 @@ namespace ComplianceLib.ViewModels.EventLogs
 
             SendEvents = new Command(async () =>
             {
-                await CreateCSV();
-                if (csvCreated)
+                if (await CreateCSV())
                 {
                     await Helpers.Share.ShareFile(FilePath, AppResources.Event_Log);
                 }
@@ -137,9 +135,8 @@ namespace ComplianceLib.ViewModels.EventLogs
             }
         }
 
-        private async Task CreateCSV()
+        private async Task<bool> CreateCSV()
         {
-            csvCreated = false;
             try
             {
                 var filePath = FilePath;
@@ -170,13 +167,14 @@ namespace ComplianceLib.ViewModels.EventLogs
                         }
                     }
                 };
-                csvCreated = true;
+                return true;
             }
             catch (Exception ex)
             {
                 UIBits.Controls.AlertPopup.ShowAlert(AppResources.Share, AppResources.ProblemCreatingCSV + Environment.NewLine + ex.Message);
                 ComplianceDebug.Log.Error("Problem creating CSV: " + ex.Message);
             }
+            return false;
         }
 
         #region abstract class override functions

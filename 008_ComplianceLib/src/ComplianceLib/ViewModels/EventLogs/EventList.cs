@@ -24,7 +24,6 @@ namespace ComplianceLib.ViewModels.EventLogs
         List<EventLog> _Logs;
         string _DeviceName;
         string _SerialNumber;
-        bool csvCreated;
 
         public Command SendEvents { get; set; }
 
@@ -41,17 +40,15 @@ namespace ComplianceLib.ViewModels.EventLogs
             });
             SendEvents = new Command(async () =>
             {
-                await CreateCSV();
-                if (csvCreated)
+                if (await CreateCSV())
                 {
                     await Helpers.Share.ShareFile(EventFileList.FilePath, Language.ResX.AppResources.Event_Log);
                 }
             }, () => { return true; });
         }
 
-        async Task CreateCSV()
+        async Task<bool> CreateCSV()
         {
-            csvCreated = false;
             try
             {
                 string csvpath = EventFileList.FilePath;
@@ -75,13 +72,14 @@ namespace ComplianceLib.ViewModels.EventLogs
                     logcsv.WriteLine(header);
                     EventFileList.CreateLogCSVContent(logcsv, _device, Logs);
                 }
-                csvCreated = true;
+                return true;
             }
             catch (Exception ex)
             {
                 AlertPopup.ShowAlert(Language.ResX.AppResources.Share, Language.ResX.AppResources.ProblemCreatingCSV + Environment.NewLine + ex.Message);
                 ComplianceDebug.Log.Error("Problem creating CSV: " + ex.Message);
             }
+            return false;
         }
 
         /// <summary>
