@@ -478,8 +478,7 @@ namespace PDMPRO.ViewModels
 			{
 				// Reads through BumpSpeed, so it follows the device value rather than a cached
 				// label.
-				var speed = BumpSpeed;
-				return speed != null ? speed.Label : "";
+				return BumpSpeed?.Label ?? "";
 			}
 		}
 		
