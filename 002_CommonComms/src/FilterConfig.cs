@@ -358,6 +358,15 @@ namespace CommonComms
 				c++;
 			}
 
+			if (_old_MaximumTime.GetValueOrDefault(_MaximumTime) == _MaximumTime) 
+			{
+				_old_MaximumTime = null;
+			}
+			else
+			{
+				c++;
+			}
+
 			for (int i = 0; i < NumberSensors; i++) 
 			{
 				if (OldSensors [i].GetValueOrDefault (Sensors [i]) == Sensors [i]) 

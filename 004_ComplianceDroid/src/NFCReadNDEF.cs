@@ -66,7 +66,7 @@ namespace Compliance.Droid
             finally
             {
                 // Always closed so the next request can connect again.
-                session.Tag.Ndef.Close();
+                session.Tag.Ndef?.Close();
             }
             Response(null, "NDEFDone");
 

@@ -53,8 +53,8 @@ namespace Compliance.Droid
         {
             Debug.Log.Debug($"Write NDEF DoAction");
             
-            // Ndef.Get returns null for tags that do not support NDEF. In that case the finally
-            // block's Close would throw.
+            // Ndef.Get returns null for tags that do not support NDEF; Connect then fails and
+            // the error is reported.
             Ndef ndef = Ndef.Get(session.Tag.androidTag);
          
             try
@@ -77,7 +77,7 @@ namespace Compliance.Droid
             finally
             {
                 //Finished
-                ndef.Close();
+                ndef?.Close();
             }
         }
     }

@@ -148,7 +148,7 @@ namespace Compliance.Tests
     
 
         [Fact]
-        public void Turning_off_only_the_vibrator_is_a_change_to_send()
+        public void Turning_off_only_the_vibrator_or_the_filter_time_is_a_change_to_send()
         {
             var device = DispatchProxy.Create<IDevice, ChangeList>();
             var indicators = new Indicators();
@@ -157,6 +157,12 @@ namespace Compliance.Tests
             indicators.vibrator = false;
             Assert.True(indicators.HasSettingChanged(device));
             Assert.Same(indicators, Assert.Single(((ChangeList)(object)device).Changes));
+
+            var filter = new FilterConfig { Sensors = new ushort[0] };
+            filter.ClearChanges();
+            filter.MaximumTime = 90;
+            Assert.True(filter.HasSettingChanged(device));
+            Assert.Contains(filter, ((ChangeList)(object)device).Changes);
         }
     }
 }

@@ -143,6 +143,22 @@ namespace Compliance.Tests
         }
 
         [Fact]
+        public void NdefOnATagWithoutNdefReportsTheFailure()
+        {
+            _tag.InField = true;
+            Adapter.TagEntered(new Tag(_tag.Tag.GetId(), new[] { "android.nfc.tech.NfcV" }, _tag));
+            Assert.True(SpinWait.SpinUntil(() => _st25.isPresent, 5000));
+
+            _st25.WriteNDEF("BOTTLE 42");
+            Assert.True(Responses(1));
+            _st25.ReadNDEF(false);
+            Assert.True(Responses(3));
+
+            Assert.NotEqual("NDEFDone", _responses[0].error);
+            Assert.Equal("NDEFDone", _responses[2].error);
+        }
+
+        [Fact]
         public void AbortWaitsForForceWhileLocked()
         {
             int departed = 0;
