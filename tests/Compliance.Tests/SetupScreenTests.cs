@@ -177,6 +177,30 @@ namespace Compliance.Tests
             Assert.True(FormsHost.RunUntil(() => _host.Content is DeviceSettingView && Switch(_host.Content, AppResources.BLEIndicator) != null));
             Assert.Equal(!was, Switch(_host.Content, AppResources.BLEIndicator).isToggled);
             Assert.Equal("Plant room", CommonDevice.Globals.CurrentDevice.GetDeviceMessage<FileFunction>().Description);
+
+            // A new file saved under the same name for compliance, while another file holds the
+            // flag, overwrites site1 once both prompts are confirmed.
+            int type = CommonDevice.Globals.CurrentDevice.DeviceType;
+            new FileIndex { DeviceType = type, Name = "site2", UseForCompliance = true }.Save().Wait();
+            _host.LoadContent(files);
+            FormsHost.RunUntil(() => false, 0.2);
+            files.Model.SelectedDevice = files.Model.DeviceOptions.First(d => d is PDMPRO.Device);
+            files.Model.AddFile.Execute(null);
+            Assert.True(FormsHost.RunUntil(() => _host.Content is DeviceSettingView && Switch(_host.Content, AppResources.BLEIndicator) != null));
+            function = CommonDevice.Globals.CurrentDevice.GetDeviceMessage<FileFunction>();
+            function.FileName = "site1";
+            function.UseForCompliance = true;
+            ((DeviceSettingView)_host.Content).Model.Save.Execute(null);
+            foreach (var message in new[] { string.Format(AppResources.DuplicateFile, "site1"), string.Format(AppResources.AlreadyComplianceFile, "site2") })
+            {
+                AlertPopup prompt = null;
+                Assert.True(FormsHost.RunUntil(() => (prompt = PopupNavigation.Instance.PopupStack.OfType<AlertPopup>().LastOrDefault(a => a.Message == message)) != null));
+                prompt.FindByName<Button>("btnYes").SendClicked();
+            }
+            List<FileIndex> saved = null;
+            Assert.True(FormsHost.RunUntil(() => (saved = System.Threading.Tasks.Task.Run(() => FileIndex.GetFiles(type)).Result).Any(f => f.UseForCompliance && f.Name == "site1")));
+            Assert.Single(saved, f => f.Name == "site1");
+            Assert.False(Assert.Single(saved, f => f.Name == "site2").UseForCompliance);
         }
 
         [Fact]

@@ -228,6 +228,7 @@ namespace Compliance.ViewModels.Common
                 return;
             }, async () =>
             {
+                CommonDevice.Globals.CurrentDevice.FileIndex.ID = file.ID;
 
                 // The compliance check may raise its own prompt; if it does, this overwrite stops
                 // here and waits on that choice.
@@ -240,7 +241,6 @@ namespace Compliance.ViewModels.Common
                     }
                 }
                 // Save
-                CommonDevice.Globals.CurrentDevice.FileIndex.ID = file.ID;
                 if (await DoSave())
                 {
                     Compliance.Popups.UserAlerts.AlertUserWait(Language.ResX.AppResources.SettingsFileSaved);
