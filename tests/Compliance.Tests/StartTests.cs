@@ -276,6 +276,8 @@ namespace Compliance.Tests
             {
                 Assert.True(FormsHost.RunUntil(() => Shown is ComplianceLib.Views.ComplianceViews.ComplianceView, 15));
                 Assert.Equal("50200042", CommonDevice.Globals.CurrentDevice.SerialNumber);
+                // The result stays up for a few seconds, then the home screen returns.
+                Assert.True(FormsHost.RunUntil(() => Shown is Compliance.Views.DeviceLink.HomeView, 10));
             }
             finally
             {

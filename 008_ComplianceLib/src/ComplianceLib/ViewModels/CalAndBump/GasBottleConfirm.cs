@@ -509,10 +509,10 @@ namespace ComplianceLib.ViewModels.CalAndBump
 
 						// Zero and fresh air steps select every sensor that is not disabled, as
 						// does having no bottle; otherwise the bottle must suit the sensor.
-						// IsSensorSelected is set even when the sensor itself is disabled.
+						// IsSensorSelected is set only by a sensor that is not disabled.
 						if(!Globals.CurrentGasTest.IsBump && (Globals.CurrentGasTest.CalStep == CalSteps.Zero || Globals.CurrentGasTest.CalStep == CalSteps.FreshAir)) 
 						{
-							IsSensorSelected = true;
+							IsSensorSelected |= !disabled;
 							selected = !disabled;
 						}else if(Globals.CurrentGasTest.SelectedBottle == null){
 							IsSensorSelected = true;

@@ -177,11 +177,11 @@ namespace ComplianceLib.ViewModels.ComplianceModels
             SetupView();
         }
 
-        private void SetupView()
+        private async void SetupView()
         {
 
             ConfigureForAppType();
-            ConfigureForDevice();
+            await ConfigureForDevice();
             // An empty property name refreshes every binding at once.
             OnPropertyChanged(String.Empty);
             _isOpen = true;
@@ -273,7 +273,7 @@ namespace ComplianceLib.ViewModels.ComplianceModels
             }
         }
 
-        private async void ConfigureForDevice()
+        private async Task ConfigureForDevice()
         {
             HealthVisible = CommonDevice.Globals.CurrentDevice.hasHealth;
             CommonComms.Snapshot0 snapshot = CommonDevice.DeviceIdentification.GetDeviceMessage<CommonComms.Snapshot0>(CurrentDevice);
@@ -356,7 +356,6 @@ namespace ComplianceLib.ViewModels.ComplianceModels
                     });
                 }
             }
-            _show_time = 0;
 
             // Starting at MaxValue lets the loop keep the oldest calibration and bump times across
             // all sensors. With no sensors they stay at MaxValue, the elapsed spans come out
