@@ -742,7 +742,7 @@ namespace CommonComms
         }
         /// <summary>
         /// Records the sensor swap as a change, then loads defaults from the new definition: the
-        /// first gas option, the first units option and the device's default alarms.
+        /// first gas option and its factor, the first units option and the device's default alarms.
         /// </summary>
         public void ResetSensor(IDevice device, ISensorDefinition previous, ISensorDefinition sensor)
         {
@@ -766,6 +766,7 @@ namespace CommonComms
                 _Gas = (SensorDefinition as IGasSensorDefinition).GasOptions[0];
                 _GasName = _Gas.Label;
                 _GasID = _Gas.ID;
+                _ResponseFactor = (uint)(_Gas.ResponseFactor * 100);
             }
             _Units = SensorDefinition.UnitsOptions[0];
             AlarmTypes = sensor.AlarmType;

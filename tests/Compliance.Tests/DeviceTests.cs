@@ -84,6 +84,13 @@ namespace Compliance.Tests
             config.ResolveGas();
             Assert.Equal(2, config.GasID);
             Assert.Equal(100u, config.ResponseFactor);
+
+            // A slot reset to a gas sensor takes its first gas's factor.
+            var device = Pdm();
+            var slot = device.GetDeviceMessage<SensorSnapshot>().Sensor0;
+            slot.ResponseFactor = 250;
+            slot.ResetSensor(device, slot.SensorDefinition, (ISensorDefinition)lel);
+            Assert.Equal(100u, slot.ResponseFactor);
         }
 
         [Fact]
