@@ -274,9 +274,9 @@ namespace Compliance.Droid
                     if (DebugTxRx)
                         Debug.Log.Debug($"Rx: {BitConverter.ToString(result)}");
 
-                    // Unlike the IsoDep path, any non-null reply of any length is taken as an
-                    // acknowledgement.
-                    if (result != null)
+                    // A reply with the error flag set goes to the general catch, like the
+                    // IsoDep path's wrong-length reply.
+                    if (result != null && result[0] == 0x00)
                     {
                         //Done
                         _send_offset += current_length;

@@ -30,13 +30,20 @@ namespace Compliance.Tests
             public NdefMessage ReadNdef() => _tag.ReadNdef();
             public void WriteNdef(NdefMessage message) => _tag.WriteNdef(message);
 
-            public byte[] Transceive(string tech, byte[] data)
+            public virtual byte[] Transceive(string tech, byte[] data)
             {
                 var reply = _tag.Transceive(tech, data);
                 if (data[1] == 0xAC)
                     reply[reply.Length - 1] ^= 0xFF;
                 return reply;
             }
+        }
+
+        /// <summary>A tag that refuses every mailbox write with an error reply.</summary>
+        class RefusingTag : NoisyTag
+        {
+            public RefusingTag(ITagDevice tag) : base(tag) { }
+            public override byte[] Transceive(string tech, byte[] data) => data[1] == 0xAA ? new byte[] { 0x01, 0x0F } : base.Transceive(tech, data);
         }
 
         readonly ST25 _st25 = new ST25(Adapter);
@@ -114,6 +121,17 @@ namespace Compliance.Tests
             Assert.Equal("MessageFail", _responses[0].error);
             Assert.Same(version, _responses[0].response);
             Assert.Equal(100, version.ErrorCode);
+        }
+
+        [Fact]
+        public void RefusedWriteFailsTheExchange()
+        {
+            _st25.Transcieve(new List<ICommsMessage> { new SerialNumber() }, false);
+            _tag.InField = true;
+            Adapter.TagEntered(new Tag(_tag.Tag.GetId(), new[] { "android.nfc.tech.NfcV" }, new RefusingTag(_tag)));
+
+            Assert.True(Responses(1));
+            Assert.NotEqual("", _responses[0].error);
         }
 
         [Fact]
