@@ -181,10 +181,11 @@ namespace ComplianceLib.ViewModels.ComplianceModels
         {
 
             ConfigureForAppType();
+            // Set before the device is configured, so a screen closed meanwhile stays closed.
+            _isOpen = true;
             await ConfigureForDevice();
             // An empty property name refreshes every binding at once.
             OnPropertyChanged(String.Empty);
-            _isOpen = true;
             if (_show_time > 0)
             {
                 // This is a one-shot timer that returns false. It goes home only if the screen is
