@@ -149,13 +149,17 @@ namespace Compliance.Tests
         {
             Database.Instance.DB.ExecuteAsync("delete from \"FileIndex\"").Wait();
             var files = (SettingFiles)PageFactory.Instance.GetView<SettingFiles>();
-            _host.LoadContent(files);
-            // The screen clears its device picker just after opening.
-            FormsHost.RunUntil(() => false, 0.2);
-            files.Model.SelectedDevice = files.Model.DeviceOptions.First(d => d is PDMPRO.Device);
-            files.Model.AddFile.Execute(null);
-            Assert.True(FormsHost.RunUntil(() => _host.Content is DeviceSettingView && Switch(_host.Content, AppResources.BLEIndicator) != null));
-            var settings = (DeviceSettingView)_host.Content;
+            DeviceSettingView AddFile()
+            {
+                _host.LoadContent(files);
+                // The screen clears its device picker just after opening.
+                FormsHost.RunUntil(() => false, 0.2);
+                files.Model.SelectedDevice = files.Model.DeviceOptions.First(d => d is PDMPRO.Device);
+                files.Model.AddFile.Execute(null);
+                Assert.True(FormsHost.RunUntil(() => _host.Content is DeviceSettingView && Switch(_host.Content, AppResources.BLEIndicator) != null));
+                return (DeviceSettingView)_host.Content;
+            }
+            var settings = AddFile();
             var function = CommonDevice.Globals.CurrentDevice.GetDeviceMessage<FileFunction>();
             function.FileName = "site1";
             function.Description = "Plant room";
@@ -182,15 +186,11 @@ namespace Compliance.Tests
             // flag, overwrites site1 once both prompts are confirmed.
             int type = CommonDevice.Globals.CurrentDevice.DeviceType;
             new FileIndex { DeviceType = type, Name = "site2", UseForCompliance = true }.Save().Wait();
-            _host.LoadContent(files);
-            FormsHost.RunUntil(() => false, 0.2);
-            files.Model.SelectedDevice = files.Model.DeviceOptions.First(d => d is PDMPRO.Device);
-            files.Model.AddFile.Execute(null);
-            Assert.True(FormsHost.RunUntil(() => _host.Content is DeviceSettingView && Switch(_host.Content, AppResources.BLEIndicator) != null));
+            settings = AddFile();
             function = CommonDevice.Globals.CurrentDevice.GetDeviceMessage<FileFunction>();
             function.FileName = "site1";
             function.UseForCompliance = true;
-            ((DeviceSettingView)_host.Content).Model.Save.Execute(null);
+            settings.Model.Save.Execute(null);
             foreach (var message in new[] { string.Format(AppResources.DuplicateFile, "site1"), string.Format(AppResources.AlreadyComplianceFile, "site2") })
             {
                 AlertPopup prompt = null;
